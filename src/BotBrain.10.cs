@@ -531,7 +531,7 @@ namespace RepoBots
 
             // Jobs that are urgent or follow someone else skip route checks, so the map does not
             // come out mid-chase.
-            if (_job == Job.None || _job == Job.Flee || _job == Job.Hide || _job == Job.Freeze || _job == Job.Assist || _job == Job.Escort || _job == Job.Guard || _job == Job.Open || (_job == Job.Order && _order == OrderKind.Follow))
+            if (_job == Job.Follow || _job == Job.Flee || _job == Job.Hide || _job == Job.Freeze || _job == Job.Assist || _job == Job.Escort || _job == Job.Guard || _job == Job.Open || (_job == Job.Order && _order == OrderKind.Follow))
             {
                 return;
             }
@@ -709,7 +709,7 @@ namespace RepoBots
                 // Idle checks come every 70 to 200 seconds, sooner for careful bots. They happen
                 // only when the bot is idle or exploring.
                 _mapIdleAt = now + Mathf.Lerp(200f, 70f, P.Careful) * UnityEngine.Random.Range(0.8f, 1.3f);
-                if ((_job == Job.None || _job == Job.Explore) && UnityEngine.Random.value < 0.3f + 0.6f * P.Careful)
+                if ((_job == Job.Follow || _job == Job.Explore) && UnityEngine.Random.value < 0.3f + 0.6f * P.Careful)
                 {
                     CheckMap("habit");
                 }

@@ -295,7 +295,7 @@ namespace RepoBots
                     // The "lost" line is said once, when losing sight starts. After
                     // PeopleSightRange seconds the order is dropped, and until then the bot looks
                     // around.
-                    if (_orderLostSince < 0f) { _orderLostSince = Time.time; Say(Line("lost", who: _orderBy.playerName), 1, null, PeopleSightRange, true, null); }
+                    if (_orderLostSince < 0f) { _orderLostSince = Time.time; Say(Line("lost", person: _orderBy.playerName), 1, null, PeopleSightRange, true, null); }
                     else if (Time.time - _orderLostSince > PeopleSightRange)
                     {
                         Say(Pick(new[] { "lost you, going back to work", "cant find you, ill go loot", "where did you go, ok im going back to work" }), 1, null, PeopleSightRange, true, null);
@@ -396,7 +396,7 @@ namespace RepoBots
         }
 
         // Returns null when the bot would say nothing (chattiness gate).
-        private string AnswerText(BotChat.Ask ask, PlayerAvatar asker, string subject)
+        private string AnswerText(BotChat.Ask ask, PlayerAvatar asker, string subject = null)
         {
             PlayerAvatar me = _bot.Avatar;
             switch (ask)
@@ -482,7 +482,7 @@ namespace RepoBots
 
                 case BotChat.Ask.Stats: return HistoryText();
 
-                case BotChat.Ask.Hello: return Line("hello", who: asker != null ? asker.playerName : null);
+                case BotChat.Ask.Hello: return Line("hello", person: asker != null ? asker.playerName : null);
                 case BotChat.Ask.Thanks: return Line("thanks");
                 case BotChat.Ask.Insult: return Line("insult");
                 case BotChat.Ask.Sorry: return Line("sorry");

@@ -392,7 +392,7 @@ internal partial class BotBrain
     {
         // A shelf is marked bad only if the bot gave up before ever holding the item. Losing it
         // while carrying says nothing about whether the shelf can be reached.
-        if (_shopItem == null || _shopPutBack || _bot.HeldView != 0 || _carry != Carry.Nothing) return;
+        if (_shopItem == null || _shopPutBack || _bot.HeldView != 0 || _carry != Carry.Approach) return;
         if (who != "CheckStuck" && !NoWayThere) return;
         if (InZone(_shopItem)) return;                 // we made it: it's one of ours now
         BadShelves.Add(_shopItem.transform.position);

@@ -463,7 +463,7 @@ internal partial class BotBrain
         _banterAt = time + UnityEngine.Random.Range(35f, 80f) * (1.4f - P.Chatty);
         // In a level there is a 40% chance to ask a teammate first. Banter is said only when that
         // was not tried or the question was not asked.
-        if ((_job == Job.None || _job == Job.Explore || _job == Job.Order || _job == Job.Truck || _job == Job.HangOut) && (Time.timeSinceLevelLoad > 45f || _job == Job.HangOut) && (!SemiFunc.RunIsLevel() || !(UnityEngine.Random.value < 0.4f) || !AskTeammate()))
+        if ((_job == Job.Follow || _job == Job.Explore || _job == Job.Order || _job == Job.Truck || _job == Job.HangOut) && (Time.timeSinceLevelLoad > 45f || _job == Job.HangOut) && (!SemiFunc.RunIsLevel() || !(UnityEngine.Random.value < 0.4f) || !AskTeammate()))
         {
             Say(Banter(), 0, "banter", 25f);
         }

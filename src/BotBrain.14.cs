@@ -187,7 +187,7 @@ namespace RepoBots
                         ? "Taking this " + ItemName(_target) + " to " + (_bringTo != null ? _bringTo.playerName : (_cart != null ? "the cart" : "extraction"))
                         : "Carrying stuff";
                 case Job.Cart:
-                    return _cartGoal == CartGoal.ToExtraction ? "Taking the cart to extraction"
+                    return _cartGoal == CartGoal.Extraction ? "Taking the cart to extraction"
                          : _cartGoal == CartGoal.OutOfExtraction ? "Getting the cart back out of extraction"
                          : "Moving the cart over to the loot";
                 case Job.Activate:   return "Turning on an extraction point";

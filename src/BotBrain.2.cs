@@ -43,7 +43,7 @@ internal partial class BotBrain
     {
         lookAt = null;
         Box b = _openBox;
-        if (BoxGone(b)) { FinishOpen(done: false); return Vector3.zero; }
+        if (BoxGone(b)) { FinishOpen(looked: false); return Vector3.zero; }
 
         Vector3 eye = Eye();
         Vector3 axis = b.Door.centerPoint;
@@ -77,7 +77,7 @@ internal partial class BotBrain
             {
                 Say(Line("openempty", item: b.Kind), _openAsked ? 1 : 0, "openempty:" + _bot.Name, _openAsked ? 5f : 45f);
             }
-            FinishOpen(done: true);
+            FinishOpen(looked: true);
             return Vector3.zero;
         }
 
@@ -124,7 +124,7 @@ internal partial class BotBrain
                         Plugin.Log.LogInfo($"{_bot.Name} couldn't get the {b.Kind} open");
                         BotGrab.Release(_bot);
                         Say(Line("openstuck", item: b.Kind), _openAsked ? 1 : 0, "openstuck:" + _bot.Name);
-                        FinishOpen(done: false);
+                        FinishOpen(looked: false);
                         return Vector3.zero;
                     }
                 }
@@ -161,7 +161,7 @@ internal partial class BotBrain
         {
             Plugin.Log.LogInfo($"{_bot.Name} gave up on the {b.Kind}");
             _boxSkip.Add(b);
-            FinishOpen(done: false);
+            FinishOpen(looked: false);
             return Vector3.zero;
         }
 
@@ -205,7 +205,7 @@ internal partial class BotBrain
                     Plugin.Log.LogInfo($"{_bot.Name} can't get to the {b.Kind}");
                     _boxSkip.Add(b);
                     if (_openAsked) Say(Line("cantreach"), 1);
-                    FinishOpen(done: false);
+                    FinishOpen(looked: false);
                     return Vector3.zero;
                 }
                 return Steer(_bot.Position, axis) * WalkSpeed;
@@ -286,7 +286,7 @@ internal partial class BotBrain
         }
 
         if (best == null) { Say(Line("opennone"), 3); return; }
-        ClearOrder(mine: false);
+        ClearOrder(false);
         // A bot already opening this box is taken off it first, so the order does not leave two
         // bots pulling the same door.
         if (OpenClaims.TryGetValue(best, out BotBrain other) && other != this && other != null && other._openBox == best)
@@ -408,7 +408,7 @@ internal partial class BotBrain
                 _dropNow = true;
                 _setDown = null;
                 BotSave.Add(_bot.SteamId, "deaths");
-                ClearOrder(mine: false);
+                ClearOrder(false);
                 PutMapAway(false);
                 _body?.SetActive(false);
                 DropJob(nameof(Tick));
@@ -683,7 +683,7 @@ internal partial class BotBrain
         if (_order != default)
         {
             if (SemiFunc.RunIsLevel() && (TruckTime() || _slackerRun))
-                ClearOrder(mine: false);
+                ClearOrder(false);
             else if (RunOrder())
                 return;
         }

@@ -430,7 +430,7 @@ internal partial class BotBrain
             }
             else
             {
-                _job = _pushing != null ? Job.Push : Job.Follow;
+                _job = _pushing != null ? Job.Cart : Job.Follow;
             }
             if (!wasFleeing && _job == Job.Follow && _jobBeforeFreeze != Job.Follow)
             {

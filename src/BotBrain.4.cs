@@ -321,10 +321,10 @@ namespace RepoBots
                     // approach and grab logic takes over again.
                     if (side.magnitude < 0.6f) _approachFrom = null; else return Steer(me, _approachFrom.Value) * WalkSpeed;
                 }
-                Vector3 toward = Steer(me, spot);
+                Vector3 step = Steer(me, spot);
                 // can't see how to get there. It's behind a wall or there's no way round
                 if (NoWayThere && Time.time - _jobStarted > 2f && !near) { Plugin.Log.LogInfo(_bot.Name + " can't find a way to " + target.name); Failed(target, ForgetPerson); DropJob(); return Vector3.zero; }
-                return toward * WalkSpeed;
+                return step * WalkSpeed;
             }
 
             // Hold: keep it in front, walk it somewhere

@@ -460,7 +460,7 @@ internal partial class BotBrain
                     Vector3 dir = Quaternion.Euler(0f, (float)i * 30f, 0f) * Vector3.forward;
                     Vector3 sweep = (dir + Vector3.up * 0.3f).normalized;
                     NavMeshHit hit;
-                    if (ItemPathClear(t, sweep, 0.6f, out block) && NavMesh.SamplePosition(c + dir * 1.5f, out hit, 1.5f, -1) && ClearLine(hit.position + Vector3.up * 1.5f, c, t))
+                    if (ItemPathClear(t, sweep, 0.6f, out block) && NavMesh.SamplePosition(c + dir * 1.5f, out hit, 1.5f, -1) && ClearLine(hit.position + Vector3.up * 1.5f, c, t, null))
                     {
                         float dist = Vector3.Distance(hit.position, _bot.Position);
                         if (dist < best)
@@ -812,7 +812,7 @@ internal partial class BotBrain
                 // Also partial when the snapped goal lies over 1.5 from the real goal.
                 _pathPartial = _path.status == NavMeshPathStatus.PathPartial || Flat(hit2.position - to).magnitude > 1.5f;
                 _corners.AddRange(_path.corners);
-                if (BotPits.RouteOverPit(_corners))
+                if (BotPits.RouteOverPit(_corners, 0))
                 {
                     _corners.Clear();
                     _pathFailed = true;

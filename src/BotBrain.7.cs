@@ -407,8 +407,8 @@ namespace RepoBots
                 {
                     // give up the order and say so
                     Plugin.Log.LogInfo($"{_bot.Name} can't get there, giving up the order");
-                    Say(Line("cantreach"));
-                    ClearOrder();
+                    Say(Line("cantreach"), 3);
+                    ClearOrder(false);
                 }
 
                 return;

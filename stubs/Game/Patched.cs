@@ -1,0 +1,22 @@
+// Stand-in for the game's methods that src patches, with the parameter names the patches bind.
+using System.Runtime.CompilerServices;
+using Photon.Pun;
+using UnityEngine;
+
+public partial class EnemyHunter { [PunRPC, MethodImpl(MethodImplOptions.NoInlining)] public void ShootRPC(Vector3 _hitPosition) { } }
+public partial class HurtCollider { [MethodImpl(MethodImplOptions.NoInlining)] public void PlayerHurt(PlayerAvatar _player) { } }
+public partial class PhysGrabObjectImpactDetector
+{
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Break(float valueLost, Vector3 _contactPoint, int breakLevel) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void DestroyObject() { }
+}
+public partial class PlayerAvatar { [MethodImpl(MethodImplOptions.NoInlining)] public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info) { } }
+public partial class PlayerLocalCamera { [MethodImpl(MethodImplOptions.NoInlining)] public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info) { } }
+public partial class PlayerController { [MethodImpl(MethodImplOptions.NoInlining)] public void ForceImpulse(Vector3 force) { } }
+public partial class PlayerTumble { [MethodImpl(MethodImplOptions.NoInlining)] public void BreakImpact() { } }
+public partial class PlayerVoiceChat
+{
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OverrideHearSelf(float _time, float _volume) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetDebug() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ToggleMixer(bool _lobby, bool _distorted) { }
+}

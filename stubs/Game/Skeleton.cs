@@ -1,0 +1,73 @@
+// Stand-in for the game's own classes (global namespace, as src uses them): skeletons, filled in GameTypes.cs.
+using Photon.Pun;
+using UnityEngine;
+
+public partial class AssetManager : MonoBehaviourPun { }
+public partial class AudioLowPassLogic : MonoBehaviourPun { }
+public partial class AudioManager : MonoBehaviourPun { }
+public partial class CameraUtils : MonoBehaviourPun { }
+public partial class DataDirector : MonoBehaviourPun { }
+public partial class EnemyDirector : MonoBehaviourPun { }
+public partial class EnemyRigidbody : MonoBehaviourPun { }
+public partial class EnemyBombThrowerHead : MonoBehaviourPun { }
+public partial class EyeLines : MonoBehaviourPun { }
+public partial class GameDirector : MonoBehaviourPun { }
+public partial class ItemHealthPack : MonoBehaviourPun { }
+public partial class ItemToggle : MonoBehaviourPun { }
+public partial class ItemUpgrade : MonoBehaviourPun { }
+public partial class ItemUpgradePlayerHealth : MonoBehaviourPun { }
+public partial class MapToolController : MonoBehaviourPun { }
+public partial class MenuManager : MonoBehaviourPun { }
+public partial class MetaManager : MonoBehaviourPun { }
+public partial class NetworkManager : MonoBehaviourPun { }
+public partial class PlayerDeathHead : MonoBehaviourPun { }
+public partial class RoomVolumeCheck : MonoBehaviourPun { }
+public partial class RoundDirector : MonoBehaviourPun { }
+public partial class RunManager : MonoBehaviourPun { }
+public partial class SessionManager : MonoBehaviourPun { }
+public partial class ShopManager : MonoBehaviourPun { }
+public partial class SpawnPoint : MonoBehaviourPun { }
+public partial class TTSVoice : MonoBehaviourPun { }
+public partial class TruckHealer : MonoBehaviourPun { }
+public partial class ValuableDirector : MonoBehaviourPun { }
+public partial class PlayerCollision : MonoBehaviourPun { }
+public partial class PhysGrabObjectGrabArea : MonoBehaviourPun { }
+public partial class Enemy : MonoBehaviourPun { }
+public partial class EnemyHunter : MonoBehaviourPun { }
+public partial class EnemyOnScreen : MonoBehaviourPun { }
+public partial class EnemyParent : MonoBehaviourPun { }
+public partial class EnemySpinny : MonoBehaviourPun { }
+public partial class ExtractionPoint : MonoBehaviourPun { }
+public partial class GumballValuable : MonoBehaviourPun { }
+public partial class HurtCollider : MonoBehaviourPun { }
+public partial class ItemAttributes : MonoBehaviourPun { }
+public partial class LevelGenerator : MonoBehaviourPun { }
+public partial class LevelPoint : MonoBehaviourPun { }
+public partial class MenuButton : MonoBehaviourPun { }
+public partial class MenuPageLobby : MonoBehaviourPun { }
+public partial class NetworkConnect : MonoBehaviourPun { }
+public partial class PhysGrabCart : MonoBehaviourPun { }
+public partial class PhysGrabHinge : MonoBehaviourPun { }
+public partial class PhysGrabObject : MonoBehaviourPun { }
+public partial class PhysGrabObjectCollider : MonoBehaviourPun { }
+public partial class PhysGrabObjectImpactDetector : MonoBehaviourPun { }
+public partial class PhysGrabber : MonoBehaviourPun { }
+public partial class PlayerAvatar : MonoBehaviour { }
+public partial class PlayerAvatarCollision : MonoBehaviourPun { }
+public partial class PlayerController : MonoBehaviourPun { }
+public partial class PlayerCosmetics : MonoBehaviourPun { }
+public partial class PlayerHealth : MonoBehaviourPun { }
+public partial class PlayerHealthGrab : MonoBehaviourPun { }
+public partial class PlayerLocalCamera : MonoBehaviourPun { }
+public partial class PlayerTumble : MonoBehaviourPun { }
+public partial class PlayerVisionTarget : MonoBehaviourPun { }
+public partial class PlayerVoiceChat : MonoBehaviourPun { }
+public partial class RoomVolume : MonoBehaviourPun { }
+public partial class StaticGrabObject : MonoBehaviourPun { }
+public partial class StatsManager : MonoBehaviourPun { }
+public partial class SteamManager : MonoBehaviourPun { }
+public partial class TruckScreenText : MonoBehaviourPun { }
+public partial class ValuableObject : MonoBehaviourPun { }
+public partial class SemiFunc { }
+public partial class Sound { }
+public partial class ValuableVolume : MonoBehaviour { }
