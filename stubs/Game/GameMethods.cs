@@ -87,7 +87,7 @@ public partial class RunManager
 
 public partial class StatsManager
 {
-    public void PlayerAdd(string steamId, string name) { playerNames[steamId] = name; if (!playerHealth.ContainsKey(steamId)) playerHealth[steamId] = 0; }
+    public void PlayerAdd(string steamId, string name) { playerNames[steamId] = name; if (!playerHealth.ContainsKey(steamId)) playerHealth[steamId] = 100; }
     public int GetPlayerColor(string steamId) => playerColor.TryGetValue(steamId, out var c) ? c : -1;
     public void SetPlayerColor(string steamId, int color) => playerColor[steamId] = color;
     public int GetPlayerHealth(string steamId) => playerHealth.TryGetValue(steamId, out var h) ? h : 0;

@@ -190,6 +190,7 @@ public static class Game
             me.Spawn(new Vector3(0, 0.05f, -1.5f), Quaternion.identity);
             Prefabs.Outfit(me, true);
             PlayerController.instance.playerAvatarScript = me;
+            PlayerController.instance.rb = me.rb; PlayerController.instance.col = me.collider;
         }
         LevelGenerator.Instance.Generated = true;
         GameDirector.instance.currentState = GameDirector.gameState.Main;
