@@ -186,3 +186,13 @@ public partial class PlayerCosmetics
     [PunRPC] public void SetupColorsAllRPC(int color) { var c = new int[4]; for (int i = 0; i < c.Length; i++) c[i] = color; SetupColors(c); }
     [PunRPC] public void SetupCosmeticsRPC(int[] cosmetics, bool forced) { SetupCosmetics(cosmetics.ToList()); }
 }
+
+public partial class PhysGrabObject
+{
+    [PunRPC] public void GrabStartedRPC(int playerPhotonID) { }
+    [PunRPC] public void GrabEndedRPC(int playerPhotonID)
+    {
+        var g = PhotonView.Find(playerPhotonID)?.GetComponent<PlayerAvatar>()?.physGrabber;
+        if (g != null && g.grabbedPhysGrabObject == this) g.Let();
+    }
+}

@@ -124,12 +124,13 @@ public partial class PhysGrabber
     public void Hold(PhysGrabObject o, Vector3 point)
     {
         grabbed = true; grabbedPhysGrabObject = o; grabbedObject = o.gameObject; grabbedObjectTransform = o.transform;
-        if (physGrabPoint != null) physGrabPoint.position = point;
+        if (physGrabPoint != null) { physGrabPoint.SetParent(o.transform); physGrabPoint.position = point; }
         if (!o.playerGrabbing.Contains(this)) o.playerGrabbing.Add(this);
     }
     public void Let()
     {
         if (grabbedPhysGrabObject != null) grabbedPhysGrabObject.playerGrabbing.Remove(this);
+        if (physGrabPoint != null) physGrabPoint.SetParent(transform);
         grabbed = false; grabbedPhysGrabObject = null; grabbedObject = null; grabbedObjectTransform = null;
     }
     [PunRPC] public void PhysGrabBeamActivateRPC() { }
@@ -140,10 +141,10 @@ public partial class PhysGrabber
         var o = grabbedPhysGrabObject;
         if (!grabbed || o == null || o.dead || o.rb == null) { if (grabbed && (o == null || o.dead)) Let(); return; }
         var target = physGrabPointPuller != null ? physGrabPointPuller.position : physGrabPointPullerPosition;
-        var hold = physGrabPoint != null ? physGrabPoint.position : o.centerPoint;
-        // A spring toward the pull point, with damping; heavy things follow slower.
-        var pull = (target - hold) * 40f - o.rb.velocity * 6f;
-        o.rb.AddForce(Vector3.ClampMagnitude(pull, 60f) - Physics.gravity * 0.9f, ForceMode.Acceleration);
+        var hold = physGrabPoint != null && physGrabPoint.parent == o.transform ? physGrabPoint.position : o.centerPoint;
+        // A damped spring toward the pull point that carries the object's weight; heavy things follow slower.
+        var pull = ((target - hold) * 40f - o.rb.velocity * 12f) * Mathf.Min(1f, 4f / o.rb.mass);
+        o.rb.AddForce(Vector3.ClampMagnitude(pull, 40f) - Physics.gravity, ForceMode.Acceleration);
     }
 }
 

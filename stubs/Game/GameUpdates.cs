@@ -51,7 +51,7 @@ public partial class PlayerVoiceChat
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update() { if (playerAvatar != null) transform.position = playerAvatar.transform.position + Vector3.up * 1.5f; }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void LateUpdate() { isTalking = ttsAudioSource != null && ttsAudioSource.isPlaying; }
+    private void LateUpdate() { isTalking = ttsAudioSource != null && ttsAudioSource.isPlaying; if (ttsAudioSource != null) ttsAudioSource.pitch = 1f; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnDestroy() { RunManager.instance?.voiceChats.Remove(this); }
 }
