@@ -296,7 +296,6 @@ namespace RepoBots
                         // can't find an angle at all. Give up on it for a while
                         Plugin.Log.LogInfo(_bot.Name + " can't get a clear grab on " + target.name + " (" + BotGrab.WhyNot(_bot, target, eye, ReachDistance) + ")");
                         Failed(target, 240f);
-                        Blacklist[target] = Time.time + 240f;
                         DropJob(); return Vector3.zero;
                     }
                 }

@@ -436,7 +436,6 @@ namespace RepoBots
                 // tried again.
                 if (_explore != null) Visited.Add(_explore); // a dead end now stays a dead end
                 _explore = null;
-                if (_target != null) Blacklist[_target] = Time.time + 45;
                 if (_pushing != null) Blacklist[_pushing.physGrabObject] = Time.time + PeopleSightRange;
                 DropJob();
             }

@@ -1,0 +1,41 @@
+using System.Linq;
+using RepoBots;
+using UnityEngine;
+using Xunit;
+
+namespace Bots.Tests;
+
+[Collection("game")]
+public class HaulTests
+{
+    [Fact]
+    public void BotsHaulLightValuablesToExtractionAndLeaveHeavyOnes()
+    {
+        GameFixture.HostLevel(2);
+        var piano = Object.FindObjectsOfType<ValuableObject>().First(v => v.physGrabObject.rb.mass > Plugin.MaxCarryMass.Value);
+        var pianoAt = piano.transform.position;
+        var before = GameFixture.Log.Count;
+        Engine.Run(90f);
+        var log = GameFixture.Log.Skip(before).ToList();
+        Assert.Contains(log, l => l.Contains("is hauling"));
+        Assert.Contains(log, l => l.Contains("delivered"));
+        Assert.Contains(Object.FindObjectsOfType<ExtractionPoint>(), e => e.haulCurrent > 0 || e.currentState == ExtractionPoint.State.Complete);
+        Assert.True(Vector3.Distance(pianoAt, piano.transform.position) < 0.5f);
+    }
+
+    [Fact]
+    public void ThirdFailureLeavesTargetAloneForGood()
+    {
+        GameFixture.HostLevel(1);
+        var brain = BotManager.Brains.First();
+        var vase = Object.FindObjectsOfType<ValuableObject>().First().physGrabObject;
+        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+        var failed = typeof(BotBrain).GetMethod("Failed", flags);
+        var available = typeof(BotBrain).GetMethod("Available", flags);
+        failed.Invoke(brain, new object[] { vase, 45f });
+        failed.Invoke(brain, new object[] { vase, 45f });
+        failed.Invoke(brain, new object[] { vase, 45f });
+        Engine.Run(50f);
+        Assert.False((bool)available.Invoke(brain, new object[] { vase }));
+    }
+}
