@@ -91,7 +91,7 @@ namespace BepInEx.Configuration
         }
         public override string Text
         {
-            get => _value is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : _value?.ToString() ?? "";
+            get => ConfigFile.Format(_value);
             set
             {
                 var t = typeof(T);
@@ -164,7 +164,7 @@ namespace BepInEx.Configuration
             System.IO.File.WriteAllLines(ConfigFilePath, w);
         }
 
-        internal static string Format(object o) => o is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : o?.ToString() ?? "";
+        internal static string Format(object o) => o is bool b ? (b ? "true" : "false") : o is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : o?.ToString() ?? "";
     }
 
     internal static class ConfigEntryExt

@@ -220,7 +220,7 @@ public static class LevelBuilder
         PlayerCollision.instance.CrouchCollision.localScale = new Vector3(1, 0.5f, 1);
 
         // The floor, with the navmesh on top of it, and the truck at the south end.
-        var floor = kind == Level.Kind.Level ? new Bounds(new Vector3(0, -0.5f, 19), new Vector3(36, 1, 48)) : new Bounds(new Vector3(0, -0.5f, 4), new Vector3(16, 1, 16));
+        var floor = kind == Level.Kind.Level ? new Bounds(new Vector3(0, -3f, 19), new Vector3(36, 6, 48)) : new Bounds(new Vector3(0, -3f, 4), new Vector3(16, 6, 16));
         Box("Floor", floor.center, floor.size);
         NavMesh.Floors.Add(floor);
         var truck = Room("Truck", "Truck Module", new Vector3(0, 0, 0), new Vector3(8, 3, 8), truck: true);
