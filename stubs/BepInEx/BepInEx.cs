@@ -26,11 +26,9 @@ namespace BepInEx
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        /// <summary>Set by the loader just before it adds the plug-in component.</summary>
-        internal static BepInPlugin Loading;
         protected BaseUnityPlugin()
         {
-            var meta = GetType().GetCustomAttribute<BepInPlugin>() ?? Loading;
+            var meta = GetType().GetCustomAttribute<BepInPlugin>();
             Directory.CreateDirectory(Paths.ConfigPath);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true);
             Logger = new ManualLogSource(meta.Name);
@@ -139,7 +137,7 @@ namespace BepInEx.Configuration
             var old = _entries.OfType<ConfigEntry<T>>().FirstOrDefault(x => x.Section == section && x.Key == key);
             if (old != null) return old;
             var e = new ConfigEntry<T> { Section = section, Key = key, Default = defaultValue, Description = description?.Description, File = this };
-            e.Text = new ConfigEntry<T> { File = this, Default = defaultValue }.DefaultText();
+            e.Text = ConfigFile.Format(defaultValue);
             if (_read.TryGetValue((section, key), out var v)) Set(e, v);
             _entries.Add(e);
             Save();
@@ -165,10 +163,5 @@ namespace BepInEx.Configuration
         }
 
         internal static string Format(object o) => o is bool b ? (b ? "true" : "false") : o is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : o?.ToString() ?? "";
-    }
-
-    internal static class ConfigEntryExt
-    {
-        internal static string DefaultText<T>(this ConfigEntry<T> e) => ConfigFile.Format(e.Default);
     }
 }

@@ -310,8 +310,6 @@ namespace UnityEngine
         private static readonly List<Component> ToAwake = new();
         public static float LevelLoadedAt { get; internal set; }
         private static float _fixedAcc;
-        /// <summary>Runs each physics step, after the scripts' FixedUpdate (Rigidbody integration).</summary>
-        public static event Action PhysicsStep;
         /// <summary>Runs at the end of each frame, after LateUpdate (GUI and game bookkeeping).</summary>
         public static event Action EndOfFrame;
 
@@ -446,7 +444,6 @@ namespace UnityEngine
                 var saved = Time.deltaTime; Time.deltaTime = Time.fixedDeltaTime;
                 Run("FixedUpdate");
                 Physics.Simulate();
-                PhysicsStep?.Invoke();
                 Time.deltaTime = saved;
             }
             Time.time += dt;
@@ -475,14 +472,6 @@ namespace UnityEngine
             foreach (var g in Objects.ToList()) if (!g.destroyed && g.transform.parent == null && !g.dontDestroy && !g.isPrefab) DestroyNow(g);
             Doomed.Clear();
             LevelLoadedAt = Time.time;
-        }
-
-        /// <summary>Forgets every object: a fresh engine (tests start from here).</summary>
-        public static void Reset()
-        {
-            foreach (var g in Objects.ToList()) { g.destroyed = true; foreach (var c in g.components) c.destroyed = true; }
-            Objects.Clear(); Routines.Clear(); Doomed.Clear(); awoken.Clear();
-            PhysicsStep = null; EndOfFrame = null;
         }
     }
 }
