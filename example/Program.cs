@@ -1,6 +1,7 @@
 // The start: loads the plug-in into the stand-in game as the loader would, then plays the game as a person would, one typed action a line.
 using System;
 using System.Globalization;
+using System.Linq;
 using BepInEx;
 using UnityEngine;
 
@@ -32,7 +33,11 @@ while ((line = Console.ReadLine()) != null)
         case "goto": said = Person.GoTo(arg); break;
         case "grab": said = Person.Grab(arg); break;
         case "release": said = Person.Release(); break;
-        default: said = "unknown action: " + cmd; break;
+        default:
+            // Any other action is Person's method of that name, given the rest of the line.
+            var act = typeof(Person).GetMethods().FirstOrDefault(m => m.IsStatic && m.Name.Equals(cmd, StringComparison.OrdinalIgnoreCase) && m.GetParameters().Length == 1);
+            said = act != null ? (string)act.Invoke(null, new object[] { arg }) : "unknown action: " + cmd;
+            break;
     }
     if (said != null) Console.WriteLine(said);
     Engine.Frame();

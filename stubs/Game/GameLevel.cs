@@ -116,7 +116,7 @@ public static class Prefabs
     }
 }
 
-public static class LevelBuilder
+public static partial class LevelBuilder
 {
     public static GameObject Root;
     private static int _id;
@@ -251,7 +251,16 @@ public static class LevelBuilder
         {
             ShopManager.instance = Root.AddComponent<ShopManager>();
         }
+        Carts(kind); Doors(kind); Containers(kind); Enemies(kind); Hazards(kind); ShopItems(kind);
     }
+
+    // The level's other parts, each built in its own file.
+    static partial void Carts(Level.Kind kind);
+    static partial void Doors(Level.Kind kind);
+    static partial void Containers(Level.Kind kind);
+    static partial void Enemies(Level.Kind kind);
+    static partial void Hazards(Level.Kind kind);
+    static partial void ShopItems(Level.Kind kind);
 }
 
 public partial class RoundDirector

@@ -23,7 +23,7 @@ public class PersonMover : MonoBehaviour
     }
 }
 
-public static class Person
+public static partial class Person
 {
     public static PlayerAvatar Me => PlayerAvatar.instance;
 
