@@ -61,7 +61,7 @@ namespace RepoBots
             ["Noodle"] = "noodles|nudle|newdle",
             ["Widget"] = "widgit|wigit|widgets|wiget",
             ["Sprocket"] = "sprockett|sprockets|spocket|procket",
-            ["Bolt"] = "bolts|boult|volt",
+            ["Bolt"] = "bolts|boult|volt|bold",
         };
 
         /// <summary>
@@ -130,8 +130,8 @@ namespace RepoBots
             }
             catch (Exception e) { Fail("couldn't start speech recognition: " + e.Message); }
             // Even a successful pass waits a second before checking again, so Start is never
-            // retried every frame.
-            _restartAt = Time.time + 1f;
+            // retried every frame; a failure's longer wait stands.
+            _restartAt = Mathf.Max(_restartAt, Time.time + 1f);
         }
 
         private void Create()

@@ -21,8 +21,9 @@ namespace UnityEngine.Windows.Speech
         public event DictationErrorHandler DictationError;
 
         private static readonly List<DictationRecognizer> Live = new();
-        /// <summary>When set, the next Start fails with this error (the system's speech service refusing).</summary>
-        public static (string error, int hresult)? NextStartError;
+        /// <summary>While set, every Start fails with this error (the system's speech service refusing).</summary>
+        public static (string error, int hresult)? StartError;
+        static DictationRecognizer() => Engine.EndOfFrame += Tick;
         public float InitialSilenceTimeoutSeconds { get; set; } = 5;
         public float AutoSilenceTimeoutSeconds { get; set; } = 20;
         public SpeechSystemStatus Status { get; private set; } = SpeechSystemStatus.Stopped;
@@ -31,7 +32,7 @@ namespace UnityEngine.Windows.Speech
         public DictationRecognizer(ConfidenceLevel minimum, DictationTopicConstraint topic) { }
         public void Start()
         {
-            if (NextStartError is { } e) { NextStartError = null; Status = SpeechSystemStatus.Stopped; DictationError?.Invoke(e.error, e.hresult); return; }
+            if (StartError is { } e) { Status = SpeechSystemStatus.Stopped; DictationError?.Invoke(e.error, e.hresult); return; }
             Status = SpeechSystemStatus.Running; _heardAt = Time.time; Live.Add(this);
         }
         public void Stop() { if (Status != SpeechSystemStatus.Running) return; End(DictationCompletionCause.Canceled); }
