@@ -212,7 +212,7 @@ public static partial class LevelBuilder
         ValuableDirector.instance = Root.AddComponent<ValuableDirector>();
         EnemyDirector.instance = Root.AddComponent<EnemyDirector>();
         CameraUtils.Instance = Root.AddComponent<CameraUtils>();
-        CameraUtils.Instance.MainCamera = Root.AddComponent<Camera>();
+        CameraUtils.Instance.MainCamera = new GameObject("Main Camera").AddComponent<Camera>();
         PlayerController.instance = Root.AddComponent<PlayerController>();
         PlayerCollision.instance = Root.AddComponent<PlayerCollision>();
         PlayerCollision.instance.StandCollision = new GameObject("Stand").transform;
