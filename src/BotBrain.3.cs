@@ -842,7 +842,7 @@ internal partial class BotBrain
         }
         // With no active extraction point, hauling falls back to the nearest known cart. With
         // neither, there is no haul.
-        PhysGrabCart cart = ep == null ? KnownCart() : null;
+        PhysGrabCart cart = ep == null && Plugin.BotsUseCarts.Value ? KnownCart() : null;
         if (ep == null && cart == null)
         {
             return false;
