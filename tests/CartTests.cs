@@ -1,0 +1,79 @@
+using System.Linq;
+using RepoBots;
+using UnityEngine;
+using Xunit;
+
+namespace Bots.Tests;
+
+[Collection("game")]
+public class CartTests
+{
+    private static PhysGrabCart Cart => Object.FindObjectOfType<PhysGrabCart>();
+
+    /// <summary>Runs frames until the condition holds or the seconds run out.</summary>
+    private static bool RunUntil(System.Func<bool> done, float seconds)
+    {
+        var end = Time.time + seconds;
+        while (!done() && Time.time < end) Engine.Frame();
+        return done();
+    }
+
+    [Fact]
+    public void BotsLoadTheCartAndPushItIntoExtractionWhereItsHaulCounts()
+    {
+        GameFixture.HostLevel(2);
+        var before = GameFixture.Log.Count;
+        Assert.True(RunUntil(() => Cart.physGrabObject.roomVolumeCheck.inExtractionPoint, 150f));
+        Engine.Run(0.5f);
+        var log = GameFixture.Log.Skip(before).ToList();
+        Assert.Contains(log, l => l.Contains("in the cart"));
+        Assert.Contains(log, l => l.Contains("is pushing the cart to extraction ($"));
+        Assert.Contains(log, l => l.Contains("parked the cart in extraction"));
+        var ep = RoundDirector.instance.extractionPointCurrent;
+        Assert.True(Cart.haulCurrent > 0 && (ep == null || ep.haulCurrent >= Cart.haulCurrent));
+    }
+
+    [Fact]
+    public void BotWalksBesideAPersonsCartAndLoadsItWhenItStops()
+    {
+        GameFixture.HostLevel(2);
+        var before = GameFixture.Log.Count;
+        Person.Grab("cart");
+        Person.GoTo("room kitchen");
+        Assert.True(RunUntil(() => Cart.itemsInCartCount > 0, 40f));
+        Assert.Contains(GameFixture.Log.Skip(before), l => l.Contains("is going along with the cart"));
+        Assert.Contains(Person.Me.physGrabber, Cart.physGrabObject.playerGrabbing);
+        Person.Release();
+    }
+
+    [Fact]
+    public void OnlyOneOfTwoOrMoreBotsTakesChargeOfTheCart()
+    {
+        var fan = Plugin.CartFanChance.Value;
+        Plugin.CartFanChance.Value = 1f;
+        try
+        {
+            var before = GameFixture.Log.Count;
+            GameFixture.HostLevel(1);
+            Engine.Run(20f);
+            Assert.DoesNotContain(GameFixture.Log.Skip(before), l => l.Contains("is taking charge of the cart"));
+            before = GameFixture.Log.Count;
+            GameFixture.HostLevel(2);
+            Engine.Run(20f);
+            Assert.Single(GameFixture.Log.Skip(before), l => l.Contains("is taking charge of the cart"));
+        }
+        finally { Plugin.CartFanChance.Value = fan; }
+    }
+
+    [Fact]
+    public void WithCartsOffNoBotTouchesTheCart()
+    {
+        Plugin.BotsUseCarts.Value = false;
+        try
+        {
+            GameFixture.HostLevel(2);
+            Assert.False(RunUntil(() => Cart.physGrabObject.playerGrabbing.Count > 0 || Cart.itemsInCartCount > 0, 90f));
+        }
+        finally { Plugin.BotsUseCarts.Value = true; }
+    }
+}
