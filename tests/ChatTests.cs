@@ -26,6 +26,18 @@ public class ChatTests
     }
 
     [Fact]
+    public void GrabThatTakesWhatThePersonLooksAt()
+    {
+        GameFixture.HostLevel(2);
+        Person.Me.transform.position = new Vector3(-9f, 0.1f, 21f);
+        Person.Look("goblet");
+        Person.Say("bolt grab that");
+        Engine.Run(1f);
+        var target = typeof(BotBrain).GetField("_target", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Brain("Bolt"));
+        Assert.Equal("Valuable Goblet", ((Component)target).name);
+    }
+
+    [Fact]
     public void BotsOwnLinesAndChatCommandsOffAreNotObeyed()
     {
         GameFixture.HostLevel(2);

@@ -213,7 +213,7 @@ public static partial class LevelBuilder
         EnemyDirector.instance = Root.AddComponent<EnemyDirector>();
         CameraUtils.Instance = Root.AddComponent<CameraUtils>();
         CameraUtils.Instance.MainCamera = new GameObject("Main Camera").AddComponent<Camera>();
-        PlayerController.instance = Root.AddComponent<PlayerController>();
+        PlayerController.instance = new GameObject("Controller").AddComponent<PlayerController>();
         PlayerCollision.instance = Root.AddComponent<PlayerCollision>();
         PlayerCollision.instance.StandCollision = new GameObject("Stand").transform;
         PlayerCollision.instance.CrouchCollision = new GameObject("Crouch").transform;

@@ -58,7 +58,8 @@ public static partial class Person
     {
         var t = Find(what);
         if (t == null) return "nothing called " + what;
-        var to = t.position + Vector3.up * 0.3f - (Me.transform.position + Vector3.up * 1.5f);
+        var c = t.GetComponentInChildren<Collider>();
+        var to = (c != null && !c.isTrigger ? c.bounds.center : t.position + Vector3.up * 0.3f) - (Me.transform.position + Vector3.up * 1.5f);
         Me.transform.rotation = Quaternion.Euler(0, Quaternion.LookRotation(to).eulerAngles.y, 0);
         Me.localCamera.transform.rotation = Quaternion.LookRotation(to);
         CameraUtils.Instance.MainCamera.transform.position = Me.localCamera.transform.position;
