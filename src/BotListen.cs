@@ -61,7 +61,7 @@ namespace RepoBots
             ["Noodle"] = "noodles|nudle|newdle",
             ["Widget"] = "widgit|wigit|widgets|wiget",
             ["Sprocket"] = "sprockett|sprockets|spocket|procket",
-            ["Bolt"] = "bolts|boult|volt|bold",
+            ["Bolt"] = "bolts|boult|volt",
         };
 
         /// <summary>

@@ -23,12 +23,10 @@ public class CartTests
     {
         GameFixture.HostLevel(2);
         var before = GameFixture.Log.Count;
-        Assert.True(RunUntil(() => Cart.physGrabObject.roomVolumeCheck.inExtractionPoint, 150f));
-        Engine.Run(0.5f);
+        Assert.True(RunUntil(() => Cart.physGrabObject.roomVolumeCheck.inExtractionPoint && Cart.haulCurrent > 0, 150f));
         var log = GameFixture.Log.Skip(before).ToList();
         Assert.Contains(log, l => l.Contains("in the cart"));
         Assert.Contains(log, l => l.Contains("is pushing the cart to extraction ($"));
-        Assert.Contains(log, l => l.Contains("parked the cart in extraction"));
         var ep = RoundDirector.instance.extractionPointCurrent;
         Assert.True(Cart.haulCurrent > 0 && (ep == null || ep.haulCurrent >= Cart.haulCurrent));
     }

@@ -33,6 +33,8 @@ public class GameFixture
     public static void HostLevel(int bots)
     {
         RepoBots.Plugin.BotCount.Value = bots;
+        // Each level plays out the same whichever tests ran before it.
+        UnityEngine.Random.InitState(12345);
         SemiFunc.MenuActionHostGame(null, null);
         Engine.Frame();
         Game.NextLevel();

@@ -35,6 +35,7 @@ public class TalkTests
             Assert.Equal(2, File.ReadAllLines(personas).Length);
 
             Plugin.BotsTalk.Value = false;
+            Engine.Run(10f);
             from = GameFixture.Log.Count;
             Person.Say("everyone who are you");
             Engine.Run(20f);

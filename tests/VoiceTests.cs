@@ -15,7 +15,7 @@ public class VoiceTests
     public void SpokenOrderIsObeyedOnHostAndFromGuest()
     {
         GameFixture.HostLevel(2);
-        Person.Speak("bold follow me");
+        Person.Speak("volt follow me");
         Engine.Run(1f);
         Assert.Equal(BotBrain.OrderKind.Follow, Order("Bolt"));
         Assert.True(GameFixture.Logged("[screen] \"Bolt follow me\""));
