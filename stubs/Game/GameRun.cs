@@ -59,11 +59,12 @@ public partial class NetworkConnect
         PhotonNetwork.ConnectUsingSettings();
         PhotonNetwork.JoinRoom(RoomName ?? "room");
         Debug.Sink($"[net] joined room {PhotonNetwork.CurrentRoom.Name} as master client");
+        SteamManager.instance.SetLobbyData();
     }
     private void Update()
     {
         // An offline switch made after Start (BotOffline) is picked up here, as the game's connect loop does.
-        if (PhotonNetwork.OfflineMode && !_announced) { _announced = true; Debug.Sink($"[net] offline room {RoomName}"); }
+        if (PhotonNetwork.OfflineMode && !_announced) { _announced = true; Debug.Sink($"[net] offline room {RoomName}"); SteamManager.instance.SetLobbyData(); }
     }
     private bool _announced;
 }
@@ -145,7 +146,6 @@ public static class Game
         {
             var nc = Make<NetworkConnect>("Network Connect", null, true);
             nc.RoomName = "room of " + Environment.UserName;
-            SteamManager.instance.SetLobbyData();
             Build(Level.Kind.LobbyMenu);
         }
         else
