@@ -252,6 +252,7 @@ public static partial class LevelBuilder
             ShopManager.instance = Root.AddComponent<ShopManager>();
         }
         Carts(kind); Doors(kind); Containers(kind); Enemies(kind); Hazards(kind); ShopItems(kind);
+        Valuables(kind);
     }
 
     // The level's other parts, each built in its own file.
@@ -261,6 +262,7 @@ public static partial class LevelBuilder
     static partial void Enemies(Level.Kind kind);
     static partial void Hazards(Level.Kind kind);
     static partial void ShopItems(Level.Kind kind);
+    static partial void Valuables(Level.Kind kind);
 }
 
 public partial class RoundDirector

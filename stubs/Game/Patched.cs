@@ -5,11 +5,6 @@ using UnityEngine;
 
 public partial class EnemyHunter { [PunRPC, MethodImpl(MethodImplOptions.NoInlining)] public void ShootRPC(Vector3 _hitPosition) { } }
 public partial class HurtCollider { [MethodImpl(MethodImplOptions.NoInlining)] public void PlayerHurt(PlayerAvatar _player) { } }
-public partial class PhysGrabObjectImpactDetector
-{
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Break(float valueLost, Vector3 _contactPoint, int breakLevel) { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void DestroyObject() { }
-}
 public partial class PlayerAvatar { [MethodImpl(MethodImplOptions.NoInlining)] public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info) { } }
 public partial class PlayerLocalCamera { [MethodImpl(MethodImplOptions.NoInlining)] public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info) { } }
 public partial class PlayerController { [MethodImpl(MethodImplOptions.NoInlining)] public void ForceImpulse(Vector3 force) { } }
