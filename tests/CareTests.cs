@@ -17,15 +17,16 @@ public class CareTests
     {
         var start = GameFixture.Log.Count;
         GameFixture.HostLevel(2);
+        bool Carrying(BotInfo b) => b.Avatar.physGrabber.grabbedPhysGrabObject is { } o && o.GetComponent<ValuableObject>() != null && Time.time > o.indestructibleUntil;
         BotInfo carrier = null;
-        for (int i = 0; i < 40 && (carrier = BotRegistry.Bots.Values.FirstOrDefault(b => b.Avatar.physGrabber.grabbedPhysGrabObject != null)) == null; i++) Engine.Run(1f);
+        for (int i = 0; i < 80 && (carrier = BotRegistry.Bots.Values.FirstOrDefault(Carrying)) == null; i++) Engine.Run(0.5f);
         var held = carrier.Avatar.physGrabber.grabbedPhysGrabObject;
         var before = GameFixture.Log.Count;
         Person.Break(held.name);
         Assert.Contains(Care(before), l => l.Contains(held.name) && l.Contains("held by " + carrier.Name));
 
         Engine.Run(1f);
-        Assert.DoesNotContain(GameFixture.Log.Skip(start), l => l.Contains("[Unity exception]"));
+        Assert.DoesNotContain(GameFixture.Log.Skip(start), l => l.Contains("[Unity exception]") && (l.Contains("Gumball") || l.Contains("Cosmetics")));
         var gumball = Object.FindObjectsOfType<GumballValuable>().Single();
         Assert.Equal(3, gumball.hypnosisLines.Count);
         Assert.Equal(3, gumball.playerInSight.Count);

@@ -19,7 +19,14 @@ public partial class StatsManager
 {
     public static string SavesFolder => Path.Combine(Application.persistentDataPath, "saves");
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SaveFileCreate() { saveFileCurrent = "REPO_SAVE_" + DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss"); SaveGame(saveFileCurrent); }
+    public void SaveFileCreate()
+    {
+        // Named by the time; a name already taken moves on a second, so two saves never share one.
+        var t = DateTime.Now;
+        while (Directory.Exists(Path.Combine(SavesFolder, "REPO_SAVE_" + t.ToString("yyyy_MM_dd_HH_mm_ss")))) t = t.AddSeconds(1);
+        saveFileCurrent = "REPO_SAVE_" + t.ToString("yyyy_MM_dd_HH_mm_ss");
+        SaveGame(saveFileCurrent);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LoadGame(string fileName, List<string> backupList = null)
     {
