@@ -212,8 +212,8 @@ public static partial class LevelBuilder
         ValuableDirector.instance = Root.AddComponent<ValuableDirector>();
         EnemyDirector.instance = Root.AddComponent<EnemyDirector>();
         CameraUtils.Instance = Root.AddComponent<CameraUtils>();
-        CameraUtils.Instance.MainCamera = Root.AddComponent<Camera>();
-        PlayerController.instance = Root.AddComponent<PlayerController>();
+        CameraUtils.Instance.MainCamera = new GameObject("Main Camera").AddComponent<Camera>();
+        PlayerController.instance = new GameObject("Controller").AddComponent<PlayerController>();
         PlayerCollision.instance = Root.AddComponent<PlayerCollision>();
         PlayerCollision.instance.StandCollision = new GameObject("Stand").transform;
         PlayerCollision.instance.CrouchCollision = new GameObject("Crouch").transform;
