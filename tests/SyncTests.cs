@@ -36,7 +36,7 @@ public class SyncTests
         GameFixture.HostLevel(2);
         for (int i = 0; i < 40 && BotRegistry.Bots.Values.All(b => b.HeldView == 0); i++) Engine.Run(1f);
         var recent = PhotonNetwork.SentEvents.Where(e => e.code == BotNet.StateEvent && e.at >= Time.time - 1f).ToList();
-        Assert.InRange(recent.Count, 18, 22);
+        Assert.InRange(recent.Count, 15, 21); // one every 50 ms: every 3rd frame at 60 a second, or the 4th where float time falls just short
         Assert.All(recent, e => Assert.Equal(ReceiverGroup.Others, e.options.Receivers));
         var (ids, f) = LastSent();
         var avatars = ids.Select(id => PhotonView.Find(id).GetComponent<PlayerAvatar>()).ToArray();
