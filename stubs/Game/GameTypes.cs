@@ -108,8 +108,6 @@ public partial class Enemy
     public EnemyRigidbody Rigidbody;
     public bool HasOnScreen;
     public EnemyOnScreen OnScreen;
-    public List<int> playersAdded = new();
-    public void PlayerAdded(int photonId) { playersAdded.Add(photonId); }
 }
 public partial class EnemyRigidbody { public Rigidbody rb; public PhysGrabObject physGrabObject; }
 public partial class EnemyOnScreen { public float maxDistance = 30f, paddingWidth = 0.1f, paddingHeight = 0.1f; public List<Transform> points = new(); public Dictionary<int, bool> OnScreenPlayer = new(), CulledPlayer = new(); }

@@ -81,7 +81,7 @@ public partial class MenuPageLobby
 public partial class EnemySpinny
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Update() { }
+    private void Update() => Wheel();
 }
 
 public partial class Sound

@@ -4,7 +4,17 @@ using Photon.Pun;
 using UnityEngine;
 
 public partial class EnemyHunter { [PunRPC, MethodImpl(MethodImplOptions.NoInlining)] public void ShootRPC(Vector3 _hitPosition) { } }
-public partial class HurtCollider { [MethodImpl(MethodImplOptions.NoInlining)] public void PlayerHurt(PlayerAvatar _player) { } }
+public partial class HurtCollider
+{
+    /// <summary>Hurts and shoves the player, where that player's own client runs (its view is mine).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PlayerHurt(PlayerAvatar _player)
+    {
+        if (!_player.photonView.IsMine) return;
+        _player.playerHealth.Hurt(playerKill ? _player.playerHealth.health : playerDamage, !playerKill);
+        PlayerController.instance?.ForceImpulse((_player.transform.position - transform.position).normalized * 4f);
+    }
+}
 public partial class PhysGrabObjectImpactDetector
 {
     [MethodImpl(MethodImplOptions.NoInlining)] public void Break(float valueLost, Vector3 _contactPoint, int breakLevel) { }
