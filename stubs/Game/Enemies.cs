@@ -126,7 +126,12 @@ public class EnemyAnimal : MonoBehaviour
     private Enemy _e;
     private float _until;
 
-    private void Start() { _e = GetComponent<Enemy>(); playerTarget = _e.TargetPlayerAvatar; _until = Time.time + 12f; if (playerTarget == null) currentState = State.Roam; }
+    private void Start()
+    {
+        _e = GetComponent<Enemy>(); playerTarget = _e.TargetPlayerAvatar;
+        _until = playerTarget != null ? Time.time + 12f : -99f;
+        if (playerTarget == null) currentState = State.Roam;
+    }
 
     private void Update()
     {
@@ -143,7 +148,7 @@ public class EnemyAnimal : MonoBehaviour
             _e.CryOut(2f);
             float d = Vector3.Distance(playerTarget.transform.position, transform.position);
             currentState = !_e.Sees(playerTarget) ? State.Investigate : d < (currentState == State.Attack ? 2.5f : 1.3f) ? State.Attack : State.Chase;
-            if (currentState != State.Investigate) _e.WalkTo(playerTarget.transform.position, 1.8f);
+            if (currentState != State.Investigate) _e.WalkTo(playerTarget.transform.position, 1.5f);
         }
         _e.Hurt.gameObject.SetActive(currentState == State.Attack);
         _e.Show(currentState, playerTarget);
@@ -204,7 +209,7 @@ public partial class EnemySpinny
     {
         if (currentState == State.Roam && playerTarget != null)
         {
-            _e.WalkTo(playerTarget.transform.position, 1.8f);
+            _e.WalkTo(playerTarget.transform.position, 1.5f);
             if (Vector3.Distance(playerTarget.transform.position, transform.position) < 3f)
             {
                 currentState = State.Roulette; effectDone = false;
