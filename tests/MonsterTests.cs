@@ -94,6 +94,16 @@ public class MonsterTests
         Assert.Equal(("EnemyHunter", ThreatRule.Freeze, true), (h.Kind, h.Rule, h.Calm));
     }
 
+    [Fact]
+    public void AMonsterSeesABotThatLooksAtIt()
+    {
+        GameFixture.HostLevel(1);
+        var bolt = Bot("Bolt").Avatar;
+        var ahead = bolt.transform.forward; ahead.y = 0;
+        var animal = EnemyDirector.instance.Spawn("animal", bolt.transform.position + ahead.normalized * 5f, null).GetComponent<EnemyAnimal>();
+        Assert.True(RunUntil(() => animal.playerTarget == bolt, 1f));
+    }
+
     /// <summary>Bolt at that spot (z on the level's long axis) looking that way: a gnome at z 30 is seen, is heard.</summary>
     private static (bool seen, bool heard) Sense(EnemyParent gnome, float z, float yaw, float soundRange = 0)
     {
