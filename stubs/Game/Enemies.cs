@@ -1,4 +1,4 @@
-// Stand-in for the game's monsters: the enemy director's spawns (EnemyParent, Enemy, a brain per kind with its state and target), their walk at a target, their cries, their hurt zones and who looks at them; the huntsman's shot, the roulette wheel, the gnome.
+// Stand-in for the game's monsters: the enemy director's spawns (EnemyParent, Enemy, a brain per kind with its state and target), their walk at a target, their cries and breath, their hurt zones and who looks at them; the huntsman's shot, the roulette wheel, the gnome.
 using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
@@ -27,17 +27,16 @@ public partial class EnemyDirector
         e.OnScreen.points.Add(e.CenterTransform);
         e.VisionMask = LayerMask.GetMask("Default");
         e.TargetPlayerAvatar = target;
+        e.Breath.Source = go.AddComponent<AudioSource>(); e.Breath.Source.maxDistance = 12f;
         var zone = new GameObject("Hurt Collider") { layer = LayerMask.NameToLayer("HurtCollider") };
         zone.transform.SetParent(go.transform, false);
-        zone.AddComponent<BoxCollider>().size = new Vector3(1.6f, 2f, 1.6f);
-        zone.GetComponent<BoxCollider>().center = Vector3.up;
-        zone.GetComponent<BoxCollider>().isTrigger = true;
+        var box = zone.AddComponent<BoxCollider>(); box.size = new Vector3(1.6f, 2f, 1.6f); box.center = Vector3.up; box.isTrigger = true;
         e.Hurt = zone.AddComponent<HurtCollider>(); e.Hurt.playerDamageCooldown = 1f;
         zone.SetActive(false);
         go.AddComponent(type);
         enemiesSpawned.Add(ep);
         foreach (var p in GameDirector.instance.PlayerList) if (p != null) e.PlayerAdded(p.photonView.ViewID);
-        Debug.Sink($"[game] a {ep.enemyName} monster appears at {go.transform.position}{(target != null ? " after " + target.playerName : "")}");
+        Debug.Sink($"[game] monster {ep.enemyName} appears at {go.transform.position}{(target != null ? " after " + target.playerName : "")}");
         return ep;
     }
 }
@@ -45,7 +44,7 @@ public partial class EnemyDirector
 public partial class Enemy
 {
     public HurtCollider Hurt;
-    public Sound Cry = new();
+    public Sound Cry = new(), Breath = new();
     private float _cryAt;
     private string _said;
 
@@ -87,10 +86,7 @@ public partial class Enemy
         if (now != _said) Debug.Sink($"[game] {GetComponent<EnemyParent>().enemyName}: {now}");
         _said = now;
     }
-}
 
-public partial class Enemy
-{
     /// <summary>Each player the game knows is tracked on screen, not yet seen.</summary>
     public void PlayerAdded(int photonId)
     {
@@ -150,6 +146,7 @@ public class EnemyAnimal : MonoBehaviour
             currentState = !_e.Sees(playerTarget) ? State.Investigate : d < (currentState == State.Attack ? 2.5f : 1.3f) ? State.Attack : State.Chase;
             if (currentState != State.Investigate) _e.WalkTo(playerTarget.transform.position, 1.5f);
         }
+        _e.Breath.PlayLoop(playerTarget != null, 1f, 1f);
         _e.Hurt.gameObject.SetActive(currentState == State.Attack);
         _e.Show(currentState, playerTarget);
     }

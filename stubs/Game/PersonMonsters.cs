@@ -5,7 +5,7 @@ using UnityEngine;
 public static partial class Person
 {
     /// <summary>That player by name, or the first bot (a player who isn't the person).</summary>
-    private static PlayerAvatar Player(string name) => GameDirector.instance.PlayerList.FirstOrDefault(p => p != null
+    private static PlayerAvatar PlayerOrBot(string name) => GameDirector.instance.PlayerList.FirstOrDefault(p => p != null
         && (name == null ? p != Me : p.playerName.Equals(name, System.StringComparison.OrdinalIgnoreCase)));
 
     /// <summary>`enemy kind [near|on player] [behind wall]`: the game spawns that monster in front of the player, after them.</summary>
@@ -14,7 +14,7 @@ public static partial class Person
         var w = arg.Split(' ', System.StringSplitOptions.RemoveEmptyEntries).ToList();
         if (w.Count == 0 || !EnemyDirector.Kinds.ContainsKey(w[0])) return "kinds: " + string.Join(", ", EnemyDirector.Kinds.Keys);
         int i = w.FindIndex(x => x == "near" || x == "on");
-        var p = Player(i >= 0 && i + 1 < w.Count ? w[i + 1] : null);
+        var p = PlayerOrBot(i >= 0 && i + 1 < w.Count ? w[i + 1] : null);
         if (p == null) return "no such player";
         var ahead = p.transform.forward; ahead.y = 0; ahead.Normalize();
         float dist = i >= 0 && w[i] == "on" ? 1.5f : w[0] == "spinny" || w[0] == "gnome" ? 2.5f : 5f;
@@ -27,13 +27,13 @@ public static partial class Person
             wall.AddComponent<BoxCollider>().size = new Vector3(6f, 3f, 0.3f);
         }
         var ep = EnemyDirector.instance.Spawn(w[0], at, p);
-        return ep != null ? $"a {ep.enemyName} is {dist}m in front of {p.playerName}" : "no monster";
+        return $"monster {ep.enemyName} is {dist}m in front of {p.playerName}";
     }
 
     /// <summary>`hurtzone [player]`: a 4 m hurt zone (a trap) around that player.</summary>
     public static string HurtZone(string arg)
     {
-        var p = Player(arg == "" ? null : arg);
+        var p = PlayerOrBot(arg == "" ? null : arg);
         if (p == null) return "no such player";
         var go = new GameObject("Hurt Zone") { layer = LayerMask.NameToLayer("HurtCollider") };
         go.transform.SetParent(LevelBuilder.Root.transform, false);
