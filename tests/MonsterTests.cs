@@ -10,8 +10,11 @@ using Xunit;
 namespace Bots.Tests;
 
 [Collection("game")]
-public class MonsterTests
+public class MonsterTests : IDisposable
 {
+    /// <summary>Monsters hurt bots and their health is kept between games: the next test starts them whole.</summary>
+    public void Dispose() { foreach (var id in StatsManager.instance.playerHealth.Keys.ToList()) StatsManager.instance.playerHealth[id] = 100; }
+
     private const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
     private static BotBrain Brain(string name) => BotManager.Brains.First(b => b.Name == name);
     private static BotInfo Bot(string name) => BotRegistry.Bots.Values.First(b => b.Name == name);
