@@ -162,13 +162,19 @@ public class MonsterTests : IDisposable
     {
         GameFixture.HostLevel(1);
         var persona = typeof(BotBrain).GetProperty("P", Any).GetValue(Brain("Bolt"));
-        persona.GetType().GetField("Brave").SetValue(persona, 1f);
-        Bot("Bolt").Avatar.playerHealth.health = 100; // nerve needs health; it may be saved from an earlier game
-        int mark = GameFixture.Log.Count;
-        Person.Enemy("gnome near Bolt");
-        Assert.True(RunUntil(() => Since(mark, "Bolt killed a gnome"), 20f));
-        Assert.True(Since(mark, "[game] the gnome dies"));
-        Assert.Equal(1, BotSave.Get(Bot("Bolt").SteamId, "gnomes"));
+        var brave = persona.GetType().GetField("Brave");
+        var was = brave.GetValue(persona);
+        brave.SetValue(persona, 1f);
+        try
+        {
+            Bot("Bolt").Avatar.playerHealth.health = 100; // nerve needs health; it may be saved from an earlier game
+            int mark = GameFixture.Log.Count;
+            Person.Enemy("gnome near Bolt");
+            Assert.True(RunUntil(() => Since(mark, "Bolt killed a gnome"), 20f));
+            Assert.True(Since(mark, "[game] the gnome dies"));
+            Assert.Equal(1, BotSave.Get(Bot("Bolt").SteamId, "gnomes"));
+        }
+        finally { brave.SetValue(persona, was); }
     }
 
     [Fact]
