@@ -11,11 +11,14 @@ public class HaulTests
     [Fact]
     public void BotsHaulLightValuablesToExtractionAndLeaveHeavyOnes()
     {
+        // Carried by hand: with carts on, loot may go into the cart instead.
+        Plugin.BotsUseCarts.Value = false;
         GameFixture.HostLevel(2);
         var piano = Object.FindObjectsOfType<ValuableObject>().First(v => v.physGrabObject.rb.mass > Plugin.MaxCarryMass.Value);
         var pianoAt = piano.transform.position;
         var before = GameFixture.Log.Count;
-        Engine.Run(90f);
+        try { Engine.Run(90f); }
+        finally { Plugin.BotsUseCarts.Value = true; }
         var log = GameFixture.Log.Skip(before).ToList();
         Assert.Contains(log, l => l.Contains("is hauling"));
         Assert.Contains(log, l => l.Contains("delivered"));

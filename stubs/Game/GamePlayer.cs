@@ -120,28 +120,34 @@ public partial class PlayerAvatar
 
 public partial class PhysGrabber
 {
+    private Vector3 _grabLocal;
+
     /// <summary>Holds the object: from now on it is pulled toward the pull point.</summary>
     public void Hold(PhysGrabObject o, Vector3 point)
     {
         grabbed = true; grabbedPhysGrabObject = o; grabbedObject = o.gameObject; grabbedObjectTransform = o.transform;
-        if (physGrabPoint != null) { physGrabPoint.SetParent(o.transform); physGrabPoint.position = point; }
+        // The grab point follows the object without being its child, so it outlives the object.
+        _grabLocal = o.transform.InverseTransformPoint(point);
+        if (physGrabPoint != null) physGrabPoint.position = point;
         if (!o.playerGrabbing.Contains(this)) o.playerGrabbing.Add(this);
     }
     public void Let()
     {
         if (grabbedPhysGrabObject != null) grabbedPhysGrabObject.playerGrabbing.Remove(this);
-        if (physGrabPoint != null) physGrabPoint.SetParent(transform);
         grabbed = false; grabbedPhysGrabObject = null; grabbedObject = null; grabbedObjectTransform = null;
     }
     [PunRPC] public void PhysGrabBeamActivateRPC() { }
     [PunRPC] public void PhysGrabBeamDeactivateRPC() { }
+
+    private void Update() { if (grabbed && grabbedPhysGrabObject != null && physGrabPoint != null) physGrabPoint.position = grabbedPhysGrabObject.transform.TransformPoint(_grabLocal); }
 
     private void FixedUpdate()
     {
         var o = grabbedPhysGrabObject;
         if (!grabbed || o == null || o.dead || o.rb == null) { if (grabbed && (o == null || o.dead)) Let(); return; }
         var target = physGrabPointPuller != null ? physGrabPointPuller.position : physGrabPointPullerPosition;
-        var hold = physGrabPoint != null && physGrabPoint.parent == o.transform ? physGrabPoint.position : o.centerPoint;
+        var hold = o.transform.TransformPoint(_grabLocal);
+        if (physGrabPoint != null) physGrabPoint.position = hold;
         // A damped spring toward the pull point that carries the object's weight; heavy things follow slower.
         var pull = ((target - hold) * 40f - o.rb.velocity * 12f) * Mathf.Min(1f, 4f / o.rb.mass);
         o.rb.AddForce(Vector3.ClampMagnitude(pull, 40f) - Physics.gravity, ForceMode.Acceleration);
