@@ -269,7 +269,7 @@ namespace RepoBots
             Vector3 at = ScreenPoint(sgo);
             lookAt = at;
 
-            if (t.playerChatBoxState != TruckScreenText.PlayerChatBoxState.None
+            if (t.playerChatBoxState != TruckScreenText.PlayerChatBoxState.Idle
                 || Time.time - _screenStarted > PeopleSightRange)
             { StopScreen(); return Vector3.zero; }
 
@@ -401,7 +401,7 @@ namespace RepoBots
                     || !LevelGenerator.Instance.Generated) return false;
                 ShopTeam();
                 return ShopTimeUp() || (TruckScreenText.instance != null
-                    && TruckScreenText.instance.playerChatBoxState != TruckScreenText.PlayerChatBoxState.None);
+                    && TruckScreenText.instance.playerChatBoxState != TruckScreenText.PlayerChatBoxState.Idle);
             }
             return SemiFunc.RunIsLevel() && RoundDirector.instance != null
                 && RoundDirector.instance.allExtractionPointsCompleted;

@@ -70,7 +70,12 @@ public partial class TruckScreenText
     }
     private IEnumerator Leave() { yield return new WaitForSeconds(2f); Game.TruckLeaves(); }
     [PunRPC, MethodImpl(MethodImplOptions.NoInlining)]
-    public void SelfDestructPlayersOutsideTruckRPC() { Debug.Sink("[truck] the truck leaves: those outside are left behind"); }
+    public void SelfDestructPlayersOutsideTruckRPC()
+    {
+        Debug.Sink("[truck] the truck leaves: those outside are left behind");
+        var me = PlayerAvatar.instance;
+        if (me != null && !me.isDisabled && me.RoomVolumeCheck != null && !me.RoomVolumeCheck.inTruck) me.PlayerDeath(-1);
+    }
 }
 
 public partial class RunManager

@@ -166,7 +166,7 @@ public static class Game
 
     public static void TruckLeaves()
     {
-        if (TruckScreenText.instance != null) TruckScreenText.instance.photonView.RPC("SelfDestructPlayersOutsideTruckRPC", RpcTarget.All);
+        if (TruckScreenText.instance != null && !SemiFunc.PlayersAllInTruck()) { TruckScreenText.instance.StartCoroutine(TruckScreenText.instance.LeaveWithSlackers()); return; }
         NextLevel();
     }
 
