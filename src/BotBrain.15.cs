@@ -324,7 +324,7 @@ namespace RepoBots
             BotSave.Add(_bot.SteamId, "used", 1);
             // The item may already be gone, so the item name is also checked for "health" to tell
             // a heal from an upgrade.
-            bool heal = (ia != null && IsHealthPack(ia)) || (_useKey != null && _useKey.ToLowerInvariant().Contains("health"));
+            bool heal = (ia != null && IsHealthPack(ia)) || (ia == null && _useKey != null && _useKey.ToLowerInvariant().Contains("health"));
             Say(heal ? Line("usedheal", null, null, label, null, null, null, null)
                      : Line("usedupgrade", null, null, label, null, null, null, null),
                 0, "used:" + _bot.Name, 8f, true, null);

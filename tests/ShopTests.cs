@@ -6,8 +6,11 @@ using Xunit;
 namespace Bots.Tests;
 
 [Collection("game")]
-public class ShopTests
+public class ShopTests : System.IDisposable
 {
+    /// <summary>The next test's players start unhurt and without upgrades.</summary>
+    public void Dispose() { StatsManager.instance.playerHealth.Clear(); StatsManager.instance.playerUpgradeHealth.Clear(); }
+
     private static PlayerAvatar Bot(string name) => BotRegistry.Bots.Values.First(b => b.Name == name).Avatar;
 
     /// <summary>Hosts a level with bots and goes on to the shop with this much money (in thousands).</summary>
@@ -26,6 +29,7 @@ public class ShopTests
         var before = GameFixture.Log.Count;
         Engine.Run(60f);
         Assert.Contains(GameFixture.Log.Skip(before), l => l.Contains("in the buy zone, zone now"));
+        Assert.DoesNotContain(GameFixture.Log.Skip(before), l => l.Contains("is heading to the truck"));
         Assert.InRange(SemiFunc.ShopGetTotalCost(), 1, 3);
         Assert.StartsWith("[shop] bought Health Pack", Person.Buy(""));
         Bot("Bolt").playerHealth.Hurt(60, false);
@@ -36,11 +40,16 @@ public class ShopTests
     }
 
     [Fact]
-    public void BotsSpendOnlyTheirShareOfTheMoney()
+    public void BotsSpendOnlyTheirShareOfTheMoneyAndUseTheUpgradeTheyWanted()
     {
         Shop(1, 8);
         Engine.Run(60f);
         Assert.InRange(SemiFunc.ShopGetTotalCost(), 1, 4);
+        Assert.StartsWith("[shop] bought Health Upgrade", Person.Buy(""));
+        Game.NextLevel();
+        Engine.Run(20f);
+        var health = BotRegistry.Bots.Values.First().Avatar.playerHealth;
+        Assert.Equal((120, 120), (health.health, health.maxHealth));
     }
 
     [Fact]

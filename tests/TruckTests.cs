@@ -6,8 +6,11 @@ using Xunit;
 namespace Bots.Tests;
 
 [Collection("game")]
-public class TruckTests
+public class TruckTests : System.IDisposable
 {
+    /// <summary>A bot left behind starts the next test unhurt.</summary>
+    public void Dispose() => StatsManager.instance.playerHealth.Clear();
+
     private static void LevelDone()
     {
         foreach (var ep in Object.FindObjectsOfType<ExtractionPoint>()) ep.currentState = ExtractionPoint.State.Complete;

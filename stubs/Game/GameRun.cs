@@ -90,7 +90,8 @@ public class ItemUse : MonoBehaviour
         var pack = GetComponent<ItemHealthPack>();
         if (pack != null && !pack.used) { pack.used = true; user.playerHealth.Heal(pack.healAmount); Debug.Sink($"[game] {user.playerName} used {name} (+{pack.healAmount} health)"); UnityEngine.Object.Destroy(gameObject, 0.5f); }
         var up = GetComponent<ItemUpgradePlayerHealth>();
-        if (up != null) { StatsManager.instance.playerUpgradeHealth[user.steamID] = StatsManager.instance.playerUpgradeHealth.GetValueOrDefault(user.steamID) + 1; user.playerHealth.maxHealth += 20; user.playerHealth.Heal(20); Debug.Sink($"[game] {user.playerName} used {name} (+20 max health)"); UnityEngine.Object.Destroy(gameObject, 0.5f); }
+        if (up != null) { StatsManager.instance.playerUpgradeHealth[user.steamID] = StatsManager.instance.playerUpgradeHealth.GetValueOrDefault(user.steamID) + 1; user.playerHealth.maxHealth += 20; Debug.Sink($"[game] {user.playerName} used {name} (+20 max health)"); UnityEngine.Object.Destroy(gameObject, 0.5f); }
+        if (pack != null || up != null) GetComponent<PhysGrabObject>().dead = true;
     }
 }
 
