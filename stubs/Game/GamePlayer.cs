@@ -61,6 +61,7 @@ public partial class PlayerAvatar
         if (rb != null) rb.velocity = Vector3.zero;
         spawned = true; isDisabled = false; deadSet = false;
         gameObject.SetActive(true);
+        if (RoomVolumeCheck != null) RoomVolumeCheck.Check();
     }
 
     public void ChatMessageSend(string _message) => photonView.RPC("ChatMessageSendRPC", RpcTarget.All, _message);

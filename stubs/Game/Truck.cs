@@ -15,7 +15,8 @@ public partial class RoomVolume
 public partial class RoomVolumeCheck
 {
     /// <summary>The rooms whose volume holds this object; in the truck when one of them is the truck.</summary>
-    private void Update()
+    private void Update() => Check();
+    public void Check()
     {
         var at = transform.position + Vector3.up * 0.3f;
         CurrentRooms.Clear();
@@ -41,7 +42,7 @@ public partial class TruckScreenText
         Debug.Sink("[truck] players are outside: the truck leaves in 5 seconds");
         yield return new WaitForSeconds(5f);
         photonView.RPC("SelfDestructPlayersOutsideTruckRPC", RpcTarget.All);
-        yield return new WaitForSeconds(12f);
+        yield return new WaitForSeconds(15f);
         Game.NextLevel();
     }
 }
