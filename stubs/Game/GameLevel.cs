@@ -244,8 +244,8 @@ public static partial class LevelBuilder
             Valuable("Valuable Painting", new Vector3(-14, 0.1f, 19), 3f, 1500, new Vector3(0.8f, 0.6f, 0.1f));
             Valuable("Valuable Radio", new Vector3(5, 0.1f, 35), 2.5f, 800, new Vector3(0.4f, 0.3f, 0.3f));
             Valuable("Valuable Piano", new Vector3(-5, 0.1f, 37), 40f, 9000, new Vector3(1.5f, 1.2f, 0.8f));
-            Extraction("Extraction Point East", new Vector3(11, 0, 16), 1000);
-            Extraction("Extraction Point West", new Vector3(-11, 0, 16), 1000);
+            Extraction("Extraction Point East", new Vector3(11, 0, 16), 2000);
+            Extraction("Extraction Point West", new Vector3(-11, 0, 16), 2000);
         }
         else if (kind == Level.Kind.Shop)
         {
