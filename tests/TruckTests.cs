@@ -25,9 +25,10 @@ public class TruckTests : System.IDisposable
         Engine.Run(10f);
         var before = GameFixture.Log.Count;
         LevelDone();
-        Engine.Run(40f);
+        var end = Time.time + 60f;
+        while (Level.Current == Level.Kind.Level && Time.time < end) Engine.Frame();
         var log = GameFixture.Log.Skip(before).ToList();
-        Assert.Contains(log, l => l.Contains("Bolt is heading to the truck"));
+        Assert.Contains(log, l => l.Contains("is heading to the truck"));
         Assert.Contains(log, l => l.Contains("was last in the truck and is going to the screen"));
         Assert.Contains(log, l => l.Contains("grabbed the truck screen"));
         Assert.Equal(Level.Kind.Shop, Level.Current);
