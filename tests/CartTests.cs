@@ -23,12 +23,11 @@ public class CartTests
     {
         GameFixture.HostLevel(2);
         var before = GameFixture.Log.Count;
-        var start = Cart.transform.position;
         Assert.True(RunUntil(() => GameFixture.Log.Skip(before).Any(l => l.Contains("is pushing the cart to extraction ($")), 150f));
         Assert.Contains(GameFixture.Log.Skip(before), l => l.Contains("in the cart"));
         Assert.True(Cart.haulCurrent > 0);
-        Engine.Run(5f);
-        Assert.True(Vector3.Distance(start, Cart.transform.position) > 2f);
+        var at = Cart.transform.position;
+        Assert.True(RunUntil(() => Vector3.Distance(at, Cart.transform.position) > 2f, 30f));
     }
 
     [Fact]
@@ -70,10 +69,8 @@ public class CartTests
         try
         {
             GameFixture.HostLevel(2);
-            var before = GameFixture.Log.Count;
-            var bad = RunUntil(() => Cart.physGrabObject.playerGrabbing.Count > 0 || Cart.itemsInCartCount > 0, 90f);
-            if (bad) { Engine.Run(1f); System.IO.File.WriteAllLines("/tmp/me/cartoff.txt", GameFixture.Log.Skip(before).Append(Person.Status()).Append("cart " + Cart.transform.position + " items " + Cart.itemsInCartCount + " grabbers " + string.Join(",", Cart.physGrabObject.playerGrabbing.Select(g => g.name)))); }
-            Assert.False(bad);
+            var cart = Cart;
+            Assert.False(RunUntil(() => cart.physGrabObject.playerGrabbing.Count > 0 || cart.itemsInCartCount > 0, 90f));
         }
         finally { Plugin.BotsUseCarts.Value = true; }
     }

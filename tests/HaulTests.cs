@@ -16,13 +16,14 @@ public class HaulTests
         GameFixture.HostLevel(2);
         var piano = Object.FindObjectsOfType<ValuableObject>().First(v => v.physGrabObject.rb.mass > Plugin.MaxCarryMass.Value);
         var pianoAt = piano.transform.position;
+        var points = Object.FindObjectsOfType<ExtractionPoint>();
         var before = GameFixture.Log.Count;
         try { Engine.Run(90f); }
         finally { Plugin.BotsUseCarts.Value = true; }
         var log = GameFixture.Log.Skip(before).ToList();
         Assert.Contains(log, l => l.Contains("is hauling"));
         Assert.Contains(log, l => l.Contains("delivered"));
-        Assert.Contains(Object.FindObjectsOfType<ExtractionPoint>(), e => e.haulCurrent > 0 || e.currentState == ExtractionPoint.State.Complete);
+        Assert.Contains(points, e => e.haulCurrent > 0 || e.currentState == ExtractionPoint.State.Complete);
         Assert.True(Vector3.Distance(pianoAt, piano.transform.position) < 0.5f);
     }
 
