@@ -48,6 +48,7 @@ public static class Prefabs
         a.physGrabber.physGrabPoint = Child(grab, "Grab Point", Vector3.zero).transform;
         a.physGrabber.physGrabPointPuller = Child(grab, "Grab Puller", new Vector3(0, 1.2f, 1f)).transform;
         var map = Child(Player, "Map Tool", Vector3.zero);
+        map.AddComponent<PhotonView>();
         a.mapToolController = map.AddComponent<MapToolController>();
         var neck = Child(Player, "Neck", new Vector3(0, 1.3f, 0));
         neck.layer = LayerMask.NameToLayer("StaticGrabObject");
@@ -212,7 +213,8 @@ public static partial class LevelBuilder
         ValuableDirector.instance = Root.AddComponent<ValuableDirector>();
         EnemyDirector.instance = Root.AddComponent<EnemyDirector>();
         CameraUtils.Instance = Root.AddComponent<CameraUtils>();
-        CameraUtils.Instance.MainCamera = Root.AddComponent<Camera>();
+        CameraUtils.Instance.MainCamera = new GameObject("Main Camera").AddComponent<Camera>();
+        CameraUtils.Instance.MainCamera.transform.SetParent(Root.transform, false);
         PlayerController.instance = Root.AddComponent<PlayerController>();
         PlayerCollision.instance = Root.AddComponent<PlayerCollision>();
         PlayerCollision.instance.StandCollision = new GameObject("Stand").transform;
