@@ -59,9 +59,9 @@ internal partial class BotBrain
             // fresh sight, not from a scan that may be up to one interval old.
             LookForValuablesNow();
             int after = SeenInside(b);
-            // Only items that became visible during the peek count as found, because BeginPeek
-            // stored the count from before the look; items seen earlier through a gap are not
-            // reported again.
+            // Only items that became visible while opening and peeking count as found, because
+            // StartOpen stored the count from before the lid moved; items seen earlier through a
+            // gap are not reported again.
             int found = after - _peekBefore;
             Plugin.Log.LogInfo($"{_bot.Name} looked in the {b.Kind}: {(found > 0 ? found + " things" : "empty")}");
             BotSave.Add(_bot.SteamId, "opened");
@@ -229,7 +229,6 @@ internal partial class BotBrain
         // Careful bots peek for longer, blending from 0.7 toward CrouchSpeed, and a 0.85 to 1.2
         // random factor keeps several bots from finishing in step.
         _peekUntil = Time.time + Mathf.Lerp(0.7f, CrouchSpeed, P.Careful) * Random.Range(0.85f, 1.2f);
-        _peekBefore = SeenInside(b);
     }
 
     private void OpenPuller()

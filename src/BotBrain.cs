@@ -725,6 +725,7 @@ internal partial class BotBrain
         DropJob("StartOpen", 235);
         this._job = Job.Open;
         this._openBox = b;
+        this._peekBefore = SeenInside(b);
         this._openStep = OpenStep.Approach;
         this._openAsked = asked;
         this._openSpot = null;
