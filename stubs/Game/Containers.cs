@@ -15,13 +15,21 @@ public static partial class LevelBuilder
         chest.transform.SetParent(Root.transform, false);
         chest.transform.position = at + Vector3.up * 0.255f;
         chest.AddComponent<MeshRenderer>().size = new Vector3(1.2f, 0.51f, 1f);
-        Box("Chest Back", at + new Vector3(0, 0.225f, 0.475f), new Vector3(1.2f, 0.45f, 0.05f), parent: chest.transform);
-        Box("Chest Front", at + new Vector3(0, 0.05f, -0.475f), new Vector3(1.2f, 0.1f, 0.05f), parent: chest.transform);
-        foreach (var x in new[] { -0.575f, 0.575f }) Box("Chest Side", at + new Vector3(x, 0.05f, 0), new Vector3(0.05f, 0.1f, 1f), parent: chest.transform);
-        var lid = PhysGrabHinge.Make("Chest Lid", chest.transform, at + new Vector3(0, 0.45f, 0.5f), Vector3.right, new Vector3(1.2f, 0.06f, 1f), new Vector3(0, 0.03f, -0.5f), 0f, 100f);
-        Rim(lid, 1, new Vector3(0, -0.2f, -0.475f), new Vector3(1.2f, 0.35f, 0.05f));
-        Rim(lid, 2, new Vector3(-0.575f, -0.2f, 0), new Vector3(0.05f, 0.35f, 1f));
-        Rim(lid, 3, new Vector3(0.575f, -0.2f, 0), new Vector3(0.05f, 0.35f, 1f));
+        var body = new[]
+        {
+            Box("Chest Back", at + new Vector3(0, 0.225f, 0.475f), new Vector3(1.2f, 0.45f, 0.05f), parent: chest.transform),
+            Box("Chest Front", at + new Vector3(0, 0.05f, -0.43f), new Vector3(1.1f, 0.1f, 0.04f), parent: chest.transform),
+            Box("Chest Side", at + new Vector3(-0.525f, 0.05f, 0), new Vector3(0.04f, 0.1f, 0.9f), parent: chest.transform),
+            Box("Chest Side", at + new Vector3(0.525f, 0.05f, 0), new Vector3(0.04f, 0.1f, 0.9f), parent: chest.transform),
+        };
+        var lid = PhysGrabHinge.Make("Chest Lid", chest.transform, at + new Vector3(0, 0.46f, 0.5f), Vector3.right, new Vector3(1.2f, 0.06f, 1f), new Vector3(0, 0.03f, -0.5f), 0f, 100f);
+        // The rim comes down outside the tray's low sides, so no line of sight gets in while it is shut.
+        Rim(lid, 1, new Vector3(0, -0.21f, -0.475f), new Vector3(1.2f, 0.37f, 0.05f));
+        Rim(lid, 2, new Vector3(-0.575f, -0.21f, -0.03f), new Vector3(0.05f, 0.37f, 0.94f));
+        Rim(lid, 3, new Vector3(0.575f, -0.21f, -0.03f), new Vector3(0.05f, 0.37f, 0.94f));
+        // As the joint does, the lid does not collide with the chest it is hinged to.
+        foreach (var a in lid.GetComponentsInChildren<Collider>())
+            foreach (var b in body) Physics.IgnoreCollision(a, b.GetComponent<Collider>());
         Valuable("Valuable Necklace", at + Vector3.up * 0.02f, 0.5f, 1100, new Vector3(0.25f, 0.12f, 0.25f));
     }
 
