@@ -130,8 +130,8 @@ namespace RepoBots
             }
             catch (Exception e) { Fail("couldn't start speech recognition: " + e.Message); }
             // Even a successful pass waits a second before checking again, so Start is never
-            // retried every frame.
-            _restartAt = Time.time + 1f;
+            // retried every frame; a failure's longer wait stands.
+            _restartAt = Mathf.Max(_restartAt, Time.time + 1f);
         }
 
         private void Create()

@@ -214,8 +214,7 @@ public static partial class LevelBuilder
         EnemyDirector.instance = Root.AddComponent<EnemyDirector>();
         CameraUtils.Instance = Root.AddComponent<CameraUtils>();
         CameraUtils.Instance.MainCamera = new GameObject("Main Camera").AddComponent<Camera>();
-        CameraUtils.Instance.MainCamera.transform.SetParent(Root.transform, false);
-        PlayerController.instance = Root.AddComponent<PlayerController>();
+        PlayerController.instance = new GameObject("Controller").AddComponent<PlayerController>();
         PlayerCollision.instance = Root.AddComponent<PlayerCollision>();
         PlayerCollision.instance.StandCollision = new GameObject("Stand").transform;
         PlayerCollision.instance.CrouchCollision = new GameObject("Crouch").transform;
@@ -254,6 +253,7 @@ public static partial class LevelBuilder
             ShopManager.instance = Root.AddComponent<ShopManager>();
         }
         Carts(kind); Doors(kind); Containers(kind); Enemies(kind); Hazards(kind); ShopItems(kind);
+        Valuables(kind);
     }
 
     // The level's other parts, each built in its own file.
@@ -263,6 +263,7 @@ public static partial class LevelBuilder
     static partial void Enemies(Level.Kind kind);
     static partial void Hazards(Level.Kind kind);
     static partial void ShopItems(Level.Kind kind);
+    static partial void Valuables(Level.Kind kind);
 }
 
 public partial class RoundDirector
