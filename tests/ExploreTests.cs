@@ -69,10 +69,10 @@ public class ExploreTests
         GameFixture.HostLevel(1);
         var brain = BotManager.Brains.First();
         var repath = typeof(BotBrain).GetMethod("Repath", Private);
-        repath.Invoke(brain, new object[] { new Vector3(-6f, 0, 33f), new Vector3(0, 0, 33f) });
+        repath.Invoke(brain, new object[] { new Vector3(6f, 0, 33f), new Vector3(0, 0, 33f) });
         Assert.False(Field<bool>(brain, "_pathFailed"));
         var before = GameFixture.Log.Count;
-        repath.Invoke(brain, new object[] { new Vector3(-6f, 0, 36.5f), new Vector3(0, 0, 36.5f) });
+        repath.Invoke(brain, new object[] { new Vector3(6f, 0, 36.5f), new Vector3(0, 0, 36.5f) });
         Assert.True(Field<bool>(brain, "_pathFailed"));
         Assert.Empty(Field<List<Vector3>>(brain, "_corners"));
         Assert.Contains(GameFixture.Log.Skip(before), l => l.Contains("route goes over a pit, not taking it"));

@@ -5,7 +5,7 @@ public static partial class LevelBuilder
 {
     static partial void Hazards(Level.Kind kind)
     {
-        if (kind == Level.Kind.Level) Pit(new Vector3(-3f, 0, 36.5f), 2.5f);
+        if (kind == Level.Kind.Level) Pit(new Vector3(3f, 0, 36.5f), 2.5f);
     }
 
     /// <summary>Cuts a square hole of the given width out of the floor and puts the pit's trigger volume in it.</summary>
