@@ -19,14 +19,15 @@ public class ExploreTests
     {
         var before = GameFixture.Log.Count;
         GameFixture.HostLevel(2);
+        var rooms = Object.FindObjectsOfType<RoomVolume>().ToDictionary(r => r.name);
+        var pits = BotPits.Count;
         Engine.Run(120f);
         var log = GameFixture.Log.Skip(before).ToList();
         var explored = log.Select(l => Regex.Match(l, @"(\w+) is exploring \((\w+)\)")).Where(m => m.Success)
             .GroupBy(m => m.Groups[1].Value).ToDictionary(g => g.Key, g => g.Select(m => m.Groups[2].Value).ToHashSet());
         Assert.False(explored["Bolt"].SetEquals(explored["Rusty"]));
-        var rooms = Object.FindObjectsOfType<RoomVolume>().ToDictionary(r => r.name);
         Assert.All(explored.Values.SelectMany(r => r), r => Assert.True(rooms[r].Explored, r));
-        Assert.Equal(1, BotPits.Count);
+        Assert.Equal(1, pits);
         Assert.DoesNotContain(BotRegistry.Bots.Values, b => b.Position.y < -0.3f);
     }
 

@@ -37,8 +37,7 @@ public class MonsterTests : IDisposable
         float start = Vector3.Distance(bolt.Position, monster.position);
         Assert.True(RunUntil(() => Since(mark, "Bolt is getting away from", "Bolt is hiding from", "Bolt is backing away from"), 5f));
         Assert.True(RunUntil(() => bolt.HeldView == 0, 2f));
-        Engine.Run(10f);
-        Assert.True(Vector3.Distance(bolt.Position, monster.position) > start);
+        Assert.True(RunUntil(() => Vector3.Distance(bolt.Position, monster.position) > start + 1f, 10f));
     }
 
     [Fact]
