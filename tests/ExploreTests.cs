@@ -14,12 +14,16 @@ public class ExploreTests
     private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
     private static T Field<T>(BotBrain b, string name) => (T)typeof(BotBrain).GetField(name, Private).GetValue(b);
 
+    /// <summary>Runs until the bots' pit scan (every 8 s) has seen the level's pit.</summary>
+    private static void ScanPits() { for (var i = 0; i < 90 && BotPits.Count == 0; i++) Engine.Run(0.1f); }
+
     [Fact]
     public void BotsSplitUpToExploreRoomsAndKeepOutOfThePit()
     {
         var before = GameFixture.Log.Count;
         GameFixture.HostLevel(2);
         var rooms = Object.FindObjectsOfType<RoomVolume>().ToDictionary(r => r.name);
+        ScanPits();
         var pits = BotPits.Count;
         Engine.Run(120f);
         var log = GameFixture.Log.Skip(before).ToList();
@@ -68,6 +72,7 @@ public class ExploreTests
     public void RouteOverThePitIsRefusedAndOneBesideItIsNot()
     {
         GameFixture.HostLevel(1);
+        ScanPits();
         var brain = BotManager.Brains.First();
         var repath = typeof(BotBrain).GetMethod("Repath", Private);
         repath.Invoke(brain, new object[] { new Vector3(6f, 0, 33f), new Vector3(0, 0, 33f) });
