@@ -139,7 +139,7 @@ public partial class PhysGrabber
     private void FixedUpdate()
     {
         var o = grabbedPhysGrabObject;
-        if (!grabbed || o == null || o.dead || o.rb == null) { if (grabbed && (o == null || o.dead)) Let(); return; }
+        if (!grabbed || o == null || o.dead || o.rb == null) { if (grabbed && (o != null ? o.dead : grabbedObject == null)) Let(); return; }
         var target = physGrabPointPuller != null ? physGrabPointPuller.position : physGrabPointPullerPosition;
         var hold = physGrabPoint != null && physGrabPoint.parent == o.transform ? physGrabPoint.position : o.centerPoint;
         // A damped spring toward the pull point that carries the object's weight; heavy things follow slower.
