@@ -168,7 +168,7 @@ public partial class ExtractionPoint
 
 public partial class PlayerTumble
 {
-    public void TumbleRequest(bool _isTumbling, bool _playerInput) { isTumbling = _isTumbling; if (playerAvatar != null) playerAvatar.isTumbling = _isTumbling; }
+    public void TumbleRequest(bool _isTumbling, bool _playerInput) { isTumbling = _isTumbling; if (playerAvatar != null) playerAvatar.isTumbling = _isTumbling; Ragdoll(_isTumbling); }
     public void TumbleForce(Vector3 force) { if (rb != null) rb.AddForce(force, ForceMode.Impulse); }
 }
 

@@ -1,5 +1,6 @@
-// Stand-in for the game hurting a player (a monster's hit, a trap): the example's `hurt` action.
+// Stand-in for the game hurting a player (a monster's hit or throw, a trap): the example's `hurt` and `knock` actions.
 using System.Linq;
+using UnityEngine;
 
 public static partial class Person
 {
@@ -13,5 +14,18 @@ public static partial class Person
         if (p == Me) p.playerHealth.Hurt(amount, false);
         else p.playerHealth.HurtOther(amount, p.transform.position, false);
         return null;
+    }
+
+    /// <summary>`knock <damage> [player]`: the game knocks that player over (a monster's throw): they tumble up and away, and their first hard landing hurts them that much.</summary>
+    public static string Knock(string arg)
+    {
+        var parts = arg.Split(' ', 2, System.StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length == 0 || !int.TryParse(parts[0], out var damage)) return "knock <damage> [player]";
+        var p = parts.Length < 2 ? Me : GameDirector.instance.PlayerList.FirstOrDefault(x => x != null && x.playerName.Equals(parts[1].Trim(), System.StringComparison.OrdinalIgnoreCase));
+        if (p == null || p.tumble == null) return "nobody called " + parts[1];
+        p.tumble.impactHurtDamage = damage; p.tumble.impactHurtTimer = 3f;
+        p.tumble.TumbleRequest(true, false);
+        p.tumble.TumbleForce((p.transform.forward * 4f + Vector3.up * 6f) * p.tumble.rb.mass);
+        return p.playerName + " is knocked over";
     }
 }
