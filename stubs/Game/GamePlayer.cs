@@ -110,12 +110,12 @@ public partial class PlayerAvatar
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FinalHealCheck()
     {
-        if (finalHeal || isDisabled) return;
+        if (finalHeal || isDisabled || !isLocal) return;
         if (RoundDirector.instance == null || !RoundDirector.instance.allExtractionPointsCompleted || RoomVolumeCheck == null || !RoomVolumeCheck.inTruck) return;
         photonView.RPC("FinalHealRPC", RpcTarget.All);
     }
     [PunRPC]
-    public void FinalHealRPC() { if (finalHeal) return; finalHeal = true; playerHealth?.Heal(25, true); Debug.Sink($"[game] {playerName} is healed by the truck"); }
+    public void FinalHealRPC() { if (finalHeal) return; finalHeal = true; if (isLocal) playerHealth?.Heal(50, true); Debug.Sink($"[game] {playerName} is healed by the truck"); }
 }
 
 public partial class PhysGrabber

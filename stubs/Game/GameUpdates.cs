@@ -9,6 +9,7 @@ public partial class PlayerAvatar
     /// <summary>A remote avatar (not this client's) moves toward its clientPosition, as the game does.</summary>
     private void Update()
     {
+        FinalHealCheck();
         if (isLocal || isDisabled || photonView == null || photonView.IsMine) return;
         transform.position = Vector3.Lerp(transform.position, clientPosition, Mathf.Min(1f, 20f * Time.deltaTime));
         if ((transform.position - clientPosition).magnitude > 5f) transform.position = clientPosition;

@@ -1,4 +1,4 @@
-// Stand-in for the game's healing by the neck (PlayerHealthGrab): a player holding another's neck gives them health, 10 a second.
+// Stand-in for the game's healing: by the neck (PlayerHealthGrab), a player holding another's neck gives them health, 10 a second; the truck healer that opens when every extraction point is done.
 using UnityEngine;
 
 public partial class PlayerHealthGrab
@@ -22,5 +22,16 @@ public partial class PlayerHealthGrab
             else patient.HealOther(10, true);
             Debug.Sink($"[game] {healer.playerName} gives {playerAvatar.playerName} health ({patient.health}/{patient.maxHealth})");
         }
+    }
+}
+
+public partial class TruckHealer
+{
+    /// <summary>Opens once every extraction point is done, for the heal of those who come back to the truck.</summary>
+    private void Update()
+    {
+        if (currentState != State.Closed || RoundDirector.instance == null || !RoundDirector.instance.allExtractionPointsCompleted) return;
+        currentState = State.Open;
+        Debug.Sink("[truck] the truck healer opens");
     }
 }
