@@ -135,6 +135,7 @@ public static class Game
     public static void StartGame(string save, bool host)
     {
         var sm = StatsManager.instance;
+        sm.playerHealth.Clear(); // health is kept per save, and the stand-in saves none
         if (save != null && Directory.Exists(Path.Combine(StatsManager.SavesFolder, save))) sm.LoadGame(save);
         else { sm.SaveFileCreate(); if (save != null) { sm.SaveFileDelete(sm.saveFileCurrent); sm.saveFileCurrent = save; sm.SaveGame(save); } }
         Save = sm.saveFileCurrent;
