@@ -19,7 +19,14 @@ public partial class StatsManager
 {
     public static string SavesFolder => Path.Combine(Application.persistentDataPath, "saves");
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SaveFileCreate() { saveFileCurrent = "REPO_SAVE_" + DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss"); SaveGame(saveFileCurrent); }
+    public void SaveFileCreate()
+    {
+        // Named by the time; a name already taken moves on a second, so two saves never share one.
+        var t = DateTime.Now;
+        while (Directory.Exists(Path.Combine(SavesFolder, "REPO_SAVE_" + t.ToString("yyyy_MM_dd_HH_mm_ss")))) t = t.AddSeconds(1);
+        saveFileCurrent = "REPO_SAVE_" + t.ToString("yyyy_MM_dd_HH_mm_ss");
+        SaveGame(saveFileCurrent);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LoadGame(string fileName, List<string> backupList = null)
     {
@@ -59,11 +66,12 @@ public partial class NetworkConnect
         PhotonNetwork.ConnectUsingSettings();
         PhotonNetwork.JoinRoom(RoomName ?? "room");
         Debug.Sink($"[net] joined room {PhotonNetwork.CurrentRoom.Name} as master client");
+        SteamManager.instance.SetLobbyData();
     }
     private void Update()
     {
         // An offline switch made after Start (BotOffline) is picked up here, as the game's connect loop does.
-        if (PhotonNetwork.OfflineMode && !_announced) { _announced = true; Debug.Sink($"[net] offline room {RoomName}"); }
+        if (PhotonNetwork.OfflineMode && !_announced) { _announced = true; Debug.Sink($"[net] offline room {RoomName}"); SteamManager.instance.SetLobbyData(); }
     }
     private bool _announced;
 }
@@ -146,7 +154,6 @@ public static class Game
         {
             var nc = Make<NetworkConnect>("Network Connect", null, true);
             nc.RoomName = "room of " + Environment.UserName;
-            SteamManager.instance.SetLobbyData();
             Build(Level.Kind.LobbyMenu);
         }
         else
