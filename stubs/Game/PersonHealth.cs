@@ -4,24 +4,27 @@ using UnityEngine;
 
 public static partial class Person
 {
+    private static PlayerAvatar PlayerNamed(string name) =>
+        GameDirector.instance.PlayerList.FirstOrDefault(x => x != null && x.playerName.Equals(name.Trim(), System.StringComparison.OrdinalIgnoreCase));
+
     /// <summary>`hurt <amount> [player]`: the game hurts that player (the person by default), as it hurts a local or another player.</summary>
     public static string Hurt(string arg)
     {
         var parts = arg.Split(' ', 2, System.StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length == 0 || !int.TryParse(parts[0], out var amount)) return "hurt <amount> [player]";
-        var p = parts.Length < 2 ? Me : GameDirector.instance.PlayerList.FirstOrDefault(x => x != null && x.playerName.Equals(parts[1].Trim(), System.StringComparison.OrdinalIgnoreCase));
+        var p = parts.Length < 2 ? Me : PlayerNamed(parts[1]);
         if (p == null) return "nobody called " + parts[1];
         if (p == Me) p.playerHealth.Hurt(amount, false);
         else p.playerHealth.HurtOther(amount, p.transform.position, false);
         return null;
     }
 
-    /// <summary>`knock <damage> [player]`: the game knocks that player over (a monster's throw): they tumble up and away, and their first hard landing hurts them that much.</summary>
+    /// <summary>`knock <damage> <player>`: the game knocks that player over (a monster's throw): they tumble up and away, and their first hard landing hurts them that much.</summary>
     public static string Knock(string arg)
     {
         var parts = arg.Split(' ', 2, System.StringSplitOptions.RemoveEmptyEntries);
-        if (parts.Length == 0 || !int.TryParse(parts[0], out var damage)) return "knock <damage> [player]";
-        var p = parts.Length < 2 ? Me : GameDirector.instance.PlayerList.FirstOrDefault(x => x != null && x.playerName.Equals(parts[1].Trim(), System.StringComparison.OrdinalIgnoreCase));
+        if (parts.Length < 2 || !int.TryParse(parts[0], out var damage)) return "knock <damage> <player>";
+        var p = PlayerNamed(parts[1]);
         if (p == null || p.tumble == null) return "nobody called " + parts[1];
         p.tumble.impactHurtDamage = damage; p.tumble.impactHurtTimer = 3f;
         p.tumble.TumbleRequest(true, false);
