@@ -69,7 +69,7 @@ public class HealthTests
         GameFixture.HostLevel(1);
         Engine.Run(2f);
         var before = GameFixture.Log.Count;
-        Person.Knock("12 Bolt");
+        Person.Topple("12 Bolt");
         Engine.Run(5f);
         Assert.Equal(88, Bot("Bolt").playerHealth.health);
         Assert.Single(GameFixture.Log.Skip(before), l => l.Contains("Bolt took"));

@@ -1,4 +1,4 @@
-// Stand-in for the game hurting a player (a monster's hit or throw, a trap): the example's `hurt` and `knock` actions.
+// Stand-in for the game hurting a player (a monster's hit or throw, a trap): the example's `hurt` and `topple` actions.
 using System.Linq;
 using UnityEngine;
 
@@ -19,11 +19,11 @@ public static partial class Person
         return null;
     }
 
-    /// <summary>`knock <damage> <player>`: the game knocks that player over (a monster's throw): they tumble up and away, and their first hard landing hurts them that much.</summary>
-    public static string Knock(string arg)
+    /// <summary>`topple <damage> <player>`: the game knocks that player over (a monster's throw): they tumble up and away, and their first hard landing hurts them that much.</summary>
+    public static string Topple(string arg)
     {
         var parts = arg.Split(' ', 2, System.StringSplitOptions.RemoveEmptyEntries);
-        if (parts.Length < 2 || !int.TryParse(parts[0], out var damage)) return "knock <damage> <player>";
+        if (parts.Length < 2 || !int.TryParse(parts[0], out var damage)) return "topple <damage> <player>";
         var p = PlayerNamed(parts[1]);
         if (p == null || p.tumble == null) return "nobody called " + parts[1];
         p.tumble.impactHurtDamage = damage; p.tumble.impactHurtTimer = 3f;
