@@ -74,4 +74,15 @@ public class HealthTests
         Assert.Equal(88, Bot("Bolt").playerHealth.health);
         Assert.Single(GameFixture.Log.Skip(before), l => l.Contains("Bolt took"));
     }
+
+    [Fact]
+    public void BotBackInTheTruckAfterTheLastExtractionIsHealed()
+    {
+        GameFixture.HostLevel(1);
+        Person.Hurt("60 Bolt");
+        var before = GameFixture.Log.Count;
+        RoundDirector.instance.allExtractionPointsCompleted = true;
+        for (int i = 0; i < 60 && !GameFixture.Log.Skip(before).Any(l => l.Contains("Bolt is healed by the truck")); i++) Engine.Run(1f);
+        Assert.Equal(90, Bot("Bolt").playerHealth.health);
+    }
 }
