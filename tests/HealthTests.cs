@@ -9,29 +9,31 @@ namespace Bots.Tests;
 public class HealthTests
 {
     private static PlayerAvatar Bot(string name) => BotRegistry.Bots.Values.First(b => b.Name == name).Avatar;
+    private static bool LoggedSince(int n, string text) => GameFixture.Log.Skip(n).Any(l => l.Contains(text));
     private static int BotsHealth() => BotRegistry.Bots.Values.Sum(b => b.Avatar.playerHealth.health);
 
     [Fact]
     public void BotsHealAHurtPersonTakeDamageAndDie()
     {
         GameFixture.HostLevel(2);
+        var log = GameFixture.Log.Count;
         Person.GoTo("room Hallway");
         Engine.Run(4f);
         Person.Hurt("60");
         var botsBefore = BotsHealth();
         for (int i = 0; i < 40 && Person.Me.playerHealth.health == 40; i++) Engine.Run(1f);
         Engine.Run(5f);
-        Assert.True(GameFixture.Logged("is going to heal Player"));
+        Assert.True(LoggedSince(log, "is going to heal Player"));
         Assert.True(Person.Me.playerHealth.health > 40);
         Assert.True(BotsHealth() < botsBefore);
 
         var bolt = Bot("Bolt");
         var before = bolt.playerHealth.health;
         Person.Hurt("30 Bolt");
-        Assert.True(GameFixture.Logged($"Bolt took 30 damage ({before - 30}/100)"));
+        Assert.True(LoggedSince(log, $"Bolt took 30 damage ({before - 30}/100)"));
         Person.Hurt("100 Bolt");
         Engine.Run(1f);
-        Assert.True(GameFixture.Logged("Bolt died"));
+        Assert.True(LoggedSince(log, "Bolt died"));
         Assert.True(bolt.isDisabled && bolt.playerDeathHead.triggered);
     }
 
@@ -56,10 +58,11 @@ public class HealthTests
     {
         GameFixture.HostLevel(1);
         Engine.Run(2f);
+        var log = GameFixture.Log.Count;
         var body = Object.FindObjectsOfType<BotBody>().First();
         body.transform.position += Vector3.up * 10f;
         Engine.Run(3f);
-        Assert.True(GameFixture.Logged("Bolt fell 10"));
+        Assert.True(LoggedSince(log, "Bolt fell 10"));
         Assert.Equal(85, Bot("Bolt").playerHealth.health);
     }
 
@@ -68,11 +71,11 @@ public class HealthTests
     {
         GameFixture.HostLevel(1);
         Engine.Run(2f);
-        var before = GameFixture.Log.Count;
+        var log = GameFixture.Log.Count;
         Person.Topple("12 Bolt");
         Engine.Run(5f);
         Assert.Equal(88, Bot("Bolt").playerHealth.health);
-        Assert.Single(GameFixture.Log.Skip(before), l => l.Contains("Bolt took"));
+        Assert.Single(GameFixture.Log.Skip(log), l => l.Contains("Bolt took"));
     }
 
     [Fact]
@@ -80,9 +83,9 @@ public class HealthTests
     {
         GameFixture.HostLevel(1);
         Person.Hurt("60 Bolt");
-        var before = GameFixture.Log.Count;
+        var log = GameFixture.Log.Count;
         RoundDirector.instance.allExtractionPointsCompleted = true;
-        for (int i = 0; i < 60 && !GameFixture.Log.Skip(before).Any(l => l.Contains("Bolt is healed by the truck")); i++) Engine.Run(1f);
+        for (int i = 0; i < 60 && !LoggedSince(log, "Bolt is healed by the truck"); i++) Engine.Run(1f);
         Assert.Equal(90, Bot("Bolt").playerHealth.health);
     }
 }

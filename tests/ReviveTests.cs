@@ -8,6 +8,8 @@ namespace Bots.Tests;
 [Collection("game")]
 public class ReviveTests
 {
+    private static bool LoggedSince(int n, string text) => GameFixture.Log.Skip(n).Any(l => l.Contains(text));
+
     private static void DieInTheHallway(params string[] who)
     {
         Person.GoTo("room Hallway");
@@ -19,12 +21,13 @@ public class ReviveTests
     public void BotBringsTheDeadPersonsHeadBackAndTheyAreRevived()
     {
         GameFixture.HostLevel(2);
+        var log = GameFixture.Log.Count;
         DieInTheHallway("");
         Engine.Run(1f);
-        Assert.True(GameFixture.Logged("Every real player is dead, the bots are on their own"));
+        Assert.True(LoggedSince(log, "Every real player is dead, the bots are on their own"));
         for (int i = 0; i < 110 && Person.Me.isDisabled; i++) Engine.Run(1f);
         Assert.False(Person.Me.isDisabled);
-        Assert.True(GameFixture.Logged("is taking Player's head to"));
+        Assert.True(LoggedSince(log, "is taking Player's head to"));
         Assert.Equal(Level.Kind.Level, Level.Current);
     }
 
@@ -42,6 +45,7 @@ public class ReviveTests
         finally { Plugin.FailWhenPeopleDie.Value = false; }
 
         GameFixture.HostLevel(2);
+        var log = GameFixture.Log.Count;
         var giveUp = Plugin.ReviveGiveUpSeconds.Value;
         Plugin.ReviveGiveUpSeconds.Value = 5f;
         try
@@ -51,7 +55,7 @@ public class ReviveTests
             Assert.Equal(Level.Kind.Level, Level.Current);
             Engine.Run(2f);
             Assert.Equal(Level.Kind.Lobby, Level.Current);
-            Assert.True(GameFixture.Logged("Failing the level: nobody got revived"));
+            Assert.True(LoggedSince(log, "Failing the level: nobody got revived"));
         }
         finally { Plugin.ReviveGiveUpSeconds.Value = giveUp; }
     }
@@ -77,10 +81,10 @@ public class ReviveTests
     public void APersonsHeadIsTakenBeforeABots()
     {
         GameFixture.HostLevel(2);
-        var before = GameFixture.Log.Count;
+        var log = GameFixture.Log.Count;
         Person.Say("everyone come here");
         DieInTheHallway("Bolt", "");
-        for (int i = 0; i < 60 && !GameFixture.Log.Skip(before).Any(l => l.Contains("is taking")); i++) Engine.Run(1f);
-        Assert.Contains("Rusty is taking Player's head", GameFixture.Log.Skip(before).First(l => l.Contains("is taking")));
+        for (int i = 0; i < 60 && !LoggedSince(log, "is taking"); i++) Engine.Run(1f);
+        Assert.Contains("Rusty is taking Player's head", GameFixture.Log.Skip(log).First(l => l.Contains("is taking")));
     }
 }
