@@ -15,7 +15,11 @@ public class HealthTests
     [Fact]
     public void BotsHealAHurtPersonTakeDamageAndDie()
     {
-        GameFixture.HostLevel(2);
+        // Plain bots (no personalities): how helpful a bot is decides whether it heals at all.
+        var personalities = Plugin.Personalities.Value;
+        Plugin.Personalities.Value = false;
+        try { GameFixture.HostLevel(2); }
+        finally { Plugin.Personalities.Value = personalities; }
         var log = GameFixture.Log.Count;
         Person.GoTo("room Hallway");
         Engine.Run(4f);
@@ -23,7 +27,7 @@ public class HealthTests
         var botsBefore = BotsHealth();
         for (int i = 0; i < 40 && Person.Me.playerHealth.health == 40; i++) Engine.Run(1f);
         Engine.Run(5f);
-        Assert.True(LoggedSince(log, "is going to heal Player"));
+        Assert.True(LoggedSince(log, "is going to heal " + Person.Me.playerName));
         Assert.True(Person.Me.playerHealth.health > 40);
         Assert.True(BotsHealth() < botsBefore);
 

@@ -27,7 +27,7 @@ public class ReviveTests
         Assert.True(LoggedSince(log, "Every real player is dead, the bots are on their own"));
         for (int i = 0; i < 110 && Person.Me.isDisabled; i++) Engine.Run(1f);
         Assert.False(Person.Me.isDisabled);
-        Assert.True(LoggedSince(log, "is taking Player's head to"));
+        Assert.True(LoggedSince(log, "is taking " + Person.Me.playerName + "'s head to"));
         Assert.Equal(Level.Kind.Level, Level.Current);
     }
 
@@ -85,6 +85,6 @@ public class ReviveTests
         Person.Say("everyone come here");
         DieInTheHallway("Bolt", "");
         for (int i = 0; i < 60 && !LoggedSince(log, "is taking"); i++) Engine.Run(1f);
-        Assert.Contains("Rusty is taking Player's head", GameFixture.Log.Skip(log).First(l => l.Contains("is taking")));
+        Assert.Contains("Rusty is taking " + Person.Me.playerName + "'s head", GameFixture.Log.Skip(log).First(l => l.Contains("is taking")));
     }
 }
