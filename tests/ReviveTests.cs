@@ -10,11 +10,11 @@ public class ReviveTests
 {
     private static bool LoggedSince(int n, string text) => GameFixture.Log.Skip(n).Any(l => l.Contains(text));
 
-    private static void DieInTheHallway(params string[] who)
+    private static void PersonDiesInTheHallway()
     {
         Person.GoTo("room Hallway");
         Engine.Run(4f);
-        foreach (var w in who) Person.Hurt("100 " + w);
+        Person.Hurt("100");
     }
 
     [Fact]
@@ -22,7 +22,7 @@ public class ReviveTests
     {
         GameFixture.HostLevel(2);
         var log = GameFixture.Log.Count;
-        DieInTheHallway("");
+        PersonDiesInTheHallway();
         Engine.Run(1f);
         Assert.True(LoggedSince(log, "Every real player is dead, the bots are on their own"));
         for (int i = 0; i < 110 && Person.Me.isDisabled; i++) Engine.Run(1f);
@@ -35,6 +35,7 @@ public class ReviveTests
     public void LevelFailsAtOnceWhenPeopleDieIfSetElseAfterTheGiveUpTime()
     {
         GameFixture.HostLevel(2);
+        var fail = Plugin.FailWhenPeopleDie.Value;
         Plugin.FailWhenPeopleDie.Value = true;
         try
         {
@@ -42,7 +43,7 @@ public class ReviveTests
             Engine.Run(0.1f);
             Assert.Equal(Level.Kind.Lobby, Level.Current);
         }
-        finally { Plugin.FailWhenPeopleDie.Value = false; }
+        finally { Plugin.FailWhenPeopleDie.Value = fail; }
 
         GameFixture.HostLevel(2);
         var log = GameFixture.Log.Count;
@@ -50,7 +51,7 @@ public class ReviveTests
         Plugin.ReviveGiveUpSeconds.Value = 5f;
         try
         {
-            DieInTheHallway("");
+            PersonDiesInTheHallway();
             Engine.Run(4f);
             Assert.Equal(Level.Kind.Level, Level.Current);
             Engine.Run(2f);
@@ -64,6 +65,7 @@ public class ReviveTests
     public void DeadBotsDontCountAsPeopleNorFailTheLevel()
     {
         GameFixture.HostLevel(2);
+        var fail = Plugin.FailWhenPeopleDie.Value;
         Plugin.FailWhenPeopleDie.Value = true;
         try
         {
@@ -74,17 +76,27 @@ public class ReviveTests
             Engine.Run(1f);
             Assert.Equal(Level.Kind.Level, Level.Current);
         }
-        finally { Plugin.FailWhenPeopleDie.Value = false; }
+        finally { Plugin.FailWhenPeopleDie.Value = fail; }
     }
 
     [Fact]
     public void APersonsHeadIsTakenBeforeABots()
     {
-        GameFixture.HostLevel(2);
-        var log = GameFixture.Log.Count;
-        Person.Say("everyone come here");
-        DieInTheHallway("Bolt", "");
-        for (int i = 0; i < 60 && !LoggedSince(log, "is taking"); i++) Engine.Run(1f);
-        Assert.Contains("Rusty is taking " + Person.Me.playerName + "'s head", GameFixture.Log.Skip(log).First(l => l.Contains("is taking")));
+        var carts = Plugin.BotsUseCarts.Value;
+        Plugin.BotsUseCarts.Value = false;
+        try
+        {
+            GameFixture.HostLevel(2);
+            var log = GameFixture.Log.Count;
+            // Both bots come over, so Rusty sees both heads before it picks one.
+            Person.GoTo("room Hallway");
+            Person.Say("everyone come here");
+            Engine.Run(8f);
+            Person.Hurt("100 Bolt");
+            Person.Hurt("100");
+            for (int i = 0; i < 90 && !LoggedSince(log, "is taking"); i++) Engine.Run(1f);
+            Assert.Contains("Rusty is taking " + Person.Me.playerName + "'s head", GameFixture.Log.Skip(log).First(l => l.Contains("is taking")));
+        }
+        finally { Plugin.BotsUseCarts.Value = carts; }
     }
 }
