@@ -111,12 +111,12 @@ public partial class PlayerAvatar
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FinalHealCheck()
     {
-        if (finalHeal || isDisabled) return;
+        if (finalHeal || isDisabled || !isLocal) return;
         if (RoundDirector.instance == null || !RoundDirector.instance.allExtractionPointsCompleted || RoomVolumeCheck == null || !RoomVolumeCheck.inTruck) return;
         photonView.RPC("FinalHealRPC", RpcTarget.All);
     }
     [PunRPC]
-    public void FinalHealRPC() { if (finalHeal) return; finalHeal = true; playerHealth?.Heal(25, true); Debug.Sink($"[game] {playerName} is healed by the truck"); }
+    public void FinalHealRPC() { if (finalHeal) return; finalHeal = true; if (isLocal) playerHealth?.Heal(50, true); Debug.Sink($"[game] {playerName} is healed by the truck"); }
 }
 
 public partial class PhysGrabber
@@ -145,7 +145,7 @@ public partial class PhysGrabber
     private void FixedUpdate()
     {
         var o = grabbedPhysGrabObject;
-        if (!grabbed || o == null || o.dead || o.rb == null) { if (grabbed && (o == null || o.dead)) Let(); return; }
+        if (!grabbed || o == null || o.dead || o.rb == null) { if (grabbed && (o != null ? o.dead : grabbedObject == null)) Let(); return; }
         var target = physGrabPointPuller != null ? physGrabPointPuller.position : physGrabPointPullerPosition;
         var hold = o.transform.TransformPoint(_grabLocal);
         if (physGrabPoint != null) physGrabPoint.position = hold;
