@@ -39,11 +39,11 @@ public partial class SemiFunc
     public static int StatGetRunCurrency() => StatsManager.instance != null ? StatsManager.instance.runStats["currency"] : 0;
     public static int ShopGetTotalCost() => ShopManager.instance != null ? ShopManager.instance.TotalCost() : 0;
     private static readonly Dictionary<object, float> Ticks = new();
-    /// <summary>True once per interval for each caller object.</summary>
-    public static bool PerSecond(float perSecond, object who)
+    /// <summary>True once every so many seconds for each caller object.</summary>
+    public static bool PerSecond(float seconds, object who)
     {
         if (Ticks.TryGetValue(who, out var at) && Time.time < at) return false;
-        Ticks[who] = Time.time + 1f / perSecond;
+        Ticks[who] = Time.time + seconds;
         return true;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
