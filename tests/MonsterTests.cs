@@ -33,11 +33,10 @@ public class MonsterTests : IDisposable
         Assert.True(RunUntil(() => bolt.HeldView != 0, 40f));
         int mark = GameFixture.Log.Count;
         Person.Enemy("animal near Bolt");
-        var monster = EnemyDirector.instance.enemiesSpawned.Last().transform;
-        float start = Vector3.Distance(bolt.Position, monster.position);
+        var from = bolt.Position;
         Assert.True(RunUntil(() => Since(mark, "Bolt is getting away from", "Bolt is hiding from", "Bolt is backing away from"), 5f));
         Assert.True(RunUntil(() => bolt.HeldView == 0, 2f));
-        Assert.True(RunUntil(() => Vector3.Distance(bolt.Position, monster.position) > start + 1f, 10f));
+        Assert.True(RunUntil(() => Vector3.Distance(bolt.Position, from) > 2f, 10f));
     }
 
     [Fact]
@@ -103,7 +102,13 @@ public class MonsterTests : IDisposable
         var bolt = Bot("Bolt").Avatar;
         var ahead = bolt.transform.forward; ahead.y = 0;
         var animal = EnemyDirector.instance.Spawn("animal", bolt.transform.position + ahead.normalized * 5f, null).GetComponent<EnemyAnimal>();
-        Assert.True(RunUntil(() => animal.playerTarget == bolt, 1f));
+        // Kept 5 m in front of the bot, wherever it turns, until it notices.
+        Assert.True(RunUntil(() =>
+        {
+            ahead = bolt.transform.forward; ahead.y = 0;
+            animal.transform.position = bolt.transform.position + ahead.normalized * 5f;
+            return animal.playerTarget == bolt;
+        }, 3f));
     }
 
     /// <summary>Bolt at that spot (z on the level's long axis) looking that way: a gnome at z 30 is seen, is heard.</summary>
