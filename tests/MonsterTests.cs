@@ -172,11 +172,11 @@ public class MonsterTests : IDisposable
         try
         {
             Bot("Bolt").Avatar.playerHealth.health = 100; // nerve needs health; it may be saved from an earlier game
-            int mark = GameFixture.Log.Count;
+            int mark = GameFixture.Log.Count, gnomes = BotSave.Get(Bot("Bolt").SteamId, "gnomes");
             Person.Enemy("gnome near Bolt");
             Assert.True(RunUntil(() => Since(mark, "Bolt killed a gnome"), 20f));
             Assert.True(Since(mark, "[game] the gnome dies"));
-            Assert.Equal(1, BotSave.Get(Bot("Bolt").SteamId, "gnomes"));
+            Assert.Equal(gnomes + 1, BotSave.Get(Bot("Bolt").SteamId, "gnomes"));
         }
         finally { brave.SetValue(persona, was); }
     }
