@@ -19,6 +19,7 @@ public class ContainerTests
         GameFixture.HostLevel(2);
         var necklace = Object.FindObjectsOfType<ValuableObject>().First(v => v.name.Contains("Necklace"));
         var inside = necklace.transform.position;
+        var lid = Lid;
         var bolt = BotRegistry.Bots.Values.First(b => b.Name == "Bolt").SteamId;
         int opened = BotSave.Get(bolt, "opened"), found = BotSave.Get(bolt, "found");
         Person.GoTo("chest");
@@ -31,7 +32,7 @@ public class ContainerTests
         Assert.Contains(log, l => l.Contains("Bolt is going to open a chest (Chest)"));
         Assert.Contains(log, l => l.Contains("Bolt grabbed the chest door"));
         Assert.Contains(log, l => l.Contains("Bolt looked in the chest: 1 things"));
-        Assert.True(Lid.joint.angle > 30f);
+        Assert.True(lid.joint.angle > 30f);
         Assert.Equal((opened + 1, found + 1), (BotSave.Get(bolt, "opened"), BotSave.Get(bolt, "found")));
         Assert.True(necklace == null || Vector3.Distance(necklace.transform.position, inside) > 1f);
     }
