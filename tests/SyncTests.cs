@@ -31,6 +31,18 @@ public class SyncTests
     }
 
     [Fact]
+    public void GamesOwnSerializationSkipsBots()
+    {
+        GameFixture.HostLevel(1);
+        var bot = BotRegistry.Bots.Values.First().Avatar.photonView;
+        var since = Time.time;
+        Engine.Run(1f);
+        var sent = PhotonNetwork.SentSerialized.Where(s => s.at > since).ToList();
+        Assert.Contains(sent, s => s.view == Person.Me.photonView && s.observed is PlayerLocalCamera);
+        Assert.DoesNotContain(sent, s => s.view == bot);
+    }
+
+    [Fact]
     public void HostSendsBotStateTwentyTimesASecondAndGuestAppliesIt()
     {
         GameFixture.HostLevel(2);

@@ -43,6 +43,7 @@ public static class Prefabs
         a.PlayerVisionTarget = vis.AddComponent<PlayerVisionTarget>(); a.PlayerVisionTarget.PlayerAvatar = a; a.PlayerVisionTarget.VisionTransform = vis.transform;
         var cam = Child(Player, "Camera", new Vector3(0, 1.5f, 0));
         a.localCamera = cam.AddComponent<PlayerLocalCamera>(); a.localCamera.playerAvatar = a;
+        Player.GetComponent<PhotonView>().ObservedComponents.AddRange(new Component[] { a, a.localCamera });
         var grab = Child(Player, "Grabber", Vector3.zero);
         a.physGrabber = grab.AddComponent<PhysGrabber>(); a.physGrabber.playerAvatar = a;
         a.physGrabber.physGrabPoint = Child(grab, "Grab Point", Vector3.zero).transform;

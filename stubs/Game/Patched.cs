@@ -15,8 +15,16 @@ public partial class HurtCollider
         PlayerController.instance?.ForceImpulse((_player.transform.position - transform.position).normalized * 4f);
     }
 }
-public partial class PlayerAvatar { [MethodImpl(MethodImplOptions.NoInlining)] public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info) { } }
-public partial class PlayerLocalCamera { [MethodImpl(MethodImplOptions.NoInlining)] public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info) { } }
+public partial class PlayerAvatar : IPunObservable
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info) { if (stream.IsWriting) { stream.SendNext(transform.position); stream.SendNext(transform.rotation); } }
+}
+public partial class PlayerLocalCamera : IPunObservable
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info) { if (stream.IsWriting) stream.SendNext(transform.rotation); }
+}
 public partial class PlayerController { [MethodImpl(MethodImplOptions.NoInlining)] public void ForceImpulse(Vector3 force) { } }
 public partial class PlayerTumble { [MethodImpl(MethodImplOptions.NoInlining)] public void BreakImpact() { } }
 public partial class PlayerVoiceChat

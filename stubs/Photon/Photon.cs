@@ -115,6 +115,19 @@ namespace Photon.Pun
         public List<Component> ObservedComponents = new();
 
         private void Awake() { if (_viewId == 0) ViewID = _nextId++; }
+
+        /// <summary>Ten times a second in a room, the observed components of a view this client controls (the master for a controller not in the room) write their state for the others.</summary>
+        private void LateUpdate()
+        {
+            if (!(IsMine || Controller == null && PhotonNetwork.IsMasterClient) || !PhotonNetwork.InRoom || PhotonNetwork.OfflineMode || (int)(Time.time * 10f) == (int)((Time.time - Time.deltaTime) * 10f)) return;
+            foreach (var c in ObservedComponents.OfType<IPunObservable>())
+            {
+                var stream = new PhotonStream { IsWriting = true };
+                c.OnPhotonSerializeView(stream, new PhotonMessageInfo(PhotonNetwork.LocalPlayer, 0, this));
+                if (stream.Count > 0) PhotonNetwork.SentSerialized.Add((this, (Component)c, Time.time));
+            }
+            if (PhotonNetwork.SentSerialized.Count > 2000) PhotonNetwork.SentSerialized.RemoveRange(0, 1000);
+        }
         private void OnDestroy() { if (_viewId != 0 && Views.TryGetValue(_viewId, out var v) && v == this) Views.Remove(_viewId); }
         public static PhotonView Find(int id) => Views.TryGetValue(id, out var v) && v != null ? v : null;
         public static PhotonView Get(Component c) => c.GetComponent<PhotonView>() ?? c.GetComponentInParent<PhotonView>();
@@ -202,6 +215,8 @@ namespace Photon.Pun
         public static readonly List<(byte code, object content, RaiseEventOptions options, float at)> SentEvents = new();
         /// <summary>RPCs sent to other clients only (nobody else is in this process).</summary>
         public static readonly List<(PhotonView view, string method, object[] args)> SentRpcs = new();
+        /// <summary>What this client's views serialized for the others: (view, component, time).</summary>
+        public static readonly List<(PhotonView view, Component observed, float at)> SentSerialized = new();
 
         public static bool RaiseEvent(byte code, object content, RaiseEventOptions options, SendOptions send)
         {

@@ -118,6 +118,7 @@ namespace UnityEngine
                     {
                         var v = f.GetValue(kv.Value);
                         if (v != null && map.TryGetValue(v, out var nv)) f.SetValue(kv.Value, nv);
+                        else if (v is IList l && !(v is Array)) for (int i = 0; i < l.Count; i++) if (l[i] != null && map.TryGetValue(l[i], out var ne)) l[i] = ne;
                     }
             beforeAwake?.Invoke(copy);
             foreach (var t in copy.transform.Walk().ToList())
