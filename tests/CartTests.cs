@@ -10,24 +10,17 @@ public class CartTests
 {
     private static PhysGrabCart Cart => Object.FindObjectOfType<PhysGrabCart>();
 
-    /// <summary>Runs frames until the condition holds or the seconds run out.</summary>
-    private static bool RunUntil(System.Func<bool> done, float seconds)
-    {
-        var end = Time.time + seconds;
-        while (!done() && Time.time < end) Engine.Frame();
-        return done();
-    }
 
     [Fact]
     public void BotsLoadTheCartAndPushItIntoExtractionWhereItsHaulCounts()
     {
         GameFixture.HostLevel(2);
         var before = GameFixture.Log.Count;
-        Assert.True(RunUntil(() => GameFixture.Log.Skip(before).Any(l => l.Contains("is pushing the cart to extraction ($")), 150f));
+        Assert.True(GameFixture.RunUntil(() => GameFixture.Log.Skip(before).Any(l => l.Contains("is pushing the cart to extraction ($")), 150f));
         Assert.Contains(GameFixture.Log.Skip(before), l => l.Contains("in the cart"));
         Assert.True(Cart.haulCurrent > 0);
         var at = Cart.transform.position;
-        Assert.True(RunUntil(() => Vector3.Distance(at, Cart.transform.position) > 2f, 30f));
+        Assert.True(GameFixture.RunUntil(() => Vector3.Distance(at, Cart.transform.position) > 2f, 30f));
     }
 
     [Fact]
@@ -37,7 +30,7 @@ public class CartTests
         var before = GameFixture.Log.Count;
         Person.Grab("cart");
         Person.GoTo("room kitchen");
-        Assert.True(RunUntil(() => Cart.itemsInCartCount > 0, 40f));
+        Assert.True(GameFixture.RunUntil(() => Cart.itemsInCartCount > 0, 40f));
         Assert.Contains(GameFixture.Log.Skip(before), l => l.Contains("is going along with the cart"));
         Assert.Contains(Person.Me.physGrabber, Cart.physGrabObject.playerGrabbing);
         Person.Release();
@@ -70,7 +63,7 @@ public class CartTests
         {
             GameFixture.HostLevel(2);
             var cart = Cart;
-            Assert.False(RunUntil(() => cart.physGrabObject.playerGrabbing.Count > 0 || cart.itemsInCartCount > 0, 90f));
+            Assert.False(GameFixture.RunUntil(() => cart.physGrabObject.playerGrabbing.Count > 0 || cart.itemsInCartCount > 0, 90f));
         }
         finally { Plugin.BotsUseCarts.Value = true; }
     }

@@ -43,6 +43,19 @@ public class GameFixture
 
     public static bool Logged(string text) { lock (Log) return Log.Any(l => l.Contains(text)); }
 
+    /// <summary>The log lines since that count.</summary>
+    public static List<string> Since(int from) { lock (Log) return Log.Skip(from).ToList(); }
+
+    public static bool LoggedSince(int from, string text) => Since(from).Any(l => l.Contains(text));
+
+    /// <summary>Runs frames until the condition holds or the seconds run out.</summary>
+    public static bool RunUntil(Func<bool> done, float seconds)
+    {
+        var end = Time.time + seconds;
+        while (!done() && Time.time < end) Engine.Frame();
+        return done();
+    }
+
     /// <summary>Runs the example (the start) with the given input and settings folder; returns what it printed.</summary>
     public static string RunExample(string input, string configDir)
     {

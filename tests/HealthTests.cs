@@ -9,7 +9,6 @@ namespace Bots.Tests;
 public class HealthTests
 {
     private static PlayerAvatar Bot(string name) => BotRegistry.Bots.Values.First(b => b.Name == name).Avatar;
-    private static bool LoggedSince(int n, string text) => GameFixture.Log.Skip(n).Any(l => l.Contains(text));
     private static int BotsHealth() => BotRegistry.Bots.Values.Sum(b => b.Avatar.playerHealth.health);
 
     [Fact]
@@ -27,17 +26,17 @@ public class HealthTests
         var botsBefore = BotsHealth();
         for (int i = 0; i < 40 && Person.Me.playerHealth.health == 40; i++) Engine.Run(1f);
         Engine.Run(5f);
-        Assert.True(LoggedSince(log, "is going to heal " + Person.Me.playerName));
+        Assert.True(GameFixture.LoggedSince(log, "is going to heal " + Person.Me.playerName));
         Assert.True(Person.Me.playerHealth.health > 40);
         Assert.True(BotsHealth() < botsBefore);
 
         var bolt = Bot("Bolt");
         var before = bolt.playerHealth.health;
         Person.Hurt("30 Bolt");
-        Assert.True(LoggedSince(log, $"Bolt took 30 damage ({before - 30}/100)"));
+        Assert.True(GameFixture.LoggedSince(log, $"Bolt took 30 damage ({before - 30}/100)"));
         Person.Hurt("100 Bolt");
         Engine.Run(1f);
-        Assert.True(LoggedSince(log, "Bolt died"));
+        Assert.True(GameFixture.LoggedSince(log, "Bolt died"));
         Assert.True(bolt.isDisabled && bolt.playerDeathHead.triggered);
     }
 
@@ -66,7 +65,7 @@ public class HealthTests
         var body = Object.FindObjectsOfType<BotBody>().First();
         body.transform.position += Vector3.up * 10f;
         Engine.Run(3f);
-        Assert.True(LoggedSince(log, "Bolt fell 10"));
+        Assert.True(GameFixture.LoggedSince(log, "Bolt fell 10"));
         Assert.Equal(85, Bot("Bolt").playerHealth.health);
     }
 
@@ -89,7 +88,7 @@ public class HealthTests
         Person.Hurt("60 Bolt");
         var log = GameFixture.Log.Count;
         RoundDirector.instance.allExtractionPointsCompleted = true;
-        for (int i = 0; i < 60 && !LoggedSince(log, "Bolt is healed by the truck"); i++) Engine.Run(1f);
+        for (int i = 0; i < 60 && !GameFixture.LoggedSince(log, "Bolt is healed by the truck"); i++) Engine.Run(1f);
         Assert.Equal(90, Bot("Bolt").playerHealth.health);
     }
 }

@@ -18,25 +18,20 @@ public class MonsterTests : IDisposable
     private const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
     private static BotBrain Brain(string name) => BotManager.Brains.First(b => b.Name == name);
     private static BotInfo Bot(string name) => BotRegistry.Bots.Values.First(b => b.Name == name);
-    private static bool Since(int mark, params string[] texts) { lock (GameFixture.Log) return GameFixture.Log.Skip(mark).Any(l => texts.Any(l.Contains)); }
-    private static bool RunUntil(Func<bool> done, float seconds)
-    {
-        for (float t = 0; t < seconds && !done(); t += 0.1f) Engine.Run(0.1f);
-        return done();
-    }
+    private static bool Since(int mark, params string[] texts) => GameFixture.Since(mark).Any(l => texts.Any(l.Contains));
 
     [Fact]
     public void ChasedBotDropsWhatItCarriesAndGetsAway()
     {
         GameFixture.HostLevel(2);
         var bolt = Bot("Bolt");
-        Assert.True(RunUntil(() => bolt.HeldView != 0, 40f));
+        Assert.True(GameFixture.RunUntil(() => bolt.HeldView != 0, 40f));
         int mark = GameFixture.Log.Count;
         Person.Enemy("animal near Bolt");
         var from = bolt.Position;
-        Assert.True(RunUntil(() => Since(mark, "Bolt is getting away from", "Bolt is hiding from", "Bolt is backing away from"), 5f));
-        Assert.True(RunUntil(() => bolt.HeldView == 0, 2f));
-        Assert.True(RunUntil(() => Vector3.Distance(bolt.Position, from) > 2f, 10f));
+        Assert.True(GameFixture.RunUntil(() => Since(mark, "Bolt is getting away from", "Bolt is hiding from", "Bolt is backing away from"), 5f));
+        Assert.True(GameFixture.RunUntil(() => bolt.HeldView == 0, 2f));
+        Assert.True(GameFixture.RunUntil(() => Vector3.Distance(bolt.Position, from) > 2f, 10f));
     }
 
     [Fact]
@@ -60,7 +55,7 @@ public class MonsterTests : IDisposable
         GameFixture.HostLevel(1);
         int mark = GameFixture.Log.Count;
         Person.Enemy("hunter near Bolt");
-        Assert.True(RunUntil(() => Since(mark, "Bolt is holding still, EnemyHunter is nearby"), 4f));
+        Assert.True(GameFixture.RunUntil(() => Since(mark, "Bolt is holding still, EnemyHunter is nearby"), 4f));
     }
 
     [Fact]
@@ -70,7 +65,7 @@ public class MonsterTests : IDisposable
         int mark = GameFixture.Log.Count;
         Person.HurtZone("Bolt");
         var zone = UnityEngine.Object.FindObjectsOfType<HurtCollider>().First(h => h.name == "Hurt Zone").GetComponent<Collider>().bounds;
-        Assert.True(RunUntil(() => Since(mark, "Bolt is getting out of whatever is hurting it"), 2f));
+        Assert.True(GameFixture.RunUntil(() => Since(mark, "Bolt is getting out of whatever is hurting it"), 2f));
         Engine.Run(3f);
         Assert.False(zone.Contains(Bot("Bolt").Position + Vector3.up * 0.5f));
     }
@@ -103,7 +98,7 @@ public class MonsterTests : IDisposable
         var ahead = bolt.transform.forward; ahead.y = 0;
         var animal = EnemyDirector.instance.Spawn("animal", bolt.transform.position + ahead.normalized * 5f, null).GetComponent<EnemyAnimal>();
         // Kept 5 m in front of the bot, wherever it turns, until it notices.
-        Assert.True(RunUntil(() =>
+        Assert.True(GameFixture.RunUntil(() =>
         {
             ahead = bolt.transform.forward; ahead.y = 0;
             animal.transform.position = bolt.transform.position + ahead.normalized * 5f;
@@ -174,7 +169,7 @@ public class MonsterTests : IDisposable
             Bot("Bolt").Avatar.playerHealth.health = 100; // nerve needs health; it may be saved from an earlier game
             int mark = GameFixture.Log.Count, gnomes = BotSave.Get(Bot("Bolt").SteamId, "gnomes");
             Person.Enemy("gnome near Bolt");
-            Assert.True(RunUntil(() => Since(mark, "Bolt killed a gnome"), 20f));
+            Assert.True(GameFixture.RunUntil(() => Since(mark, "Bolt killed a gnome"), 20f));
             Assert.True(Since(mark, "[game] the gnome dies"));
             Assert.Equal(gnomes + 1, BotSave.Get(Bot("Bolt").SteamId, "gnomes"));
         }
@@ -190,9 +185,9 @@ public class MonsterTests : IDisposable
         foreach (var (angle, health) in new[] { (30f, 50), (330f, 1), (200f, 100) })
         {
             var spin = EnemyDirector.instance.Spawn("spinny", bolt.transform.position + bolt.transform.forward * 2f, bolt).GetComponent<EnemySpinny>();
-            Assert.True(RunUntil(() => spin.currentState == EnemySpinny.State.Roulette, 2f));
+            Assert.True(GameFixture.RunUntil(() => spin.currentState == EnemySpinny.State.Roulette, 2f));
             spin.targetAngleDegrees = angle;
-            Assert.True(RunUntil(() => spin.effectDone, 4f));
+            Assert.True(GameFixture.RunUntil(() => spin.effectDone, 4f));
             Assert.Equal(health, bolt.playerHealth.health);
         }
     }

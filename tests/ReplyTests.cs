@@ -18,9 +18,8 @@ public class ReplyTests
     private static readonly string[] Shrugs = ((Dictionary<string, string[]>)typeof(BotLines).GetField("Bank", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))
         .Where(kv => kv.Key.StartsWith("unknown|")).SelectMany(kv => kv.Value).Select(s => "[chat] Bolt: " + s).ToArray();
 
-    private static List<string> Since(int from) { lock (GameFixture.Log) return GameFixture.Log.Skip(from).ToList(); }
-    private static int Count(int from, string text) => Since(from).Count(l => l.Contains(text));
-    private static bool Shrugged(int from) => Since(from).Any(Shrugs.Contains);
+    private static int Count(int from, string text) => GameFixture.Since(from).Count(l => l.Contains(text));
+    private static bool Shrugged(int from) => GameFixture.Since(from).Any(Shrugs.Contains);
 
     private static void RunUntil(Func<bool> done)
     {
@@ -47,7 +46,7 @@ public class ReplyTests
         RunUntil(() => Count(from, "[chat] Bolt: sure") > 0);
         Assert.Equal(1, Count(from, "[reply service] claude-haiku-5-5: briefing for Bolt"));
         Assert.Equal(1, Count(from, "Bolt (Claude) -> Sure Player, I'll follow you. [FOLLOW]"));
-        Assert.Contains("[chat] Bolt: sure player, i'll follow you", Since(from));
+        Assert.Contains("[chat] Bolt: sure player, i'll follow you", GameFixture.Since(from));
         Assert.Equal(BotBrain.OrderKind.Follow, BotManager.Brains.First(b => b.Name == "Bolt").CurrentOrder);
 
         ReplyService.Stop();

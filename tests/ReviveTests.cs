@@ -8,7 +8,6 @@ namespace Bots.Tests;
 [Collection("game")]
 public class ReviveTests
 {
-    private static bool LoggedSince(int n, string text) => GameFixture.Log.Skip(n).Any(l => l.Contains(text));
 
     private static void PersonDiesInTheHallway()
     {
@@ -24,10 +23,10 @@ public class ReviveTests
         var log = GameFixture.Log.Count;
         PersonDiesInTheHallway();
         Engine.Run(1f);
-        Assert.True(LoggedSince(log, "Every real player is dead, the bots are on their own"));
+        Assert.True(GameFixture.LoggedSince(log, "Every real player is dead, the bots are on their own"));
         for (int i = 0; i < 110 && Person.Me.isDisabled; i++) Engine.Run(1f);
         Assert.False(Person.Me.isDisabled);
-        Assert.True(LoggedSince(log, "is taking " + Person.Me.playerName + "'s head to"));
+        Assert.True(GameFixture.LoggedSince(log, "is taking " + Person.Me.playerName + "'s head to"));
         Assert.Equal(Level.Kind.Level, Level.Current);
     }
 
@@ -56,7 +55,7 @@ public class ReviveTests
             Assert.Equal(Level.Kind.Level, Level.Current);
             Engine.Run(2f);
             Assert.Equal(Level.Kind.Lobby, Level.Current);
-            Assert.True(LoggedSince(log, "Failing the level: nobody got revived"));
+            Assert.True(GameFixture.LoggedSince(log, "Failing the level: nobody got revived"));
         }
         finally { Plugin.ReviveGiveUpSeconds.Value = giveUp; }
     }
@@ -94,7 +93,7 @@ public class ReviveTests
             Engine.Run(8f);
             Person.Hurt("100 Bolt");
             Person.Hurt("100");
-            for (int i = 0; i < 90 && !LoggedSince(log, "is taking"); i++) Engine.Run(1f);
+            for (int i = 0; i < 90 && !GameFixture.LoggedSince(log, "is taking"); i++) Engine.Run(1f);
             Assert.Contains("Rusty is taking " + Person.Me.playerName + "'s head", GameFixture.Log.Skip(log).First(l => l.Contains("is taking")));
         }
         finally { Plugin.BotsUseCarts.Value = carts; }

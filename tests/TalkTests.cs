@@ -11,7 +11,6 @@ namespace Bots.Tests;
 [Collection("game")]
 public class TalkTests
 {
-    private static List<string> Since(int from) { lock (GameFixture.Log) return GameFixture.Log.Skip(from).ToList(); }
 
     [Fact]
     public void BotsAnswerInChatWithVoicesOfTheirOwnAndStopWhenTalkIsOff()
@@ -26,8 +25,8 @@ public class TalkTests
             var pitch = new Dictionary<string, string>();
             foreach (var bot in new[] { "Bolt", "Rusty" })
             {
-                var said = Since(from).First(l => l.StartsWith($"[chat] {bot}: i'm {bot.ToLower()} people say i'm "))[$"[chat] {bot}: ".Length..];
-                var voice = Regex.Match(Since(from).First(l => l.StartsWith($"[voice] {bot} ") && l.EndsWith(said)), @"pitch ([\d.]+)");
+                var said = GameFixture.Since(from).First(l => l.StartsWith($"[chat] {bot}: i'm {bot.ToLower()} people say i'm "))[$"[chat] {bot}: ".Length..];
+                var voice = Regex.Match(GameFixture.Since(from).First(l => l.StartsWith($"[voice] {bot} ") && l.EndsWith(said)), @"pitch ([\d.]+)");
                 pitch[bot] = voice.Groups[1].Value;
             }
             Assert.NotEqual(pitch["Bolt"], pitch["Rusty"]);
@@ -39,7 +38,7 @@ public class TalkTests
             from = GameFixture.Log.Count;
             Person.Say("everyone who are you");
             Engine.Run(20f);
-            Assert.DoesNotContain(Since(from), l => l.StartsWith("[chat] Bolt") || l.StartsWith("[chat] Rusty"));
+            Assert.DoesNotContain(GameFixture.Since(from), l => l.StartsWith("[chat] Bolt") || l.StartsWith("[chat] Rusty"));
         }
         finally { Plugin.BotSlang.Value = true; Plugin.BotsTalk.Value = true; }
     }

@@ -5,8 +5,7 @@ using UnityEngine;
 public static partial class Person
 {
     /// <summary>That player by name, or the first bot (a player who isn't the person).</summary>
-    private static PlayerAvatar PlayerOrBot(string name) => GameDirector.instance.PlayerList.FirstOrDefault(p => p != null
-        && (name == null ? p != Me : p.playerName.Equals(name, System.StringComparison.OrdinalIgnoreCase)));
+    private static PlayerAvatar PlayerOrBot(string name) => name != null ? PlayerNamed(name) : GameDirector.instance.PlayerList.FirstOrDefault(p => p != null && p != Me);
 
     /// <summary>`enemy kind [near|on player] [behind wall]`: the game spawns that monster in front of the player, after them.</summary>
     public static string Enemy(string arg)
