@@ -160,9 +160,9 @@ internal partial class BotBrain
         }
         foreach (Threat item in KnownThreats())
         {
-            // Non-harmless or aggressive threats count within 5 m. Aggressive ones also count
-            // within 12 m or when targeting this bot.
-            if ((item.Rule != ThreatRule.Harmless || item.Aggressive) && (Vector3.Distance(item.Position, _bot.Position) < 5f || (item.Aggressive && ((UnityEngine.Object)item.Target == (UnityEngine.Object)_bot.Avatar || Vector3.Distance(item.Position, _bot.Position) < 12f))))
+            // Non-harmless or aggressive threats other than gnomes count within 5 m. Aggressive
+            // ones also count within 12 m or when targeting this bot.
+            if (!IsGnome(item) && (item.Rule != ThreatRule.Harmless || item.Aggressive) && (Vector3.Distance(item.Position, _bot.Position) < 5f || (item.Aggressive && ((UnityEngine.Object)item.Target == (UnityEngine.Object)_bot.Avatar || Vector3.Distance(item.Position, _bot.Position) < 12f))))
             {
                 return true;
             }
