@@ -16,11 +16,12 @@ namespace ClaudeApi
     {
         private static HttpListener _http;
 
-        /// <summary>Starts on the port UNITY_WEB_HOST names when it is http://127.0.0.1:port, else on a free port, and
-        /// points UNITY_WEB_HOST at the server. Returns its address.</summary>
+        /// <summary>Starts on the port UNITY_WEB_HOST (or, unset, UnityWebRequest.DefaultHost) names when it is
+        /// http://127.0.0.1:port, else on a free port, and points UNITY_WEB_HOST at the server. Returns its address.</summary>
         public static string Start()
         {
             var host = Environment.GetEnvironmentVariable("UNITY_WEB_HOST");
+            if (string.IsNullOrEmpty(host)) host = UnityEngine.Networking.UnityWebRequest.DefaultHost;
             if (_http == null)
             {
                 int port = Uri.TryCreate(host, UriKind.Absolute, out var u) && u.Host == "127.0.0.1" ? u.Port : FreePort();

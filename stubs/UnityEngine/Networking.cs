@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Networking's UnityWebRequest: sends the request for real over HTTP. The environment variable UNITY_WEB_HOST (say http://127.0.0.1:8787) replaces the scheme and host of every request, to point a service at a server on this machine.
+// Stand-in for UnityEngine.Networking's UnityWebRequest: sends the request for real over HTTP, always to this machine: the environment variable UNITY_WEB_HOST (say http://127.0.0.1:9000), or else DefaultHost (the stand-in reply service's place), replaces the scheme and host of every request, and no proxy is used.
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -20,7 +20,9 @@ namespace UnityEngine.Networking
     public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
-        private static readonly HttpClient Client = new HttpClient();
+        private static readonly HttpClient Client = new HttpClient(new HttpClientHandler { UseProxy = false });
+        /// <summary>Where requests go when UNITY_WEB_HOST is not set; nothing listens there until the reply service starts.</summary>
+        public const string DefaultHost = "http://127.0.0.1:8787";
         private readonly Dictionary<string, string> _headers = new();
         public string url, method;
         public UploadHandler uploadHandler;
@@ -42,7 +44,7 @@ namespace UnityEngine.Networking
             {
                 var target = new Uri(url);
                 var host = Environment.GetEnvironmentVariable("UNITY_WEB_HOST");
-                if (!string.IsNullOrEmpty(host)) target = new Uri(new Uri(host), target.PathAndQuery);
+                target = new Uri(new Uri(string.IsNullOrEmpty(host) ? DefaultHost : host), target.PathAndQuery);
                 using var msg = new HttpRequestMessage(new HttpMethod(method), target);
                 if (uploadHandler != null)
                 {
