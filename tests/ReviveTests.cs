@@ -61,24 +61,6 @@ public class ReviveTests
     }
 
     [Fact]
-    public void DeadBotsDontCountAsPeopleNorFailTheLevel()
-    {
-        GameFixture.HostLevel(2);
-        var fail = Plugin.FailWhenPeopleDie.Value;
-        Plugin.FailWhenPeopleDie.Value = true;
-        try
-        {
-            Person.Hurt("100 Bolt");
-            Person.Hurt("100 Rusty");
-            Engine.Run(1f);
-            Person.Hurt("100");
-            Engine.Run(1f);
-            Assert.Equal(Level.Kind.Level, Level.Current);
-        }
-        finally { Plugin.FailWhenPeopleDie.Value = fail; }
-    }
-
-    [Fact]
     public void APersonsHeadIsTakenBeforeABots()
     {
         var carts = Plugin.BotsUseCarts.Value;

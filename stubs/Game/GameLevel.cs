@@ -134,7 +134,8 @@ public static partial class LevelBuilder
 
     private static RoomVolume Room(string name, string module, Vector3 center, Vector3 size, bool truck = false, bool extraction = false)
     {
-        var go = Box(name, center + Vector3.up * (size.y / 2), size, "RoomVolume", true);
+        // The volume reaches half a metre into the floor, so a thing lying there is in the room.
+        var go = Box(name, center + Vector3.up * (size.y / 2 - 0.25f), size + Vector3.up * 0.5f, "RoomVolume", true);
         var rv = go.AddComponent<RoomVolume>(); rv.Truck = truck; rv.Extraction = extraction;
         var m = new GameObject(module).AddComponent<Module>(); m.transform.SetParent(Root.transform, false);
         rv.Module = m;

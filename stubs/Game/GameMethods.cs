@@ -80,6 +80,14 @@ public partial class TruckScreenText
 
 public partial class RunManager
 {
+    /// <summary>The game's own all-dead rule: once every player in the list is dead, bots included, the level fails.</summary>
+    private void Update()
+    {
+        var list = GameDirector.instance != null ? GameDirector.instance.PlayerList : null;
+        if (!SemiFunc.RunIsLevel() || restarting || allPlayersDeadCheckDisabled || !runStarted || list == null || list.Count == 0 || list.Any(p => p != null && !p.isDisabled)) return;
+        AllPlayersDeadSet(true);
+        ChangeLevel(false, true);
+    }
     public void AllPlayersDeadSet(bool dead) { if (dead) Debug.Sink("[run] all players dead"); }
     public void ChangeLevel(bool _completedLevel, bool _levelFailed, ChangeLevelType _changeLevelType = ChangeLevelType.Normal)
     {

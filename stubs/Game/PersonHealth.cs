@@ -1,4 +1,4 @@
-// Stand-in for the game hurting a player (a monster's hit or throw, a trap): the example's `hurt` and `topple` actions.
+// Stand-in for the game hurting a player (a monster's hit or throw, a trap): the example's `hurt`, `topple` and `fling` actions.
 using System.Linq;
 using UnityEngine;
 
@@ -30,5 +30,19 @@ public static partial class Person
         p.tumble.TumbleRequest(true, false);
         p.tumble.TumbleForce((p.transform.forward * 4f + Vector3.up * 6f) * p.tumble.rb.mass);
         return p.playerName + " is knocked over";
+    }
+
+    /// <summary>`fling <player> <metres>`: the game throws that player straight up (as a person's grab-and-throw would): the body they stand in is lifted that far and let go.</summary>
+    public static string Fling(string arg)
+    {
+        var parts = arg.Split(' ', 2, System.StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length < 2 || !float.TryParse(parts[1], System.Globalization.CultureInfo.InvariantCulture, out var metres)) return "fling <player> <metres>";
+        var p = PlayerNamed(parts[0]);
+        if (p == null) return "nobody called " + parts[0];
+        var rb = Physics.OverlapSphere(p.transform.position + Vector3.up * 0.9f, 0.4f, LayerMask.GetMask("Player"), QueryTriggerInteraction.Ignore)
+            .Select(c => c.attachedRigidbody).FirstOrDefault(r => r != null && !r.isKinematic);
+        if (rb == null) return p.playerName + " has no body to throw";
+        rb.position += Vector3.up * metres; rb.velocity = Vector3.zero;
+        return p.playerName + " is thrown " + metres + " m up";
     }
 }
