@@ -10,7 +10,7 @@ public partial class PlayerDeathHead
     {
         if (!triggered || playerAvatar == null || !playerAvatar.isDisabled) { _insideSince = -1f; return; }
         var at = physGrabObject != null ? physGrabObject.centerPoint : transform.position;
-        inTruck = FindObjectsOfType<RoomVolume>().Any(r => r.Truck && r.GetComponent<Collider>().bounds.Contains(at));
+        inTruck = RoomVolume.All.Any(r => r != null && r.Truck && r.GetComponent<Collider>().bounds.Contains(at));
         var ep = RoundDirector.instance != null ? RoundDirector.instance.extractionPointList.Select(g => g != null ? g.GetComponent<ExtractionPoint>() : null).FirstOrDefault(e => RoundDirector.Inside(e, at)) : null;
         inExtractionPoint = ep != null;
         if (!inTruck && (ep == null || ep.currentState != ExtractionPoint.State.Active)) { _insideSince = -1f; return; }
