@@ -717,7 +717,7 @@ internal partial class BotBrain
         }
         else if (_job == Job.Activate)
         {
-            if (_activateTarget != null && _activateTarget.StateIs(ExtractionPoint.State.Active) && !RoundDirector.instance.extractionPointActive) return;
+            if (_activateTarget != null && _activateTarget.StateIs(ExtractionPoint.State.Idle) && !RoundDirector.instance.extractionPointActive) return;
             DropJob(nameof(Think));
         }
         else

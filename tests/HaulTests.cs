@@ -23,6 +23,8 @@ public class HaulTests
         var log = GameFixture.Log.Skip(before).ToList();
         Assert.Contains(log, l => l.Contains("is hauling"));
         Assert.Contains(log, l => l.Contains("delivered"));
+        var firstOn = log.FindIndex(l => l.Contains("turned on an extraction point"));
+        Assert.InRange(log.Take(firstOn).Count(l => l.Contains("is going to turn on an extraction point")), 1, 2);
         Assert.Contains(points, e => e.haulCurrent > 0 || e.currentState == ExtractionPoint.State.Complete);
         Assert.True(Vector3.Distance(pianoAt, piano.transform.position) < 0.5f);
     }
