@@ -71,6 +71,7 @@ public class ReviveTests
             var log = GameFixture.Log.Count;
             // Both bots come over, so Rusty sees both heads before it picks one.
             Person.GoTo("room Hallway");
+            Engine.Run(4f);
             Person.Say("everyone come here");
             Engine.Run(8f);
             Person.Hurt("100 Bolt");
