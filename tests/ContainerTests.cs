@@ -22,8 +22,11 @@ public class ContainerTests
         var lid = Lid;
         var bolt = BotRegistry.Bots.Values.First(b => b.Name == "Bolt").SteamId;
         int opened = BotSave.Get(bolt, "opened"), found = BotSave.Get(bolt, "found");
+        // Points that never fill, so the level lasts until the loot is taken.
+        foreach (var point in Object.FindObjectsOfType<ExtractionPoint>()) point.haulGoal = 100000;
+        Person.Say("bolt follow me");
         Person.GoTo("chest");
-        Engine.Run(10f);
+        Engine.Run(20f);
         Person.Look("chest");
         var before = GameFixture.Log.Count;
         Person.Say("bolt open that");
@@ -34,7 +37,7 @@ public class ContainerTests
         Assert.Contains(log, l => l.Contains("Bolt looked in the chest: 1 things"));
         Assert.True(lid.joint.angle > 30f);
         Assert.Equal((opened + 1, found + 1), (BotSave.Get(bolt, "opened"), BotSave.Get(bolt, "found")));
-        Assert.True(necklace == null || Vector3.Distance(necklace.transform.position, inside) > 1f);
+        Assert.True(GameFixture.RunUntil(() => necklace == null || Vector3.Distance(necklace.transform.position, inside) > 1f, 60f));
     }
 
     [Fact]
