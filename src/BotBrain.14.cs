@@ -612,8 +612,9 @@ namespace RepoBots
         {
             if (o == null || o.dead || _bot.HeldView == 0 || BotGrab.Held(_bot) != o
                 || InDanger() || !SemiFunc.RunIsLevel()) return false;
+            if (o.roomVolumeCheck != null && o.roomVolumeCheck.inExtractionPoint) return false;
             ExtractionPoint ep = ActiveExtraction();
-            PhysGrabCart cart = ep == null ? KnownCart() : null;
+            PhysGrabCart cart = ep == null && Plugin.BotsUseCarts.Value ? KnownCart() : null;
             if (ep == null && cart == null) return false;
             StopAssist();
             _job = Job.Haul;

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using RepoBots;
 using UnityEngine;
 using Xunit;
@@ -43,5 +44,27 @@ public class HaulTests
         failed.Invoke(brain, new object[] { vase, 45f });
         Engine.Run(50f);
         Assert.False((bool)available.Invoke(brain, new object[] { vase }));
+    }
+
+    [Fact]
+    public void BotsTeamUpOnAHeavyItemAndDeliverEachItemOnce()
+    {
+        // At this carry limit the clock (mass 2) needs a helper.
+        Plugin.BotsUseCarts.Value = false;
+        Plugin.MaxCarryMass.Value = 1f;
+        var before = GameFixture.Log.Count;
+        try
+        {
+            GameFixture.HostLevel(3);
+            Engine.Run(130f);
+        }
+        finally { Plugin.BotsUseCarts.Value = true; Plugin.MaxCarryMass.Value = 5f; }
+        var log = GameFixture.Since(before);
+        Assert.Contains(log, l => l.Contains("is helping carry"));
+        // "Bolt delivered Valuable Vase", not a chat line that says "delivered".
+        var delivered = log.Select(l => Regex.Match(l, @"\] \w+ delivered (.+)")).Where(m => m.Success).Select(m => m.Groups[1].Value).ToList();
+        Assert.NotEmpty(delivered);
+        Assert.Equal(delivered.Distinct().Count(), delivered.Count);
+        Assert.DoesNotContain(log, l => l.Contains(" in the cart"));
     }
 }
