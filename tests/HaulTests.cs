@@ -50,6 +50,7 @@ public class HaulTests
     public void BotsCarryingHeavyItemsTogetherDeliverEachItemOnce()
     {
         // At this carry limit the clock (mass 2) needs a helper; mostly one joins, and is left holding it on delivery.
+        var carry = Plugin.MaxCarryMass.Value;
         Plugin.BotsUseCarts.Value = false;
         Plugin.MaxCarryMass.Value = 1f;
         var before = GameFixture.Log.Count;
@@ -58,7 +59,7 @@ public class HaulTests
             GameFixture.HostLevel(3);
             Engine.Run(130f);
         }
-        finally { Plugin.BotsUseCarts.Value = true; Plugin.MaxCarryMass.Value = 5f; }
+        finally { Plugin.BotsUseCarts.Value = true; Plugin.MaxCarryMass.Value = carry; }
         var log = GameFixture.Since(before);
         // "Bolt delivered Valuable Vase", not a chat line that says "delivered".
         var delivered = log.Select(l => Regex.Match(l, @"\] \w+ delivered (.+)")).Where(m => m.Success).Select(m => m.Groups[1].Value).ToList();
