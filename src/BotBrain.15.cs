@@ -322,15 +322,16 @@ namespace RepoBots
             if (i < 0) i = Wants.FindIndex(w => w.Item == _useKey);
             if (i >= 0) Wants.RemoveAt(i);
             BotSave.Add(_bot.SteamId, "used", 1);
-            // The item may already be gone, so the item name is also checked for "health" to tell
-            // a heal from an upgrade.
-            bool heal = (ia != null && IsHealthPack(ia)) || (ia == null && _useKey != null && _useKey.ToLowerInvariant().Contains("health"));
+            // The item may already be gone, so the item name is also checked for "health" (and not
+            // "upgrade") to tell a heal from an upgrade.
+            string key = _useKey != null ? _useKey.ToLowerInvariant() : "";
+            bool heal = (ia != null && IsHealthPack(ia)) || (ia == null && key.Contains("health") && !key.Contains("upgrade"));
             Say(heal ? Line("usedheal", null, null, label, null, null, null, null)
                      : Line("usedupgrade", null, null, label, null, null, null, null),
                 0, "used:" + _bot.Name, 8f, true, null);
             // A health upgrade raises max health; the extra 20 points of healing let current
             // health grow with it.
-            if (!heal && ia != null && ia.GetComponent<ItemUpgradePlayerHealth>() != null)
+            if (!heal && (ia != null ? ia.GetComponent<ItemUpgradePlayerHealth>() != null : key.Contains("health")))
                 BotHealth.Heal(_bot.Avatar.playerHealth, 20, false);
         }
 

@@ -206,6 +206,7 @@ internal partial class BotBrain
                     {
                         fleeFrom = threat;
                         fleeDist = dist;
+                        fleeRun = true;
                     }
                     continue;
                 case ThreatRule.Explosive:
@@ -213,6 +214,7 @@ internal partial class BotBrain
                     {
                         fleeFrom = threat;
                         fleeDist = dist;
+                        fleeRun = true;
                     }
                     continue;
             }

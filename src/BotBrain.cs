@@ -403,9 +403,9 @@ internal partial class BotBrain
         {
             switch (action)
             {
-                // A repeat follow order is ignored, so the bot doesn't restart following the same
-                // person.
-                case "FOLLOW":  if (this._order != OrderKind.Follow) OrderFollow(from); break;
+                // A repeat follow order from the same person is ignored, so the bot doesn't restart
+                // following them.
+                case "FOLLOW":  if (this._order != OrderKind.Follow || this._orderBy != from) OrderFollow(from); break;
                 case "COME":    OrderCome(from); break;
                 case "WAIT":    OrderHold(from); break;
                 case "FREE":    ClearOrder(false); break;

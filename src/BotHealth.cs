@@ -34,6 +34,7 @@ namespace RepoBots
             if (ph.invincibleTimer > 0f || damage <= 0 || a.deadSet || a.isDisabled || ph.godMode || GameDirector.instance.currentState != GameDirector.gameState.Main) return;
             // Saving grace: at 6 to 20 health a hit of 25 or less cannot kill; e.g. 10 health and
             // 20 damage leaves 1 to 4.
+            int old = ph.health;
             if (savingGrace && damage <= 25 && ph.health > 5 && ph.health <= 20)
             {
                 ph.health -= damage;
@@ -61,7 +62,7 @@ namespace RepoBots
                 StatsManager.instance.SetPlayerHealth(a.steamID, ph.health, false);
                 // Put the old value back locally and send the lowered one to everyone, so UpdateHealthRPC
                 // sees the drop here as it does on every other client.
-                int before = ph.health; ph.health = before + damage;
+                int before = ph.health; ph.health = old;
                 ph.photonView.RPC("UpdateHealthRPC", RpcTarget.All, before, ph.maxHealth, true, hurtByHeal);
             }
         }

@@ -132,7 +132,7 @@ internal class BotManager : MonoBehaviour
         // The short delay lets the level settle before the first spawn.
         yield return new WaitForSeconds(0.25f);
         var used = new List<Vector3>();
-        for (int index = 0; index < count && index < Names.Length; index++)
+        for (int index = 0; index < count && index < Plugin.BotCount.Value && index < Names.Length; index++)
         {
             // Stops if the level unloads while the spawns are spread over frames.
             if (!LevelReady()) break;

@@ -101,7 +101,7 @@ internal static class LocalCameraUpdatePatch
         Transform t = __instance.transform;
         // The eye sits at 1.5 units standing and 1 unit crouching; crawling uses the crouch
         // height.
-        Vector3 target = __instance.playerAvatar.clientPositionCurrent + Vector3.up * (info.Crouching ? 1f : 1.5f);
+        Vector3 target = __instance.playerAvatar.clientPositionCurrent + Vector3.up * (info.Crouching || info.Crawling ? 1f : 1.5f);
         t.position = Vector3.Lerp(t.position, target, 20f * Time.deltaTime);
         t.rotation = Quaternion.Lerp(t.rotation, Quaternion.Euler(info.Pitch, info.Yaw, 0f), 20f * Time.deltaTime);
         // A gap over 10 units, such as after a teleport, snaps the camera instead of sweeping it

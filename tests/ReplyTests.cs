@@ -49,6 +49,11 @@ public class ReplyTests
         Assert.Contains("[chat] Bolt: sure player, i'll follow you", GameFixture.Since(from));
         Assert.Equal(BotBrain.OrderKind.Follow, BotManager.Brains.First(b => b.Name == "Bolt").CurrentOrder);
 
+        // Another person's follow request moves the bot over to them.
+        Person.GuestSpeak("bolt would you stick with me by following");
+        RunUntil(() => Count(from, "Bolt was told to Follow by Guest") > 0);
+        Assert.Equal("Guest", BotManager.Brains.First(b => b.Name == "Bolt").OrderedBy?.playerName);
+
         ReplyService.Stop();
         from = GameFixture.Log.Count;
         Person.Say("bolt what do you make of this place");
