@@ -334,21 +334,21 @@ internal partial class BotBrain
         sb.AppendLine("- You are: " + DoingNow() + ".");
 
         PlayerAvatar me = this._bot.Avatar;
-        if ((UnityEngine.Object)me != (UnityEngine.Object)null && (UnityEngine.Object)me.playerHealth != (UnityEngine.Object)null)
+        if (me != null && me.playerHealth != null)
             sb.AppendLine("- Your health: " + me.playerHealth.health + " of " + me.playerHealth.maxHealth + ".");
 
         sb.AppendLine("- You remember " + this._rooms.Count + " rooms of this level.");
 
         string run = HistoryText();
         sb.AppendLine("- This save so far: " + run + ". Level " +
-                      Words((RunManager.instance != (UnityEngine.Object)null ? RunManager.instance.levelsCompleted : 0) + 1) + " of the run.");
+                      Words((RunManager.instance != null ? RunManager.instance.levelsCompleted : 0) + 1) + " of the run.");
 
         string room = RoomName(this._bot.Position);
         if (room != null)
             sb.AppendLine("- You're in " + room + ".");
 
         // The asker's position is given only while they are alive.
-        if ((UnityEngine.Object)asker != (UnityEngine.Object)null && !asker.isDisabled)
+        if (asker != null && !asker.isDisabled)
             sb.AppendLine("- " + asker.playerName + " is " + Where(asker.transform.position, false) + " (from you).");
 
         // Only the monsters the bot knows about get brought up.
@@ -368,7 +368,7 @@ internal partial class BotBrain
             sb.AppendLine("- Money: " + cash);
 
         foreach (PlayerAvatar p in GameDirector.instance.PlayerList)
-            if ((UnityEngine.Object)p != (UnityEngine.Object)null && (UnityEngine.Object)p != (UnityEngine.Object)me && p.isDisabled)
+            if (p != null && p != me && p.isDisabled)
                 sb.AppendLine("- " + p.playerName + " is dead.");
 
         if (Conversation.Count > 0)
@@ -412,13 +412,13 @@ internal partial class BotBrain
                 case "TRUCK":   OrderTruck(from); break;
                 case "CART":
                     PhysGrabCart nearby = BotCommands.NearestCart(this._bot.Position);
-                    if (nearby != (UnityEngine.Object)null)
+                    if (nearby != null)
                         OrderCart(from, nearby, false);
                     break;
                 case "GRAB":
                 case "BRING":
                     PhysGrabObject looked = BotCommands.GazeObject(from);
-                    if ((UnityEngine.Object)looked != (UnityEngine.Object)null)
+                    if (looked != null)
                         OrderGrab(from, looked, action == "BRING");
                     break;
             }
@@ -461,18 +461,18 @@ internal partial class BotBrain
             return;
         _boxesAt = Time.time + 5f;
 
-        if ((UnityEngine.Object)LevelGenerator.Instance == (UnityEngine.Object)null || !LevelGenerator.Instance.Generated)
+        if (LevelGenerator.Instance == null || !LevelGenerator.Instance.Generated)
             return;
 
         foreach (PhysGrabHinge hinge in UnityEngine.Object.FindObjectsOfType<PhysGrabHinge>())
         {
             // Hinges already recorded are skipped, as are hinges with no grab object.
-            if ((UnityEngine.Object)hinge == (UnityEngine.Object)null || BoxOf.ContainsKey(hinge) || (UnityEngine.Object)hinge.physGrabObject == (UnityEngine.Object)null)
+            if (hinge == null || BoxOf.ContainsKey(hinge) || hinge.physGrabObject == null)
                 continue;
 
             // Tell boxes apart by the name of the furniture the hinge sits on.
             Transform body = hinge.transform.parent;
-            if ((UnityEngine.Object)body == (UnityEngine.Object)null)
+            if (body == null)
                 continue;
             string name = body.name;
             // Furniture is included only when its name matches the box pattern and doesn't match
@@ -486,7 +486,7 @@ internal partial class BotBrain
             bool got = false;
             foreach (Renderer r in body.GetComponentsInChildren<Renderer>())
             {
-                if ((UnityEngine.Object)r == (UnityEngine.Object)null)
+                if (r == null)
                     continue;
                 if (r is MeshRenderer || r is SkinnedMeshRenderer)
                     if (r.enabled)
@@ -536,15 +536,15 @@ internal partial class BotBrain
     /// <summary>This lid is gone, broken or has lost its joint.</summary>
     private static bool BoxGone(Box b)
     {
-        return b == null || (UnityEngine.Object)b.Hinge == (UnityEngine.Object)null || (UnityEngine.Object)b.Door == (UnityEngine.Object)null ||
-               b.Hinge.broken || b.Hinge.dead || (UnityEngine.Object)b.Hinge.joint == (UnityEngine.Object)null;
+        return b == null || b.Hinge == null || b.Door == null ||
+               b.Hinge.broken || b.Hinge.dead || b.Hinge.joint == null;
     }
 
     /// <summary>How open this lid is right now, in degrees: 0 is shut. Read off the hinge
     /// joint's angle.</summary>
     internal static float OpenAngle(Box b)
     {
-        return (UnityEngine.Object)b.Hinge.joint == (UnityEngine.Object)null ? 0f : Mathf.Abs(b.Hinge.joint.angle);
+        return b.Hinge.joint == null ? 0f : Mathf.Abs(b.Hinge.joint.angle);
     }
 
     /// <summary>How far to swing this lid before stopping: based on the biggest turn its hinge
@@ -757,7 +757,7 @@ internal partial class BotBrain
             OpenClaims.Remove(b);
 
         // Let go of the lid if the bot is still holding it.
-        if (this._bot.HeldView != 0 && b.Door != (UnityEngine.Object)null && b.Door.photonView != (UnityEngine.Object)null && this._bot.HeldView == b.Door.photonView.ViewID)
+        if (this._bot.HeldView != 0 && b.Door != null && b.Door.photonView != null && this._bot.HeldView == b.Door.photonView.ViewID)
             BotGrab.Release(this._bot);
     }
 
@@ -865,7 +865,7 @@ internal partial class BotBrain
     /// from the hinge line that the lid swings clear, within reach and with a clear line to it.
     /// Spots close to the bot and out in front of the furniture are preferred. None when there
     /// is no such spot.</summary>
-    private System.Nullable<Vector3> FindOpenSpot(Box b)
+    private Vector3? FindOpenSpot(Box b)
     {
         Vector3 origin = b.Door.centerPoint;
         Vector3 anchor = HingeAnchor(b, out Vector3 axis);
@@ -873,7 +873,7 @@ internal partial class BotBrain
         // Stand at least twice as far from the hinge line as the lid's middle, plus a little.
         float min = FromAxis(origin, anchor, axis) * 2f + 0.35f;
 
-        System.Nullable<Vector3> best = null;
+        Vector3? best = null;
         float bestCost = float.MaxValue;
 
         for (int n = 0; n < 16; n++)
@@ -939,7 +939,7 @@ internal partial class BotBrain
         foreach (PhysGrabObjectCollider c in b.Door.GetComponentsInChildren<PhysGrabObjectCollider>())
         {
             Collider col = c.GetComponent<Collider>();
-            if (col == (UnityEngine.Object)null || !col.enabled || col.isTrigger)
+            if (col == null || !col.enabled || col.isTrigger)
                 continue;
 
             // A point on the collider out towards the lid's free edge, away from the hinge line.
@@ -972,7 +972,7 @@ internal partial class BotBrain
         }
         // False when no collider gave a point in reach with a clear line; point and which are then
         // zero and null.
-        return which != (UnityEngine.Object)null;
+        return which != null;
     }
 
     /// <summary>Which way round to swing this lid: -1 or 1. A lid whose limits only allow one
