@@ -880,11 +880,11 @@ internal partial class BotBrain
         {
             // Sixteen headings 22.5 degrees apart make a full circle, each tried at three
             // distances, for 48 candidates in all.
-            Vector3 out2 = Quaternion.Euler(0f, n * 22.5f, 0f) * Vector3.forward;
+            Vector3 heading = Quaternion.Euler(0f, n * 22.5f, 0f) * Vector3.forward;
 
             foreach (float range in new[] { 1.3f, 1.9f, 2.6f })
             {
-                if (!NavMesh.SamplePosition(origin + out2 * range, out NavMeshHit hit, 1.2f, -1))
+                if (!NavMesh.SamplePosition(origin + heading * range, out NavMeshHit hit, 1.2f, -1))
                     continue;
                 Vector3 spot = hit.position;
                 // A spot is dropped only when it is off both from the bot's height and from the
