@@ -339,8 +339,7 @@ internal partial class BotBrain
 
         sb.AppendLine("- You remember " + this._rooms.Count + " rooms of this level.");
 
-        string run = HistoryText();
-        sb.AppendLine("- This save so far: " + run + ". Level " +
+        sb.AppendLine("- This save so far: " + HistoryText() + ". Level " +
                       Words((RunManager.instance != null ? RunManager.instance.levelsCompleted : 0) + 1) + " of the run.");
 
         string room = RoomName(this._bot.Position);
