@@ -300,7 +300,7 @@ internal partial class BotBrain
 
         // Delays of 0.05 seconds or less are said right away instead of being queued.
         if (delay <= 0.05f)
-            Say(text, Reply, null, PeopleSightRange, true);
+            Say(text, Reply, null, 30f, true);
         else
             SayLater(delay, text, Reply, true);
     }
@@ -308,7 +308,7 @@ internal partial class BotBrain
     /// <summary>Say a short acknowledgement aloud as a reply.</summary>
     public void SayAck(string text)
     {
-        Say(text, Reply, null, PeopleSightRange, true);
+        Say(text, Reply, null, 30f, true);
     }
 
     /// <summary>What this bot is able to say to the AI right now, and how to say it.</summary>
@@ -429,7 +429,7 @@ internal partial class BotBrain
 
         // The AI's line is spoken after the mute is cleared, so it is heard even when an order
         // ran.
-        Say(text, Reply, null, PeopleSightRange, true);
+        Say(text, Reply, null, 30f, true);
     }
 
     // ---------------------------------------------------------------------------------- opening things
@@ -911,9 +911,9 @@ internal partial class BotBrain
                 // counts as 0 when the lid's middle is within 0.1 m of the furniture's centre,
                 // where no front can be told.
                 float squeeze = away.sqrMagnitude > 0.01f ? Vector3.Dot(Flat(spot - origin).normalized, away.normalized) : 0f;
-                // Being straight out front counts as much as standing EyeHeight (1.5 m) closer to
+                // Being straight out front counts as much as standing 1.5 m closer to
                 // the bot.
-                float cost = Vector3.Distance(spot, this._bot.Position) - squeeze * EyeHeight;
+                float cost = Vector3.Distance(spot, this._bot.Position) - squeeze * 1.5f;
                 if (cost < bestCost)
                 {
                     bestCost = cost;
