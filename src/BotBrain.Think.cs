@@ -46,7 +46,7 @@ internal partial class BotBrain
         if (BoxGone(b)) { FinishOpen(looked: false); return Vector3.zero; }
 
         Vector3 eye = Eye();
-        Vector3 axis = b.Door.centerPoint;
+        Vector3 center = b.Door.centerPoint;
         float angle = OpenAngle(b);
         float now = Time.time;
 
@@ -134,10 +134,10 @@ internal partial class BotBrain
             // The clearance is twice the door's reach from the hinge line plus 0.2. A door whose
             // centre is 0.4 from the hinge gives 1.0, so the bot backs off until it is 1.0 from
             // the hinge line, outside the swing.
-            float clear = FromAxis(axis, anchor, along) * 2f + 0.2f;
-            if (FromAxis(new Vector3(_bot.Position.x, axis.y, _bot.Position.z), anchor, along) < clear)
+            float clear = FromAxis(center, anchor, along) * 2f + 0.2f;
+            if (FromAxis(new Vector3(_bot.Position.x, center.y, _bot.Position.z), anchor, along) < clear)
             {
-                Vector3 radial = Flat(_bot.Position - axis);
+                Vector3 radial = Flat(_bot.Position - center);
                 // When the bot stands almost on the door axis the direction away from it is
                 // undefined, so it steps straight backwards from its facing instead.
                 return (radial.sqrMagnitude > 0.01f ? radial.normalized : -Flat(Quaternion.Euler(0f, _bot.Yaw, 0f) * Vector3.forward)) * 1.2f;
@@ -145,11 +145,11 @@ internal partial class BotBrain
             return Vector3.zero;
         }
 
-        lookAt = axis;
+        lookAt = center;
         if (LooksOpen(b))
         {
             // already open, or already being pushed open by someone else
-            if (!OpenClaims.TryGetValue(b, out BotBrain held) || held == this)
+            if (!OpenClaims.TryGetValue(b, out BotBrain holder) || holder == this)
             {
                 BeginPeek(b);
                 return Vector3.zero;
@@ -165,23 +165,23 @@ internal partial class BotBrain
             return Vector3.zero;
         }
 
-        if ((axis - eye).magnitude < WalkSpeed && PickDoorPoint(b, eye, out Vector3 pull, out PhysGrabObjectCollider grab))
+        if ((center - eye).magnitude < WalkSpeed && PickDoorPoint(b, eye, out Vector3 grabPoint, out PhysGrabObjectCollider grabCollider))
         {
             Vector3 anchor = HingeAnchor(b, out Vector3 along);
             // The grab check uses a 0.1 margin, smaller than the 0.2 used while pulling, so a bot
             // that has just grabbed is not pushed straight back out by the pull-step clearance.
-            float clear = FromAxis(axis, anchor, along) * 2f + 0.1f;
-            bool clearNow = FromAxis(new Vector3(_bot.Position.x, axis.y, _bot.Position.z), anchor, along) >= clear;
+            float clear = FromAxis(center, anchor, along) * 2f + 0.1f;
+            bool clearNow = FromAxis(new Vector3(_bot.Position.x, center.y, _bot.Position.z), anchor, along) >= clear;
             // After two spot searches the bot grabs even from inside the swing, so a cramped box
             // can still be opened when no clear spot is found.
             if (clearNow || _openSpotTries >= 2)
             {
-                if (BotGrab.GrabAt(_bot, b.Door, pull, grab))
+                if (BotGrab.GrabAt(_bot, b.Door, grabPoint, grabCollider))
                 {
                     // The grab point is stored in the door's local space so it follows the door as
                     // it turns; the pull step and the puller both rebuild it from this.
-                    _openLocal = b.Door.transform.InverseTransformPoint(pull);
-                    _openSign = OpenDirection(b, pull, eye);
+                    _openLocal = b.Door.transform.InverseTransformPoint(grabPoint);
+                    _openSign = OpenDirection(b, grabPoint, eye);
                     _openBest = angle;
                     _openProgressAt = now;
                     _openStep = OpenStep.Pull;
@@ -208,7 +208,7 @@ internal partial class BotBrain
                     FinishOpen(looked: false);
                     return Vector3.zero;
                 }
-                return Steer(_bot.Position, axis) * WalkSpeed;
+                return Steer(_bot.Position, center) * WalkSpeed;
             }
         }
         // Within 0.35 of the spot the bot stands still and waits for the grab check, so it does
@@ -269,7 +269,7 @@ internal partial class BotBrain
         if (best == null)
         {
             float bestScore = float.MaxValue;
-            Vector3 eye = by != null ? Flat(by.transform.forward) : Vector3.zero;
+            Vector3 facing = by != null ? Flat(by.transform.forward) : Vector3.zero;
             foreach (Box x in Boxes)
             {
                 if (BoxGone(x) || LooksOpen(x)) continue;
@@ -279,7 +279,7 @@ internal partial class BotBrain
                 // The score is distance less twice how well the box lines up with where the
                 // orderer faces, so a box straight ahead counts as 2 closer than one behind. Boxes
                 // farther than 10 are never picked.
-                float score = dist - Vector3.Dot(Flat(center - from).normalized, eye) * 2f;
+                float score = dist - Vector3.Dot(Flat(center - from).normalized, facing) * 2f;
                 if (score < bestScore) { bestScore = score; best = x; }
             }
         }
