@@ -70,7 +70,7 @@ internal partial class BotBrain
             if (found > 0)
             {
                 ValuableObject best = FirstInside(b);
-                Say(Line("openfound", item: b.Kind), 1, "openfound:" + _bot.Name, ShareRange);
+                Say(Line("openfound", item: b.Kind), 1, "openfound:" + _bot.Name, 15f);
                 if (best != null) _thinkAt = 0f;
             }
             else if (_openAsked || Random.value < 0.35f)
@@ -105,15 +105,15 @@ internal partial class BotBrain
                 // A door that stalls at 45 degrees or wider is treated as open enough to look in,
                 // but a lid must reach the full target because a half-raised lid still hides what
                 // is inside.
-                if (now - _openProgressAt > CrawlSpeed && angle >= 45f && !IsLid(b))
+                if (now - _openProgressAt > 0.9f && angle >= 45f && !IsLid(b))
                 {
                     BeginPeek(b);
                     return Vector3.zero;
                 }
                 // After a stall the pull direction is reversed and the timer restarts, so each
-                // direction gets a full CrawlSpeed window; the fourth reversal gives up and lets
+                // direction gets a full 0.9-second window; the fourth reversal gives up and lets
                 // go of the door.
-                if (now - _openProgressAt > CrawlSpeed)
+                if (now - _openProgressAt > 0.9f)
                 {
                     // not moving: try pulling the other way round
                     _openSign = -_openSign;
@@ -165,7 +165,7 @@ internal partial class BotBrain
             return Vector3.zero;
         }
 
-        if ((center - eye).magnitude < WalkSpeed && PickDoorPoint(b, eye, out Vector3 grabPoint, out PhysGrabObjectCollider grabCollider))
+        if ((center - eye).magnitude < 3.2f && PickDoorPoint(b, eye, out Vector3 grabPoint, out PhysGrabObjectCollider grabCollider))
         {
             Vector3 anchor = HingeAnchor(b, out Vector3 along);
             // The grab check uses a 0.1 margin, smaller than the 0.2 used while pulling, so a bot
@@ -226,9 +226,9 @@ internal partial class BotBrain
     private void BeginPeek(Box b)
     {
         _openStep = OpenStep.Peek;
-        // Careful bots peek for longer, blending from 0.7 toward CrouchSpeed, and a 0.85 to 1.2
+        // Careful bots peek for longer, blending from 0.7 toward 1.6, and a 0.85 to 1.2
         // random factor keeps several bots from finishing in step.
-        _peekUntil = Time.time + Mathf.Lerp(0.7f, CrouchSpeed, P.Careful) * Random.Range(0.85f, 1.2f);
+        _peekUntil = Time.time + Mathf.Lerp(0.7f, 1.6f, P.Careful) * Random.Range(0.85f, 1.2f);
     }
 
     private void OpenPuller()
@@ -350,7 +350,7 @@ internal partial class BotBrain
         _bot = bot;
         // Followers are spaced by Index mod 3 in steps of 0.6, and side bias alternates sign by
         // parity and grows with Index/2, so bots spread out rather than stacking on one line.
-        _followDist = CarrySpeed + bot.Index % 3 * 0.6f;
+        _followDist = 2.2f + bot.Index % 3 * 0.6f;
         _sideBias = (bot.Index % 2 == 0 ? 1f : -1f) * (0.8f + 0.3f * (bot.Index / 2));
         _progressPos = bot.Position;
         _progressAt = Time.time;
@@ -470,7 +470,7 @@ internal partial class BotBrain
         bool settingDown = SetDownTick(out Vector3? setDownLook);
         if (Time.time >= _thinkAt && !settingDown)
         {
-            _thinkAt = Time.time + StepHeight;
+            _thinkAt = Time.time + 0.4f;
             if (!OpeningDoor)
             {
                 Think();
@@ -583,7 +583,7 @@ internal partial class BotBrain
         }
         want += Separation(_bot.Position);
         if (Time.time < _grabCrouchUntil) crouch = true;
-        bool lieDown = (_job == Job.Hide && _hideUnder && Flat(_hideSpot - _bot.Position).magnitude < CrouchSpeed)
+        bool lieDown = (_job == Job.Hide && _hideUnder && Flat(_hideSpot - _bot.Position).magnitude < 1.6f)
                        || (_job == Job.Freeze && frozenLow);
         UpdatePosture(want, crouch, lieDown);
         if (_posture == 2) want = Vector3.ClampMagnitude(want, CrawlSpeed);
@@ -707,12 +707,12 @@ internal partial class BotBrain
                 if (_haulMoved) return;
             }
             Plugin.Log.LogInfo($"{_bot.Name} gave up on {_target.name}");
-            Failed(_target, SightHalfAngle);
+            Failed(_target, 60f);
             DropJob(nameof(Think));
         }
         else if (_job == Job.Cart && _pushing != null)
         {
-            if (Time.time - _jobStarted < ForgetPerson && !TruckTime()) return;
+            if (Time.time - _jobStarted < 90f && !TruckTime()) return;
             DropJob(nameof(Think));
         }
         else if (_job == Job.Activate)
