@@ -70,12 +70,12 @@ internal partial class BotBrain
             if (found > 0)
             {
                 ValuableObject best = FirstInside(b);
-                Say(Line("openfound", item: b.Kind), 1, "openfound:" + _bot.Name, 15f);
+                Say(Line("openfound", item: b.Kind), Info, "openfound:" + _bot.Name, 15f);
                 if (best != null) _thinkAt = 0f;
             }
             else if (_openAsked || Random.value < 0.35f)
             {
-                Say(Line("openempty", item: b.Kind), _openAsked ? 1 : 0, "openempty:" + _bot.Name, _openAsked ? 5f : 45f);
+                Say(Line("openempty", item: b.Kind), _openAsked ? Info : Chatter, "openempty:" + _bot.Name, _openAsked ? 5f : 45f);
             }
             FinishOpen(looked: true);
             return Vector3.zero;
@@ -123,7 +123,7 @@ internal partial class BotBrain
                     {
                         Plugin.Log.LogInfo($"{_bot.Name} couldn't get the {b.Kind} open");
                         BotGrab.Release(_bot);
-                        Say(Line("openstuck", item: b.Kind), _openAsked ? 1 : 0, "openstuck:" + _bot.Name);
+                        Say(Line("openstuck", item: b.Kind), _openAsked ? Info : Chatter, "openstuck:" + _bot.Name);
                         FinishOpen(looked: false);
                         return Vector3.zero;
                     }
@@ -204,7 +204,7 @@ internal partial class BotBrain
                 {
                     Plugin.Log.LogInfo($"{_bot.Name} can't get to the {b.Kind}");
                     _boxSkip.Add(b);
-                    if (_openAsked) Say(Line("cantreach"), 1);
+                    if (_openAsked) Say(Line("cantreach"), Info);
                     FinishOpen(looked: false);
                     return Vector3.zero;
                 }
@@ -262,7 +262,7 @@ internal partial class BotBrain
             PhysGrabHinge hinge = looked.GetComponent<PhysGrabHinge>();
             // A hinge that belongs to no known box is a plain door, which this order does not
             // handle, so the bot says so and stops.
-            if (hinge != null && !BoxOf.TryGetValue(hinge, out best)) { Say(Line("opendoor"), 3); return; }
+            if (hinge != null && !BoxOf.TryGetValue(hinge, out best)) { Say(Line("opendoor"), Reply); return; }
         }
 
         Vector3 from = by != null ? by.transform.position : _bot.Position;
@@ -284,7 +284,7 @@ internal partial class BotBrain
             }
         }
 
-        if (best == null) { Say(Line("opennone"), 3); return; }
+        if (best == null) { Say(Line("opennone"), Reply); return; }
         ClearOrder(false);
         // A bot already opening this box is taken off it first, so the order does not leave two
         // bots pulling the same door.
@@ -299,7 +299,7 @@ internal partial class BotBrain
         _openSweep = all ? 6 : 0;
         _openSweepAt = from;
 
-        Say(Ack(Line(all ? "ackopenall" : "ackopen", item: best.Kind)), 3);
+        Say(Ack(Line(all ? "ackopenall" : "ackopen", item: best.Kind)), Reply);
     }
 
     private readonly NavMeshPath _path = new NavMeshPath();
@@ -586,8 +586,8 @@ internal partial class BotBrain
         bool lieDown = (_job == Job.Hide && _hideUnder && Flat(_hideSpot - _bot.Position).magnitude < 1.6f)
                        || (_job == Job.Freeze && frozenLow);
         UpdatePosture(want, crouch, lieDown);
-        if (_posture == 2) want = Vector3.ClampMagnitude(want, CrawlSpeed);
-        else if (_posture == 1) want = Vector3.ClampMagnitude(want, CrouchSpeed);
+        if (_posture == Crawl) want = Vector3.ClampMagnitude(want, CrawlSpeed);
+        else if (_posture == Crouch) want = Vector3.ClampMagnitude(want, CrouchSpeed);
 
         Vector3 wanted = want;
         if (DoorTick(wanted, ref want, ref lookAt))
@@ -645,11 +645,11 @@ internal partial class BotBrain
             _bot.Velocity = velocity;
             _bot.Position = landed;
             _bot.Moving = velocity.sqrMagnitude > 0.2f;
-            _bot.Sprinting = sprint && _bot.Moving && _posture == 0;
+            _bot.Sprinting = sprint && _bot.Moving && _posture == Stand;
             _bot.Grounded = true;
         }
-        _bot.Crouching = _posture >= 1;
-        _bot.Crawling = _posture == 2;
+        _bot.Crouching = _posture >= Crouch;
+        _bot.Crawling = _posture == Crawl;
 
         if (Plugin.CarryLog.Value && _bot.HeldView != 0 && (_job == Job.Haul || _job == Job.Revive)
             && _target != null && Time.time >= _carryLogAt)
