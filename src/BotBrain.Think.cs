@@ -69,9 +69,9 @@ internal partial class BotBrain
 
             if (found > 0)
             {
-                ValuableObject best = FirstInside(b);
+                ValuableObject first = FirstInside(b);
                 Say(Line("openfound", item: b.Kind), Info, "openfound:" + _bot.Name, 15f);
-                if (best != null) _thinkAt = 0f;
+                if (first != null) _thinkAt = 0f;
             }
             else if (_openAsked || Random.value < 0.35f)
             {
