@@ -20,7 +20,7 @@ internal partial class BotBrain
             _tagAlongRollAt = now + 25f;
             // Chance is 0 at a Social of 0.45 or below, and grows with Social above that, clamped
             // to [0, 1].
-            float chance = Mathf.Clamp01((P.Social - 0.45f) * CrouchSpeed);
+            float chance = Mathf.Clamp01((P.Social - 0.45f) * 1.6f);
             PlayerAvatar person = NearestPerson(_bot.Position);
             Vector3? where = null;
             if (person != null)
@@ -138,8 +138,8 @@ internal partial class BotBrain
         // A higher Nerve shrinks every reaction range. For example, at nerve 0.5 the bot notices
         // aggressive threats within 10.5 units instead of 14.
         float noticeRange = Mathf.Lerp(14f, 7f, nerve);
-        float hideRange = Mathf.Lerp(7f, ReachDistance, nerve);
-        float unknownRange = Mathf.Lerp(9f, ReachDistance, nerve);
+        float hideRange = Mathf.Lerp(7f, 3.5f, nerve);
+        float unknownRange = Mathf.Lerp(9f, 3.5f, nerve);
         Threat fleeFrom = null;
         bool fleeRun = true;
         Threat freezeFor = null;
@@ -194,7 +194,7 @@ internal partial class BotBrain
                     }
                     // A don't-look threat coming for this bot causes a walk-away instead of a run,
                     // because fleeRun is false.
-                    if (threat.Aggressive && onMe && dist < ShareRange && dist < fleeDist)
+                    if (threat.Aggressive && onMe && dist < 15f && dist < fleeDist)
                     {
                         fleeFrom = threat;
                         fleeDist = dist;
@@ -396,7 +396,7 @@ internal partial class BotBrain
             {
                 float lastNoticed = Mathf.Max(percept.SeenAt, percept.HeardAt);
                 float away = Vector3.Distance(percept.Pos, _bot.Position);
-                float wait = Mathf.Lerp(Accel, 7f, P.Brave) + (away < 10f ? Mathf.Lerp(12f, 4f, P.Brave) : 0f);
+                float wait = Mathf.Lerp(18f, 7f, P.Brave) + (away < 10f ? Mathf.Lerp(12f, 4f, P.Brave) : 0f);
                 bool gone = _danger.State.Contains("Leave") || _danger.State.Contains("Despawn")
                     || _danger.State.Contains("Dead") || _danger.State.Contains("Disabled");
                 if (!gone && Time.time - lastNoticed < wait)
@@ -638,7 +638,7 @@ internal partial class BotBrain
             : _reviveEP != null ? "an extraction point"
             : "someone (no extraction point it can use)";
         Plugin.Log.LogInfo(_bot.Name + " is taking " + best.playerName + "'s head to " + destination);
-        Say(Line("revivestart", null, null, null, null, best.playerName, null, null), 1, "revive:" + best.playerName, SightHalfAngle, true, null);
+        Say(Line("revivestart", null, null, null, null, best.playerName, null, null), 1, "revive:" + best.playerName, 60f, true, null);
         return true;
     }
 
@@ -686,11 +686,11 @@ internal partial class BotBrain
             {
                 continue;
             }
-            if (!_thingPos.TryGetValue(cart.physGrabObject, out Vector3 cartPos) || IdleFor(cart) < SightHalfAngle)
+            if (!_thingPos.TryGetValue(cart.physGrabObject, out Vector3 cartPos) || IdleFor(cart) < 60f)
             {
                 continue;
             }
-            if (ep != null && Vector3.Distance(cartPos, epSpot) < ShareRange)
+            if (ep != null && Vector3.Distance(cartPos, epSpot) < 15f)
             {
                 continue;
             }
@@ -783,7 +783,7 @@ internal partial class BotBrain
             if (_thingPos.TryGetValue(cart.physGrabObject, out Vector3 cartPos))
             {
                 float dist = Vector3.Distance(cartPos, _bot.Position);
-                if (dist < SightHalfAngle && dist < bestDist)
+                if (dist < 60f && dist < bestDist)
                 {
                     bestDist = dist;
                     best = cart;
@@ -891,13 +891,13 @@ internal partial class BotBrain
                 }
             }
             float dist = Vector3.Distance(itemPos, _bot.Position);
-            if (dist > SightHalfAngle || !OnNavmesh(itemPos) || !SafeSpot(itemPos) || InSomeCart(item))
+            if (dist > 60f || !OnNavmesh(itemPos) || !SafeSpot(itemPos) || InSomeCart(item))
             {
                 continue;
             }
             // Value lowers the score, capped by a Greed-scaled limit. Distance to the bot counts
             // fully and distance to the drop spot counts at half.
-            float worth = Mathf.Min(valuable.dollarValueCurrent / 500f * Mathf.Lerp(StepHeight, 2.5f, P.Greed), Mathf.Lerp(8f, PeopleSightRange, P.Greed));
+            float worth = Mathf.Min(valuable.dollarValueCurrent / 500f * Mathf.Lerp(0.4f, 2.5f, P.Greed), Mathf.Lerp(8f, 30f, P.Greed));
             float score = dist + 0.5f * Vector3.Distance(itemPos, dropSpot) - worth;
             if (score < bestScore)
             {
