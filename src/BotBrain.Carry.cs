@@ -106,7 +106,7 @@ namespace RepoBots
             _activator = this;
             _jobStarted = Time.time;
             Plugin.Log.LogInfo(_bot.Name + " is going to turn on an extraction point");
-            Say(Line("activate", null, null, null, null, null), 1, "activate", SightHalfAngle, true);
+            Say(Line("activate", null, null, null, null, null), 1, "activate", 60f, true);
             return true;
         }
 
@@ -180,7 +180,7 @@ namespace RepoBots
             // Losing track only happens when close: under 2 m and still unseen.
             if (!SeesPerson(_leader) && ahead < 2f && forced == null)
             {
-                Say(Line("lost", null, null, null, null, _leader.playerName, null, null), 0, "lost:" + _bot.Name, ForgetPerson, true);
+                Say(Line("lost", null, null, null, null, _leader.playerName, null, null), 0, "lost:" + _bot.Name, 90f, true);
                 Plugin.Log.LogInfo(_bot.Name + " lost track of " + _leader.playerName);
                 LostPerson(_leader);
                 _leader = null;
@@ -189,9 +189,9 @@ namespace RepoBots
             }
 
             // The start and stop distances differ so the bot does not toggle walking every frame
-            // at the boundary. It starts past _followDist + CrouchSpeed and stops inside
+            // at the boundary. It starts past _followDist + 1.6 and stops inside
             // _followDist. Sprinting likewise starts above 9 m and stops below 5.5 m.
-            if (!_walking && ahead > _followDist + CrouchSpeed) _walking = true;
+            if (!_walking && ahead > _followDist + 1.6f) _walking = true;
             else if (_walking && ahead < _followDist) _walking = false;
             if (!_sprinting && ahead > 9f) _sprinting = true;
             else if (_sprinting && ahead < 5.5f) _sprinting = false;
@@ -281,7 +281,7 @@ namespace RepoBots
                     return Vector3.zero;
                 }
                 gap = Flat(spot - me);
-                bool stopped = gap.magnitude < EyeHeight || (_blockedSince > 0f && Time.time - _blockedSince > 1f);
+                bool stopped = gap.magnitude < 1.5f || (_blockedSince > 0f && Time.time - _blockedSince > 1f);
                 // Before blocked or close, the bot keeps walking in. Only when stuck near the item
                 // does it look for another side to approach from.
                 if (near && !can && !stopped && _approachFrom == null) return Steer(me, spot) * WalkSpeed;
@@ -308,7 +308,7 @@ namespace RepoBots
                     else
                     {
                         // it's in reach but the game path refuses. Walking at it more won't help
-                        Blacklist[target] = Time.time + SightHalfAngle; DropJob();
+                        Blacklist[target] = Time.time + 60f; DropJob();
                     }
                     return Vector3.zero;
                 }
@@ -322,7 +322,7 @@ namespace RepoBots
                 }
                 Vector3 step = Steer(me, spot);
                 // can't see how to get there. It's behind a wall or there's no way round
-                if (NoWayThere && Time.time - _jobStarted > 2f && !near) { Plugin.Log.LogInfo(_bot.Name + " can't find a way to " + target.name); Failed(target, ForgetPerson); DropJob(); return Vector3.zero; }
+                if (NoWayThere && Time.time - _jobStarted > 2f && !near) { Plugin.Log.LogInfo(_bot.Name + " can't find a way to " + target.name); Failed(target, 90f); DropJob(); return Vector3.zero; }
                 return step * WalkSpeed;
             }
 
@@ -336,10 +336,10 @@ namespace RepoBots
             // than drag it a metre or drop it. Once somebody's holding it there's no point
             // waiting any more
             bool heavy = IsHeavy(target, HeavyLimit) && target.playerGrabbing.Count < 1 + HelpersNeeded(target, HeavyLimit);
-            // The wait lasts Accel seconds when a helper is already on the way, or 6 s otherwise.
+            // The wait lasts 18 seconds when a helper is already on the way, or 6 s otherwise.
             // After that the bot carries it anyway at the 0.55 speed factor. Help is first
             // requested 2.5 s in.
-            if (heavy && Time.time - _grabbedAt < (HelperCount(target) > 0 ? Accel : 6f))
+            if (heavy && Time.time - _grabbedAt < (HelperCount(target) > 0 ? 18f : 6f))
             {
                 lookAt = target.centerPoint;
                 if (Time.time - _grabbedAt > 2.5f) OnNeedHelp(target);
@@ -364,7 +364,7 @@ namespace RepoBots
                 {
                     Plugin.Log.LogInfo(_bot.Name + " put " + _reviveOf.playerName + "'s head in the cart");
                     BotSave.Add(_bot.SteamId, "rescues", 1);
-                    Say(Line("headincart", null, null, null, null, _reviveOf.playerName), 1, null, PeopleSightRange, true);
+                    Say(Line("headincart", null, null, null, null, _reviveOf.playerName), 1, null, 30f, true);
                     ReleaseHeld(); DropJob(); return Vector3.zero;
                 }
             }
@@ -387,19 +387,19 @@ namespace RepoBots
                 if (cluster != null)
                 {
                     Vector3? there = PersonPos(cluster);
-                    toward = there ?? cluster.transform.position; Vector3 gap = Flat(toward - me); arrived = gap.magnitude < CarrySpeed;
+                    toward = there ?? cluster.transform.position; Vector3 gap = Flat(toward - me); arrived = gap.magnitude < 2.2f;
                     if (arrived)
                     {
                         Plugin.Log.LogInfo(_bot.Name + " brought " + _reviveOf.playerName + "'s head to " + cluster.playerName);
-                        Say(Line("headhere", null, null, null, null, _reviveOf.playerName), 1, null, PeopleSightRange, true);
-                        ReleaseHeld(); Blacklist[target] = Time.time + SightHalfAngle; DropJob(); return Vector3.zero;
+                        Say(Line("headhere", null, null, null, null, _reviveOf.playerName), 1, null, 30f, true);
+                        ReleaseHeld(); Blacklist[target] = Time.time + 60f; DropJob(); return Vector3.zero;
                     }
                 }
                 else if (_reviveEP != null)
                 {
                     toward = ExtractionSpot(_reviveEP);
                     Vector3 gap = Flat(toward - me);
-                    arrived = gap.magnitude < CarrySpeed && Mathf.Abs(toward.y - me.y) < 2f;
+                    arrived = gap.magnitude < 2.2f && Mathf.Abs(toward.y - me.y) < 2f;
                     if (head != null && head.inExtractionPoint)
                     {
                         Plugin.Log.LogInfo(_bot.Name + " left " + _reviveOf.playerName + "'s head in an extraction point");
@@ -428,7 +428,7 @@ namespace RepoBots
                     {
                         Plugin.Log.LogInfo(_bot.Name + " got " + _reviveOf.playerName + "'s head into the truck");
                         BotSave.Add(_bot.SteamId, "rescues", 1);
-                        Say(Line("headintruck", null, null, null, null, _reviveOf.playerName), 1, null, PeopleSightRange, true);
+                        Say(Line("headintruck", null, null, null, null, _reviveOf.playerName), 1, null, 30f, true);
                         ReleaseHeld(); DropJob(); return Vector3.zero;
                     }
                 }
@@ -437,12 +437,12 @@ namespace RepoBots
             {
                 if (_bringTo.isDisabled) { ReleaseHeld(); DropJob(); return Vector3.zero; }
                 Vector3? there = PersonPos(_bringTo);
-                toward = there ?? _bringTo.transform.position; Vector3 gap = Flat(toward - me); arrived = gap.magnitude < CarrySpeed && Mathf.Abs(toward.y - me.y) < 2f;
+                toward = there ?? _bringTo.transform.position; Vector3 gap = Flat(toward - me); arrived = gap.magnitude < 2.2f && Mathf.Abs(toward.y - me.y) < 2f;
                 if (arrived)
                 {
                     Plugin.Log.LogInfo(_bot.Name + " brought " + target.name + " to " + _bringTo.playerName);
-                    Say(Line("bringdone", null, null, null, null, null), 1, null, PeopleSightRange, true);
-                    ReleaseHeld(); Blacklist[target] = Time.time + PeopleSightRange; DropJob(); return Vector3.zero;
+                    Say(Line("bringdone", null, null, null, null, null), 1, null, 30f, true);
+                    ReleaseHeld(); Blacklist[target] = Time.time + 30f; DropJob(); return Vector3.zero;
                 }
             }
             else if (_shopItem != null)
@@ -464,7 +464,7 @@ namespace RepoBots
                 if (ep == null) { DropJob(); return Vector3.zero; }
                 toward = ExtractionSpot(ep);
                 Vector3 gap = Flat(toward - me);
-                arrived = gap.magnitude < CarrySpeed && Mathf.Abs(toward.y - me.y) < 2f;
+                arrived = gap.magnitude < 2.2f && Mathf.Abs(toward.y - me.y) < 2f;
                 if (target.roomVolumeCheck != null && target.roomVolumeCheck.inExtractionPoint)
                 {
                     Plugin.Log.LogInfo(_bot.Name + " delivered " + target.name);
@@ -499,7 +499,7 @@ namespace RepoBots
                     // asked to take a head somewhere and couldn't get it there. Say so rather
                     // than dropping it and going as if nothing happened
                     if (_job == Job.Revive && _reviveOf != null)
-                        Say(Line("headleft", null, RoomName(target.centerPoint) ?? "near the truck", null, null, _reviveOf.playerName), 1, null, PeopleSightRange, true);
+                        Say(Line("headleft", null, RoomName(target.centerPoint) ?? "near the truck", null, null, _reviveOf.playerName), 1, null, 30f, true);
                     ReleaseHeld(); Blacklist[target] = Time.time + 20f; DropJob();
                 }
                 return Vector3.zero;
@@ -514,7 +514,7 @@ namespace RepoBots
             bool twoHanded = target.playerGrabbing.Count > 1;
             float moving = target.rb != null ? target.rb.velocity.magnitude : 0f;
             // far from the hold point and not moving: it's caught on something
-            if (toHold > (twoHanded ? 2.4f : CrouchSpeed) && moving < 0.25f && Time.time >= _snagGraceUntil)
+            if (toHold > (twoHanded ? 2.4f : 1.6f) && moving < 0.25f && Time.time >= _snagGraceUntil)
             {
                 if (_snagSince < 0f) _snagSince = Time.time;
             }
@@ -523,7 +523,7 @@ namespace RepoBots
             // recovery steps.
             bool snagged = _snagSince > 0f && Time.time - _snagSince > 0.8f;
             // snagged for long: leave it alone for a bit instead of counting toward being wedged
-            if (snagged && Time.time - _snagSince > ReachDistance) { _snagSince = -1f; _snagGraceUntil = Time.time + 2.5f; snagged = false; }
+            if (snagged && Time.time - _snagSince > 3.5f) { _snagSince = -1f; _snagGraceUntil = Time.time + 2.5f; snagged = false; }
 
             if (snagged || toHold > ReachDistance)
             {
@@ -540,7 +540,7 @@ namespace RepoBots
                 }
                 // Setting _liftUntil while walking back toward the item tries to lift it clear of
                 // whatever it is caught on.
-                lookAt = target.centerPoint; _liftUntil = Time.time + EyeHeight;
+                lookAt = target.centerPoint; _liftUntil = Time.time + 1.5f;
                 Vector3 close = Flat(target.centerPoint - me);
                 return close.magnitude > 1.2f ? Steer(me, target.centerPoint) * WalkSpeed * 0.5f : Vector3.zero;
             }
@@ -549,10 +549,10 @@ namespace RepoBots
             if (toHold < 3f) _carryProblemSince = -1f;
 
             // slower the further it trails behind the hold point
-            float hold = twoHanded ? Mathf.Clamp(1.8f - toHold * 0.5f, 0.6f, 1f) : Mathf.Clamp(CrouchSpeed - toHold * 0.6f, 0.45f, 1f);
+            float hold = twoHanded ? Mathf.Clamp(1.8f - toHold * 0.5f, 0.6f, 1f) : Mathf.Clamp(1.6f - toHold * 0.6f, 0.45f, 1f);
             // Standing still with it while it comes to rest, rather than racing ahead the
             // moment it arrives
-            if (Plugin.GentleSetDown.Value && !heavy && !twoHanded && toHold > 1.25f && moving < Mathf.Max(StepHeight, Flat(_bot.Velocity).magnitude * 0.5f)) hold = 0f;
+            if (Plugin.GentleSetDown.Value && !heavy && !twoHanded && toHold > 1.25f && moving < Mathf.Max(0.4f, Flat(_bot.Velocity).magnitude * 0.5f)) hold = 0f;
             // A heavy carry that goes on repeats the help request every 20 s at most.
             if (heavy && Time.time - _helpAskedAt > 20f) { _helpAskedAt = Time.time; OnNeedHelp(target); }
 
