@@ -106,7 +106,7 @@ namespace RepoBots
             _activator = this;
             _jobStarted = Time.time;
             Plugin.Log.LogInfo(_bot.Name + " is going to turn on an extraction point");
-            Say(Line("activate", null, null, null, null, null), 1, "activate", 60f, true);
+            Say(Line("activate", null, null, null, null, null), Info, "activate", 60f, true);
             return true;
         }
 
@@ -180,7 +180,7 @@ namespace RepoBots
             // Losing track only happens when close: under 2 m and still unseen.
             if (!SeesPerson(_leader) && ahead < 2f && forced == null)
             {
-                Say(Line("lost", null, null, null, null, _leader.playerName, null, null), 0, "lost:" + _bot.Name, 90f, true);
+                Say(Line("lost", null, null, null, null, _leader.playerName, null, null), Chatter, "lost:" + _bot.Name, 90f, true);
                 Plugin.Log.LogInfo(_bot.Name + " lost track of " + _leader.playerName);
                 LostPerson(_leader);
                 _leader = null;
@@ -275,7 +275,7 @@ namespace RepoBots
                 bool near = gap.magnitude <= ReachDistance;
                 bool can = near && BotGrab.CanGrab(_bot, target, eye, null, ReachDistance);
                 // just out of reach from standing height, but reachable crouched
-                if (near && !can && _posture == 0 && BotGrab.CanGrab(_bot, target, _bot.Position + Vector3.up * 1f, null, ReachDistance))
+                if (near && !can && _posture == Stand && BotGrab.CanGrab(_bot, target, _bot.Position + Vector3.up * 1f, null, ReachDistance))
                 {
                     _grabCrouchUntil = Time.time + 2f;
                     return Vector3.zero;
@@ -364,7 +364,7 @@ namespace RepoBots
                 {
                     Plugin.Log.LogInfo(_bot.Name + " put " + _reviveOf.playerName + "'s head in the cart");
                     BotSave.Add(_bot.SteamId, "rescues", 1);
-                    Say(Line("headincart", null, null, null, null, _reviveOf.playerName), 1, null, 30f, true);
+                    Say(Line("headincart", null, null, null, null, _reviveOf.playerName), Info, null, 30f, true);
                     ReleaseHeld(); DropJob(); return Vector3.zero;
                 }
             }
@@ -391,7 +391,7 @@ namespace RepoBots
                     if (arrived)
                     {
                         Plugin.Log.LogInfo(_bot.Name + " brought " + _reviveOf.playerName + "'s head to " + cluster.playerName);
-                        Say(Line("headhere", null, null, null, null, _reviveOf.playerName), 1, null, 30f, true);
+                        Say(Line("headhere", null, null, null, null, _reviveOf.playerName), Info, null, 30f, true);
                         ReleaseHeld(); Blacklist[target] = Time.time + 60f; DropJob(); return Vector3.zero;
                     }
                 }
@@ -428,7 +428,7 @@ namespace RepoBots
                     {
                         Plugin.Log.LogInfo(_bot.Name + " got " + _reviveOf.playerName + "'s head into the truck");
                         BotSave.Add(_bot.SteamId, "rescues", 1);
-                        Say(Line("headintruck", null, null, null, null, _reviveOf.playerName), 1, null, 30f, true);
+                        Say(Line("headintruck", null, null, null, null, _reviveOf.playerName), Info, null, 30f, true);
                         ReleaseHeld(); DropJob(); return Vector3.zero;
                     }
                 }
@@ -441,7 +441,7 @@ namespace RepoBots
                 if (arrived)
                 {
                     Plugin.Log.LogInfo(_bot.Name + " brought " + target.name + " to " + _bringTo.playerName);
-                    Say(Line("bringdone", null, null, null, null, null), 1, null, 30f, true);
+                    Say(Line("bringdone", null, null, null, null, null), Info, null, 30f, true);
                     ReleaseHeld(); Blacklist[target] = Time.time + 30f; DropJob(); return Vector3.zero;
                 }
             }
@@ -471,7 +471,7 @@ namespace RepoBots
                     BotSave.Add(_bot.SteamId, "delivered", 1);
                     ValuableObject ev = target.GetComponent<ValuableObject>();
                     if (ev != null) BotSave.Add(_bot.SteamId, "money", Mathf.RoundToInt(ev.dollarValueCurrent));
-                    Say(Line("delivered", null, null, ItemName(target), null, null), 0, "delivered", 20f, true);
+                    Say(Line("delivered", null, null, ItemName(target), null, null), Chatter, "delivered", 20f, true);
                     // A blacklist of 9999 s keeps a delivered item out of the search for the rest
                     // of the level.
                     ReleaseHeld(); Blacklist[target] = Time.time + 9999f; DropJob(); return Vector3.zero;
@@ -499,7 +499,7 @@ namespace RepoBots
                     // asked to take a head somewhere and couldn't get it there. Say so rather
                     // than dropping it and going as if nothing happened
                     if (_job == Job.Revive && _reviveOf != null)
-                        Say(Line("headleft", null, RoomName(target.centerPoint) ?? "near the truck", null, null, _reviveOf.playerName), 1, null, 30f, true);
+                        Say(Line("headleft", null, RoomName(target.centerPoint) ?? "near the truck", null, null, _reviveOf.playerName), Info, null, 30f, true);
                     ReleaseHeld(); Blacklist[target] = Time.time + 20f; DropJob();
                 }
                 return Vector3.zero;
