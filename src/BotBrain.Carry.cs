@@ -273,9 +273,9 @@ namespace RepoBots
                 spot = CanSee(target.centerPoint, SightRange, target.transform) ? target.centerPoint : spot;
                 Vector3 gap = spot - eye;
                 bool near = gap.magnitude <= ReachDistance;
-                bool can = near && BotGrab.CanGrab(_bot, target, eye, null, ReachDistance);
+                bool canGrab = near && BotGrab.CanGrab(_bot, target, eye, null, ReachDistance);
                 // just out of reach from standing height, but reachable crouched
-                if (near && !can && _posture == Stand && BotGrab.CanGrab(_bot, target, _bot.Position + Vector3.up * 1f, null, ReachDistance))
+                if (near && !canGrab && _posture == Stand && BotGrab.CanGrab(_bot, target, _bot.Position + Vector3.up * 1f, null, ReachDistance))
                 {
                     _grabCrouchUntil = Time.time + 2f;
                     return Vector3.zero;
@@ -284,9 +284,9 @@ namespace RepoBots
                 bool stopped = gap.magnitude < 1.5f || (_blockedSince > 0f && Time.time - _blockedSince > 1f);
                 // Before blocked or close, the bot keeps walking in. Only when stuck near the item
                 // does it look for another side to approach from.
-                if (near && !can && !stopped && _approachFrom == null) return Steer(me, spot) * WalkSpeed;
+                if (near && !canGrab && !stopped && _approachFrom == null) return Steer(me, spot) * WalkSpeed;
                 // once it's close the way in still might be the wrong side
-                if (near && !can && _approachFrom == null)
+                if (near && !canGrab && _approachFrom == null)
                 {
                     _approachFrom = ViewSpot(target, spot);
                     // _jobStarted is set when the job starts, so this 8 s limit covers the whole
@@ -299,7 +299,7 @@ namespace RepoBots
                         DropJob(); return Vector3.zero;
                     }
                 }
-                if (can && !NeedsOtherSide(target, spot, eye))
+                if (canGrab && !NeedsOtherSide(target, spot, eye))
                 {
                     if (BotGrab.Grab(_bot, target, eye, null))
                     {
@@ -383,14 +383,14 @@ namespace RepoBots
                 // Only when no extraction point qualifies is the head taken to the nearest person.
                 // After the round that step is skipped too, so it goes to the truck branch, which
                 // ends the job.
-                PlayerAvatar cluster = _reviveEP == null && !done ? NearestPerson(me) : null;
-                if (cluster != null)
+                PlayerAvatar nearest = _reviveEP == null && !done ? NearestPerson(me) : null;
+                if (nearest != null)
                 {
-                    Vector3? there = PersonPos(cluster);
-                    toward = there ?? cluster.transform.position; Vector3 gap = Flat(toward - me); arrived = gap.magnitude < 2.2f;
+                    Vector3? there = PersonPos(nearest);
+                    toward = there ?? nearest.transform.position; Vector3 gap = Flat(toward - me); arrived = gap.magnitude < 2.2f;
                     if (arrived)
                     {
-                        Plugin.Log.LogInfo(_bot.Name + " brought " + _reviveOf.playerName + "'s head to " + cluster.playerName);
+                        Plugin.Log.LogInfo(_bot.Name + " brought " + _reviveOf.playerName + "'s head to " + nearest.playerName);
                         Say(Line("headhere", null, null, null, null, _reviveOf.playerName), Info, null, 30f, true);
                         ReleaseHeld(); Blacklist[target] = Time.time + 60f; DropJob(); return Vector3.zero;
                     }
@@ -469,8 +469,8 @@ namespace RepoBots
                 {
                     Plugin.Log.LogInfo(_bot.Name + " delivered " + target.name);
                     BotSave.Add(_bot.SteamId, "delivered", 1);
-                    ValuableObject ev = target.GetComponent<ValuableObject>();
-                    if (ev != null) BotSave.Add(_bot.SteamId, "money", Mathf.RoundToInt(ev.dollarValueCurrent));
+                    ValuableObject valuable = target.GetComponent<ValuableObject>();
+                    if (valuable != null) BotSave.Add(_bot.SteamId, "money", Mathf.RoundToInt(valuable.dollarValueCurrent));
                     Say(Line("delivered", null, null, ItemName(target), null, null), Chatter, "delivered", 20f, true);
                     // A blacklist of 9999 s keeps a delivered item out of the search for the rest
                     // of the level.
@@ -509,8 +509,8 @@ namespace RepoBots
             // how far it is from where it should be held, measured from its centre and from
             // the grab point, whichever is closer
             float toHold = Vector3.Distance(target.centerPoint, HoldPoint(false));
-            PhysGrabber my = _bot.Avatar.physGrabber;
-            if (my != null && my.physGrabPoint != null) toHold = Mathf.Min(toHold, Vector3.Distance(my.physGrabPoint.position, HoldPoint(false)));
+            PhysGrabber grabber = _bot.Avatar.physGrabber;
+            if (grabber != null && grabber.physGrabPoint != null) toHold = Mathf.Min(toHold, Vector3.Distance(grabber.physGrabPoint.position, HoldPoint(false)));
             bool twoHanded = target.playerGrabbing.Count > 1;
             float moving = target.rb != null ? target.rb.velocity.magnitude : 0f;
             // far from the hold point and not moving: it's caught on something
@@ -556,8 +556,8 @@ namespace RepoBots
             // A heavy carry that goes on repeats the help request every 20 s at most.
             if (heavy && Time.time - _helpAskedAt > 20f) { _helpAskedAt = Time.time; OnNeedHelp(target); }
 
-            float mass = SafeBumpSpeed(target);
-            float keep = !Plugin.GentleSetDown.Value ? 1f : mass < 0.5f ? 0.7f : mass < 1f ? 0.85f : 1f;
+            float bumpSpeed = SafeBumpSpeed(target);
+            float keep = !Plugin.GentleSetDown.Value ? 1f : bumpSpeed < 0.5f ? 0.7f : bumpSpeed < 1f ? 0.85f : 1f;
             // The multipliers stack: a careful bot (P.Careful = 1) carrying a heavy, fragile item
             // moves at CarrySpeed × hold × 0.7 × 0.8 × 0.55, about 0.31 of CarrySpeed before hold
             // is applied.
