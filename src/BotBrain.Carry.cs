@@ -315,10 +315,9 @@ namespace RepoBots
                 if (!Available(target)) { DropJob(); return Vector3.zero; }
                 if (_approachFrom != null)
                 {
-                    Vector3 side = Flat(_approachFrom.Value - me);
                     // Within 0.6 m of the chosen side spot, that spot is cleared and the normal
                     // approach and grab logic takes over again.
-                    if (side.magnitude < 0.6f) _approachFrom = null; else return Steer(me, _approachFrom.Value) * WalkSpeed;
+                    if (Flat(_approachFrom.Value - me).magnitude < 0.6f) _approachFrom = null; else return Steer(me, _approachFrom.Value) * WalkSpeed;
                 }
                 Vector3 step = Steer(me, spot);
                 // can't see how to get there. It's behind a wall or there's no way round
@@ -359,7 +358,7 @@ namespace RepoBots
             if (_job == Job.Revive && _cart != null)
             {
                 // going to put it in the cart rather than carry it to an extraction
-                toward = _cart.inCart.position; Vector3 gap = Flat(toward - me); arrived = gap.magnitude < 2f;
+                toward = _cart.inCart.position; arrived = Flat(toward - me).magnitude < 2f;
                 if (_cart.itemsInCart.Contains(target) || InCartBox(_cart, target.centerPoint))
                 {
                     Plugin.Log.LogInfo(_bot.Name + " put " + _reviveOf.playerName + "'s head in the cart");
@@ -387,7 +386,7 @@ namespace RepoBots
                 if (nearest != null)
                 {
                     Vector3? there = PersonPos(nearest);
-                    toward = there ?? nearest.transform.position; Vector3 gap = Flat(toward - me); arrived = gap.magnitude < 2.2f;
+                    toward = there ?? nearest.transform.position; arrived = Flat(toward - me).magnitude < 2.2f;
                     if (arrived)
                     {
                         Plugin.Log.LogInfo(_bot.Name + " brought " + _reviveOf.playerName + "'s head to " + nearest.playerName);
@@ -398,8 +397,7 @@ namespace RepoBots
                 else if (_reviveEP != null)
                 {
                     toward = ExtractionSpot(_reviveEP);
-                    Vector3 gap = Flat(toward - me);
-                    arrived = gap.magnitude < 2.2f && Mathf.Abs(toward.y - me.y) < 2f;
+                    arrived = Flat(toward - me).magnitude < 2.2f && Mathf.Abs(toward.y - me.y) < 2f;
                     if (head != null && head.inExtractionPoint)
                     {
                         Plugin.Log.LogInfo(_bot.Name + " left " + _reviveOf.playerName + "'s head in an extraction point");
@@ -423,7 +421,7 @@ namespace RepoBots
                     // past the round is the same as never. Standing at the truck with a head in
                     // one hand waiting for a point that won't appear was the endless carry
                     if (done) { ReleaseHeld(); DropJob(); return Vector3.zero; }
-                    Vector3 gap = Flat(toward - me); arrived = gap.magnitude < 3f;
+                    arrived = Flat(toward - me).magnitude < 3f;
                     if (head != null && head.inTruck)
                     {
                         Plugin.Log.LogInfo(_bot.Name + " got " + _reviveOf.playerName + "'s head into the truck");
@@ -437,7 +435,7 @@ namespace RepoBots
             {
                 if (_bringTo.isDisabled) { ReleaseHeld(); DropJob(); return Vector3.zero; }
                 Vector3? there = PersonPos(_bringTo);
-                toward = there ?? _bringTo.transform.position; Vector3 gap = Flat(toward - me); arrived = gap.magnitude < 2.2f && Mathf.Abs(toward.y - me.y) < 2f;
+                toward = there ?? _bringTo.transform.position; arrived = Flat(toward - me).magnitude < 2.2f && Mathf.Abs(toward.y - me.y) < 2f;
                 if (arrived)
                 {
                     Plugin.Log.LogInfo(_bot.Name + " brought " + target.name + " to " + _bringTo.playerName);
@@ -451,7 +449,7 @@ namespace RepoBots
             }
             else if (_cart != null)
             {
-                toward = _cart.inCart.position; Vector3 gap = Flat(toward - me); arrived = gap.magnitude < 2f;
+                toward = _cart.inCart.position; arrived = Flat(toward - me).magnitude < 2f;
                 if (_cart.itemsInCart.Contains(target) || InCartBox(_cart, target.centerPoint))
                 {
                     Plugin.Log.LogInfo(_bot.Name + " put " + target.name + " in the cart");
@@ -463,8 +461,7 @@ namespace RepoBots
                 ExtractionPoint ep = ActiveExtraction();
                 if (ep == null) { DropJob(); return Vector3.zero; }
                 toward = ExtractionSpot(ep);
-                Vector3 gap = Flat(toward - me);
-                arrived = gap.magnitude < 2.2f && Mathf.Abs(toward.y - me.y) < 2f;
+                arrived = Flat(toward - me).magnitude < 2.2f && Mathf.Abs(toward.y - me.y) < 2f;
                 if (target.roomVolumeCheck != null && target.roomVolumeCheck.inExtractionPoint)
                 {
                     Plugin.Log.LogInfo(_bot.Name + " delivered " + target.name);
@@ -492,8 +489,7 @@ namespace RepoBots
                     // a head gets a little longer, edging right up to the spot
                     if (_job == Job.Revive && Time.time - _deliverStarted < 14f)
                     {
-                        Vector3 gap = Flat(toward - me);
-                        if (gap.magnitude > 0.6f) return Steer(me, toward) * CarrySpeed;
+                        if (Flat(toward - me).magnitude > 0.6f) return Steer(me, toward) * CarrySpeed;
                         return Vector3.zero;
                     }
                     // asked to take a head somewhere and couldn't get it there. Say so rather
@@ -541,8 +537,7 @@ namespace RepoBots
                 // Setting _liftUntil while walking back toward the item tries to lift it clear of
                 // whatever it is caught on.
                 lookAt = target.centerPoint; _liftUntil = Time.time + 1.5f;
-                Vector3 close = Flat(target.centerPoint - me);
-                return close.magnitude > 1.2f ? Steer(me, target.centerPoint) * WalkSpeed * 0.5f : Vector3.zero;
+                return Flat(target.centerPoint - me).magnitude > 1.2f ? Steer(me, target.centerPoint) * WalkSpeed * 0.5f : Vector3.zero;
             }
             // The hysteresis between 3 m and ReachDistance stops the problem timer from resetting
             // whenever the distance wobbles across one threshold.
