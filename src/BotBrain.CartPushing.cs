@@ -57,7 +57,7 @@ internal partial class BotBrain
             _cartForPerson = false;
             // The cart is marked as touched by a person slightly in the future, which holds bots
             // off it for that extra time after handing it over.
-            HumanTouchedAt[cart] = Time.time + SightHalfAngle;
+            HumanTouchedAt[cart] = Time.time + 60f;
             if (_driver == this)
             {
                 _driver = null;
@@ -159,9 +159,9 @@ internal partial class BotBrain
     {
         for (int i = 0; i < 12; i++)
         {
-            // Twelve directions, spaced by PeopleSightRange degrees, are tried in order; the first
+            // Twelve directions, spaced by 30 degrees, are tried in order; the first
             // hit on the mesh within 3 m wins, and the input point comes back if none hits.
-            Vector3 dir = Quaternion.Euler(0f, i * PeopleSightRange, 0f) * Vector3.forward;
+            Vector3 dir = Quaternion.Euler(0f, i * 30f, 0f) * Vector3.forward;
             if (NavMesh.SamplePosition(p + dir * dist, out NavMeshHit hit, 3f, -1))
             {
                 return hit.position;
@@ -213,7 +213,7 @@ internal partial class BotBrain
             // The angles fan out alternately: 0, +25, -25, +50, -50 and so on up to +125, so
             // headings nearest to straight away are tried first.
             Vector3 dir = Quaternion.Euler(0f, (i % 2 == 0 ? 1 : -1) * 25f * ((i + 1) / 2), 0f) * away;
-            if (NavMesh.SamplePosition(threat + dir * ShareRange, out NavMeshHit hit, 3f, -1) && SafeSpot(hit.position))
+            if (NavMesh.SamplePosition(threat + dir * 15f, out NavMeshHit hit, 3f, -1) && SafeSpot(hit.position))
             {
                 return hit.position;
             }
@@ -294,9 +294,9 @@ internal partial class BotBrain
         }
         Vector3 from = pos;
         float walked = 0f;
-        // Only path corners ahead of the current one are checked, stopping once ShareRange metres
+        // Only path corners ahead of the current one are checked, stopping once 15 metres
         // of route have been walked.
-        for (int i = _corner; i < _corners.Count && walked < ShareRange; i++)
+        for (int i = _corner; i < _corners.Count && walked < 15f; i++)
         {
             Vector3 to = _corners[i];
             foreach (Threat threat in KnownThreats())
@@ -327,7 +327,7 @@ internal partial class BotBrain
         float bestCost = float.MaxValue;
         for (int i = 0; i < 12; i++)
         {
-            Vector3 dir = Quaternion.Euler(0f, i * PeopleSightRange, 0f) * Vector3.forward;
+            Vector3 dir = Quaternion.Euler(0f, i * 30f, 0f) * Vector3.forward;
             // Candidates lie on a ring 9 m round the threat; a snapped point must still be at
             // least 7 m away and safe. The cheapest one is kept, costed as bot-to-point plus
             // point-to-destination.
@@ -384,9 +384,9 @@ internal partial class BotBrain
             return Steer(pos, _detour.Value) * CarrySpeed;
         }
         lookAt = cart.transform.position;
-        // With no detour the bot holds the cart still, and after ShareRange seconds of being
+        // With no detour the bot holds the cart still, and after 15 seconds of being
         // blocked it lets go and abandons the push.
-        if (Time.time - _routeWaitSince > ShareRange)
+        if (Time.time - _routeWaitSince > 15f)
         {
             Plugin.Log.LogInfo(_bot.Name + " gave up pushing the cart past " + threat.Kind);
             ReleaseHeld();
@@ -511,9 +511,9 @@ internal partial class BotBrain
         {
             _cartStillSince = -1f;
         }
-        // After the cart has stood still for EyeHeight seconds and the bot's hands are empty, the
+        // After the cart has stood still for 1.5 seconds and the bot's hands are empty, the
         // bot loads loot within 9 m instead of just standing by.
-        if (_cartStillSince > 0f && Time.time - _cartStillSince > EyeHeight && _bot.HeldView == 0)
+        if (_cartStillSince > 0f && Time.time - _cartStillSince > 1.5f && _bot.HeldView == 0)
         {
             PhysGrabObject loot = NearbyLootFor(cartPos, 9f);
             if (loot != null)
@@ -620,7 +620,7 @@ internal partial class BotBrain
             // With no usable solid collider a default box is used so CartFits still has a size.
             local = new Bounds(Vector3.up * 0.5f, new Vector3(1f, 1f, 1.4f));
         }
-        _cartHalf = local.extents * CrawlSpeed;
+        _cartHalf = local.extents * 0.9f;
         _cartCenterLocal = local.center;
     }
 
@@ -758,7 +758,7 @@ internal partial class BotBrain
             return -facing * 1.1f;
         }
         Vector3 steer = Steer(pos, dest);
-        Vector3 want = Flat(PathAhead(pos, dest, CarrySpeed) - pos);
+        Vector3 want = Flat(PathAhead(pos, dest, 2.2f) - pos);
         if (want.sqrMagnitude < 0.04f)
         {
             want = steer;
@@ -772,7 +772,7 @@ internal partial class BotBrain
         bool fits = false;
         // The path heading is tried first, then growing turns left and right; the first that
         // clears 0.7 m is used.
-        foreach (float angle in new float[] { 0f, ShareRange, -15f, PeopleSightRange, -30f, 50f, -50f })
+        foreach (float angle in new float[] { 0f, 15f, -15f, 30f, -30f, 50f, -50f })
         {
             Vector3 tried = Quaternion.Euler(0f, angle, 0f) * want;
             if (CartFits(cart, tried, 0.7f))
@@ -787,14 +787,14 @@ internal partial class BotBrain
         float speed = CarrySpeed * Mathf.Lerp(1f, 0.65f, P.Careful);
         Vector3 move;
         // With no clear heading or a turn over 35 degrees the bot only turns in place; past
-        // ShareRange degrees it creeps at 45 percent.
+        // 15 degrees it creeps at 45 percent.
         if (!fits || turn > 35f)
         {
             move = Vector3.zero;
         }
         else
         {
-            move = facing * speed * (turn > ShareRange ? 0.45f : 1f);
+            move = facing * speed * (turn > 15f ? 0.45f : 1f);
         }
         // A missing body counts as moving, so that case never sets off a back-up.
         float cartSpeed = cart.physGrabObject.rb != null ? Flat(cart.physGrabObject.rb.velocity).magnitude : 1f;
@@ -877,10 +877,10 @@ internal partial class BotBrain
         Collider collider = hinge.GetComponentInChildren<Collider>();
         if (collider != null && Time.time >= _backPushAt)
         {
-            Vector3 body = _bot.Position + Vector3.up * CrawlSpeed;
+            Vector3 body = _bot.Position + Vector3.up * 0.9f;
             // The door is shouldered no more than every 0.2 seconds, and only when it is within
             // reach of the body.
-            if ((collider.ClosestPoint(body) - body).magnitude < CrawlSpeed)
+            if ((collider.ClosestPoint(body) - body).magnitude < 0.9f)
             {
                 _backPushAt = Time.time + 0.2f;
                 Shoulder(hinge, walk, 1.2f);
