@@ -26,7 +26,7 @@ namespace RepoBots
                 var d = away.magnitude;
                 var held = info != null ? BotGrab.Held(info) : player.physGrabber != null && player.physGrabber.grabbed ? player.physGrabber.grabbedPhysGrabObject : null;
                 var carrying = held != null && held.GetComponent<ValuableObject>() != null;
-                var space = carrying ? HoldingLoot() ? CrouchSpeed : CarrySpeed : 1.1f;
+                var space = carrying ? HoldingLoot() ? 1.6f : 2.2f : 1.1f;
                 // The push grows linearly with how far someone is inside the space. For example,
                 // with space 1.1 and d 0.6 the push is 0.5 × 3 = 1.5 along the away direction. The
                 // d > 0.001 check avoids dividing by zero when we stand exactly on top of each
@@ -145,13 +145,13 @@ namespace RepoBots
             var dir = want.normalized;
             // Directions are tried closest to the wanted heading first, alternating sides. The
             // first one that is clear wins.
-            foreach (var a in new[] { 50f, -50f, ForgetPerson, -90f, 130f, -130f })
+            foreach (var a in new[] { 50f, -50f, 90f, -90f, 130f, -130f })
             {
                 var rot = Quaternion.Euler(0, a, 0) * dir;
                 var c1 = _bot.Position + Vector3.up * 0.72f;
                 var c2 = _bot.Position + Vector3.up * 1.38f;
                 // at body height, not from the feet up: a ledge or a step doesn't block a sidestep
-                int n = Physics.CapsuleCastNonAlloc(c1, c2, Radius, rot, Hits, CrawlSpeed, MoveMask, QueryTriggerInteraction.Ignore);
+                int n = Physics.CapsuleCastNonAlloc(c1, c2, Radius, rot, Hits, 0.9f, MoveMask, QueryTriggerInteraction.Ignore);
                 var blocked = false;
                 for (var i = 0; i < n; i++)
                     if (Hits[i].distance > 0 && !Ignored(Hits[i].collider)) blocked = true;
@@ -189,7 +189,7 @@ namespace RepoBots
             }
             if (!float.IsNaN(y)) { p.y = y; return p; }
             // no floor found by the ray: the navmesh says where the walkable floor is, and I keep to anywhere within a step of it.
-            if (NavMesh.SamplePosition(p, out var h, EyeHeight, -1) && h.position.y <= prev.y + StepHeight + 0.05f) return h.position;
+            if (NavMesh.SamplePosition(p, out var h, 1.5f, -1) && h.position.y <= prev.y + StepHeight + 0.05f) return h.position;
             return prev; // nothing to stand on near here: stay where I was and let the stuck check deal with being cornered
         }
         void Look(Vector3 vel, Vector3? lookAt, float dt)
@@ -239,7 +239,7 @@ namespace RepoBots
                 // not a mindless 360: point at the person, or at where they're about to go, then look somewhere else before turning back
                 if (Time.time >= _glanceAt)
                 {
-                    _glanceAt = Time.time + UnityEngine.Random.Range(EyeHeight, 4);
+                    _glanceAt = Time.time + UnityEngine.Random.Range(1.5f, 4);
                     // mostly the person, now and then where they're going, sometimes elsewhere entirely
                     var roll = UnityEngine.Random.value;
                     // A single float holds three choices. 0 means look at the person and 999 means
@@ -277,7 +277,7 @@ namespace RepoBots
             var framed = _bot.HeldView != 0 && (_job == Job.Haul || _job == Job.Revive || _job == Job.Freeze);
             // slower still while setting something fragile down
             var settling = framed && Plugin.GentleSetDown.Value && _target != null && SafeBumpSpeed(_target) < 0.6f;
-            var rate = _job == Job.Cart && _bot.HeldView != 0 ? SightHalfAngle : settling ? 75f : framed || HoldingLoot() ? 110f : 360f;
+            var rate = _job == Job.Cart && _bot.HeldView != 0 ? 60f : settling ? 75f : framed || HoldingLoot() ? 110f : 360f;
             var pitchRate = 400f;
 
             // carrying loot: limited pitch, turned slowly
@@ -289,7 +289,7 @@ namespace RepoBots
                 pitchRate = 25;
             }
 
-            if (Plugin.KeyboardMouse.Value) MouseLook(yaw, pitch, rate < 150 ? rate : rate * CarrySpeed, dt, pitchRate);
+            if (Plugin.KeyboardMouse.Value) MouseLook(yaw, pitch, rate < 150 ? rate : rate * 2.2f, dt, pitchRate);
             else
             {
                 // Without mouse look, the turns are linear and pitch speed is capped at 160 °/s,
@@ -314,7 +314,7 @@ namespace RepoBots
             var dir = Quaternion.Euler(0, _bot.Yaw + snap, 0) * Vector3.forward;
 
             var step = Mathf.Clamp01(dist / speed); // share of full speed the distance calls for
-            if (step >= StepHeight) return dir * Mathf.Min(dist, speed);
+            if (step >= 0.4f) return dir * Mathf.Min(dist, speed);
             // short distances: the keys are tapped, walking at half speed for a share of each quarter second
             _tapPhase = Mathf.Repeat(_tapPhase + Time.deltaTime / 0.25f, 1f);
             // For a step share of 0.3, the keys are held for 60% of each quarter-second cycle at
@@ -349,7 +349,7 @@ namespace RepoBots
             _pitchVel = Mathf.Clamp(_pitchVel, -maxPitchRate, maxPitchRate);
 
             // Adding Index × 7.3 shifts each bot to a different part of the noise field.
-            var t = Time.time * CrawlSpeed + _bot.Index * 7.3f; // staggered per bot so a room of them breathes differently
+            var t = Time.time * 0.9f + _bot.Index * 7.3f; // staggered per bot so a room of them breathes differently
             var drift = (Mathf.PerlinNoise(t, 0.5f) - 0.5f) * 1.2f;
             var breathe = (Mathf.PerlinNoise(0.5f, t) - 0.5f) * 0.8f;
 
@@ -436,7 +436,7 @@ namespace RepoBots
                 // tried again.
                 if (_explore != null) Visited.Add(_explore); // a dead end now stays a dead end
                 _explore = null;
-                if (_pushing != null) Blacklist[_pushing.physGrabObject] = Time.time + PeopleSightRange;
+                if (_pushing != null) Blacklist[_pushing.physGrabObject] = Time.time + 30f;
                 DropJob();
             }
         }
@@ -452,7 +452,7 @@ namespace RepoBots
         {
             // Whatever is held is dropped first, so a moved body doesn't drag it through walls.
             if (_bot.HeldView != 0) { _dropNow = true; ReleaseHeld(); _dropNow = false; }
-            var spot = FindSpotNear(center - forward * EyeHeight, 0.5f, 2.5f); // a little behind, then anywhere close
+            var spot = FindSpotNear(center - forward * 1.5f, 0.5f, 2.5f); // a little behind, then anywhere close
             _bot.Position = spot;
             _bot.Velocity = Vector3.zero;
             _corners.Clear();
@@ -498,7 +498,7 @@ namespace RepoBots
             for (var i = 0; i < 16; i++)
             {
                 var ring = UnityEngine.Random.insideUnitCircle.normalized * UnityEngine.Random.Range(minR, maxR);
-                if (NavMesh.SamplePosition(center + new Vector3(ring.x, 0, ring.y), out var hit, EyeHeight, NavMesh.AllAreas) && Mathf.Abs(hit.position.y - center.y) <= EyeHeight && !Physics.Linecast(center + Vector3.up, hit.position + Vector3.up, GroundMask, QueryTriggerInteraction.Ignore) && !Physics.CheckCapsule(hit.position + Vector3.up * 0.72f, hit.position + Vector3.up * 1.38f, Radius, MoveMask, QueryTriggerInteraction.Ignore)) return hit.position; // and not inside geometry: dropped there it would shove itself straight back out
+                if (NavMesh.SamplePosition(center + new Vector3(ring.x, 0, ring.y), out var hit, 1.5f, NavMesh.AllAreas) && Mathf.Abs(hit.position.y - center.y) <= 1.5f && !Physics.Linecast(center + Vector3.up, hit.position + Vector3.up, GroundMask, QueryTriggerInteraction.Ignore) && !Physics.CheckCapsule(hit.position + Vector3.up * 0.72f, hit.position + Vector3.up * 1.38f, Radius, MoveMask, QueryTriggerInteraction.Ignore)) return hit.position; // and not inside geometry: dropped there it would shove itself straight back out
             }
 
             if (NavMesh.SamplePosition(center, out var fallback, 3, NavMesh.AllAreas)) return fallback.position;
