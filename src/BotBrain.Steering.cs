@@ -24,22 +24,22 @@ internal partial class BotBrain
         Vector3 position = _bot.Position;
         float reach = 0.75f;
         int mask = MoveMask | LayerMask.GetMask("PlayerOnlyCollision");
-        RaycastHit hitInfo;
+        RaycastHit faceHit;
         // Jump only when a steep face (normal.y below 0.5) is hit at knee height within 0.75 and
         // nothing blocks at head height out to 1.15; a slope hit or an ignored collider fails the
         // first test.
-        if (!(!Physics.Raycast(position + Vector3.up * 0.55f, dir, out hitInfo, reach, mask, QueryTriggerInteraction.Ignore) || Ignored(hitInfo.collider) ? false : (hitInfo.normal.y < 0.5f)) || Physics.Raycast(position + Vector3.up * 1.3f, dir, reach + 0.4f, mask, QueryTriggerInteraction.Ignore))
+        if (!(!Physics.Raycast(position + Vector3.up * 0.55f, dir, out faceHit, reach, mask, QueryTriggerInteraction.Ignore) || Ignored(faceHit.collider) ? false : (faceHit.normal.y < 0.5f)) || Physics.Raycast(position + Vector3.up * 1.3f, dir, reach + 0.4f, mask, QueryTriggerInteraction.Ignore))
         {
             return false;
         }
-        RaycastHit hitInfo2;
+        RaycastHit ledgeHit;
         // Probe down from head height just past the face to find the ledge top; a loose physics
         // object either on top or as the face means no jump, since it would move underfoot.
-        if (!Physics.Raycast(position + dir * (reach + 0.3f) + Vector3.up * 1.3f, Vector3.down, out hitInfo2, 1.3f, mask, QueryTriggerInteraction.Ignore) || (hitInfo2.collider.GetComponentInParent<PhysGrabObject>() != null || hitInfo.collider.GetComponentInParent<PhysGrabObject>() != null))
+        if (!Physics.Raycast(position + dir * (reach + 0.3f) + Vector3.up * 1.3f, Vector3.down, out ledgeHit, 1.3f, mask, QueryTriggerInteraction.Ignore) || (ledgeHit.collider.GetComponentInParent<PhysGrabObject>() != null || faceHit.collider.GetComponentInParent<PhysGrabObject>() != null))
         {
             return false;
         }
-        float rise = hitInfo2.point.y - position.y;
+        float rise = ledgeHit.point.y - position.y;
         // Only ledges between 0.35 and 1.1 above the feet count; lower steps are walked, higher
         // ones can't be cleared.
         return rise > 0.35f && rise < 1.1f;
@@ -72,15 +72,15 @@ internal partial class BotBrain
                 }
                 _holdHalfH = Mathf.Min(_holdHalfH, 1f);
             }
-            RaycastHit hitInfo;
+            RaycastHit floorHit;
             // Cast down from 1.9 above the feet to find the floor under the carry point; other
             // loose items are skipped so the carried one can't lift itself on them.
-            if (Physics.Raycast(new Vector3(point.x, _bot.Position.y + 1.5f + 0.4f, point.z), Vector3.down, out hitInfo, 3.1f, GroundMask, QueryTriggerInteraction.Ignore) && hitInfo.collider.GetComponentInParent<PhysGrabObject>() == null)
+            if (Physics.Raycast(new Vector3(point.x, _bot.Position.y + 1.5f + 0.4f, point.z), Vector3.down, out floorHit, 3.1f, GroundMask, QueryTriggerInteraction.Ignore) && floorHit.collider.GetComponentInParent<PhysGrabObject>() == null)
             {
                 // Keep the item's bottom 0.3 clear of the floor, but never above 1.9 over the
                 // feet. Example: floor at feet plus 0.5 and half height 0.4 gives at least feet
                 // plus 1.2.
-                point.y = Mathf.Max(point.y, Mathf.Min(hitInfo.point.y + _holdHalfH + 0.3f, _bot.Position.y + 1.5f + 0.4f));
+                point.y = Mathf.Max(point.y, Mathf.Min(floorHit.point.y + _holdHalfH + 0.3f, _bot.Position.y + 1.5f + 0.4f));
             }
         }
         return point;
@@ -89,10 +89,10 @@ internal partial class BotBrain
     /// Goal for the grab point when dropping into the cart: first hover above the cart's top, then
     /// lower to its floor once centred within 0.3.
     /// </summary>
-    private Vector3 CartDropGoal(PhysGrabObject held, Vector3 gp)
+    private Vector3 CartDropGoal(PhysGrabObject held, Vector3 grabPoint)
     {
         Transform inCart = _cart.inCart;
-        Vector3 position = inCart.position;
+        Vector3 cartPos = inCart.position;
         float halfHeight = 0.15f;
         Collider[] componentsInChildren = held.GetComponentsInChildren<Collider>();
         foreach (Collider collider in componentsInChildren)
@@ -102,22 +102,22 @@ internal partial class BotBrain
                 halfHeight = Mathf.Max(halfHeight, collider.bounds.extents.y);
             }
         }
-        Vector3 grabOffset = gp - held.centerPoint;
+        Vector3 grabOffset = grabPoint - held.centerPoint;
         // Cart top is the inCart centre plus half its scaled height, plus the item's half height
         // and 0.3 of clearance.
         float topY = inCart.position.y + Mathf.Abs(inCart.lossyScale.y) * 0.5f + halfHeight + 0.3f;
-        Vector3 centerPoint = held.centerPoint;
+        Vector3 itemCenter = held.centerPoint;
         Vector3 goal;
-        if (Flat(centerPoint - position).magnitude > 0.3f)
+        if (Flat(itemCenter - cartPos).magnitude > 0.3f)
         {
             // While the item is still below the hover height, lift it straight up where it is
             // before moving sideways over the cart, so it isn't dragged into the rim.
-            goal = ((!(centerPoint.y < topY - 0.1f)) ? new Vector3(position.x, topY, position.z) : new Vector3(centerPoint.x, topY, centerPoint.z));
+            goal = ((!(itemCenter.y < topY - 0.1f)) ? new Vector3(cartPos.x, topY, cartPos.z) : new Vector3(itemCenter.x, topY, itemCenter.z));
         }
         else
         {
             float bottomY = inCart.position.y - Mathf.Abs(inCart.lossyScale.y) * 0.5f;
-            goal = new Vector3(position.x, bottomY + halfHeight + 0.15f, position.z);
+            goal = new Vector3(cartPos.x, bottomY + halfHeight + 0.15f, cartPos.z);
         }
         // The grab offset turns a goal for the item's centre into one for the grab point.
         Vector3 target = goal + grabOffset;
@@ -170,7 +170,7 @@ internal partial class BotBrain
             ReleaseHeld();
             return;
         }
-        PhysGrabber physGrabber = _bot.Avatar.physGrabber;
+        PhysGrabber grabber = _bot.Avatar.physGrabber;
         // A set-down in progress takes priority over every job.
         if (_setDown != null && _setDown == held)
         {
@@ -180,7 +180,7 @@ internal partial class BotBrain
         if (_job == Job.Cart)
         {
             // Pulling to the grab point itself holds the item still.
-            _bot.Puller = physGrabber.physGrabPoint.position;
+            _bot.Puller = grabber.physGrabPoint.position;
             return;
         }
         if (_job == Job.Assist)
@@ -203,23 +203,23 @@ internal partial class BotBrain
             OpenPuller();
             return;
         }
-        Vector3 position = physGrabber.physGrabPoint.position;
+        Vector3 grabPoint = grabber.physGrabPoint.position;
         Vector3 goal = HoldPoint();
         if (_job == Job.Freeze)
         {
-            goal = position;
+            goal = grabPoint;
         }
         else if (_carry == Carry.Deliver && _cart != null && _cart.inCart != null && (_job == Job.Haul || _job == Job.Revive))
         {
-            goal = CartDropGoal(held, position);
+            goal = CartDropGoal(held, grabPoint);
         }
         else if (_carry == Carry.Deliver)
         {
             goal = Eye() + Vector3.ClampMagnitude(DropPoint() - Eye(), 2.6f);
         }
-        Vector3 toGoal = goal - position;
-        float magnitude = toGoal.magnitude;
-        Vector3 next = position;
+        Vector3 toGoal = goal - grabPoint;
+        float distance = toGoal.magnitude;
+        Vector3 next = grabPoint;
         // The cramped test sweeps five directions, so it runs at most every 0.25 seconds and the
         // result is reused between.
         if (Time.time >= _crampedCheckAt)
@@ -229,12 +229,12 @@ internal partial class BotBrain
         }
         // Move slowly for two seconds after a grab and while the item is hemmed in.
         bool careful = Time.time - _grabbedAt < 2f || _itemCramped;
-        if (magnitude > Skin)
+        if (distance > Skin)
         {
-            Vector3 dir = toGoal / magnitude;
+            Vector3 dir = toGoal / distance;
             // Probe at least 0.15 even when close so small contacts still show, and no further
             // than 0.7.
-            float step = Mathf.Clamp(magnitude, 0.15f, 0.7f);
+            float step = Mathf.Clamp(distance, 0.15f, 0.7f);
             Vector3 moveDir = Vector3.zero;
             if (ItemPathClear(held, dir, step, out var block))
             {
@@ -243,7 +243,7 @@ internal partial class BotBrain
             else
             {
                 careful = true;
-                Vector3 toEye = (Eye() - position).normalized;
+                Vector3 toEye = (Eye() - grabPoint).normalized;
                 Vector3 side = Vector3.Cross(Vector3.up, dir).normalized;
                 // When blocked, try in order: slide along the blocking face, straight up, toward
                 // the eye along the face, toward the eye, out along the normal, then left and
@@ -281,8 +281,8 @@ internal partial class BotBrain
             else
             {
                 _itemBlocked = 0f;
-                float stepLength = (careful ? 0.22f : Mathf.Min(magnitude, 0.9f));
-                next = position + moveDir * stepLength;
+                float stepLength = (careful ? 0.22f : Mathf.Min(distance, 0.9f));
+                next = grabPoint + moveDir * stepLength;
             }
         }
         else
@@ -302,7 +302,7 @@ internal partial class BotBrain
             if (!ItemPathClear(held, velocity / speed, stopDistance, out _))
             {
                 // Brake offset is speed times 0.15, never more than 0.3.
-                next = position - velocity / speed * Mathf.Min(0.3f, speed * 0.15f);
+                next = grabPoint - velocity / speed * Mathf.Min(0.3f, speed * 0.15f);
                 careful = true;
             }
         }
@@ -312,7 +312,7 @@ internal partial class BotBrain
         Vector3 moved = Vector3.MoveTowards(_bot.Puller, next, pullSpeed * dt);
         float maxReach = (careful ? 0.3f : ((Plugin.GentleSetDown.Value && safeSpeed < 0.6f) ? 0.55f : 1f));
         // The puller stays within maxReach of the grab point so the pull force is bounded.
-        _bot.Puller = position + Vector3.ClampMagnitude(moved - position, maxReach);
+        _bot.Puller = grabPoint + Vector3.ClampMagnitude(moved - grabPoint, maxReach);
         // Give up only if stuck over three seconds on the current target item.
         if (!(_itemBlocked > 3f) || !(_target == held))
         {
@@ -368,8 +368,8 @@ internal partial class BotBrain
                     }
                     hit.normal = outward;
                 }
-                Transform transform = hit.collider.transform;
-                if (!(transform.root == ownRoot) && hit.collider.GetComponentInParent<PlayerAvatar>() == null && hit.collider.GetComponentInParent<PlayerTumble>() == null && (_cart == null || !transform.IsChildOf(_cart.transform) || _carry != Carry.Deliver) && hit.distance < closest)
+                Transform hitTransform = hit.collider.transform;
+                if (!(hitTransform.root == ownRoot) && hit.collider.GetComponentInParent<PlayerAvatar>() == null && hit.collider.GetComponentInParent<PlayerTumble>() == null && (_cart == null || !hitTransform.IsChildOf(_cart.transform) || _carry != Carry.Deliver) && hit.distance < closest)
                 {
                     closest = hit.distance;
                     block = hit;
@@ -521,7 +521,7 @@ internal partial class BotBrain
             away = Quaternion.Euler(0f, _bot.Yaw, 0f) * Vector3.back;
         }
         away = away.normalized;
-        Vector3 position = _bot.Position;
+        Vector3 bestSpot = _bot.Position;
         float bestScore = float.MinValue;
         for (int i = 0; i < 14; i++)
         {
@@ -549,13 +549,13 @@ internal partial class BotBrain
                 if (score > bestScore)
                 {
                     bestScore = score;
-                    position = hit.position;
+                    bestSpot = hit.position;
                 }
             }
         }
         // Cleared so the next Steer repaths toward the new spot.
         _corners.Clear();
-        return position;
+        return bestSpot;
     }
     private PlayerAvatar PickLeader()
     {
@@ -563,10 +563,10 @@ internal partial class BotBrain
         float best = float.MaxValue;
         foreach (PlayerAvatar player in GameDirector.instance.PlayerList)
         {
-            Vector3? vector = PersonPos(player);
-            if (vector.HasValue)
+            Vector3? personPos = PersonPos(player);
+            if (personPos.HasValue)
             {
-                float dist = (vector.Value - _bot.Position).sqrMagnitude;
+                float dist = (personPos.Value - _bot.Position).sqrMagnitude;
                 if (player == _leader)
                 {
                     // The current leader's squared distance is halved, so switching needs someone
@@ -588,10 +588,10 @@ internal partial class BotBrain
         float best = float.MaxValue;
         foreach (PlayerAvatar player in GameDirector.instance.PlayerList)
         {
-            Vector3? vector = PersonPos(player);
-            if (vector.HasValue)
+            Vector3? personPos = PersonPos(player);
+            if (personPos.HasValue)
             {
-                float dist = (vector.Value - from).sqrMagnitude;
+                float dist = (personPos.Value - from).sqrMagnitude;
                 if (dist < best)
                 {
                     best = dist;
@@ -609,16 +609,16 @@ internal partial class BotBrain
     private bool ClearWalk(Vector3 from, Vector3 to)
     {
         Vector3 flat = Flat(to - from);
-        float magnitude = flat.magnitude;
-        if (magnitude < 0.01f || Mathf.Abs(to.y - from.y) > 0.6f)
+        float distance = flat.magnitude;
+        if (distance < 0.01f || Mathf.Abs(to.y - from.y) > 0.6f)
         {
-            return magnitude < 0.01f;
+            return distance < 0.01f;
         }
-        Vector3 dir = flat / magnitude;
+        Vector3 dir = flat / distance;
         float[] heights = new float[2] { 0.5f, 1.2f };
         foreach (float height in heights)
         {
-            int count = Physics.SphereCastNonAlloc(from + Vector3.up * height, 0.288f, dir, Hits, magnitude, MoveMask, QueryTriggerInteraction.Ignore);
+            int count = Physics.SphereCastNonAlloc(from + Vector3.up * height, 0.288f, dir, Hits, distance, MoveMask, QueryTriggerInteraction.Ignore);
             for (int j = 0; j < count; j++)
             {
                 // Distance zero hits start inside the sphere and are skipped.
@@ -774,18 +774,18 @@ internal partial class BotBrain
     private bool StraightOk(Vector3 pos, Vector3 goal)
     {
         Vector3 flat = Flat(goal - pos);
-        float magnitude = flat.magnitude;
+        float distance = flat.magnitude;
         // Straight walks are limited to 9 horizontally and 1.6 vertically.
-        if (magnitude > 9f || Mathf.Abs(goal.y - pos.y) > 1.6f)
+        if (distance > 9f || Mathf.Abs(goal.y - pos.y) > 1.6f)
         {
             return false;
         }
-        if (magnitude < 1.3f)
+        if (distance < 1.3f)
         {
             return true;
         }
         // The last 1.3 isn't checked, since the goal itself often sits against an object.
-        Vector3 offset = flat / magnitude * (magnitude - 1.3f);
+        Vector3 offset = flat / distance * (distance - 1.3f);
         Vector3 end = pos + offset;
         return ClearWalk(pos, new Vector3(end.x, pos.y, end.z));
     }
@@ -798,7 +798,7 @@ internal partial class BotBrain
         // Start as failed so any early return leaves no path.
         _pathFailed = true;
         _pathPartial = false;
-        if (!NavMesh.SamplePosition(from, out var hit, 2f, -1))
+        if (!NavMesh.SamplePosition(from, out var fromHit, 2f, -1))
         {
             return;
         }
@@ -806,11 +806,11 @@ internal partial class BotBrain
         float[] radii = new float[2] { 3f, 8f };
         foreach (float radius in radii)
         {
-            if (NavMesh.SamplePosition(to, out var hit2, radius, -1) && NavMesh.CalculatePath(hit.position, hit2.position, -1, _path) && _path.status != NavMeshPathStatus.PathInvalid && _path.corners.Length != 0)
+            if (NavMesh.SamplePosition(to, out var toHit, radius, -1) && NavMesh.CalculatePath(fromHit.position, toHit.position, -1, _path) && _path.status != NavMeshPathStatus.PathInvalid && _path.corners.Length != 0)
             {
                 _pathFailed = false;
                 // Also partial when the snapped goal lies over 1.5 from the real goal.
-                _pathPartial = _path.status == NavMeshPathStatus.PathPartial || Flat(hit2.position - to).magnitude > 1.5f;
+                _pathPartial = _path.status == NavMeshPathStatus.PathPartial || Flat(toHit.position - to).magnitude > 1.5f;
                 _corners.AddRange(_path.corners);
                 if (BotPits.RouteOverPit(_corners, 0))
                 {
