@@ -62,8 +62,7 @@ internal partial class BotBrain
             {
                 _holdSizeOf = held;
                 _holdHalfH = 0.15f;
-                Collider[] componentsInChildren = held.GetComponentsInChildren<Collider>();
-                foreach (Collider collider in componentsInChildren)
+                foreach (Collider collider in held.GetComponentsInChildren<Collider>())
                 {
                     if (collider != null && !collider.isTrigger)
                     {
@@ -94,8 +93,7 @@ internal partial class BotBrain
         Transform inCart = _cart.inCart;
         Vector3 cartPos = inCart.position;
         float halfHeight = 0.15f;
-        Collider[] componentsInChildren = held.GetComponentsInChildren<Collider>();
-        foreach (Collider collider in componentsInChildren)
+        foreach (Collider collider in held.GetComponentsInChildren<Collider>())
         {
             if (collider != null && !collider.isTrigger)
             {
@@ -248,7 +246,7 @@ internal partial class BotBrain
                 // When blocked, try in order: slide along the blocking face, straight up, toward
                 // the eye along the face, toward the eye, out along the normal, then left and
                 // right.
-                Vector3[] candidates = new Vector3[7]
+                Vector3[] candidates = new[]
                 {
                     Vector3.ProjectOnPlane(dir, block.normal).normalized,
                     Vector3.up,
@@ -387,8 +385,7 @@ internal partial class BotBrain
     private static bool PushesInto(PhysGrabObject held, Collider other, Vector3 dir, out Vector3 outward)
     {
         outward = -dir;
-        Collider[] componentsInChildren = held.GetComponentsInChildren<Collider>();
-        foreach (Collider collider in componentsInChildren)
+        foreach (Collider collider in held.GetComponentsInChildren<Collider>())
         {
             if (collider == null || !collider.enabled || collider.isTrigger)
             {
@@ -418,9 +415,8 @@ internal partial class BotBrain
         float best = float.MaxValue;
         for (int i = 0; i < 12; i++)
         {
-            Vector3 dir = Quaternion.Euler(0f, (float)i * 30f, 0f) * Vector3.forward;
-            float[] ranges = new float[2] { 1.4f, 2.4f };
-            foreach (float range in ranges)
+            Vector3 dir = Quaternion.Euler(0f, i * 30f, 0f) * Vector3.forward;
+            foreach (float range in new[] { 1.4f, 2.4f })
             {
                 NavMeshHit hit;
                 if (NavMesh.SamplePosition(c + dir * range, out hit, 1.2f, -1) && BotGrab.CanGrab(_bot, t, hit.position + Vector3.up * 1.5f, null, 3.5f))
@@ -457,7 +453,7 @@ internal partial class BotBrain
                 float best = float.MaxValue;
                 for (int i = 0; i < 12; i++)
                 {
-                    Vector3 dir = Quaternion.Euler(0f, (float)i * 30f, 0f) * Vector3.forward;
+                    Vector3 dir = Quaternion.Euler(0f, i * 30f, 0f) * Vector3.forward;
                     Vector3 sweep = (dir + Vector3.up * 0.3f).normalized;
                     NavMeshHit hit;
                     if (ItemPathClear(t, sweep, 0.6f, out block) && NavMesh.SamplePosition(c + dir * 1.5f, out hit, 1.5f, -1) && ClearLine(hit.position + Vector3.up * 1.5f, c, t, null))
@@ -489,7 +485,7 @@ internal partial class BotBrain
     /// </summary>
     private bool ItemCramped(PhysGrabObject held)
     {
-        Vector3[] directions = new Vector3[5]
+        Vector3[] directions = new[]
         {
             Vector3.up,
             Vector3.left,
@@ -615,8 +611,7 @@ internal partial class BotBrain
             return distance < 0.01f;
         }
         Vector3 dir = flat / distance;
-        float[] heights = new float[2] { 0.5f, 1.2f };
-        foreach (float height in heights)
+        foreach (float height in new[] { 0.5f, 1.2f })
         {
             int count = Physics.SphereCastNonAlloc(from + Vector3.up * height, 0.288f, dir, Hits, distance, MoveMask, QueryTriggerInteraction.Ignore);
             for (int j = 0; j < count; j++)
@@ -716,8 +711,7 @@ internal partial class BotBrain
             return dir;
         }
         // Try turns in widening pairs up to 100 degrees; if all are blocked, keep going ahead.
-        float[] angles = new float[6] { 40f, -40f, 70f, -70f, 100f, -100f };
-        foreach (float angle in angles)
+        foreach (float angle in new[] { 40f, -40f, 70f, -70f, 100f, -100f })
         {
             Vector3 turned = Quaternion.Euler(0f, angle, 0f) * dir;
             if (!ObjectAhead(pos, turned, 1.2f) && ClearWalk(pos, pos + turned * 1f))
@@ -731,8 +725,7 @@ internal partial class BotBrain
     }
     private bool ObjectAhead(Vector3 pos, Vector3 dir, float dist)
     {
-        float[] heights = new float[2] { 0.45f, 1f };
-        foreach (float height in heights)
+        foreach (float height in new[] { 0.45f, 1f })
         {
             int count = Physics.SphereCastNonAlloc(pos + Vector3.up * height, 0.32f, dir, Hits, dist, MoveMask, QueryTriggerInteraction.Ignore);
             for (int j = 0; j < count; j++)
@@ -803,8 +796,7 @@ internal partial class BotBrain
             return;
         }
         // Snap the goal to the navmesh within 3, then within 8; the first success wins.
-        float[] radii = new float[2] { 3f, 8f };
-        foreach (float radius in radii)
+        foreach (float radius in new[] { 3f, 8f })
         {
             if (NavMesh.SamplePosition(to, out var toHit, radius, -1) && NavMesh.CalculatePath(fromHit.position, toHit.position, -1, _path) && _path.status != NavMeshPathStatus.PathInvalid && _path.corners.Length != 0)
             {
