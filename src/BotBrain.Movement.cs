@@ -627,8 +627,8 @@ namespace RepoBots
                 return sent;
             }
             // not full yet: over to where the loot is, at most once every 20 seconds
-            if (n < 5 && Time.time - _cartParkedAt > 20 && LootZone() is Vector3 others && Flat(others - cartPos).magnitude > 12)
-                return StartPush(cart, CartGoal.LootZone, others, "is bringing the cart over to the loot");
+            if (n < 5 && Time.time - _cartParkedAt > 20 && LootZone() is Vector3 zone && Flat(zone - cartPos).magnitude > 12)
+                return StartPush(cart, CartGoal.LootZone, zone, "is bringing the cart over to the loot");
             return false;
         }
 
