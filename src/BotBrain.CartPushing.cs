@@ -81,16 +81,16 @@ internal partial class BotBrain
             {
                 continue;
             }
-            PhysGrabObject obj = valuable.physGrabObject;
-            if (obj.roomVolumeCheck != null && (obj.roomVolumeCheck.inExtractionPoint || obj.roomVolumeCheck.inTruck))
+            PhysGrabObject item = valuable.physGrabObject;
+            if (item.roomVolumeCheck != null && (item.roomVolumeCheck.inExtractionPoint || item.roomVolumeCheck.inTruck))
             {
                 continue;
             }
-            if (Blacklist.TryGetValue(obj, out float until) && until > Time.time + 1000f)
+            if (Blacklist.TryGetValue(item, out float until) && until > Time.time + 1000f)
             {
                 continue;
             }
-            if (!InSomeCart(obj) && _thingPos.TryGetValue(obj, out Vector3 pos))
+            if (!InSomeCart(item) && _thingPos.TryGetValue(item, out Vector3 pos))
             {
                 spots.Add(pos);
                 // Each seen loose item weighs at least 1, plus up to 3 more by value; 2000 dollars
@@ -554,24 +554,24 @@ internal partial class BotBrain
             {
                 continue;
             }
-            PhysGrabObject obj = valuable.physGrabObject;
+            PhysGrabObject item = valuable.physGrabObject;
             // Kinematic, heavy or claimed items can't be tossed in, and items already in a cart
             // are skipped.
-            if (!Available(obj) || obj.rb == null || obj.rb.isKinematic || IsHeavy(obj, HeavyLimit) || InSomeCart(obj))
+            if (!Available(item) || item.rb == null || item.rb.isKinematic || IsHeavy(item, HeavyLimit) || InSomeCart(item))
             {
                 continue;
             }
-            if (obj.roomVolumeCheck != null && (obj.roomVolumeCheck.inExtractionPoint || obj.roomVolumeCheck.inTruck))
+            if (item.roomVolumeCheck != null && (item.roomVolumeCheck.inExtractionPoint || item.roomVolumeCheck.inTruck))
             {
                 continue;
             }
-            if (_thingPos.TryGetValue(obj, out Vector3 pos))
+            if (_thingPos.TryGetValue(item, out Vector3 pos))
             {
                 float dist = Vector3.Distance(pos, p);
                 if (dist < range && dist < best)
                 {
                     best = dist;
-                    nearest = obj;
+                    nearest = item;
                 }
             }
         }
@@ -772,7 +772,7 @@ internal partial class BotBrain
         bool fits = false;
         // The path heading is tried first, then growing turns left and right; the first that
         // clears 0.7 m is used.
-        foreach (float angle in new float[] { 0f, 15f, -15f, 30f, -30f, 50f, -50f })
+        foreach (float angle in new[] { 0f, 15f, -15f, 30f, -30f, 50f, -50f })
         {
             Vector3 tried = Quaternion.Euler(0f, angle, 0f) * want;
             if (CartFits(cart, tried, 0.7f))
