@@ -204,12 +204,12 @@ namespace RepoBots
         {
             switch (posture)
             {
-                case 1:
+                case Crouch:
                     radius = 0.3f;
                     height = 1.15f;
                     step = 0.3f;
                     return;
-                case 2:
+                case Crawl:
                     radius = 0.24f;
                     height = 0.62f;
                     step = 0.2f;
@@ -254,17 +254,17 @@ namespace RepoBots
 
         private void UpdatePosture(Vector3 desired, bool wantCrouch, bool wantCrawl)
         {
-            int wanted = wantCrawl ? 2 : wantCrouch ? 1 : 0;
+            int wanted = wantCrawl ? Crawl : wantCrouch ? Crouch : Stand;
             Vector3 pos = _bot.Position;
             Vector3 flat = Flat(desired);
             Vector3 ahead = flat.sqrMagnitude > 0.01f ? pos + flat.normalized * 0.4f : pos;
 
             // A spot counts as standing room when the full-height capsule fits or nothing is
             // overhead within body height; otherwise crouch if that fits, else crawl.
-            int here = Fits(pos, 0) || !Overhead(pos) ? 0 : Fits(pos, 1) ? 1 : 2;
+            int here = Fits(pos, Stand) || !Overhead(pos) ? Stand : Fits(pos, Crouch) ? Crouch : Crawl;
             // Same test a step ahead along the desired move; -1 means not even a crawl fits there,
             // so that look-ahead is ignored rather than forcing a posture.
-            int next = Fits(ahead, 0) || !Overhead(ahead) ? 0 : Fits(ahead, 1) ? 1 : Fits(ahead, 2) ? 2 : -1;
+            int next = Fits(ahead, Stand) || !Overhead(ahead) ? Stand : Fits(ahead, Crouch) ? Crouch : Fits(ahead, Crawl) ? Crawl : -1;
             // The stricter of here and ahead wins, so the bot ducks before it reaches a low
             // opening, not once it is already wedged under it.
             int needed = next < 0 ? here : Mathf.Max(here, next);
@@ -325,7 +325,7 @@ namespace RepoBots
                 if (covered && !allowUnder)
                     continue;
                 // Covered spots need crawl room, open ones crouch room.
-                if (!Fits(floor, covered ? 2 : 1))
+                if (!Fits(floor, covered ? Crawl : Crouch))
                     continue;
 
                 // Line of sight is tested to where the head would be: 0.35 up when crawling under
@@ -402,7 +402,7 @@ namespace RepoBots
             _bot.Sprinting = false;
             _bot.Crouching = false;
             _bot.Crawling = false;
-            _posture = 0;
+            _posture = Stand;
 
             // No attempt to stand up while the game overrides the tumble or someone is holding the
             // ragdoll.
