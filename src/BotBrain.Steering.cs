@@ -10,7 +10,7 @@ internal partial class BotBrain
     private bool ShouldJump(Vector3 desired)
     {
         // Never jump while airborne, crouched or holding something.
-        if (_body == null || !_body.Grounded || _posture != 0 || _bot.HeldView != 0)
+        if (_body == null || !_body.Grounded || _posture != Stand || _bot.HeldView != 0)
         {
             return false;
         }
