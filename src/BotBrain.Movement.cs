@@ -305,7 +305,7 @@ namespace RepoBots
             var w = Flat(want);
             var dist = w.magnitude;
             if (dist < 0.15f) return Vector3.zero;
-            var speed = _posture == 2 ? CrawlSpeed : _posture == 1 ? CrouchSpeed : sprint ? SprintSpeed : WalkSpeed;
+            var speed = _posture == Crawl ? CrawlSpeed : _posture == Crouch ? CrouchSpeed : sprint ? SprintSpeed : WalkSpeed;
             // the move is snapped to the nearest 45 degrees like key presses; close to straight ahead it's just forward
             var off = Vector3.SignedAngle(Quaternion.Euler(0, _bot.Yaw, 0) * Vector3.forward, w, Vector3.up);
             // Within 20° of straight ahead there is no snap. Otherwise the move rounds to the
@@ -461,7 +461,7 @@ namespace RepoBots
 
         Vector3 Eye()
         {
-            return _bot.Position + Vector3.up * (_posture == 2 ? 0.45f : _posture == 1 ? 1f : EyeHeight);
+            return _bot.Position + Vector3.up * (_posture == Crawl ? 0.45f : _posture == Crouch ? 1f : EyeHeight);
         }
         static Vector3 Flat(Vector3 v)
         {
