@@ -589,7 +589,7 @@ namespace RepoBots
             foreach (Threat threat in BotThreats.All())
             {
                 float distance = Vector3.Distance(threat.Position, eye);
-                bool seen = distance < SightRange && InView(threat.Position, SightHalfAngle, 3f)
+                bool seen = distance < SightRange && InView(threat.Position, SightHalfAngle, FeelRange)
                     && ClearLine(eye, threat.Position, null, threat.Parent.transform);
                 // Getting hurt reveals any threat within 8 even outside the view cone.
                 if (!seen && justHurt && distance < 8f)
@@ -622,7 +622,7 @@ namespace RepoBots
                     continue;
 
                 Percept percept = Know(sound.Enemy);
-                bool fresh = now - percept.HeardAt > 4f && now - percept.SeenAt > 5f;
+                bool fresh = now - percept.HeardAt > RememberHeard && now - percept.SeenAt > RememberSeen;
                 // Heard positions are fuzzy by 12% of the distance, capped at 3, horizontally
                 // only.
                 Vector3 guess = sound.Position + Random.insideUnitSphere * Mathf.Min(distance * 0.12f, 3f);
@@ -708,8 +708,8 @@ namespace RepoBots
             {
                 if (!_known.TryGetValue(threat.Parent, out Percept percept))
                     continue;
-                bool seen = now - percept.SeenAt < 5f;
-                bool heard = now - percept.HeardAt < 4f;
+                bool seen = now - percept.SeenAt < RememberSeen;
+                bool heard = now - percept.HeardAt < RememberHeard;
                 if (!seen && !heard)
                     continue;
 
