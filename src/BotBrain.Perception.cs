@@ -204,12 +204,12 @@ namespace RepoBots
         {
             switch (posture)
             {
-                case 1:
+                case Crouch:
                     radius = 0.3f;
                     height = 1.15f;
                     step = 0.3f;
                     return;
-                case 2:
+                case Crawl:
                     radius = 0.24f;
                     height = 0.62f;
                     step = 0.2f;
@@ -254,17 +254,17 @@ namespace RepoBots
 
         private void UpdatePosture(Vector3 desired, bool wantCrouch, bool wantCrawl)
         {
-            int wanted = wantCrawl ? 2 : wantCrouch ? 1 : 0;
+            int wanted = wantCrawl ? Crawl : wantCrouch ? Crouch : Stand;
             Vector3 pos = _bot.Position;
             Vector3 flat = Flat(desired);
             Vector3 ahead = flat.sqrMagnitude > 0.01f ? pos + flat.normalized * 0.4f : pos;
 
             // A spot counts as standing room when the full-height capsule fits or nothing is
             // overhead within body height; otherwise crouch if that fits, else crawl.
-            int here = Fits(pos, 0) || !Overhead(pos) ? 0 : Fits(pos, 1) ? 1 : 2;
+            int here = Fits(pos, Stand) || !Overhead(pos) ? Stand : Fits(pos, Crouch) ? Crouch : Crawl;
             // Same test a step ahead along the desired move; -1 means not even a crawl fits there,
             // so that look-ahead is ignored rather than forcing a posture.
-            int next = Fits(ahead, 0) || !Overhead(ahead) ? 0 : Fits(ahead, 1) ? 1 : Fits(ahead, 2) ? 2 : -1;
+            int next = Fits(ahead, Stand) || !Overhead(ahead) ? Stand : Fits(ahead, Crouch) ? Crouch : Fits(ahead, Crawl) ? Crawl : -1;
             // The stricter of here and ahead wins, so the bot ducks before it reaches a low
             // opening, not once it is already wedged under it.
             int needed = next < 0 ? here : Mathf.Max(here, next);
@@ -325,7 +325,7 @@ namespace RepoBots
                 if (covered && !allowUnder)
                     continue;
                 // Covered spots need crawl room, open ones crouch room.
-                if (!Fits(floor, covered ? 2 : 1))
+                if (!Fits(floor, covered ? Crawl : Crouch))
                     continue;
 
                 // Line of sight is tested to where the head would be: 0.35 up when crawling under
@@ -402,7 +402,7 @@ namespace RepoBots
             _bot.Sprinting = false;
             _bot.Crouching = false;
             _bot.Crawling = false;
-            _posture = 0;
+            _posture = Stand;
 
             // No attempt to stand up while the game overrides the tumble or someone is holding the
             // ragdoll.
@@ -589,7 +589,7 @@ namespace RepoBots
             foreach (Threat threat in BotThreats.All())
             {
                 float distance = Vector3.Distance(threat.Position, eye);
-                bool seen = distance < SightRange && InView(threat.Position, SightHalfAngle, 3f)
+                bool seen = distance < SightRange && InView(threat.Position, SightHalfAngle, FeelRange)
                     && ClearLine(eye, threat.Position, null, threat.Parent.transform);
                 // Getting hurt reveals any threat within 8 even outside the view cone.
                 if (!seen && justHurt && distance < 8f)
@@ -622,7 +622,7 @@ namespace RepoBots
                     continue;
 
                 Percept percept = Know(sound.Enemy);
-                bool fresh = now - percept.HeardAt > 4f && now - percept.SeenAt > 5f;
+                bool fresh = now - percept.HeardAt > RememberHeard && now - percept.SeenAt > RememberSeen;
                 // Heard positions are fuzzy by 12% of the distance, capped at 3, horizontally
                 // only.
                 Vector3 guess = sound.Position + Random.insideUnitSphere * Mathf.Min(distance * 0.12f, 3f);
@@ -708,8 +708,8 @@ namespace RepoBots
             {
                 if (!_known.TryGetValue(threat.Parent, out Percept percept))
                     continue;
-                bool seen = now - percept.SeenAt < 5f;
-                bool heard = now - percept.HeardAt < 4f;
+                bool seen = now - percept.SeenAt < RememberSeen;
+                bool heard = now - percept.HeardAt < RememberHeard;
                 if (!seen && !heard)
                     continue;
 
