@@ -19,7 +19,7 @@ namespace RepoBots
             // door in.
             if (flatWalk.sqrMagnitude < 0.5f) return null;
             flatWalk.Normalize();
-            int n = Physics.SphereCastNonAlloc(_bot.Position + Vector3.up * CrawlSpeed, 0.25f,
+            int n = Physics.SphereCastNonAlloc(_bot.Position + Vector3.up * 0.9f, 0.25f,
                 flatWalk, DoorHits, 1.3f, HingeMask, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < n; i++)
             {
@@ -114,8 +114,8 @@ namespace RepoBots
             // anywhere on its face, so an unhandled door gets opened too.
             if (!_doorHolding)
             {
-                // A door already open past the sight half-angle needs no grab at all.
-                if (open > SightHalfAngle)
+                // A door already open past 60 degrees needs no grab at all.
+                if (open > 60f)
                 {
                     // Already open far enough, no need to grab it.
                     EndDoor(true);
@@ -216,7 +216,7 @@ namespace RepoBots
             anchor = HingeAnchor(d, out axis);
             Vector3 r = grab - anchor;
             // Open on the far side of the door from where I stand, so I can walk through.
-            Vector3 plusA = anchor + Quaternion.AngleAxis(PeopleSightRange, axis) * r - grab;
+            Vector3 plusA = anchor + Quaternion.AngleAxis(30f, axis) * r - grab;
             Vector3 plusB = anchor + Quaternion.AngleAxis(-30f, axis) * r - grab;
             // Each candidate rotation of the grab point is scored by how far it moves along the
             // walk, and the side that moves it further ahead is chosen.
@@ -303,7 +303,7 @@ namespace RepoBots
             Vector3 push = Flat(walk).normalized;
             Vector3 at = h.physGrabObject.centerPoint;
             Collider door = h.GetComponentInChildren<Collider>();
-            if (door != null) at = door.ClosestPoint(_bot.Position + Vector3.up * CrawlSpeed);
+            if (door != null) at = door.ClosestPoint(_bot.Position + Vector3.up * 0.9f);
             // VelocityChange ignores the door's mass, so the same strength gives the same kick to
             // light and heavy doors.
             body.AddForceAtPosition(push * strength, at, ForceMode.VelocityChange);
@@ -336,7 +336,7 @@ namespace RepoBots
             _gnomeCheckAt = Time.time + 1.0f;
             if (Nerve < 0.2f || InDanger()) return false;
 
-            float range = Mathf.Lerp(6f, ShareRange, P.Brave);
+            float range = Mathf.Lerp(6f, 15f, P.Brave);
             Threat best = null;
             float bestDist = float.MaxValue;
             foreach (Threat th in KnownThreats())
@@ -367,14 +367,14 @@ namespace RepoBots
             _corners.Clear();
             ResetProgress();
             Plugin.Log.LogInfo(_bot.Name + " is going after a gnome");
-            Say(Line("gnomego"), 1, "gnome:" + _bot.Name, PeopleSightRange);
+            Say(Line("gnomego"), 1, "gnome:" + _bot.Name, 30f);
             return true;
         }
 
         private bool GnomeStillGoing()
         {
             if (_gnome == null) return false;
-            return !GnomeDead(_gnome) && Time.time - _jobStarted < PeopleSightRange;
+            return !GnomeDead(_gnome) && Time.time - _jobStarted < 30f;
         }
 
         private Vector3 DoGnome(out Vector3? lookAt)
@@ -471,7 +471,7 @@ namespace RepoBots
             if (_hangSpot == null || now >= _hangMoveAt)
             {
                 _hangSpot = PickHangSpot();
-                _hangMoveAt = now + UnityEngine.Random.Range(10f, PeopleSightRange)
+                _hangMoveAt = now + UnityEngine.Random.Range(10f, 30f)
                     * Mathf.Lerp(0.6f, 1.4f, P.Careful);
             }
             lookAt = HangLook();
@@ -503,7 +503,7 @@ namespace RepoBots
                     && Vector3.Distance(_browsing.transform.position, _bot.Position) < 4f)
                     _hangLook = _browsing.transform.position;
                 else if (with == null)
-                    _hangLook = Eye() + Quaternion.Euler(UnityEngine.Random.Range(-10f, ShareRange),
+                    _hangLook = Eye() + Quaternion.Euler(UnityEngine.Random.Range(-10f, 15f),
                         _bot.Yaw + UnityEngine.Random.Range(-120f, 120f), 0f) * Vector3.forward * 4f;
             }
             if (_hangWho != null && !_hangWho.isDisabled)
@@ -567,7 +567,7 @@ namespace RepoBots
                     if (_browsing != null)
                     {
                         center = _browsing.transform.position;
-                        radius = CrouchSpeed;
+                        radius = 1.6f;
                     }
                 }
             }
@@ -589,7 +589,7 @@ namespace RepoBots
                     continue;
                 Vector3 spot = hit.position;
                 if (Mathf.Abs(spot.y - (_browsing != null ? center.y : _anchorY())) >
-                    (_browsing != null ? 2f : EyeHeight))
+                    (_browsing != null ? 2f : 1.5f))
                     continue;
                 float near = 99f;
                 foreach (PlayerAvatar p in GameDirector.instance.PlayerList)
@@ -608,7 +608,7 @@ namespace RepoBots
                 if (near < 1.1f) continue;
                 // Closeness to others stops mattering past 3, so spacing beyond that is random.
                 float score = Mathf.Min(near, 3f) + UnityEngine.Random.Range(0f, 1f);
-                if (P.Social < StepHeight && NavMesh.FindClosestEdge(spot, out hit, -1))
+                if (P.Social < 0.4f && NavMesh.FindClosestEdge(spot, out hit, -1))
                     score += Mathf.Clamp01(1.2f - hit.distance) * 2f;
                 if (score > bestScore)
                 {
@@ -645,7 +645,7 @@ namespace RepoBots
         private int HealBudget
         {
             // The budget is rounded to the nearest ten: a Lerp result of 34 becomes 30.
-            get { return Mathf.RoundToInt(Mathf.Lerp(10f, ForgetPerson, Generosity) / 10f) * 10; }
+            get { return Mathf.RoundToInt(Mathf.Lerp(10f, 90f, Generosity) / 10f) * 10; }
         }
 
         /// <summary>My own health, for the floor checks.</summary>
@@ -707,19 +707,19 @@ namespace RepoBots
             HeardFrom(who);
             if (!CanSpare)
             {
-                Say(Line("healrefuse", null, null, null, null, who.playerName), 3, null, PeopleSightRange);
+                Say(Line("healrefuse", null, null, null, null, who.playerName), 3, null, 30f);
                 return;
             }
             ClearOrder(false);
             StartHeal(who, true);
-            Say(Line("healyes", null, null, null, null, who.playerName), 3, null, PeopleSightRange);
+            Say(Line("healyes", null, null, null, null, who.playerName), 3, null, 30f);
         }
 
         private bool TryStartHeal()
         {
             if (Time.time < _healCheckAt || (!SemiFunc.RunIsLevel() && !SemiFunc.RunIsLobby())
                 || _bot.HeldView != 0 || _bot.HoldingStatic) return false;
-            _healCheckAt = Time.time + EyeHeight;
+            _healCheckAt = Time.time + 1.5f;
             if (!CanSpare || InDanger()) return false;
 
             PlayerAvatar best = null;
@@ -761,7 +761,7 @@ namespace RepoBots
             // The report is dropped so the same hit isn't acted on again.
             _knowHurt.Remove(best);
             StartHeal(best, false);
-            Say(Line("healoffer", null, null, null, null, best.playerName), 1, "heal:" + best.playerName, PeopleSightRange);
+            Say(Line("healoffer", null, null, null, null, best.playerName), 1, "heal:" + best.playerName, 30f);
             return true;
         }
 
