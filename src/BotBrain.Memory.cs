@@ -43,7 +43,7 @@ namespace RepoBots
                     // A spent budget, or having nothing more to spare, picks the "healdone" line;
                     // otherwise the heal ended for another reason and "healdonefull" is said.
                     // Nothing is said when no health moved.
-                    Say(Line(healed >= HealBudget || !CanSpare ? "healdone" : "healdonefull", null, null, null, null, _healing.playerName, Words(healed), null), 1, null, PeopleSightRange, true, null);
+                    Say(Line(healed >= HealBudget || !CanSpare ? "healdone" : "healdonefull", null, null, null, null, _healing.playerName, Words(healed), null), 1, null, 30f, true, null);
                 }
             }
 
@@ -103,7 +103,7 @@ namespace RepoBots
 
                 // The heal stops when the patient is full, when the bot has spent its budget or
                 // can no longer spare health, or when health has not changed for a while.
-                if ((patient.playerHealth != null && hp >= patient.playerHealth.maxHealth) || healed >= HealBudget || !CanSpare || Time.time - _healProgressAt > ReachDistance)
+                if ((patient.playerHealth != null && hp >= patient.playerHealth.maxHealth) || healed >= HealBudget || !CanSpare || Time.time - _healProgressAt > 3.5f)
                 {
                     StopHeal(true);
                     DropJob("DoHeal", 217);
@@ -135,9 +135,9 @@ namespace RepoBots
             // almost on top of each other the distance has no direction, so world forward is used
             // instead.
             point += (away.sqrMagnitude > 0.01f ? away.normalized : Vector3.forward) * 1.4f;
-            // The spot is snapped to the navmesh within EyeHeight. If that fails, the raw spot is
+            // The spot is snapped to the navmesh within 1.5. If that fails, the raw spot is
             // used.
-            if (NavMesh.SamplePosition(point, out NavMeshHit nmh, EyeHeight, -1))
+            if (NavMesh.SamplePosition(point, out NavMeshHit nmh, 1.5f, -1))
             {
                 point = nmh.position;
             }
@@ -222,7 +222,7 @@ namespace RepoBots
             // The velocity estimate only updates when the last sample is fresh and time has moved
             // forward, which also avoids dividing by zero. A half-and-half blend smooths out
             // jitter.
-            if (_hunterLastAt > 0 && now - _hunterLastAt < EyeHeight && now > _hunterLastAt)
+            if (_hunterLastAt > 0 && now - _hunterLastAt < 1.5f && now > _hunterLastAt)
             {
                 _hunterVel = Vector3.Lerp(_hunterVel, Flat(t.Position - _hunterLastPos) / (now - _hunterLastAt), 0.5f);
             }
@@ -243,14 +243,14 @@ namespace RepoBots
 
             // While still travelling to an earlier sneak spot, no new spot is chosen, so the
             // target does not flicker between picks.
-            if (_sneakTo.HasValue && Flat(_sneakTo.Value - me).magnitude > StepHeight)
+            if (_sneakTo.HasValue && Flat(_sneakTo.Value - me).magnitude > 0.4f)
             {
                 return;
             }
 
             if (!comingAtMe)
             {
-                if (_sneakTo.HasValue && Flat(_sneakTo.Value - me).magnitude <= StepHeight)
+                if (_sneakTo.HasValue && Flat(_sneakTo.Value - me).magnitude <= 0.4f)
                 {
                     return;
                 }
@@ -293,7 +293,7 @@ namespace RepoBots
                     side = -side;
                 }
 
-                if (!NavMesh.SamplePosition(me + side * 2.5f, out NavMeshHit nh, EyeHeight, -1) && !NavMesh.SamplePosition(me - side * 2.5f, out nh, EyeHeight, -1))
+                if (!NavMesh.SamplePosition(me + side * 2.5f, out NavMeshHit nh, 1.5f, -1) && !NavMesh.SamplePosition(me - side * 2.5f, out nh, 1.5f, -1))
                 {
                     return;
                 }
@@ -315,7 +315,7 @@ namespace RepoBots
 
             Vector3 d = Flat(_sneakTo.Value - _bot.Position);
             // The bot crawls only for the last stretch into a spot that is under something.
-            crawl = _sneakUnder && d.magnitude < CrouchSpeed;
+            crawl = _sneakUnder && d.magnitude < 1.6f;
             // Within 0.35 units the bot counts as in place and stays still.
             if (d.magnitude < 0.35f)
             {
@@ -344,7 +344,7 @@ namespace RepoBots
                     return Mathf.Min(P.Brave, 0.05f);
                 }
 
-                return HealthNow < 50 ? Mathf.Min(P.Brave, StepHeight) : P.Brave;
+                return HealthNow < 50 ? Mathf.Min(P.Brave, 0.4f) : P.Brave;
             }
         }
 
@@ -389,7 +389,7 @@ namespace RepoBots
             // straight-away spot is used unchecked.
             foreach (float fan in new[] { 0f, 35f, -35f, 70f, -70f, 110f, -110f })
             {
-                if (NavMesh.SamplePosition(_bot.Position + Quaternion.Euler(0f, fan, 0f) * away * (_zoneRadius + 2.5f), out NavMeshHit nmh, EyeHeight, -1)
+                if (NavMesh.SamplePosition(_bot.Position + Quaternion.Euler(0f, fan, 0f) * away * (_zoneRadius + 2.5f), out NavMeshHit nmh, 1.5f, -1)
                     && Flat(nmh.position - center).magnitude > _zoneRadius + 1f)
                 {
                     point = nmh.position;
@@ -598,13 +598,13 @@ namespace RepoBots
 
             _mapOut = true;
             // The map stays out longer for careful bots, with about 15% random spread either way.
-            _mapUntil = Time.time + Mathf.Lerp(CrouchSpeed, 4f, P.Careful) * UnityEngine.Random.Range(0.85f, 1.2f);
+            _mapUntil = Time.time + Mathf.Lerp(1.6f, 4f, P.Careful) * UnityEngine.Random.Range(0.85f, 1.2f);
             _mapAfter = after;
             SetMapTool(true);
             Plugin.Log.LogInfo((_bot.Name + " is checking the map (" + why + ")"));
             if (after == null && UnityEngine.Random.value < 0.35f)
             {
-                Say(Line("mapcheck", null, null, null, null, null, null, null), 0, "mapcheck:" + _bot.Name, SightHalfAngle, true, null);
+                Say(Line("mapcheck", null, null, null, null, null, null, null), 0, "mapcheck:" + _bot.Name, 60f, true, null);
             }
             return true;
         }
@@ -701,7 +701,7 @@ namespace RepoBots
             // A negative value means no idle check has been scheduled yet.
             if (_mapIdleAt < 0f)
             {
-                _mapIdleAt = now + UnityEngine.Random.Range(SightHalfAngle, 120f);
+                _mapIdleAt = now + UnityEngine.Random.Range(60f, 120f);
             }
 
             if (now >= _mapIdleAt)
@@ -1074,7 +1074,7 @@ namespace RepoBots
         {
             // Unhelpful bots sometimes answer with a grumbling prefix. Otherwise about 40% of
             // answers start with a plain okay.
-            if (P.Helpful < 0.3f && UnityEngine.Random.value < StepHeight)
+            if (P.Helpful < 0.3f && UnityEngine.Random.value < 0.4f)
             {
                 return Line("ackgrumpy", null, null, null, null, null, null, null) + ", " + specific;
             }
