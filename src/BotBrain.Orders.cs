@@ -44,7 +44,7 @@ namespace RepoBots
             Plugin.Log.LogInfo(_bot.Name + " is done with " + _order);
             _order = OrderKind.None; _orderBy = null;
             if (_job == Job.Order) _job = Job.Follow;
-            if (say) Say(Line("ackrelease"), 3, null, PeopleSightRange, true, null);
+            if (say) Say(Line("ackrelease"), 3, null, 30f, true, null);
         }
 
         public void OrderFollow(PlayerAvatar by)
@@ -55,7 +55,7 @@ namespace RepoBots
             if (_order == OrderKind.Follow && _orderBy == by) { ClearOrder(true); return; }
             HeardFrom(by);
             StartOrder(OrderKind.Follow, by, by.transform.position, 600f);
-            Say(Ack(Line("ackfollow")), 3, null, PeopleSightRange, true, null);
+            Say(Ack(Line("ackfollow")), 3, null, 30f, true, null);
         }
 
         public void OrderCome(PlayerAvatar by)
@@ -64,14 +64,14 @@ namespace RepoBots
             HeardFrom(by);
             StartOrder(OrderKind.Come, by, by.transform.position, 120f);
             bool far = Vector3.Distance(by.transform.position, _bot.Position) > PeopleSightRange;
-            Say(Ack(far ? Line("ackcomefar") : Line("ackcome")), 3, null, PeopleSightRange, true, null);
+            Say(Ack(far ? Line("ackcomefar") : Line("ackcome")), 3, null, 30f, true, null);
         }
 
         public void OrderHold(PlayerAvatar by)
         {
             if (!Alive) return;
             StartOrder(OrderKind.Hold, by, _bot.Position, 150f);
-            Say(Ack(Line("ackhold")), 3, null, PeopleSightRange, true, null);
+            Say(Ack(Line("ackhold")), 3, null, 30f, true, null);
         }
 
         public void OrderGoTo(PlayerAvatar by, Vector3 point)
@@ -79,16 +79,16 @@ namespace RepoBots
             if (!Alive) return;
             NavMeshHit hit;
             if (NavMesh.SamplePosition(point, out hit, 2.5f, -1)) point = hit.position;
-            else { Say(Line("cantreach"), 3, null, PeopleSightRange, true, null); return; }
+            else { Say(Line("cantreach"), 3, null, 30f, true, null); return; }
             StartOrder(OrderKind.GoTo, by, point, 150f);
-            Say(Ack(Line("ackgo")), 3, null, PeopleSightRange, true, null);
+            Say(Ack(Line("ackgo")), 3, null, 30f, true, null);
         }
 
         public void OrderTruck(PlayerAvatar by)
         {
             if (!Alive || TruckSafetySpawnPoint.instance == null) return;
             StartOrder(OrderKind.Truck, by, TruckSafetySpawnPoint.instance.transform.position, 300f);
-            Say(Ack(Pick(new[] { "Heading to the truck.", "Back to the truck.", "See you at the truck." })), 3, null, PeopleSightRange, true, null);
+            Say(Ack(Pick(new[] { "Heading to the truck.", "Back to the truck.", "See you at the truck." })), 3, null, 30f, true, null);
         }
 
         // "Grab that": pick up what's in front of the player and bring it to them, or haul
@@ -130,7 +130,7 @@ namespace RepoBots
             _bringTo = target;
             string name = ItemName(o);
             Say(Ack(target != null ? Pick(new[] { "Bringing you the " + name + ".", "I'll get the " + name + " for you." })
-                                   : "Grabbing the " + name + "."), 3, null, PeopleSightRange, true, null);
+                                   : "Grabbing the " + name + "."), 3, null, 30f, true, null);
         }
 
         // "Drive this cart."
@@ -155,7 +155,7 @@ namespace RepoBots
             {
                 _driver = this;
                 ForcePush(c, CartGoal.Extraction, ExtractionSpot(ep));
-                Say(Ack(Pick(new[] { "Taking the cart to extraction.", "Cart's going in." })), 3, null, PeopleSightRange, true, null);
+                Say(Ack(Pick(new[] { "Taking the cart to extraction.", "Cart's going in." })), 3, null, 30f, true, null);
                 return;
             }
 
@@ -171,7 +171,7 @@ namespace RepoBots
                 _driver = this;
                 ForcePush(c, CartGoal.LootZone, dest);
                 _cartForPerson = true;
-                Say(Ack(Pick(new[] { "Bringing the cart over.", "Cart's coming to you." })), 3, null, PeopleSightRange, true, null);
+                Say(Ack(Pick(new[] { "Bringing the cart over.", "Cart's coming to you." })), 3, null, 30f, true, null);
                 return;
             }
             _driver = this;
@@ -181,7 +181,7 @@ namespace RepoBots
             _cartDecideAt = 0f;
             Say(Ack(ep == null
                     ? Pick(new[] { "I'll take the cart. I'll fill it up.", "Cart's mine. I'll load it." })
-                    : Pick(new[] { "I'll drive the cart.", "I've got the cart." })), 3, null, PeopleSightRange, true, null);
+                    : Pick(new[] { "I'll drive the cart.", "I've got the cart." })), 3, null, 30f, true, null);
         }
 
         private void ForcePush(PhysGrabCart cart, CartGoal goal, Vector3 dest)
@@ -204,14 +204,14 @@ namespace RepoBots
             // All extractions are done already: no need to carry the head in.
             if (RoundDirector.instance != null && RoundDirector.instance.allExtractionPointsCompleted && SemiFunc.RunIsLevel())
             {
-                Say(Pick(new[] { "no need, extractions are all done", "theyll be fine, were done here" }), 3, null, PeopleSightRange, true, null);
+                Say(Pick(new[] { "no need, extractions are all done", "theyll be fine, were done here" }), 3, null, 30f, true, null);
                 return true;
             }
             PlayerDeathHead head = dead.playerDeathHead;
             // The head must be triggered and grabbable. Otherwise false lets the caller try
             // something else.
             if (!head.triggered || head.physGrabObject == null) return false;
-            if (_job == Job.Revive && _reviveOf == dead) { Say(Pick(new[] { "Already on it.", "Yeah, getting it.", "Working on it." }), 3, null, PeopleSightRange, true, null); return true; }
+            if (_job == Job.Revive && _reviveOf == dead) { Say(Pick(new[] { "Already on it.", "Yeah, getting it.", "Working on it." }), 3, null, 30f, true, null); return true; }
             ClearOrder(false);
             BotBrain owner;
             if (Claims.TryGetValue(head.physGrabObject, out owner) && owner != this) owner.DropJob("OrderRevive");
@@ -220,7 +220,7 @@ namespace RepoBots
             StartCarry(Job.Revive, head.physGrabObject, null);
             _reviveOf = dead;
             _reviveEP = ReviveExtraction(head.physGrabObject.centerPoint);
-            Say(Ack(Pick(new[] { "Getting " + dead.playerName + "'s head.", "I'll bring " + dead.playerName + " back." })), 3, null, PeopleSightRange, true, null);
+            Say(Ack(Pick(new[] { "Getting " + dead.playerName + "'s head.", "I'll bring " + dead.playerName + " back." })), 3, null, 30f, true, null);
             return true;
         }
 
@@ -232,18 +232,18 @@ namespace RepoBots
             // is active.
             if (!ep.StateIs(ExtractionPoint.State.Idle) || ep.isLocked)
             {
-                Say(Pick(new[] { "That one can't be turned on right now.", "Can't use that one." }), 3, null, PeopleSightRange, true, null);
+                Say(Pick(new[] { "That one can't be turned on right now.", "Can't use that one." }), 3, null, 30f, true, null);
                 return;
             }
             if (RoundDirector.instance != null && RoundDirector.instance.extractionPointActive)
             {
-                Say(Pick(new[] { "There's already one going.", "Finish the other extraction first." }), 3, null, PeopleSightRange, true, null);
+                Say(Pick(new[] { "There's already one going.", "Finish the other extraction first." }), 3, null, 30f, true, null);
                 return;
             }
             ClearOrder(false);
             DropJob("OrderActivate");
             _job = Job.Activate; _activateTarget = ep; _activator = this; _jobStarted = Time.time;
-            Say(Ack("Turning it on."), 3, null, PeopleSightRange, true, null);
+            Say(Ack("Turning it on."), 3, null, 30f, true, null);
         }
 
         private bool RunOrder()
@@ -293,12 +293,12 @@ namespace RepoBots
                         (seesPerson == null || (!SeesPerson(_orderBy) && Flat(seesPerson.Value - pos).magnitude < 2.5f));
                     if (!lost) { _orderLostSince = -1f; return mv; }
                     // The "lost" line is said once, when losing sight starts. After
-                    // PeopleSightRange seconds the order is dropped, and until then the bot looks
+                    // 30 seconds the order is dropped, and until then the bot looks
                     // around.
-                    if (_orderLostSince < 0f) { _orderLostSince = Time.time; Say(Line("lost", person: _orderBy.playerName), 1, null, PeopleSightRange, true, null); }
-                    else if (Time.time - _orderLostSince > PeopleSightRange)
+                    if (_orderLostSince < 0f) { _orderLostSince = Time.time; Say(Line("lost", person: _orderBy.playerName), 1, null, 30f, true, null); }
+                    else if (Time.time - _orderLostSince > 30f)
                     {
-                        Say(Pick(new[] { "lost you, going back to work", "cant find you, ill go loot", "where did you go, ok im going back to work" }), 1, null, PeopleSightRange, true, null);
+                        Say(Pick(new[] { "lost you, going back to work", "cant find you, ill go loot", "where did you go, ok im going back to work" }), 1, null, 30f, true, null);
                         ClearOrder(false);
                     }
                     else LookAroundWhileWaiting(ref lookAt);
@@ -316,9 +316,9 @@ namespace RepoBots
                     if (dist < 2.5f && Mathf.Abs(_orderPos.y - pos.y) < 2f)
                     {
                         // Arrival turns Come into Hold at the current spot, and the Hold lasts
-                        // SightHalfAngle seconds from now, not the usual Hold duration of 150.
-                        _order = OrderKind.Hold; _orderPos = pos; _orderUntil = Time.time + SightHalfAngle;
-                        Say(Line("arrived"), 3, null, PeopleSightRange, true, null);
+                        // 60 seconds from now, not the usual Hold duration of 150.
+                        _order = OrderKind.Hold; _orderPos = pos; _orderUntil = Time.time + 60f;
+                        Say(Line("arrived"), 3, null, 30f, true, null);
                         return Vector3.zero;
                     }
                     sprint = dist > 8f;
@@ -334,18 +334,18 @@ namespace RepoBots
                         if (!_orderArrived)
                         {
                             _orderArrived = true;
-                            if (_order == OrderKind.GoTo) Say(Line("arrived"), 1, null, PeopleSightRange, true, null);
+                            if (_order == OrderKind.GoTo) Say(Line("arrived"), 1, null, 30f, true, null);
                         }
                         LookAroundWhileWaiting(ref lookAt);
                         return Vector3.zero;
                     }
-                    sprint = Flat(_orderPos - pos).magnitude > ShareRange;
+                    sprint = Flat(_orderPos - pos).magnitude > 15f;
                     return Steer(pos, _orderPos) * (sprint ? SprintSpeed : WalkSpeed);
                 }
 
                 case OrderKind.Hold:
                 {
-                    if (Flat(_orderPos - pos).magnitude > EyeHeight)
+                    if (Flat(_orderPos - pos).magnitude > 1.5f)
                         return Steer(pos, _orderPos) * WalkSpeed;
                     LookAroundWhileWaiting(ref lookAt);
                     return Vector3.zero;
@@ -366,7 +366,7 @@ namespace RepoBots
                 {
                     // A new random heading is picked at random intervals, turning up to 120
                     // degrees either way from the current facing.
-                    _scanAt = Time.time + UnityEngine.Random.Range(EyeHeight, ReachDistance);
+                    _scanAt = Time.time + UnityEngine.Random.Range(1.5f, 3.5f);
                     _scanYaw = _bot.Yaw + UnityEngine.Random.Range(-120f, 120f);
                 }
                 lookAt = Eye() + Quaternion.Euler(0f, _scanYaw, 0f) * Vector3.forward * 5f;
@@ -392,7 +392,7 @@ namespace RepoBots
         public void Answer(BotChat.Ask ask, PlayerAvatar asker, string subject)
         {
             string reply = AnswerText(ask, asker, subject);
-            if (reply != null) Say(reply, 3, null, PeopleSightRange, true, null);
+            if (reply != null) Say(reply, 3, null, 30f, true, null);
         }
 
         // Returns null when the bot would say nothing (chattiness gate).
@@ -488,7 +488,7 @@ namespace RepoBots
                 case BotChat.Ask.Sorry: return Line("sorry");
                 // Laughing is the one reply gated on chattiness. It returns null, which means no
                 // reply.
-                case BotChat.Ask.Laugh: return P.Chatty > StepHeight ? Line("laugh") : null;
+                case BotChat.Ask.Laugh: return P.Chatty > 0.4f ? Line("laugh") : null;
                 case BotChat.Ask.Unknown: return Line("unknown");
             }
             return null;
@@ -527,7 +527,7 @@ namespace RepoBots
                     // Doesn't remember that room: check the map, or give a guess.
                     PlayerAvatar who = asker;
                     string what = subject;
-                    if (CheckMap("asked where the " + subject + " is", delegate { Say(Casual(WhereIs(what, who)), 3, null, PeopleSightRange, true, null); }))
+                    if (CheckMap("asked where the " + subject + " is", delegate { Say(Casual(WhereIs(what, who)), 3, null, 30f, true, null); }))
                         return Line("mapcheck");
                     return "not sure, i think its " + Where(spot.Value, true, asker);
                 }
@@ -627,10 +627,10 @@ namespace RepoBots
         private static bool PitAhead(Vector3 pos, Vector3 dir, float speed)
         {
             // Look further ahead the faster the bot goes.
-            float ahead = Mathf.Clamp(0.55f + speed * 0.22f, 0.7f, CrouchSpeed);
+            float ahead = Mathf.Clamp(0.55f + speed * 0.22f, 0.7f, 1.6f);
             // Two probes: a fixed short one at 0.45 catches an edge right at the feet, and the
             // second reaches further with speed. Example: speed 2 gives 0.55 + 0.44 = 0.99 ahead,
-            // still clamped to the range from 0.7 to CrouchSpeed.
+            // still clamped to the range from 0.7 to 1.6.
             return BotPits.IsPit(pos + dir * 0.45f) || BotPits.IsPit(pos + dir * ahead);
         }
 
