@@ -121,8 +121,7 @@ namespace RepoBots
                     EndDoor(true);
                     return false;
                 }
-                Vector3 lookTarget0 = b.Door.centerPoint;
-                lookAt = lookTarget0;
+                lookAt = b.Door.centerPoint;
                 Vector3 point;
                 PhysGrabObjectCollider col;
                 if (!PickDoorPoint(b, eye, out point, out col))
@@ -323,8 +322,7 @@ namespace RepoBots
             // follow.
             if (en.HasHealth && en.Health != null && (en.Health.dead || en.Health.healthCurrent <= 0)) return true;
             if (en.Rigidbody == null) return true;
-            PhysGrabObject body = en.Rigidbody.physGrabObject;
-            return body == null;
+            return en.Rigidbody.physGrabObject == null;
         }
 
         /// <summary>Picks the nearest gnome in range that no other bot is after and starts going
@@ -535,7 +533,7 @@ namespace RepoBots
         private PlayerAvatar SomeoneNearby(float range)
         {
             PlayerAvatar best = null;
-            float bestD = float.MaxValue;
+            float bestScore = float.MaxValue;
             foreach (PlayerAvatar p in GameDirector.instance.PlayerList)
             {
                 if (p == null || p == _bot.Avatar || p.isDisabled) continue;
@@ -544,9 +542,9 @@ namespace RepoBots
                 // Bots get a 3 unit penalty and everyone a random 0 to 3, so humans are preferred
                 // and the choice varies; the range check still uses the true distance.
                 float score = d + (BotRegistry.IsBot(p) ? 3f : 0f) + UnityEngine.Random.Range(0f, 3f);
-                if (d < range && score < bestD)
+                if (d < range && score < bestScore)
                 {
-                    bestD = score;
+                    bestScore = score;
                     best = p;
                 }
             }
@@ -588,7 +586,7 @@ namespace RepoBots
                 if (!NavMesh.SamplePosition(center + new Vector3(r.x, 0f, r.y), out hit, 1f, -1))
                     continue;
                 Vector3 spot = hit.position;
-                if (Mathf.Abs(spot.y - (_browsing != null ? center.y : _anchorY())) >
+                if (Mathf.Abs(spot.y - (_browsing != null ? center.y : HangAnchorY())) >
                     (_browsing != null ? 2f : 1.5f))
                     continue;
                 float near = 99f;
@@ -620,7 +618,7 @@ namespace RepoBots
         }
 
         /// <summary>The height the hang-out spot is anchored at.</summary>
-        private float _anchorY()
+        private float HangAnchorY()
         {
             return _hangAnchor.y;
         }
