@@ -231,11 +231,11 @@ namespace RepoBots
             _hunterLastAt = now;
 
             Vector3 me = _bot.Position;
-            Vector3 toHunter = Flat(me - t.Position);
-            float gap = toHunter.magnitude;
+            Vector3 fromHunter = Flat(me - t.Position);
+            float gap = fromHunter.magnitude;
 
             // Close, and closing - or investigating right by this spot.
-            bool comingAtMe = gap < 8f && _hunterVel.magnitude > 0.3f && Vector3.Angle(_hunterVel, toHunter) < 40f;
+            bool comingAtMe = gap < 8f && _hunterVel.magnitude > 0.3f && Vector3.Angle(_hunterVel, fromHunter) < 40f;
             if (gap < 12f && HunterComing(t))
             {
                 comingAtMe = true;
@@ -283,12 +283,12 @@ namespace RepoBots
             else
             {
                 // Otherwise a step to the side of the hunter's path.
-                Vector3 awayDir = _hunterVel.sqrMagnitude > 0.01f ? Flat(_hunterVel).normalized : -toHunter.normalized;
+                Vector3 heading = _hunterVel.sqrMagnitude > 0.01f ? Flat(_hunterVel).normalized : -fromHunter.normalized;
                 // The side direction runs at right angles to the hunter's heading. It is flipped
                 // to lie on the bot's side of the path, away from the hunter's line, and the
                 // opposite side is tried if the navmesh has no point there.
-                Vector3 side = Vector3.Cross(Vector3.up, awayDir);
-                if (Vector3.Dot(side, toHunter) < 0)
+                Vector3 side = Vector3.Cross(Vector3.up, heading);
+                if (Vector3.Dot(side, fromHunter) < 0)
                 {
                     side = -side;
                 }
@@ -916,10 +916,10 @@ namespace RepoBots
                             continue;
                         }
 
-                        Vector3 d2 = lp.transform.position - kv.Value.Pos;
+                        Vector3 fromPerson = lp.transform.position - kv.Value.Pos;
                         // A point near a player the bot can see right now, within 5 units, counts
                         // as visited too.
-                        if (Mathf.Abs(d2.y) < 2.5f && Flat(d2).sqrMagnitude < 25f)
+                        if (Mathf.Abs(fromPerson.y) < 2.5f && Flat(fromPerson).sqrMagnitude < 25f)
                         {
                             Visited.Add(lp);
                             break;
