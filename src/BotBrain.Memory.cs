@@ -36,7 +36,7 @@ namespace RepoBots
                 // Clamping at zero keeps a bot that gained health meanwhile from logging or saving
                 // a negative number.
                 int healed = Mathf.Max(0, _healStartHp - MyHealth);
-                Plugin.Log.LogInfo((_bot.Name + " healed " + _healing.playerName + " for " + healed));
+                Plugin.Log.LogInfo(_bot.Name + " healed " + _healing.playerName + " for " + healed);
                 BotSave.Add(_bot.SteamId, "healed", healed);
                 if (healed > 0)
                 {
@@ -123,7 +123,7 @@ namespace RepoBots
             // Only grab the neck when the line to it is clear.
             if (range < 2.9f && NeckLine(eye, target, patient, neckBox))
             {
-                Plugin.Log.LogInfo((_bot.Name + " grabbed " + patient.playerName + "'s neck"));
+                Plugin.Log.LogInfo(_bot.Name + " grabbed " + patient.playerName + "'s neck");
                 BotGrab.GrabStatic(_bot, neck.staticGrabObject, target);
                 _healProgressAt = Time.time;
                 return Vector3.zero;
@@ -267,7 +267,7 @@ namespace RepoBots
                     {
                         _sneakTo = away;
                         _sneakUnder = false;
-                        Plugin.Log.LogInfo((_bot.Name + " is creeping away from the Huntsman"));
+                        Plugin.Log.LogInfo(_bot.Name + " is creeping away from the Huntsman");
                     }
                 }
 
@@ -302,7 +302,7 @@ namespace RepoBots
                 _sneakUnder = false;
             }
 
-            Plugin.Log.LogInfo((_bot.Name + " is sneaking out of the Huntsman's way" + (_sneakUnder ? " (under something)" : "")));
+            Plugin.Log.LogInfo(_bot.Name + " is sneaking out of the Huntsman's way" + (_sneakUnder ? " (under something)" : ""));
         }
 
         private Vector3 DoFreeze(out bool crawl)
@@ -402,7 +402,7 @@ namespace RepoBots
             // at most 2.5 seconds.
             _escapeUntil = Time.time + 2.5f;
             _corners.Clear();
-            Plugin.Log.LogInfo((_bot.Name + " is getting out of whatever is hurting it"));
+            Plugin.Log.LogInfo(_bot.Name + " is getting out of whatever is hurting it");
         }
 
         private bool EscapingZone(ref Vector3 desired, ref bool sprint)
@@ -601,7 +601,7 @@ namespace RepoBots
             _mapUntil = Time.time + Mathf.Lerp(1.6f, 4f, P.Careful) * UnityEngine.Random.Range(0.85f, 1.2f);
             _mapAfter = after;
             SetMapTool(true);
-            Plugin.Log.LogInfo((_bot.Name + " is checking the map (" + why + ")"));
+            Plugin.Log.LogInfo(_bot.Name + " is checking the map (" + why + ")");
             if (after == null && UnityEngine.Random.value < 0.35f)
             {
                 Say(Line("mapcheck", null, null, null, null, null, null, null), 0, "mapcheck:" + _bot.Name, 60f, true, null);
@@ -884,7 +884,7 @@ namespace RepoBots
                 {
                     if (!_thingPos.ContainsKey(o))
                     {
-                        Plugin.Log.LogInfo((_bot.Name + " found " + p.playerName + "'s head"));
+                        Plugin.Log.LogInfo(_bot.Name + " found " + p.playerName + "'s head");
                     }
 
                     _thingPos[o] = o.centerPoint;
