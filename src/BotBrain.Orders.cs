@@ -285,12 +285,12 @@ namespace RepoBots
                 case OrderKind.Follow:
                 {
                     Vector3 mv = DoFollow(out sprint, _orderBy);
-                    Vector3? seesPerson = _orderBy != null ? PersonPos(_orderBy) : null;
+                    Vector3? personPos = _orderBy != null ? PersonPos(_orderBy) : null;
                     // The person counts as lost when there is no remembered position, or when the
                     // bot has reached the remembered spot (within 2.5) and still can't see them
                     // there.
                     bool lost = _orderBy != null &&
-                        (seesPerson == null || (!SeesPerson(_orderBy) && Flat(seesPerson.Value - pos).magnitude < 2.5f));
+                        (personPos == null || (!SeesPerson(_orderBy) && Flat(personPos.Value - pos).magnitude < 2.5f));
                     if (!lost) { _orderLostSince = -1f; return mv; }
                     // The "lost" line is said once, when losing sight starts. After
                     // 30 seconds the order is dropped, and until then the bot looks
@@ -545,9 +545,9 @@ namespace RepoBots
                 if (p.isDisabled)
                 {
                     PhysGrabObject head = p.playerDeathHead != null ? p.playerDeathHead.physGrabObject : null;
-                    Vector3 hp;
-                    return head != null && _thingPos.TryGetValue(head, out hp)
-                        ? p.playerName + " is dead. Head's " + Where(hp, true, asker) + "."
+                    Vector3 headPos;
+                    return head != null && _thingPos.TryGetValue(head, out headPos)
+                        ? p.playerName + " is dead. Head's " + Where(headPos, true, asker) + "."
                         : p.playerName + " is dead, I don't know where the head is.";
                 }
                 if (BotRegistry.IsBot(p))
@@ -559,8 +559,8 @@ namespace RepoBots
                         ? p.playerName + " is " + Where(bi.Position, true, asker) + "."
                         : "Haven't seen " + p.playerName + " in a bit.";
                 }
-                Vector3? pp = PersonPos(p);
-                return pp != null ? "Last I saw, " + p.playerName + " was " + Where(pp.Value, true, asker) + "." : "No idea where " + p.playerName + " is.";
+                Vector3? personPos = PersonPos(p);
+                return personPos != null ? "Last I saw, " + p.playerName + " was " + Where(personPos.Value, true, asker) + "." : "No idea where " + p.playerName + " is.";
             }
             return "Not sure.";
         }
@@ -601,13 +601,13 @@ namespace RepoBots
             {
                 // Go around it: try sides at growing angles, skipping any that also lead into
                 // a pit or that follow the momentum carrying the bot toward the edge.
-                Vector3 dirW = want.normalized;
+                Vector3 wantDir = want.normalized;
                 // Sides alternate right and left at widening angles, so the first free side is the
                 // one closest to the wanted heading.
                 float[] sides = { 35f, -35f, 65f, -65f, 95f, -95f };
                 for (int i = 0; i < sides.Length; i++)
                 {
-                    Vector3 d = Quaternion.Euler(0f, sides[i], 0f) * dirW;
+                    Vector3 d = Quaternion.Euler(0f, sides[i], 0f) * wantDir;
                     if (PitAhead(pos, d, speed)) continue;
                     // A side that still points mostly along the current momentum (dot of 0.7 or
                     // more, within about 45 degrees) would keep the shove going toward the edge,
