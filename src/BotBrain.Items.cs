@@ -153,8 +153,8 @@ namespace RepoBots
             if (IsUpgrade(ia)) owner = _bot.SteamId;
             else if (IsHealthPack(ia))
             {
-                List<PlayerAvatar> h = Hurt(); PlayerAvatar co = h.Count > 0 ? h[0] : _bot.Avatar;
-                owner = BotRegistry.IsBot(co) ? BotRegistry.Get(co)?.SteamId : null;
+                List<PlayerAvatar> hurt = Hurt(); PlayerAvatar user = hurt.Count > 0 ? hurt[0] : _bot.Avatar;
+                owner = BotRegistry.IsBot(user) ? BotRegistry.Get(user)?.SteamId : null;
             }
             if (owner == null) return;
             Wants.Add(new Want { Item = ia.item.name, Owner = owner });
@@ -196,8 +196,8 @@ namespace RepoBots
             foreach (ItemAttributes ia in Object.FindObjectsOfType<ItemAttributes>())
             {
                 if (ia == null || ia.item == null) continue;
-                PhysGrabObject obj = ia.GetComponent<PhysGrabObject>();
-                if (obj == null || obj.dead || !Available(obj) || TakenForUse(ia)) continue;
+                PhysGrabObject body = ia.GetComponent<PhysGrabObject>();
+                if (body == null || body.dead || !Available(body) || TakenForUse(ia)) continue;
                 bool mine = Wants.Exists(w => w.Item == ia.item.name && w.Owner == _bot.SteamId);
                 bool use;
                 // Upgrades are never taken on spec; only one this bot itself wanted from the shop
@@ -213,7 +213,7 @@ namespace RepoBots
                 }
                 else use = false;
                 if (!use) continue;
-                float dist = Vector3.Distance(obj.centerPoint, _bot.Position);
+                float dist = Vector3.Distance(body.centerPoint, _bot.Position);
                 // Items 25 units or more away are ignored; of the rest, the nearest wins.
                 if (dist < 25f && dist < bestDist)
                 {
@@ -259,10 +259,10 @@ namespace RepoBots
         {
             lookAt = null;
             ItemAttributes ia = _useItem;
-            PhysGrabObject obj = ia != null ? ia.GetComponent<PhysGrabObject>() : null;
+            PhysGrabObject body = ia != null ? ia.GetComponent<PhysGrabObject>() : null;
             // The item was destroyed or the pack already spent. If the bot had pressed use, that
             // counts as finished; otherwise it just gives up.
-            if (ia == null || obj == null || obj.dead || (IsHealthPack(ia) && ia.GetComponent<ItemHealthPack>().used))
+            if (ia == null || body == null || body.dead || (IsHealthPack(ia) && ia.GetComponent<ItemHealthPack>().used))
             {
                 if (_usePressedAt > 0f) FinishUse(ia);
                 _useItem = null;
@@ -270,8 +270,8 @@ namespace RepoBots
                 return Vector3.zero;
             }
             Vector3 eye = Eye();
-            lookAt = obj.centerPoint;
-            if (_bot.HeldView == 0 || BotGrab.Held(_bot) != obj)
+            lookAt = body.centerPoint;
+            if (_bot.HeldView == 0 || BotGrab.Held(_bot) != body)
             {
                 // The hold was lost after pressing use, so the bot drops the attempt rather than
                 // grabbing again.
@@ -280,16 +280,16 @@ namespace RepoBots
                     StopUse();
                     return Vector3.zero;
                 }
-                if ((obj.centerPoint - eye).magnitude <= ReachDistance && BotGrab.CanGrab(_bot, obj, eye, null, ReachDistance)
-                    && BotGrab.Grab(_bot, obj, eye, null))
+                if ((body.centerPoint - eye).magnitude <= ReachDistance && BotGrab.CanGrab(_bot, body, eye, null, ReachDistance)
+                    && BotGrab.Grab(_bot, body, eye, null))
                 {
                     _grabbedAt = Time.time;
                     return Vector3.zero;
                 }
                 // Closer than 0.8 units on the flat but still out of reach, so the bot stands
                 // still rather than circling the item.
-                if (Flat(obj.centerPoint - _bot.Position).magnitude < 0.8f) return Vector3.zero;
-                return Steer(_bot.Position, obj.centerPoint) * WalkSpeed;
+                if (Flat(body.centerPoint - _bot.Position).magnitude < 0.8f) return Vector3.zero;
+                return Steer(_bot.Position, body.centerPoint) * WalkSpeed;
             }
             // Use is pressed 0.8 seconds after grabbing, and only once, because _usePressedAt
             // stays set after that.
@@ -345,10 +345,10 @@ namespace RepoBots
             if (_bot.HeldView != 0) ReleaseHeld();
             if (ia != null)
             {
-                PhysGrabObject obj = ia.GetComponent<PhysGrabObject>();
+                PhysGrabObject body = ia.GetComponent<PhysGrabObject>();
                 // The item is blacklisted for 30 seconds so TryStartUseItem and hauling don't pick
                 // it again straight away.
-                if (obj != null) Blacklist[obj] = Time.time + 30f;
+                if (body != null) Blacklist[body] = Time.time + 30f;
             }
             DropJob();
         }
