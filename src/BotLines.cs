@@ -80,7 +80,7 @@ internal static class BotLines
 
         ["gnomedead|slang"] = new[] { "gnome diff", "get rekt gnome", "bye bye gnome" },
 
-        // --- TAG: GREET (what a bot says starting a level) ---
+        // --- GREET (what a bot says starting a level) ---
         ["greet|base"] = new[] { "alright lets do this", "ok team lets get this bread", "here we go again", "lets get this money", "ok whos got the map", "another day another dollar", "i call not dying this time", "lets make taxman proud", "ok nobody touch anything weird", "spread out and grab everything", "lets go lets go", "how bad can it be", "alright what are we working with", "everyone ready", "lets not wipe this time" },
         ["greet|hype"] = new[] { "lets gooo", "im so ready", "monsters better run", "lets cook", "im feeling lucky today", "no deaths this run, i believe in us", "first one to die is a loser", "watch me carry this whole run", "i was born for this", "lets speedrun this" },
         ["greet|scared"] = new[] { "i have a bad feeling about this", "can we just go home", "i swear if theres a huntsman im leaving", "please no monsters please no monsters", "why is it so dark", "i already hate this place", "im staying close to someone", "is it too late to quit", "who picked this level", "my hands are shaking and i dont have hands" },
@@ -91,12 +91,12 @@ internal static class BotLines
         ["greet|clingy"] = new[] { "im sticking with you guys", "dont leave me alone in here", "wait for me", "buddy system okay", "nobody split up please" },
         ["greet|loner"] = new[] { "ill check the far side", "splitting up, try not to die", "im gonna go do my own thing", "see you at extraction", "dont follow me", "i work better alone" },
         ["greet|careful"] = new[] { "slow and steady everyone", "watch your step in here", "dont rush, breaking stuff costs us", "lets be smart about this", "check corners before you walk in" },
-        // --- TAG: SHOP (what a bot says it wants to buy in the Lobby shop) ---
+        // --- SHOP (what a bot says it wants to buy in the Lobby shop) ---
         ["shop|base"] = new[] { "buy me something nice", "can we get health packs", "im saving up for an upgrade", "dont spend it all on dumb stuff", "what are we getting", "i want an upgrade", "shopping time" },
         ["shop|greedy"] = new[] { "dont spend my money", "we should save it all honestly", "how much do we have left" },
         ["shop|clown"] = new[] { "can we buy a pet", "i want the funny item", "is there a hat section" },
         ["shop|scared"] = new[] { "buy health packs please", "can we get something to fight with" },
-        // --- TAG: TRUCK TALK (lobby chatter in the truck) ---
+        // --- TRUCK TALK (lobby chatter in the truck) ---
         ["trucktalk|base"] = new[] { "how long is this drive", "anyone know where were going", "i hope the next place has less stairs", "this truck needs better seats", "who keeps leaving trash in here", "ok whats the plan when we get there", "lets do better than last time", "wake me up when were there", "is the truck always this bumpy", "i call shotgun next time", "anyone else hungry", "that was a good run honestly", "i hope taxman is happy", "smells like monster in here", "ok stretch break over", "this is the only safe place we got" },
         ["trucktalk|hype"] = new[] { "next level is gonna be easy", "lets gooo, ready for round {n}", "im so ready", "we are on a roll" },
         ["trucktalk|scared"] = new[] { "can we just stay in the truck", "i dont wanna go back out there", "please let the next place be less creepy", "the truck is my safe space" },
@@ -108,13 +108,13 @@ internal static class BotLines
         ["trucktalk|clingy"] = new[] { "everyone stay close when we get out", "dont leave me behind next time" },
         ["trucktalk|loner"] = new[] { "ill take the far side when we get there", "dont follow me around next time" },
 
-        // --- TAG: SHOP TALK (lobby chatter in the shop) ---
+        // --- SHOP TALK (lobby chatter in the shop) ---
         ["shoptalk|base"] = new[] { "what should we get", "anything good on sale", "we need health packs", "is that upgrade worth it", "dont spend it all at once", "this place is so much nicer than the levels" },
         ["shoptalk|greedy"] = new[] { "dont waste the money", "save it, trust me", "that is way overpriced" },
         ["shoptalk|clown"] = new[] { "can i buy a hat", "i want the weird one", "do they sell snacks" },
         ["shoptalk|scared"] = new[] { "buy something to fight with please", "health packs, lots of them" },
         ["shoptalk|careful"] = new[] { "lets get a cart upgrade maybe", "health first, toys later" },
-        // --- TAG: BANTER (level chatter) ---
+        // --- BANTER (level chatter) ---
         ["banter|base"] = new[] { "anyone else hear that", "this place gives me the creeps", "who designs these places", "my feet hurt and i dont even have feet", "i wonder whats for dinner", "imagine living here", "how much do you think taxman pays us", "is it me or is it cold", "i think i saw something move", "we should get a raise", "this wallpaper is crazy", "i miss the truck", "nobody touch the weird stuff", "why does everything here smell like old socks", "how many rooms does this place have", "this is a lot of stairs", "who leaves this much stuff lying around", "i love my job, i think", "keep your eyes open" },
         ["banter|hype"] = new[] { "this is easy", "im unstoppable today", "bring on the monsters", "i could do this all day", "we are cooking right now", "best team ever honestly", "nobody can stop us", "im built different" },
         ["banter|scared"] = new[] { "did you hear that", "i dont like this", "is it just me or is it really quiet", "i want my mom", "please tell me that was you", "every noise is a monster to me", "can we leave yet", "i heard breathing", "my heart would be racing if i had one", "something is watching us", "why did the lights flicker", "i am not okay" },
@@ -125,20 +125,20 @@ internal static class BotLines
         ["banter|clingy"] = new[] { "wheres everyone going", "dont go too far", "hey wait up", "you guys still there", "stay where i can see you" },
         ["banter|loner"] = new[] { "peace and quiet finally", "i like it better on my own", "found a nice quiet hallway", "nobody bother me" },
         ["banter|careful"] = new[] { "careful with the fragile stuff", "lets not break anything else", "watch the corners", "check behind you sometimes" },
-        // --- TAG: BOT-TO-BOT replies (a bot reacts when another bot chats nearby) ---
+        // --- BOT-TO-BOT replies (a bot reacts when another bot chats nearby) ---
         ["botreply|base"] = new[] { "true", "facts", "same", "fr", "lol", "bro what", "i was thinking the same thing", "ok", "real", "yeah" },
         ["botreply|grumpy"] = new[] { "nobody asked", "shut up", "focus", "can you not", "great story" },
         ["botreply|clown"] = new[] { "lmao", "thats what she said", "i agree with whatever that was", "beep boop" },
         ["botreply|nice"] = new[] { "youre doing great", "stay safe out there", "dont worry about it" },
         ["botreply|scared"] = new[] { "please dont say stuff like that", "dont jinx it", "why would you say that" },
         ["botreply|hype"] = new[] { "lets go", "exactly", "thats the spirit" },
-        // --- TAG: SPOT REACTION (bot answering a human telling it where a monster is) ---
+        // --- SPOT REACTION (bot answering a human telling it where a monster is) ---
         ["spotreact|base"] = new[] { "where", "thanks for the heads up", "got it", "ok avoiding that", "noted", "ugh" },
         ["spotreact|scared"] = new[] { "im hiding", "why did you tell me that", "nope im going the other way", "oh no" },
         ["spotreact|hype"] = new[] { "let it come", "i can take it" },
         ["spotreact|clown"] = new[] { "tell it i said hi" },
         ["spotreact|grumpy"] = new[] { "great", "perfect, love that" },
-        // --- TAG: ASK QUESTIONS (a bot asking the human a question) ---
+        // --- ASK QUESTIONS (a bot asking the human a question) ---
         ["askwhere|base"] = new[] { "{person} where are you", "{person} where you at", "yo {person} where did you go" },
         ["askdoing|base"] = new[] { "{person} what are you doing", "{person} wyd", "what you up to {person}", "{person} you busy" },
         ["askhealth|base"] = new[] { "{person} you good", "{person} how much health you got", "{person} you alive" },
@@ -225,7 +225,7 @@ internal static class BotLines
         ["ackopenall|greedy"] = new[] { "say less", "every single one, got it" },
         ["opennone|base"] = new[] { "theres nothing to open here", "open what", "which one", "i dont see anything to open" },
         ["opendoor|base"] = new[] { "thats just a door", "its a door lol", "nothing behind that but a room" },
-        // --- TAG: SPOT (a bot reporting a monster) ---
+        // --- SPOT (a bot reporting a monster) ---
         ["spot|base"] = new[] { "{monster} {where}", "heads up, {monster} {where}", "got a {monster} {where}", "yo theres a {monster} {where}", "{monster} spotted, {where}", "careful, {monster} {where}", "{monster} {where}, watch out" },
         ["spot|hype"] = new[] { "{monster} {where}, i got this", "oh a {monster}, come here buddy", "{monster} {where}, lets dance", "{monster} {where}, not scared" },
         ["spot|scared"] = new[] { "oh no oh no, {monster} {where}", "guys, {monster} {where}, im out", "{monster} {where} run", "nope nope nope, {monster} {where}", "{monster} {where}, why" },
@@ -234,7 +234,7 @@ internal static class BotLines
         ["spot|grumpy"] = new[] { "great, a {monster} {where}", "of course theres a {monster} {where}" },
         ["spot|clown"] = new[] { "{monster} {where}, he looks friendly", "um, {monster} {where}, should i pet it", "{monster} {where}, hi buddy" },
         ["spot|careful"] = new[] { "{monster} {where}, go around it", "{monster} {where}, keep your distance" },
-        // --- TAG: SPOT (monster-specific wording) ---
+        // --- SPOT (monster-specific wording) ---
         ["spotdontlook|base"] = new[] { "{monster} {where}, dont look at it", "{monster} {where}, eyes down", "dont look at the {monster}, its {where}", "{monster} {where}, look away" },
         ["spotdontlook|scared"] = new[] { "{monster} {where}, dont look dont look dont look" },
         ["spotdontlook|clown"] = new[] { "{monster} {where}, its shy dont look at it" },
@@ -245,7 +245,7 @@ internal static class BotLines
         ["spotharmless|clown"] = new[] { "{monster} {where}, so cute, im gonna pet it, kidding" },
         ["spotbanger|base"] = new[] { "banger {where}, watch out", "bangers {where}, keep your distance", "banger {where}, dont let it light up" },
         ["spotrobe|base"] = new[] { "robe {where}, dont look at it if it comes for you", "robe {where}", "robe {where}, if its after you dont look back" },
-        // --- TAG: ACTIVE THREAT ---
+        // --- ACTIVE THREAT ---
         ["flee|base"] = new[] { "{monster}s on me", "its chasing me", "help its after me", "run its right behind me", "im being chased", "go go go" },
         ["flee|hype"] = new[] { "{monster} on me, ill lead it away", "come on then, follow me", "keep it on me, go loot", "catch me if you can" },
         ["flee|scared"] = new[] { "aaaah", "help help help", "why is it always me", "nononono", "its gonna get me", "mommy" },
@@ -288,7 +288,7 @@ internal static class BotLines
         ["personrevived|base"] = new[] { "{person}s back", "welcome back {person}", "hey {person}, nice to see you" },
         ["humanhurt|base"] = new[] { "you good {person}", "{person}, you okay", "watch it {person}" },
         ["humanhurt|clown"] = new[] { "that looked like it hurt {person}" },
-        // --- TAG: HAUL BRAG ---
+        // --- HAUL BRAG ---
         ["haulbrag|base"] = new[] { "found a {item} worth {money}", "this {item} is worth {money}", "ooh, {money}", "got a {item}, {money}" },
         ["haulbrag|greedy"] = new[] { "{money}, this ones mine", "jackpot, {item}, {money}", "look at this beauty, {money}", "cha ching, {money}" },
         ["haulbrag|clown"] = new[] { "is this {item} worth {money}, fancy" },
@@ -298,7 +298,7 @@ internal static class BotLines
         ["needhelp|clown"] = new[] { "i am weak, help me with this {item}" },
         ["assist|base"] = new[] { "ive got the other end", "let me help with that", "together now", "i got you" },
         ["assist|clown"] = new[] { "lifting on three, kidding, lifting now" },
-        // --- TAG: SHOPPING ---
+        // --- SHOPPING ---
         ["shopbudget|base"] = new[] { "we have {money} to spend", "ok we got {money}", "{money} in the bank, lets be smart", "we can spend like {money}" },
         ["shopbudget|greedy"] = new[] { "we have {money}, dont blow it all", "{money}, lets not waste it" },
         ["shopbudget|clown"] = new[] { "{money}, were rich", "{money} lets go shopping spree" },
@@ -326,7 +326,7 @@ internal static class BotLines
         ["shopover|greedy"] = new[] { "were {money} over, put stuff back" },
         ["shopputback|base"] = new[] { "putting the {item} back", "ok the {item} goes back", "taking my {item} out" },
         ["shopnomoney|base"] = new[] { "nevermind, cant afford the {item} anymore", "{item} doesnt fit the money now, putting it back" },
-        // --- TAG: SUPERGNOME ---
+        // --- SUPERGNOME ---
         ["gnomego|base"] = new[] { "gnome, im on it", "theres a gnome, getting it", "leave the gnome to me", "gnome, get away from the loot" },
         ["gnomego|hype"] = new[] { "gnome hunting time", "come here little guy" },
         ["gnomego|clown"] = new[] { "time to yeet a gnome", "gnome go bye bye" },
@@ -335,7 +335,7 @@ internal static class BotLines
         ["gnomedead|hype"] = new[] { "gnome destroyed lets go", "too easy" },
         ["gnomedead|clown"] = new[] { "rip little guy", "he had it coming" },
         ["gnomedead|grumpy"] = new[] { "stupid gnome" },
-        // --- TAG: REVIVE-A-HUMAN ---
+        // --- REVIVE-A-HUMAN ---
         ["headhere|base"] = new[] { "got {person}s head, no extraction to put it in yet", "here, {person}s head, put it in an extraction when one opens", "holding onto {person} for now, dropping it here" },
         ["headincart|base"] = new[] { "put {person}s head in the cart", "{person} is in the cart, gotta get it to extraction", "{person}s head is in the cart", "tossed {person} in the cart" },
         ["headintruck|base"] = new[] { "{person}s head is in the truck", "got {person} back to the truck", "{person} is in the truck, theyll be back", "put {person}s head in the truck" },
@@ -366,7 +366,7 @@ internal static class BotLines
         ["lost|base"] = new[] { "whered everyone go", "hello, anyone", "{person}, where are you", "guys" },
         ["lost|scared"] = new[] { "guys this isnt funny where are you" },
         ["revivestart|base"] = new[] { "got {person}s head, bringing it back", "hang on {person}, i got you", "{person}, im coming for you" },
-        // --- TAG: REPLIES (an ack, then the bot does it) ---
+        // --- REPLIES (an ack, then the bot does it) ---
         ["ackfollow|base"] = new[] { "right behind you", "lead the way", "following you", "im with you", "on you", "say less" },
         ["ackcome|base"] = new[] { "coming", "on my way", "be right there", "omw" },
         ["ackcomefar|base"] = new[] { "on my way, im a ways off", "coming, give me a minute" },
