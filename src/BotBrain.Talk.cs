@@ -39,7 +39,7 @@ internal partial class BotBrain
         {
             return false;
         }
-        if (topic != null && TeamSaid.TryGetValue(topic, out var value) && time - value < topicCooldown)
+        if (topic != null && TeamSaid.TryGetValue(topic, out var saidAt) && time - saidAt < topicCooldown)
         {
             return false;
         }
@@ -64,21 +64,21 @@ internal partial class BotBrain
         {
             return false;
         }
-        int num = text.Split(' ').Length;
+        int words = text.Split(' ').Length;
         // A dead bot's message is sent after a fixed 0.3 s instead of a typing delay.
-        float num2 = (avatar.isDisabled ? 0.3f : TypeTime(text));
+        float typeTime = (avatar.isDisabled ? 0.3f : TypeTime(text));
         // Both gates are pushed forward even when the line ends up deferred. Example: a 4-word
         // line taking 3.2 s to type sets _talkAt to now+6.6 and _anyTalkAt to now+5.2.
-        _talkAt = time + num2 + 2f + (float)num * 0.35f;
-        _anyTalkAt = time + num2 + 0.8f + (float)num * 0.3f;
+        _talkAt = time + typeTime + 2f + words * 0.35f;
+        _anyTalkAt = time + typeTime + 0.8f + words * 0.3f;
         // Flee, ow, knocked and noise lines go stale within seconds, so they are never kept for
         // later.
-        bool flag = prio >= 1 && (topic == null || (!topic.StartsWith("flee:") && !topic.StartsWith("ow:") && !topic.StartsWith("knocked:") && !(topic == "noise")));
+        bool canDefer = prio >= 1 && (topic == null || (!topic.StartsWith("flee:") && !topic.StartsWith("ow:") && !topic.StartsWith("knocked:") && !(topic == "noise")));
         if (!avatar.isDisabled && TalkBlocked())
         {
             // There is only one deferred slot. A line of equal or higher priority replaces what is
             // there.
-            if (flag && (_deferred == null || prio >= _deferredPrio))
+            if (canDefer && (_deferred == null || prio >= _deferredPrio))
             {
                 _deferred = text;
                 _deferredPrio = prio;
@@ -103,7 +103,7 @@ internal partial class BotBrain
             });
             return true;
         }
-        StartTyping(text, prio, canReply, topic, after, num2);
+        StartTyping(text, prio, canReply, topic, after, typeTime);
         return true;
     }
 
@@ -118,19 +118,18 @@ internal partial class BotBrain
                 // Seeds a per-bot typing speed from a 32-bit FNV-1a hash of name plus SteamId,
                 // then mixes the bits, so the same bot always types at the same speed. The
                 // negative _cps value means not yet computed.
-                uint num = 2166136261u;
-                string text = _bot.Name + _bot.SteamId;
-                foreach (char c in text)
+                uint hash = 2166136261u;
+                foreach (char c in _bot.Name + _bot.SteamId)
                 {
-                    num = (num ^ c) * 16777619u;
+                    hash = (hash ^ c) * 16777619u;
                 }
-                num ^= num >> 15;
-                num *= 739982445u;
-                num ^= num >> 12;
+                hash ^= hash >> 15;
+                hash *= 739982445u;
+                hash ^= hash >> 12;
                 // The base speed runs from 3.5 to just under 11 letters a second. After the Chatty
                 // and Careful factors (Lerp clamps both to 0..1), the range is about 2.7 to 14.5.
-                float num2 = 3.5f + (float)(num % 1000u) / 1000f * 7.5f;
-                _cps = num2 * Mathf.Lerp(0.85f, 1.2f, P.Chatty) * Mathf.Lerp(1.1f, 0.9f, P.Careful);
+                float baseCps = 3.5f + (hash % 1000u) / 1000f * 7.5f;
+                _cps = baseCps * Mathf.Lerp(0.85f, 1.2f, P.Chatty) * Mathf.Lerp(1.1f, 0.9f, P.Careful);
                 Plugin.Log.LogInfo($"{_bot.Name} types {_cps:0.0} letters a second");
             }
             return _cps;
@@ -139,7 +138,7 @@ internal partial class BotBrain
 
     private float TypeTime(string text)
     {
-        return 0.35f + (float)text.Length / CharsPerSecond * UnityEngine.Random.Range(0.85f, 1.2f);
+        return 0.35f + text.Length / CharsPerSecond * UnityEngine.Random.Range(0.85f, 1.2f);
     }
 
     private bool InDanger()
@@ -158,11 +157,11 @@ internal partial class BotBrain
         {
             return true;
         }
-        foreach (Threat item in KnownThreats())
+        foreach (Threat threat in KnownThreats())
         {
             // Non-harmless or aggressive threats other than gnomes count within 5 m. Aggressive
             // ones also count within 12 m or when targeting this bot.
-            if (!IsGnome(item) && (item.Rule != ThreatRule.Harmless || item.Aggressive) && (Vector3.Distance(item.Position, _bot.Position) < 5f || (item.Aggressive && ((UnityEngine.Object)item.Target == (UnityEngine.Object)_bot.Avatar || Vector3.Distance(item.Position, _bot.Position) < 12f))))
+            if (!IsGnome(threat) && (threat.Rule != ThreatRule.Harmless || threat.Aggressive) && (Vector3.Distance(threat.Position, _bot.Position) < 5f || (threat.Aggressive && (threat.Target == _bot.Avatar || Vector3.Distance(threat.Position, _bot.Position) < 12f))))
             {
                 return true;
             }
@@ -182,14 +181,14 @@ internal partial class BotBrain
     private void StartTyping(string text, int prio, bool canReply, string topic, Action after, float typeTime)
     {
         // Urgent lines are marked so the slang step can treat them differently.
-        bool flag = prio == 2 || (topic != null && (topic.StartsWith("flee:") || topic.StartsWith("ow:") || topic.StartsWith("knocked:")));
-        string s = null;
+        bool urgent = prio == 2 || (topic != null && (topic.StartsWith("flee:") || topic.StartsWith("ow:") || topic.StartsWith("knocked:")));
+        string fix = null;
         _typingPlain = text;
         if (Plugin.BotSlang.Value)
         {
-            text = BotSlang.Apply(text, Slang, flag, out s);
+            text = BotSlang.Apply(text, Slang, urgent, out fix);
         }
-        _typingFix = s;
+        _typingFix = fix;
         _typing = text;
         _typingPrio = prio;
         _typingDone = Time.time + typeTime;
