@@ -323,26 +323,26 @@ internal partial class BotBrain
 
     private void OthersReact(string text, int prio, string topic)
     {
-        BotBrain botBrain = NearbyBot(18f);
-        if (botBrain == null)
+        BotBrain other = NearbyBot(18f);
+        if (other == null)
         {
             return;
         }
         if (topic != null && topic.StartsWith("spot:"))
         {
-            if (UnityEngine.Random.value < 0.3f + 0.3f * botBrain.P.Chatty)
+            if (UnityEngine.Random.value < 0.3f + 0.3f * other.P.Chatty)
             {
-                botBrain.SayLater(UnityEngine.Random.Range(1.2f, 2.2f), botBrain.Line("spotreact", null, null, null, null, Name, null, null), 1, canReply: false);
+                other.SayLater(UnityEngine.Random.Range(1.2f, 2.2f), other.Line("spotreact", null, null, null, null, Name, null, null), 1, canReply: false);
             }
         }
-        else if (prio == 0 && UnityEngine.Random.value < 0.25f + 0.4f * botBrain.P.Chatty)
+        else if (prio == 0 && UnityEngine.Random.value < 0.25f + 0.4f * other.P.Chatty)
         {
-            string text2 = botBrain.Line("botreply", null, null, null, null, Name, null, null);
-            if (text2 != null && UnityEngine.Random.value < 0.3f)
+            string reply = other.Line("botreply", null, null, null, null, Name, null, null);
+            if (reply != null && UnityEngine.Random.value < 0.3f)
             {
-                text2 = text2 + " " + Name;
+                reply = reply + " " + Name;
             }
-            botBrain.SayLater(UnityEngine.Random.Range(1.6f, 3f), text2, 0, canReply: false);
+            other.SayLater(UnityEngine.Random.Range(1.6f, 3f), reply, 0, canReply: false);
         }
     }
 
@@ -370,7 +370,7 @@ internal partial class BotBrain
             list.Add(BotChat.Ask.Money);
         }
         BotChat.Ask ask = list[UnityEngine.Random.Range(0, list.Count)];
-        string text = ask switch
+        string ev = ask switch
         {
             BotChat.Ask.Doing => "askdoing", 
             BotChat.Ask.Loot => "askloot", 
@@ -379,15 +379,14 @@ internal partial class BotBrain
             BotChat.Ask.WhereAreYou => "askwhere", 
             _ => "askmoney"
         };
-        if (!Say(Line(text, null, null, null, null, other.Name, null, null), 0, "ask", 25f, canReply: false))
+        if (!Say(Line(ev, null, null, null, null, other.Name, null, null), 0, "ask", 25f, canReply: false))
         {
             return false;
         }
-        PlayerAvatar asker = _bot.Avatar;
         BotBrain bot = this;
         // The answer is a priority 3 reply so it gets past the cooldowns the question just set.
         // The thanks is chained through the after callback so it follows the answer.
-        other.SayLater(UnityEngine.Random.Range(1.8f, 3.2f), other.AnswerText(ask, asker), 3, canReply: false, delegate
+        other.SayLater(UnityEngine.Random.Range(1.8f, 3.2f), other.AnswerText(ask, _bot.Avatar), 3, canReply: false, delegate
         {
             if (UnityEngine.Random.value < 0.55f)
             {
@@ -402,12 +401,12 @@ internal partial class BotBrain
         float time = Time.time;
         // Walks backwards so RemoveAt does not skip entries. Pending lines are replayed before
         // TypingTick, so one that comes due mid-typing is queued again 0.4 s later.
-        for (int num = _pending.Count - 1; num >= 0; num--)
+        for (int i = _pending.Count - 1; i >= 0; i--)
         {
-            if (time >= _pending[num].At)
+            if (time >= _pending[i].At)
             {
-                Pending pending = _pending[num];
-                _pending.RemoveAt(num);
+                Pending pending = _pending[i];
+                _pending.RemoveAt(i);
                 // Replayed lines pass no topic, so no topic cooldown applies to them.
                 Say(pending.Text, pending.Prio, null, 30f, pending.CanReply, pending.After);
             }
@@ -450,8 +449,7 @@ internal partial class BotBrain
             if (time >= _greetAt)
             {
                 _greeted = true;
-                string text = (SemiFunc.RunIsShop() ? Line("shop") : ((!(UnityEngine.Random.value < 0.4f)) ? Line("greet") : (HistoryGreet() ?? Line("greet"))));
-                Say(text, 0, "greet", 5f);
+                Say((SemiFunc.RunIsShop() ? Line("shop") : ((!(UnityEngine.Random.value < 0.4f)) ? Line("greet") : (HistoryGreet() ?? Line("greet")))), 0, "greet", 5f);
             }
         }
         if (!(time >= _banterAt))
@@ -472,9 +470,8 @@ internal partial class BotBrain
     {
         if (SemiFunc.RunIsLobby())
         {
-            int val = Hist("levels");
             // The levels count is floored at 1, so the lobby line never says zero.
-            return Line("trucktalk", null, null, null, null, null, null, Words(Mathf.Max(1, val)));
+            return Line("trucktalk", null, null, null, null, null, null, Words(Mathf.Max(1, Hist("levels"))));
         }
         if (SemiFunc.RunIsShop())
         {
@@ -482,32 +479,32 @@ internal partial class BotBrain
         }
         if (UnityEngine.Random.value < 0.3f)
         {
-            List<string> list = new List<string>();
-            RoundDirector instance = RoundDirector.instance;
-            PhysGrabCart physGrabCart = NearestKnownCart();
-            if (physGrabCart != null && physGrabCart.haulCurrent > 0)
+            List<string> remarks = new List<string>();
+            RoundDirector round = RoundDirector.instance;
+            PhysGrabCart cart = NearestKnownCart();
+            if (cart != null && cart.haulCurrent > 0)
             {
-                list.Add("carts got " + Money(physGrabCart.haulCurrent) + " in it");
+                remarks.Add("carts got " + Money(cart.haulCurrent) + " in it");
             }
-            if (instance != null && instance.extractionHaulGoal > 0 && ActiveExtraction() != null)
+            if (round != null && round.extractionHaulGoal > 0 && ActiveExtraction() != null)
             {
-                list.Add("we need " + Money(Mathf.Max(0, instance.extractionHaulGoal - instance.currentHaul)) + " more for this extraction");
+                remarks.Add("we need " + Money(Mathf.Max(0, round.extractionHaulGoal - round.currentHaul)) + " more for this extraction");
             }
-            int num = 0;
-            foreach (ValuableObject item in Seen)
+            int known = 0;
+            foreach (ValuableObject valuable in Seen)
             {
-                if (item != null && item.physGrabObject != null && !item.physGrabObject.dead && !InSomeCart(item.physGrabObject))
+                if (valuable != null && valuable.physGrabObject != null && !valuable.physGrabObject.dead && !InSomeCart(valuable.physGrabObject))
                 {
-                    num++;
+                    known++;
                 }
             }
-            if (num > 3)
+            if (known > 3)
             {
-                list.Add("i know where " + Words(num) + " more things are");
+                remarks.Add("i know where " + Words(known) + " more things are");
             }
-            if (list.Count > 0)
+            if (remarks.Count > 0)
             {
-                return list[UnityEngine.Random.Range(0, list.Count)];
+                return remarks[UnityEngine.Random.Range(0, remarks.Count)];
             }
         }
         return Line("banter");
