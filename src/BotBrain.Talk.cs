@@ -512,18 +512,18 @@ internal partial class BotBrain
 
     private void WatchHeldItem()
     {
-        PhysGrabObject physGrabObject = ((_bot.HeldView != 0) ? BotGrab.Held(_bot) : null);
+        PhysGrabObject held = ((_bot.HeldView != 0) ? BotGrab.Held(_bot) : null);
         // The cast to object tests the C# reference, while the Unity comparison catches a
         // destroyed object. Together they detect an item that was held and has since been
         // destroyed.
-        if ((object)_heldTalk != null && ((UnityEngine.Object)_heldTalk == (UnityEngine.Object)null || _heldTalk.dead) && (UnityEngine.Object)physGrabObject == (UnityEngine.Object)null)
+        if ((object)_heldTalk != null && (_heldTalk == null || _heldTalk.dead) && held == null)
         {
             Say(Line("itembroke", null, null, (_heldName != null) ? _heldName : "thing"), 1, "broke:" + _bot.Name, 8f);
             _heldTalk = null;
             return;
         }
-        ValuableObject valuableObject = (((UnityEngine.Object)physGrabObject != (UnityEngine.Object)null) ? ((UnityEngine.Component)physGrabObject).GetComponent<ValuableObject>() : null);
-        if ((UnityEngine.Object)valuableObject == (UnityEngine.Object)null)
+        ValuableObject valuable = ((held != null) ? held.GetComponent<ValuableObject>() : null);
+        if (valuable == null)
         {
             _heldTalk = null;
             return;
@@ -531,13 +531,13 @@ internal partial class BotBrain
         // The drop must exceed the larger of 30 or 5% of the last value. Example: 1000 gives a
         // threshold of 50, and 200 gives 30. The value is re-read every tick, so the loss counts
         // from the previous tick.
-        if ((UnityEngine.Object)physGrabObject == (UnityEngine.Object)_heldTalk && valuableObject.dollarValueCurrent < _heldValue - Mathf.Max(30f, _heldValue * 0.05f))
+        if (held == _heldTalk && valuable.dollarValueCurrent < _heldValue - Mathf.Max(30f, _heldValue * 0.05f))
         {
-            Say(Line("itemdamaged", null, null, ItemName(physGrabObject), Money(_heldValue - valuableObject.dollarValueCurrent)), 1, "broke:" + _bot.Name, 8f);
+            Say(Line("itemdamaged", null, null, ItemName(held), Money(_heldValue - valuable.dollarValueCurrent)), 1, "broke:" + _bot.Name, 8f);
         }
-        _heldName = ItemName(physGrabObject);
-        _heldTalk = physGrabObject;
-        _heldValue = valuableObject.dollarValueCurrent;
+        _heldName = ItemName(held);
+        _heldTalk = held;
+        _heldValue = valuable.dollarValueCurrent;
     }
 
     private static void TeamWatch()
@@ -549,67 +549,67 @@ internal partial class BotBrain
             return;
         }
         _watchFrame = Time.frameCount;
-        RoundDirector instance = RoundDirector.instance;
-        if (instance != null && SemiFunc.RunIsLevel())
+        RoundDirector round = RoundDirector.instance;
+        if (round != null && SemiFunc.RunIsLevel())
         {
             // The negative sentinel takes the current count on the first level tick, so
             // extractions already completed are not announced.
             if (_extractionsSeen < 0)
             {
-                _extractionsSeen = instance.extractionPointsCompleted;
+                _extractionsSeen = round.extractionPointsCompleted;
             }
-            if (instance.extractionPointsCompleted > _extractionsSeen)
+            if (round.extractionPointsCompleted > _extractionsSeen)
             {
-                _extractionsSeen = instance.extractionPointsCompleted;
+                _extractionsSeen = round.extractionPointsCompleted;
                 BotBrain anyBot = AnyAliveBot();
                 anyBot?.SayLater(1f, anyBot.Line("extractdone"), 1);
             }
         }
         foreach (PlayerAvatar player in GameDirector.instance.PlayerList)
         {
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null)
+            if (player == null)
             {
                 continue;
             }
             bool isDisabled = player.isDisabled;
             // The first time a player is seen, their state is only recorded. Only later changes
             // are announced.
-            if (WasDead.TryGetValue(player, out var value) && value != isDisabled)
+            if (WasDead.TryGetValue(player, out var wasDead) && wasDead != isDisabled)
             {
-                Vector3 to = (BotRegistry.Get(player)?.Position ?? ((Component)player).transform.position);
-                BotBrain botBrain = Witness(player, to, 22f);
-                if (botBrain != null)
+                Vector3 at = (BotRegistry.Get(player)?.Position ?? player.transform.position);
+                BotBrain witness = Witness(player, at, 22f);
+                if (witness != null)
                 {
                     string playerName = player.playerName;
                     // A witness can be up to 22 away, but the place is named only within 18 real
                     // distance.
-                    if (isDisabled && Vector3.Distance(botBrain.Position, to) < 18f)
+                    if (isDisabled && Vector3.Distance(witness.Position, at) < 18f)
                     {
-                        botBrain.SayLater(UnityEngine.Random.Range(0.6f, 1.5f), botBrain.Line("persondiedwhere", null, botBrain.Where(to, false), null, null, playerName), 2);
+                        witness.SayLater(UnityEngine.Random.Range(0.6f, 1.5f), witness.Line("persondiedwhere", null, witness.Where(at, false), null, null, playerName), 2);
                     }
                     else if (isDisabled)
                     {
-                        botBrain.SayLater(UnityEngine.Random.Range(0.6f, 1.5f), botBrain.Line("persondied", null, null, null, null, playerName), 2);
+                        witness.SayLater(UnityEngine.Random.Range(0.6f, 1.5f), witness.Line("persondied", null, null, null, null, playerName), 2);
                     }
                     else
                     {
-                        botBrain.SayLater(UnityEngine.Random.Range(1f, 2f), botBrain.Line("personrevived", null, null, null, null, playerName), 1);
+                        witness.SayLater(UnityEngine.Random.Range(1f, 2f), witness.Line("personrevived", null, null, null, null, playerName), 1);
                     }
                 }
             }
             WasDead[player] = isDisabled;
-            if (!isDisabled && !BotRegistry.IsBot(player) && !((UnityEngine.Object)player.playerHealth == (UnityEngine.Object)null))
+            if (!isDisabled && !BotRegistry.IsBot(player) && !(player.playerHealth == null))
             {
                 int health = player.playerHealth.health;
                 // Only human players are tracked. A drop of 10 or more since the last frame counts
                 // as an injury unless a bot is healing them.
-                if (LastHp.TryGetValue(player, out var value2) && health <= value2 - 10 && !IsHealingSomeone(player))
+                if (LastHp.TryGetValue(player, out var lastHp) && health <= lastHp - 10 && !IsHealingSomeone(player))
                 {
-                    BotBrain witness = Witness(player, ((Component)player).transform.position, 12f);
+                    BotBrain witness = Witness(player, player.transform.position, 12f);
                     witness?.Say(witness.Line("humanhurt", null, null, null, null, player.playerName), 0, "humanhurt:" + player.playerName, 30f);
                     foreach (BotBrain brain in BotManager.Brains)
                     {
-                        if (brain != null && brain.Alive && (brain.SeesPerson(player) || Vector3.Distance(brain.Position, ((Component)player).transform.position) < 8f))
+                        if (brain != null && brain.Alive && (brain.SeesPerson(player) || Vector3.Distance(brain.Position, player.transform.position) < 8f))
                         {
                             brain.LearnHurt(player);
                         }
@@ -640,21 +640,21 @@ internal partial class BotBrain
     private static BotBrain Witness(PlayerAvatar p, Vector3 at, float range)
     {
         BotBrain result = null;
-        float num = range;
+        float bestDist = range;
         foreach (BotBrain brain in BotManager.Brains)
         {
-            if (brain != null && brain.Alive && !((UnityEngine.Object)brain._bot.Avatar == (UnityEngine.Object)p))
+            if (brain != null && brain.Alive && !(brain._bot.Avatar == p))
             {
-                float num2 = Vector3.Distance(brain.Position, at);
+                float dist = Vector3.Distance(brain.Position, at);
                 if (brain.SeesPerson(p))
                 {
                     // Seeing the player halves the effective distance. A bot 30 away that sees
                     // them, scored as 15, beats one 20 away that does not.
-                    num2 *= 0.5f;
+                    dist *= 0.5f;
                 }
-                if (num2 < num)
+                if (dist < bestDist)
                 {
-                    num = num2;
+                    bestDist = dist;
                     result = brain;
                 }
             }
@@ -664,35 +664,35 @@ internal partial class BotBrain
 
     private void OnSpotted(Threat t)
     {
-        float num = Vector3.Distance(t.Position, _bot.Position);
-        string lang = MonsterName(t.Kind).ToLowerInvariant();
-        string lang2 = Where(t.Position, false);
+        float dist = Vector3.Distance(t.Position, _bot.Position);
+        string monster = MonsterName(t.Kind).ToLowerInvariant();
+        string where = Where(t.Position, false);
         // The topic is per monster instance when there is a parent, otherwise per kind, so
         // repeated sightings share one cooldown.
-        string topic = "spot:" + ((t.Parent != null) ? ((UnityEngine.Object)t.Parent).GetInstanceID().ToString() : t.Kind);
+        string topic = "spot:" + ((t.Parent != null) ? t.Parent.GetInstanceID().ToString() : t.Kind);
         switch (t.Rule)
         {
         case ThreatRule.Freeze:
             // Threats with the Freeze rule are called out only from more than 26 m away.
-            if (num > 26f)
+            if (dist > 26f)
             {
-                Say(Line("spothuntsman", null, lang2), 2, topic, 60f);
+                Say(Line("spothuntsman", null, where), 2, topic, 60f);
             }
             break;
         case ThreatRule.DontLook:
-            Say((t.Kind == "EnemyCeilingEye") ? Line("spotpeeper", null, lang2) : Line("spotdontlook", lang, lang2), 2, topic, 60f);
+            Say((t.Kind == "EnemyCeilingEye") ? Line("spotpeeper", null, where) : Line("spotdontlook", monster, where), 2, topic, 60f);
             break;
         case ThreatRule.Harmless:
-            Say(Line("spotharmless", lang, lang2), 1, topic, 90f);
+            Say(Line("spotharmless", monster, where), 1, topic, 90f);
             break;
         case ThreatRule.Explosive:
-            Say(Line("spotbanger", null, lang2), 2, topic, 45f);
+            Say(Line("spotbanger", null, where), 2, topic, 45f);
             break;
         default:
         {
             // Aggressive or close threats are urgent.
-            int prio = ((t.Aggressive || num < 12f) ? 2 : 1);
-            Say((t.Kind == "EnemyRobe") ? Line("spotrobe", null, lang2) : Line("spot", lang, lang2), prio, topic, 45f);
+            int prio = ((t.Aggressive || dist < 12f) ? 2 : 1);
+            Say((t.Kind == "EnemyRobe") ? Line("spotrobe", null, where) : Line("spot", monster, where), prio, topic, 45f);
             break;
         }
         }
@@ -776,23 +776,23 @@ internal partial class BotBrain
 
     private void OnHaulStart(PhysGrabObject o)
     {
-        ValuableObject valuableObject = ((o != null) ? ((Component)o).GetComponent<ValuableObject>() : null);
-        if (!(valuableObject == null))
+        ValuableObject valuable = ((o != null) ? o.GetComponent<ValuableObject>() : null);
+        if (!(valuable == null))
         {
-            float dollarValueCurrent = valuableObject.dollarValueCurrent;
+            float worth = valuable.dollarValueCurrent;
             // The brag threshold falls with greed: 4000 at Greed 0, 2600 at 0.5 and 1200 at 1. Its
             // 999-second topic means each object is bragged about once.
-            float num = Mathf.Lerp(4000f, 1200f, P.Greed);
-            if (!(dollarValueCurrent < num))
+            float bragAt = Mathf.Lerp(4000f, 1200f, P.Greed);
+            if (!(worth < bragAt))
             {
-                Say(Line("haulbrag", null, null, ItemName(o), Money(dollarValueCurrent)), 1, "haul:" + ((UnityEngine.Object)o).GetInstanceID(), 999f);
+                Say(Line("haulbrag", null, null, ItemName(o), Money(worth)), 1, "haul:" + o.GetInstanceID(), 999f);
             }
         }
     }
 
     private void OnNeedHelp(PhysGrabObject o)
     {
-        Say(Line("needhelp", null, null, ItemName(o)), 2, "help:" + ((UnityEngine.Object)o).GetInstanceID(), 20f);
+        Say(Line("needhelp", null, null, ItemName(o)), 2, "help:" + o.GetInstanceID(), 20f);
         CallForHelp(o);
     }
 
@@ -800,10 +800,10 @@ internal partial class BotBrain
     {
         // Probes just above the point and includes triggers, since room volumes are triggers. The
         // truck and extraction room are checked before the cache.
-        int num = Physics.OverlapSphereNonAlloc(p + Vector3.up * 0.5f, 0.25f, RoomHits, RoomMask, QueryTriggerInteraction.Collide);
-        for (int i = 0; i < num; i++)
+        int hitCount = Physics.OverlapSphereNonAlloc(p + Vector3.up * 0.5f, 0.25f, RoomHits, RoomMask, QueryTriggerInteraction.Collide);
+        for (int i = 0; i < hitCount; i++)
         {
-            RoomVolume roomVolume = ((RoomHits[i] != null) ? ((Component)RoomHits[i]).GetComponentInParent<RoomVolume>() : null);
+            RoomVolume roomVolume = ((RoomHits[i] != null) ? RoomHits[i].GetComponentInParent<RoomVolume>() : null);
             if (roomVolume == null)
             {
                 continue;
@@ -816,29 +816,27 @@ internal partial class BotBrain
             {
                 return "the extraction room";
             }
-            string key = ((UnityEngine.Object)roomVolume).name + "|" + ((roomVolume.Module != null) ? ((UnityEngine.Object)roomVolume.Module).name : "");
+            string key = roomVolume.name + "|" + ((roomVolume.Module != null) ? roomVolume.Module.name : "");
             // Null names are cached too, so a nameless room is logged only once. The loop then
             // tries the next volume hit.
-            if (!RoomNames.TryGetValue(key, out var value))
+            if (!RoomNames.TryGetValue(key, out var roomName))
             {
-                string obj;
                 // Start-room modules get a fixed name. Otherwise the volume name is tried, then
                 // the module name.
-                if (!(roomVolume.Module != null) || !((UnityEngine.Object)roomVolume.Module).name.StartsWith("Start Room"))
+                if (!(roomVolume.Module != null) || !roomVolume.Module.name.StartsWith("Start Room"))
                 {
-                    obj = CleanRoom(((UnityEngine.Object)roomVolume).name) ?? ((roomVolume.Module != null) ? CleanRoom(((UnityEngine.Object)roomVolume.Module).name) : null);
+                    roomName = CleanRoom(roomVolume.name) ?? ((roomVolume.Module != null) ? CleanRoom(roomVolume.Module.name) : null);
                 }
                 else
                 {
-                    obj = "start room";
+                    roomName = "start room";
                 }
-                value = obj;
-                RoomNames[key] = value;
-                Plugin.Log.LogInfo("Room '" + ((UnityEngine.Object)roomVolume).name + "' (module '" + ((roomVolume.Module != null) ? ((UnityEngine.Object)roomVolume.Module).name : "-") + "') is called: " + (value ?? "(no name)"));
+                RoomNames[key] = roomName;
+                Plugin.Log.LogInfo("Room '" + roomVolume.name + "' (module '" + ((roomVolume.Module != null) ? roomVolume.Module.name : "-") + "') is called: " + (roomName ?? "(no name)"));
             }
-            if (value != null)
+            if (roomName != null)
             {
-                return "the " + value;
+                return "the " + roomName;
             }
         }
         return null;
@@ -853,10 +851,10 @@ internal partial class BotBrain
         string text = raw.Replace("(Clone)", "");
         // Keeps only the text after the last " - ". Example: "Module - Kitchen Big (1)" becomes
         // "kitchen big".
-        int num = text.LastIndexOf(" - ");
-        if (num >= 0)
+        int dash = text.LastIndexOf(" - ");
+        if (dash >= 0)
         {
-            text = text.Substring(num + 3);
+            text = text.Substring(dash + 3);
         }
         text = Regex.Replace(text, "\\(.*?\\)", "");
         text = Regex.Replace(text, "[_\\-]+", " ");
