@@ -872,62 +872,62 @@ internal partial class BotBrain
 
     private string Where(Vector3 p, bool forListener, PlayerAvatar listener = null)
     {
-        Vector3 vector = _bot.Position;
-        float num = _bot.Yaw;
-        string text = "me";
-        string text2 = "my";
+        Vector3 origin = _bot.Position;
+        float yaw = _bot.Yaw;
+        string who = "me";
+        string whose = "my";
         if (forListener && listener != null && !listener.isDisabled)
         {
-            vector = ((Component)listener).transform.position;
+            origin = listener.transform.position;
             // Uses the listener's camera yaw when they have one, so left and right match their
             // view.
-            num = ((listener.localCamera != null) ? ((Component)listener.localCamera).transform.eulerAngles.y : ((Component)listener).transform.eulerAngles.y);
-            text = "you";
-            text2 = "your";
+            yaw = ((listener.localCamera != null) ? listener.localCamera.transform.eulerAngles.y : listener.transform.eulerAngles.y);
+            who = "you";
+            whose = "your";
         }
-        Vector3 vector2 = Flat(p - vector);
-        float num2 = vector2.magnitude;
-        float num3 = p.y - vector.y;
+        Vector3 offset = Flat(p - origin);
+        float dist = offset.magnitude;
+        float rise = p.y - origin.y;
         // A height difference of more than 2.5 m is described as another floor.
-        string text3 = ((num3 > 2.5f) ? "upstairs" : ((num3 < -2.5f) ? "downstairs" : null));
-        string text4 = RoomName(p);
-        string text5 = RoomName(vector);
-        if (num2 < 3.5f && text3 == null)
+        string floor = ((rise > 2.5f) ? "upstairs" : ((rise < -2.5f) ? "downstairs" : null));
+        string room = RoomName(p);
+        string originRoom = RoomName(origin);
+        if (dist < 3.5f && floor == null)
         {
-            return "right next to " + text;
+            return "right next to " + who;
         }
-        string text6;
+        string direction;
         // SignedAngle around up is positive when turning clockwise from above, so a positive angle
         // means right. Within 40° is ahead and beyond 140° is behind.
-        float num4 = Vector3.SignedAngle(Quaternion.Euler(0f, num, 0f) * Vector3.forward, vector2, Vector3.up);
-        if (Mathf.Abs(num4) < 40f)
+        float angle = Vector3.SignedAngle(Quaternion.Euler(0f, yaw, 0f) * Vector3.forward, offset, Vector3.up);
+        if (Mathf.Abs(angle) < 40f)
         {
-            text6 = "ahead of " + text;
+            direction = "ahead of " + who;
         }
-        else if (Mathf.Abs(num4) > 140f)
+        else if (Mathf.Abs(angle) > 140f)
         {
-            text6 = "behind " + text;
+            direction = "behind " + who;
         }
-        else if (!(num4 > 0f))
+        else if (!(angle > 0f))
         {
-            text6 = "to " + text2 + " left";
+            direction = "to " + whose + " left";
         }
         else
         {
-            text6 = "to " + text2 + " right";
+            direction = "to " + whose + " right";
         }
-        string text7 = ((num2 > 30f) ? ", way over there" : "");
-        if (text4 != null && text4 != text5)
+        string far = ((dist > 30f) ? ", way over there" : "");
+        if (room != null && room != originRoom)
         {
             // A different room takes precedence over direction. The truck never gets "way over
             // there".
-            return ((text3 != null) ? (text3 + " in ") : "in ") + text4 + ((text4 == "the truck") ? "" : text7);
+            return ((floor != null) ? (floor + " in ") : "in ") + room + ((room == "the truck") ? "" : far);
         }
-        if (text3 != null)
+        if (floor != null)
         {
-            return text3 + ", " + text6;
+            return floor + ", " + direction;
         }
         // Example: 35 m away at 90°, in the same room, gives "to my right, way over there".
-        return text6 + text7;
+        return direction + far;
     }
 }
