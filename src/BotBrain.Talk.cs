@@ -700,7 +700,7 @@ internal partial class BotBrain
 
     private void OnFleeStart(Threat t)
     {
-        if ((UnityEngine.Object)t.Target == (UnityEngine.Object)_bot.Avatar)
+        if (t.Target == _bot.Avatar)
         {
             Say(Line("flee", MonsterName(t.Kind).ToLowerInvariant()), 2, "flee:" + _bot.Name, 12f);
         }
