@@ -19,9 +19,9 @@ internal partial class BotBrain
         if (held == null || held.dead || _dropNow || held.GetComponent<ValuableObject>() == null) return false;
         // In the cart or indestructible: nothing to be careful about.
         if (held.impactDetector != null && (held.impactDetector.inCart || held.impactDetector.isIndestructible)) return false;
-        // Gentle carry needs the thing close to the hands. Measured against CarrySpeed, a valuable
+        // Gentle carry needs the thing close to the hands. Measured against 2.2 m, a valuable
         // still swinging far from the hold point isn't lowered.
-        return Vector3.Distance(held.centerPoint, HoldPoint(false)) < CarrySpeed
+        return Vector3.Distance(held.centerPoint, HoldPoint(false)) < 2.2f
             && !IsHeavy(held, HeavyLimit);
     }
 
@@ -354,8 +354,8 @@ internal partial class BotBrain
                 // Each crystal already queued counts as 17 charge. With a charge total of 30 and
                 // one crystal on the way, the total is 47, so a second crystal drops from 85 to 25
                 // and only if the team can afford three of them.
-                int gene = ChargeTotal() + 17 * got;
-                raw = gene < 40 ? 85f : (gene < 60 && left >= ia.value * 3 ? 25f : 0f); break;
+                int charge = ChargeTotal() + 17 * got;
+                raw = charge < 40 ? 85f : (charge < 60 && left >= ia.value * 3 ? 25f : 0f); break;
             case "upgrade":
                 raw = names.Contains(ia.item.name) ? 10f : 55f; break;
             case "weapon":
@@ -363,7 +363,7 @@ internal partial class BotBrain
             case "cart":                                 // nobody hauls a cart into the zone
                 raw = 0f; break;
             default:
-                raw = names.Contains(ia.item.name) ? 0f : ShareRange + (P.Greed < 0.3f ? 10f : 0f); break;
+                raw = names.Contains(ia.item.name) ? 0f : 15f + (P.Greed < 0.3f ? 10f : 0f); break;
         }
         string want = ShopWant;                           // the host asked: anything else is worth nothing
         if (want != null && want != "any")
@@ -489,9 +489,9 @@ internal partial class BotBrain
 
         string itemName = ShopName(best);
         if (ShopKind(best) == "health" && hurt.Count > 0 && hurt[0] != _bot.Avatar)
-            Say(Line("shopheal", item: itemName, person: hurt[0].playerName), 1, "shopgrab:" + _bot.Name, ShareRange);
+            Say(Line("shopheal", item: itemName, person: hurt[0].playerName), 1, "shopgrab:" + _bot.Name, 15f);
         else
-            Say(Line("shopgrab", item: itemName, money: Money(best.value * 1000f)), 1, "shopgrab:" + _bot.Name, ShareRange);
+            Say(Line("shopgrab", item: itemName, money: Money(best.value * 1000f)), 1, "shopgrab:" + _bot.Name, 15f);
         return true;
     }
 
@@ -536,13 +536,13 @@ internal partial class BotBrain
         }
         if (back == null) return false;
 
-        var pg2 = back.GetComponent<PhysGrabObject>();
+        var grab = back.GetComponent<PhysGrabObject>();
         DropJob();
-        StartCarry(Job.Haul, pg2, null);
+        StartCarry(Job.Haul, grab, null);
         _shopItem = back;
         _shopPutBack = true;
-        _thingPos[pg2] = pg2.centerPoint;
-        Blacklist.Remove(pg2);              // we want it back on a shelf: that claim's done
+        _thingPos[grab] = grab.centerPoint;
+        Blacklist.Remove(grab);             // we want it back on a shelf: that claim's done
         Plugin.Log.LogInfo($"{_bot.Name} is putting {back.item.itemName} back " +
                            $"({(overBudget ? $"zone ${ZoneCost}k > ${Currency}k" : "told not to buy")})");
         Say(Line("shopputback", item: ShopName(back)), 1, "shopputback:" + _bot.Name, 10f);
@@ -636,7 +636,7 @@ internal partial class BotBrain
         if (ZoneCost + ia.value > Currency || ShopStopped)
         {
             Plugin.Log.LogInfo($"{_bot.Name}: {ia.item.itemName} doesn't fit the money any more");
-            Say(Line("shopnomoney", item: ShopName(ia)), 1, "shopnomoney:" + _bot.Name, ShareRange);
+            Say(Line("shopnomoney", item: ShopName(ia)), 1, "shopnomoney:" + _bot.Name, 15f);
             _shopPutBack = true;
             return true;
         }
@@ -649,7 +649,7 @@ internal partial class BotBrain
         }
         dest = spot;
         // Close horizontally AND on about the same level.
-        arrived = Flat(dest - pos).magnitude < CarrySpeed && Mathf.Abs(dest.y - pos.y) < 2f;
+        arrived = Flat(dest - pos).magnitude < 2.2f && Mathf.Abs(dest.y - pos.y) < 2f;
         return true;
     }
 
