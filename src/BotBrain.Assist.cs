@@ -108,7 +108,7 @@ namespace RepoBots
             if (lv < 3) return null;
 
             float r = Random.value;
-            if (dd == 0 && r < StepHeight) return Line("greetclean", null, null, null, null, null, null, Words(lv));
+            if (dd == 0 && r < 0.4f) return Line("greetclean", null, null, null, null, null, null, Words(lv));
             if (dd >= 3 && r < 0.5f)  return Line("greetdeaths", null, null, null, null, null, null, Words(dd));
             return Line("greetsave", null, null, null, null, null, null, Words(lv));
         }
@@ -270,7 +270,7 @@ namespace RepoBots
             lookAt = at;
 
             if (t.playerChatBoxState != TruckScreenText.PlayerChatBoxState.Idle
-                || Time.time - _screenStarted > PeopleSightRange)
+                || Time.time - _screenStarted > 30f)
             { StopScreen(); return Vector3.zero; }
 
             // Someone else holds the screen while this bot does not, so give up rather than fight
@@ -307,7 +307,7 @@ namespace RepoBots
             // Searches within 2.5 m for a navmesh point, because the screen itself sits off the
             // walkable surface.
             if (NavMesh.SamplePosition(at, out NavMeshHit screenHit, 2.5f, NavMesh.AllAreas)) stand = screenHit.position;
-            if (Flat(stand - _bot.Position).magnitude < StepHeight)
+            if (Flat(stand - _bot.Position).magnitude < 0.4f)
                 return Flat(at - _bot.Position).normalized * 0.8f;
             return Steer(_bot.Position, stand) * WalkSpeed;
         }
@@ -489,7 +489,7 @@ namespace RepoBots
             }
 
             // Far off, so run.
-            if (Flat(spot - _bot.Position).magnitude > ShareRange) sprint = true;
+            if (Flat(spot - _bot.Position).magnitude > 15f) sprint = true;
 
             return Steer(_bot.Position, spot) * (sprint ? SprintSpeed : WalkSpeed);
         }
@@ -566,7 +566,7 @@ namespace RepoBots
             _corners.Clear();
             ResetProgress();
             Plugin.Log.LogInfo(_bot.Name + " is helping carry " + o.name);
-            Say(Line("assist", null, null, null, null, null, null, null), 0, "assist:" + o.GetInstanceID(), PeopleSightRange, true);
+            Say(Line("assist", null, null, null, null, null, null, null), 0, "assist:" + o.GetInstanceID(), 30f, true);
         }
 
         /// <summary>Get the nearest free bot to come and help with this.</summary>
@@ -731,10 +731,10 @@ namespace RepoBots
             stand += heading * 0.8f;
 
             float d = Flat(stand - _bot.Position).magnitude;
-            if (d < StepHeight) return Vector3.zero;
+            if (d < 0.4f) return Vector3.zero;
             // Speed eases from carry speed near the spot up to walk speed once an eye height or
             // more away.
-            return Steer(_bot.Position, stand) * Mathf.Lerp(CarrySpeed, WalkSpeed, Mathf.Clamp01((d - StepHeight) / EyeHeight));
+            return Steer(_bot.Position, stand) * Mathf.Lerp(CarrySpeed, WalkSpeed, Mathf.Clamp01((d - 0.4f) / 1.5f));
         }
 
         /// <summary>Pull the same way the leader pulls, and not lower than chest height.</summary>
