@@ -39,7 +39,7 @@ internal partial class BotBrain
         {
             return false;
         }
-        if (topic != null && TeamSaid.TryGetValue(topic, out var value) && time - value < topicCooldown)
+        if (topic != null && TeamSaid.TryGetValue(topic, out var saidAt) && time - saidAt < topicCooldown)
         {
             return false;
         }
@@ -64,21 +64,21 @@ internal partial class BotBrain
         {
             return false;
         }
-        int num = text.Split(' ').Length;
+        int words = text.Split(' ').Length;
         // A dead bot's message is sent after a fixed 0.3 s instead of a typing delay.
-        float num2 = (avatar.isDisabled ? 0.3f : TypeTime(text));
+        float typeTime = (avatar.isDisabled ? 0.3f : TypeTime(text));
         // Both gates are pushed forward even when the line ends up deferred. Example: a 4-word
         // line taking 3.2 s to type sets _talkAt to now+6.6 and _anyTalkAt to now+5.2.
-        _talkAt = time + num2 + 2f + (float)num * 0.35f;
-        _anyTalkAt = time + num2 + 0.8f + (float)num * 0.3f;
+        _talkAt = time + typeTime + 2f + words * 0.35f;
+        _anyTalkAt = time + typeTime + 0.8f + words * 0.3f;
         // Flee, ow, knocked and noise lines go stale within seconds, so they are never kept for
         // later.
-        bool flag = prio >= 1 && (topic == null || (!topic.StartsWith("flee:") && !topic.StartsWith("ow:") && !topic.StartsWith("knocked:") && !(topic == "noise")));
+        bool canDefer = prio >= 1 && (topic == null || (!topic.StartsWith("flee:") && !topic.StartsWith("ow:") && !topic.StartsWith("knocked:") && !(topic == "noise")));
         if (!avatar.isDisabled && TalkBlocked())
         {
             // There is only one deferred slot. A line of equal or higher priority replaces what is
             // there.
-            if (flag && (_deferred == null || prio >= _deferredPrio))
+            if (canDefer && (_deferred == null || prio >= _deferredPrio))
             {
                 _deferred = text;
                 _deferredPrio = prio;
@@ -103,7 +103,7 @@ internal partial class BotBrain
             });
             return true;
         }
-        StartTyping(text, prio, canReply, topic, after, num2);
+        StartTyping(text, prio, canReply, topic, after, typeTime);
         return true;
     }
 
@@ -118,19 +118,18 @@ internal partial class BotBrain
                 // Seeds a per-bot typing speed from a 32-bit FNV-1a hash of name plus SteamId,
                 // then mixes the bits, so the same bot always types at the same speed. The
                 // negative _cps value means not yet computed.
-                uint num = 2166136261u;
-                string text = _bot.Name + _bot.SteamId;
-                foreach (char c in text)
+                uint hash = 2166136261u;
+                foreach (char c in _bot.Name + _bot.SteamId)
                 {
-                    num = (num ^ c) * 16777619u;
+                    hash = (hash ^ c) * 16777619u;
                 }
-                num ^= num >> 15;
-                num *= 739982445u;
-                num ^= num >> 12;
+                hash ^= hash >> 15;
+                hash *= 739982445u;
+                hash ^= hash >> 12;
                 // The base speed runs from 3.5 to just under 11 letters a second. After the Chatty
                 // and Careful factors (Lerp clamps both to 0..1), the range is about 2.7 to 14.5.
-                float num2 = 3.5f + (float)(num % 1000u) / 1000f * 7.5f;
-                _cps = num2 * Mathf.Lerp(0.85f, 1.2f, P.Chatty) * Mathf.Lerp(1.1f, 0.9f, P.Careful);
+                float baseCps = 3.5f + (hash % 1000u) / 1000f * 7.5f;
+                _cps = baseCps * Mathf.Lerp(0.85f, 1.2f, P.Chatty) * Mathf.Lerp(1.1f, 0.9f, P.Careful);
                 Plugin.Log.LogInfo($"{_bot.Name} types {_cps:0.0} letters a second");
             }
             return _cps;
@@ -139,7 +138,7 @@ internal partial class BotBrain
 
     private float TypeTime(string text)
     {
-        return 0.35f + (float)text.Length / CharsPerSecond * UnityEngine.Random.Range(0.85f, 1.2f);
+        return 0.35f + text.Length / CharsPerSecond * UnityEngine.Random.Range(0.85f, 1.2f);
     }
 
     private bool InDanger()
@@ -158,11 +157,11 @@ internal partial class BotBrain
         {
             return true;
         }
-        foreach (Threat item in KnownThreats())
+        foreach (Threat threat in KnownThreats())
         {
             // Non-harmless or aggressive threats other than gnomes count within 5 m. Aggressive
             // ones also count within 12 m or when targeting this bot.
-            if (!IsGnome(item) && (item.Rule != ThreatRule.Harmless || item.Aggressive) && (Vector3.Distance(item.Position, _bot.Position) < 5f || (item.Aggressive && ((UnityEngine.Object)item.Target == (UnityEngine.Object)_bot.Avatar || Vector3.Distance(item.Position, _bot.Position) < 12f))))
+            if (!IsGnome(threat) && (threat.Rule != ThreatRule.Harmless || threat.Aggressive) && (Vector3.Distance(threat.Position, _bot.Position) < 5f || (threat.Aggressive && (threat.Target == _bot.Avatar || Vector3.Distance(threat.Position, _bot.Position) < 12f))))
             {
                 return true;
             }
@@ -182,14 +181,14 @@ internal partial class BotBrain
     private void StartTyping(string text, int prio, bool canReply, string topic, Action after, float typeTime)
     {
         // Urgent lines are marked so the slang step can treat them differently.
-        bool flag = prio == 2 || (topic != null && (topic.StartsWith("flee:") || topic.StartsWith("ow:") || topic.StartsWith("knocked:")));
-        string s = null;
+        bool urgent = prio == 2 || (topic != null && (topic.StartsWith("flee:") || topic.StartsWith("ow:") || topic.StartsWith("knocked:")));
+        string fix = null;
         _typingPlain = text;
         if (Plugin.BotSlang.Value)
         {
-            text = BotSlang.Apply(text, Slang, flag, out s);
+            text = BotSlang.Apply(text, Slang, urgent, out fix);
         }
-        _typingFix = s;
+        _typingFix = fix;
         _typing = text;
         _typingPrio = prio;
         _typingDone = Time.time + typeTime;
@@ -324,26 +323,26 @@ internal partial class BotBrain
 
     private void OthersReact(string text, int prio, string topic)
     {
-        BotBrain botBrain = NearbyBot(18f);
-        if (botBrain == null)
+        BotBrain other = NearbyBot(18f);
+        if (other == null)
         {
             return;
         }
         if (topic != null && topic.StartsWith("spot:"))
         {
-            if (UnityEngine.Random.value < 0.3f + 0.3f * botBrain.P.Chatty)
+            if (UnityEngine.Random.value < 0.3f + 0.3f * other.P.Chatty)
             {
-                botBrain.SayLater(UnityEngine.Random.Range(1.2f, 2.2f), botBrain.Line("spotreact", null, null, null, null, Name, null, null), 1, canReply: false);
+                other.SayLater(UnityEngine.Random.Range(1.2f, 2.2f), other.Line("spotreact", null, null, null, null, Name, null, null), 1, canReply: false);
             }
         }
-        else if (prio == 0 && UnityEngine.Random.value < 0.25f + 0.4f * botBrain.P.Chatty)
+        else if (prio == 0 && UnityEngine.Random.value < 0.25f + 0.4f * other.P.Chatty)
         {
-            string text2 = botBrain.Line("botreply", null, null, null, null, Name, null, null);
-            if (text2 != null && UnityEngine.Random.value < 0.3f)
+            string reply = other.Line("botreply", null, null, null, null, Name, null, null);
+            if (reply != null && UnityEngine.Random.value < 0.3f)
             {
-                text2 = text2 + " " + Name;
+                reply = reply + " " + Name;
             }
-            botBrain.SayLater(UnityEngine.Random.Range(1.6f, 3f), text2, 0, canReply: false);
+            other.SayLater(UnityEngine.Random.Range(1.6f, 3f), reply, 0, canReply: false);
         }
     }
 
@@ -371,7 +370,7 @@ internal partial class BotBrain
             list.Add(BotChat.Ask.Money);
         }
         BotChat.Ask ask = list[UnityEngine.Random.Range(0, list.Count)];
-        string text = ask switch
+        string ev = ask switch
         {
             BotChat.Ask.Doing => "askdoing", 
             BotChat.Ask.Loot => "askloot", 
@@ -380,15 +379,14 @@ internal partial class BotBrain
             BotChat.Ask.WhereAreYou => "askwhere", 
             _ => "askmoney"
         };
-        if (!Say(Line(text, null, null, null, null, other.Name, null, null), 0, "ask", 25f, canReply: false))
+        if (!Say(Line(ev, null, null, null, null, other.Name, null, null), 0, "ask", 25f, canReply: false))
         {
             return false;
         }
-        PlayerAvatar asker = _bot.Avatar;
         BotBrain bot = this;
         // The answer is a priority 3 reply so it gets past the cooldowns the question just set.
         // The thanks is chained through the after callback so it follows the answer.
-        other.SayLater(UnityEngine.Random.Range(1.8f, 3.2f), other.AnswerText(ask, asker), 3, canReply: false, delegate
+        other.SayLater(UnityEngine.Random.Range(1.8f, 3.2f), other.AnswerText(ask, _bot.Avatar), 3, canReply: false, delegate
         {
             if (UnityEngine.Random.value < 0.55f)
             {
@@ -403,12 +401,12 @@ internal partial class BotBrain
         float time = Time.time;
         // Walks backwards so RemoveAt does not skip entries. Pending lines are replayed before
         // TypingTick, so one that comes due mid-typing is queued again 0.4 s later.
-        for (int num = _pending.Count - 1; num >= 0; num--)
+        for (int i = _pending.Count - 1; i >= 0; i--)
         {
-            if (time >= _pending[num].At)
+            if (time >= _pending[i].At)
             {
-                Pending pending = _pending[num];
-                _pending.RemoveAt(num);
+                Pending pending = _pending[i];
+                _pending.RemoveAt(i);
                 // Replayed lines pass no topic, so no topic cooldown applies to them.
                 Say(pending.Text, pending.Prio, null, 30f, pending.CanReply, pending.After);
             }
@@ -451,8 +449,7 @@ internal partial class BotBrain
             if (time >= _greetAt)
             {
                 _greeted = true;
-                string text = (SemiFunc.RunIsShop() ? Line("shop") : ((!(UnityEngine.Random.value < 0.4f)) ? Line("greet") : (HistoryGreet() ?? Line("greet"))));
-                Say(text, 0, "greet", 5f);
+                Say((SemiFunc.RunIsShop() ? Line("shop") : ((!(UnityEngine.Random.value < 0.4f)) ? Line("greet") : (HistoryGreet() ?? Line("greet")))), 0, "greet", 5f);
             }
         }
         if (!(time >= _banterAt))
@@ -473,9 +470,8 @@ internal partial class BotBrain
     {
         if (SemiFunc.RunIsLobby())
         {
-            int val = Hist("levels");
             // The levels count is floored at 1, so the lobby line never says zero.
-            return Line("trucktalk", null, null, null, null, null, null, Words(Mathf.Max(1, val)));
+            return Line("trucktalk", null, null, null, null, null, null, Words(Mathf.Max(1, Hist("levels"))));
         }
         if (SemiFunc.RunIsShop())
         {
@@ -483,32 +479,32 @@ internal partial class BotBrain
         }
         if (UnityEngine.Random.value < 0.3f)
         {
-            List<string> list = new List<string>();
-            RoundDirector instance = RoundDirector.instance;
-            PhysGrabCart physGrabCart = NearestKnownCart();
-            if (physGrabCart != null && physGrabCart.haulCurrent > 0)
+            List<string> remarks = new List<string>();
+            RoundDirector round = RoundDirector.instance;
+            PhysGrabCart cart = NearestKnownCart();
+            if (cart != null && cart.haulCurrent > 0)
             {
-                list.Add("carts got " + Money(physGrabCart.haulCurrent) + " in it");
+                remarks.Add("carts got " + Money(cart.haulCurrent) + " in it");
             }
-            if (instance != null && instance.extractionHaulGoal > 0 && ActiveExtraction() != null)
+            if (round != null && round.extractionHaulGoal > 0 && ActiveExtraction() != null)
             {
-                list.Add("we need " + Money(Mathf.Max(0, instance.extractionHaulGoal - instance.currentHaul)) + " more for this extraction");
+                remarks.Add("we need " + Money(Mathf.Max(0, round.extractionHaulGoal - round.currentHaul)) + " more for this extraction");
             }
-            int num = 0;
-            foreach (ValuableObject item in Seen)
+            int known = 0;
+            foreach (ValuableObject valuable in Seen)
             {
-                if (item != null && item.physGrabObject != null && !item.physGrabObject.dead && !InSomeCart(item.physGrabObject))
+                if (valuable != null && valuable.physGrabObject != null && !valuable.physGrabObject.dead && !InSomeCart(valuable.physGrabObject))
                 {
-                    num++;
+                    known++;
                 }
             }
-            if (num > 3)
+            if (known > 3)
             {
-                list.Add("i know where " + Words(num) + " more things are");
+                remarks.Add("i know where " + Words(known) + " more things are");
             }
-            if (list.Count > 0)
+            if (remarks.Count > 0)
             {
-                return list[UnityEngine.Random.Range(0, list.Count)];
+                return remarks[UnityEngine.Random.Range(0, remarks.Count)];
             }
         }
         return Line("banter");
@@ -516,18 +512,18 @@ internal partial class BotBrain
 
     private void WatchHeldItem()
     {
-        PhysGrabObject physGrabObject = ((_bot.HeldView != 0) ? BotGrab.Held(_bot) : null);
+        PhysGrabObject held = ((_bot.HeldView != 0) ? BotGrab.Held(_bot) : null);
         // The cast to object tests the C# reference, while the Unity comparison catches a
         // destroyed object. Together they detect an item that was held and has since been
         // destroyed.
-        if ((object)_heldTalk != null && ((UnityEngine.Object)_heldTalk == (UnityEngine.Object)null || _heldTalk.dead) && (UnityEngine.Object)physGrabObject == (UnityEngine.Object)null)
+        if ((object)_heldTalk != null && (_heldTalk == null || _heldTalk.dead) && held == null)
         {
             Say(Line("itembroke", null, null, (_heldName != null) ? _heldName : "thing"), 1, "broke:" + _bot.Name, 8f);
             _heldTalk = null;
             return;
         }
-        ValuableObject valuableObject = (((UnityEngine.Object)physGrabObject != (UnityEngine.Object)null) ? ((UnityEngine.Component)physGrabObject).GetComponent<ValuableObject>() : null);
-        if ((UnityEngine.Object)valuableObject == (UnityEngine.Object)null)
+        ValuableObject valuable = ((held != null) ? held.GetComponent<ValuableObject>() : null);
+        if (valuable == null)
         {
             _heldTalk = null;
             return;
@@ -535,13 +531,13 @@ internal partial class BotBrain
         // The drop must exceed the larger of 30 or 5% of the last value. Example: 1000 gives a
         // threshold of 50, and 200 gives 30. The value is re-read every tick, so the loss counts
         // from the previous tick.
-        if ((UnityEngine.Object)physGrabObject == (UnityEngine.Object)_heldTalk && valuableObject.dollarValueCurrent < _heldValue - Mathf.Max(30f, _heldValue * 0.05f))
+        if (held == _heldTalk && valuable.dollarValueCurrent < _heldValue - Mathf.Max(30f, _heldValue * 0.05f))
         {
-            Say(Line("itemdamaged", null, null, ItemName(physGrabObject), Money(_heldValue - valuableObject.dollarValueCurrent)), 1, "broke:" + _bot.Name, 8f);
+            Say(Line("itemdamaged", null, null, ItemName(held), Money(_heldValue - valuable.dollarValueCurrent)), 1, "broke:" + _bot.Name, 8f);
         }
-        _heldName = ItemName(physGrabObject);
-        _heldTalk = physGrabObject;
-        _heldValue = valuableObject.dollarValueCurrent;
+        _heldName = ItemName(held);
+        _heldTalk = held;
+        _heldValue = valuable.dollarValueCurrent;
     }
 
     private static void TeamWatch()
@@ -553,67 +549,67 @@ internal partial class BotBrain
             return;
         }
         _watchFrame = Time.frameCount;
-        RoundDirector instance = RoundDirector.instance;
-        if (instance != null && SemiFunc.RunIsLevel())
+        RoundDirector round = RoundDirector.instance;
+        if (round != null && SemiFunc.RunIsLevel())
         {
             // The negative sentinel takes the current count on the first level tick, so
             // extractions already completed are not announced.
             if (_extractionsSeen < 0)
             {
-                _extractionsSeen = instance.extractionPointsCompleted;
+                _extractionsSeen = round.extractionPointsCompleted;
             }
-            if (instance.extractionPointsCompleted > _extractionsSeen)
+            if (round.extractionPointsCompleted > _extractionsSeen)
             {
-                _extractionsSeen = instance.extractionPointsCompleted;
+                _extractionsSeen = round.extractionPointsCompleted;
                 BotBrain anyBot = AnyAliveBot();
                 anyBot?.SayLater(1f, anyBot.Line("extractdone"), 1);
             }
         }
         foreach (PlayerAvatar player in GameDirector.instance.PlayerList)
         {
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null)
+            if (player == null)
             {
                 continue;
             }
             bool isDisabled = player.isDisabled;
             // The first time a player is seen, their state is only recorded. Only later changes
             // are announced.
-            if (WasDead.TryGetValue(player, out var value) && value != isDisabled)
+            if (WasDead.TryGetValue(player, out var wasDead) && wasDead != isDisabled)
             {
-                Vector3 to = (BotRegistry.Get(player)?.Position ?? ((Component)player).transform.position);
-                BotBrain botBrain = Witness(player, to, 22f);
-                if (botBrain != null)
+                Vector3 at = (BotRegistry.Get(player)?.Position ?? player.transform.position);
+                BotBrain witness = Witness(player, at, 22f);
+                if (witness != null)
                 {
                     string playerName = player.playerName;
                     // A witness can be up to 22 away, but the place is named only within 18 real
                     // distance.
-                    if (isDisabled && Vector3.Distance(botBrain.Position, to) < 18f)
+                    if (isDisabled && Vector3.Distance(witness.Position, at) < 18f)
                     {
-                        botBrain.SayLater(UnityEngine.Random.Range(0.6f, 1.5f), botBrain.Line("persondiedwhere", null, botBrain.Where(to, false), null, null, playerName), 2);
+                        witness.SayLater(UnityEngine.Random.Range(0.6f, 1.5f), witness.Line("persondiedwhere", null, witness.Where(at, false), null, null, playerName), 2);
                     }
                     else if (isDisabled)
                     {
-                        botBrain.SayLater(UnityEngine.Random.Range(0.6f, 1.5f), botBrain.Line("persondied", null, null, null, null, playerName), 2);
+                        witness.SayLater(UnityEngine.Random.Range(0.6f, 1.5f), witness.Line("persondied", null, null, null, null, playerName), 2);
                     }
                     else
                     {
-                        botBrain.SayLater(UnityEngine.Random.Range(1f, 2f), botBrain.Line("personrevived", null, null, null, null, playerName), 1);
+                        witness.SayLater(UnityEngine.Random.Range(1f, 2f), witness.Line("personrevived", null, null, null, null, playerName), 1);
                     }
                 }
             }
             WasDead[player] = isDisabled;
-            if (!isDisabled && !BotRegistry.IsBot(player) && !((UnityEngine.Object)player.playerHealth == (UnityEngine.Object)null))
+            if (!isDisabled && !BotRegistry.IsBot(player) && !(player.playerHealth == null))
             {
                 int health = player.playerHealth.health;
                 // Only human players are tracked. A drop of 10 or more since the last frame counts
                 // as an injury unless a bot is healing them.
-                if (LastHp.TryGetValue(player, out var value2) && health <= value2 - 10 && !IsHealingSomeone(player))
+                if (LastHp.TryGetValue(player, out var lastHp) && health <= lastHp - 10 && !IsHealingSomeone(player))
                 {
-                    BotBrain witness = Witness(player, ((Component)player).transform.position, 12f);
+                    BotBrain witness = Witness(player, player.transform.position, 12f);
                     witness?.Say(witness.Line("humanhurt", null, null, null, null, player.playerName), 0, "humanhurt:" + player.playerName, 30f);
                     foreach (BotBrain brain in BotManager.Brains)
                     {
-                        if (brain != null && brain.Alive && (brain.SeesPerson(player) || Vector3.Distance(brain.Position, ((Component)player).transform.position) < 8f))
+                        if (brain != null && brain.Alive && (brain.SeesPerson(player) || Vector3.Distance(brain.Position, player.transform.position) < 8f))
                         {
                             brain.LearnHurt(player);
                         }
@@ -644,21 +640,21 @@ internal partial class BotBrain
     private static BotBrain Witness(PlayerAvatar p, Vector3 at, float range)
     {
         BotBrain result = null;
-        float num = range;
+        float bestDist = range;
         foreach (BotBrain brain in BotManager.Brains)
         {
-            if (brain != null && brain.Alive && !((UnityEngine.Object)brain._bot.Avatar == (UnityEngine.Object)p))
+            if (brain != null && brain.Alive && !(brain._bot.Avatar == p))
             {
-                float num2 = Vector3.Distance(brain.Position, at);
+                float dist = Vector3.Distance(brain.Position, at);
                 if (brain.SeesPerson(p))
                 {
                     // Seeing the player halves the effective distance. A bot 30 away that sees
                     // them, scored as 15, beats one 20 away that does not.
-                    num2 *= 0.5f;
+                    dist *= 0.5f;
                 }
-                if (num2 < num)
+                if (dist < bestDist)
                 {
-                    num = num2;
+                    bestDist = dist;
                     result = brain;
                 }
             }
@@ -668,35 +664,35 @@ internal partial class BotBrain
 
     private void OnSpotted(Threat t)
     {
-        float num = Vector3.Distance(t.Position, _bot.Position);
-        string lang = MonsterName(t.Kind).ToLowerInvariant();
-        string lang2 = Where(t.Position, false);
+        float dist = Vector3.Distance(t.Position, _bot.Position);
+        string monster = MonsterName(t.Kind).ToLowerInvariant();
+        string where = Where(t.Position, false);
         // The topic is per monster instance when there is a parent, otherwise per kind, so
         // repeated sightings share one cooldown.
-        string topic = "spot:" + ((t.Parent != null) ? ((UnityEngine.Object)t.Parent).GetInstanceID().ToString() : t.Kind);
+        string topic = "spot:" + ((t.Parent != null) ? t.Parent.GetInstanceID().ToString() : t.Kind);
         switch (t.Rule)
         {
         case ThreatRule.Freeze:
             // Threats with the Freeze rule are called out only from more than 26 m away.
-            if (num > 26f)
+            if (dist > 26f)
             {
-                Say(Line("spothuntsman", null, lang2), 2, topic, 60f);
+                Say(Line("spothuntsman", null, where), 2, topic, 60f);
             }
             break;
         case ThreatRule.DontLook:
-            Say((t.Kind == "EnemyCeilingEye") ? Line("spotpeeper", null, lang2) : Line("spotdontlook", lang, lang2), 2, topic, 60f);
+            Say((t.Kind == "EnemyCeilingEye") ? Line("spotpeeper", null, where) : Line("spotdontlook", monster, where), 2, topic, 60f);
             break;
         case ThreatRule.Harmless:
-            Say(Line("spotharmless", lang, lang2), 1, topic, 90f);
+            Say(Line("spotharmless", monster, where), 1, topic, 90f);
             break;
         case ThreatRule.Explosive:
-            Say(Line("spotbanger", null, lang2), 2, topic, 45f);
+            Say(Line("spotbanger", null, where), 2, topic, 45f);
             break;
         default:
         {
             // Aggressive or close threats are urgent.
-            int prio = ((t.Aggressive || num < 12f) ? 2 : 1);
-            Say((t.Kind == "EnemyRobe") ? Line("spotrobe", null, lang2) : Line("spot", lang, lang2), prio, topic, 45f);
+            int prio = ((t.Aggressive || dist < 12f) ? 2 : 1);
+            Say((t.Kind == "EnemyRobe") ? Line("spotrobe", null, where) : Line("spot", monster, where), prio, topic, 45f);
             break;
         }
         }
@@ -704,7 +700,7 @@ internal partial class BotBrain
 
     private void OnFleeStart(Threat t)
     {
-        if ((UnityEngine.Object)t.Target == (UnityEngine.Object)_bot.Avatar)
+        if (t.Target == _bot.Avatar)
         {
             Say(Line("flee", MonsterName(t.Kind).ToLowerInvariant()), 2, "flee:" + _bot.Name, 12f);
         }
@@ -780,23 +776,23 @@ internal partial class BotBrain
 
     private void OnHaulStart(PhysGrabObject o)
     {
-        ValuableObject valuableObject = ((o != null) ? ((Component)o).GetComponent<ValuableObject>() : null);
-        if (!(valuableObject == null))
+        ValuableObject valuable = ((o != null) ? o.GetComponent<ValuableObject>() : null);
+        if (!(valuable == null))
         {
-            float dollarValueCurrent = valuableObject.dollarValueCurrent;
+            float worth = valuable.dollarValueCurrent;
             // The brag threshold falls with greed: 4000 at Greed 0, 2600 at 0.5 and 1200 at 1. Its
             // 999-second topic means each object is bragged about once.
-            float num = Mathf.Lerp(4000f, 1200f, P.Greed);
-            if (!(dollarValueCurrent < num))
+            float bragAt = Mathf.Lerp(4000f, 1200f, P.Greed);
+            if (!(worth < bragAt))
             {
-                Say(Line("haulbrag", null, null, ItemName(o), Money(dollarValueCurrent)), 1, "haul:" + ((UnityEngine.Object)o).GetInstanceID(), 999f);
+                Say(Line("haulbrag", null, null, ItemName(o), Money(worth)), 1, "haul:" + o.GetInstanceID(), 999f);
             }
         }
     }
 
     private void OnNeedHelp(PhysGrabObject o)
     {
-        Say(Line("needhelp", null, null, ItemName(o)), 2, "help:" + ((UnityEngine.Object)o).GetInstanceID(), 20f);
+        Say(Line("needhelp", null, null, ItemName(o)), 2, "help:" + o.GetInstanceID(), 20f);
         CallForHelp(o);
     }
 
@@ -804,10 +800,10 @@ internal partial class BotBrain
     {
         // Probes just above the point and includes triggers, since room volumes are triggers. The
         // truck and extraction room are checked before the cache.
-        int num = Physics.OverlapSphereNonAlloc(p + Vector3.up * 0.5f, 0.25f, RoomHits, RoomMask, QueryTriggerInteraction.Collide);
-        for (int i = 0; i < num; i++)
+        int hitCount = Physics.OverlapSphereNonAlloc(p + Vector3.up * 0.5f, 0.25f, RoomHits, RoomMask, QueryTriggerInteraction.Collide);
+        for (int i = 0; i < hitCount; i++)
         {
-            RoomVolume roomVolume = ((RoomHits[i] != null) ? ((Component)RoomHits[i]).GetComponentInParent<RoomVolume>() : null);
+            RoomVolume roomVolume = ((RoomHits[i] != null) ? RoomHits[i].GetComponentInParent<RoomVolume>() : null);
             if (roomVolume == null)
             {
                 continue;
@@ -820,29 +816,27 @@ internal partial class BotBrain
             {
                 return "the extraction room";
             }
-            string key = ((UnityEngine.Object)roomVolume).name + "|" + ((roomVolume.Module != null) ? ((UnityEngine.Object)roomVolume.Module).name : "");
+            string key = roomVolume.name + "|" + ((roomVolume.Module != null) ? roomVolume.Module.name : "");
             // Null names are cached too, so a nameless room is logged only once. The loop then
             // tries the next volume hit.
-            if (!RoomNames.TryGetValue(key, out var value))
+            if (!RoomNames.TryGetValue(key, out var roomName))
             {
-                string obj;
                 // Start-room modules get a fixed name. Otherwise the volume name is tried, then
                 // the module name.
-                if (!(roomVolume.Module != null) || !((UnityEngine.Object)roomVolume.Module).name.StartsWith("Start Room"))
+                if (!(roomVolume.Module != null) || !roomVolume.Module.name.StartsWith("Start Room"))
                 {
-                    obj = CleanRoom(((UnityEngine.Object)roomVolume).name) ?? ((roomVolume.Module != null) ? CleanRoom(((UnityEngine.Object)roomVolume.Module).name) : null);
+                    roomName = CleanRoom(roomVolume.name) ?? ((roomVolume.Module != null) ? CleanRoom(roomVolume.Module.name) : null);
                 }
                 else
                 {
-                    obj = "start room";
+                    roomName = "start room";
                 }
-                value = obj;
-                RoomNames[key] = value;
-                Plugin.Log.LogInfo("Room '" + ((UnityEngine.Object)roomVolume).name + "' (module '" + ((roomVolume.Module != null) ? ((UnityEngine.Object)roomVolume.Module).name : "-") + "') is called: " + (value ?? "(no name)"));
+                RoomNames[key] = roomName;
+                Plugin.Log.LogInfo("Room '" + roomVolume.name + "' (module '" + ((roomVolume.Module != null) ? roomVolume.Module.name : "-") + "') is called: " + (roomName ?? "(no name)"));
             }
-            if (value != null)
+            if (roomName != null)
             {
-                return "the " + value;
+                return "the " + roomName;
             }
         }
         return null;
@@ -857,10 +851,10 @@ internal partial class BotBrain
         string text = raw.Replace("(Clone)", "");
         // Keeps only the text after the last " - ". Example: "Module - Kitchen Big (1)" becomes
         // "kitchen big".
-        int num = text.LastIndexOf(" - ");
-        if (num >= 0)
+        int dash = text.LastIndexOf(" - ");
+        if (dash >= 0)
         {
-            text = text.Substring(num + 3);
+            text = text.Substring(dash + 3);
         }
         text = Regex.Replace(text, "\\(.*?\\)", "");
         text = Regex.Replace(text, "[_\\-]+", " ");
@@ -878,62 +872,62 @@ internal partial class BotBrain
 
     private string Where(Vector3 p, bool forListener, PlayerAvatar listener = null)
     {
-        Vector3 vector = _bot.Position;
-        float num = _bot.Yaw;
-        string text = "me";
-        string text2 = "my";
+        Vector3 origin = _bot.Position;
+        float yaw = _bot.Yaw;
+        string who = "me";
+        string whose = "my";
         if (forListener && listener != null && !listener.isDisabled)
         {
-            vector = ((Component)listener).transform.position;
+            origin = listener.transform.position;
             // Uses the listener's camera yaw when they have one, so left and right match their
             // view.
-            num = ((listener.localCamera != null) ? ((Component)listener.localCamera).transform.eulerAngles.y : ((Component)listener).transform.eulerAngles.y);
-            text = "you";
-            text2 = "your";
+            yaw = ((listener.localCamera != null) ? listener.localCamera.transform.eulerAngles.y : listener.transform.eulerAngles.y);
+            who = "you";
+            whose = "your";
         }
-        Vector3 vector2 = Flat(p - vector);
-        float num2 = vector2.magnitude;
-        float num3 = p.y - vector.y;
+        Vector3 offset = Flat(p - origin);
+        float dist = offset.magnitude;
+        float rise = p.y - origin.y;
         // A height difference of more than 2.5 m is described as another floor.
-        string text3 = ((num3 > 2.5f) ? "upstairs" : ((num3 < -2.5f) ? "downstairs" : null));
-        string text4 = RoomName(p);
-        string text5 = RoomName(vector);
-        if (num2 < 3.5f && text3 == null)
+        string floor = ((rise > 2.5f) ? "upstairs" : ((rise < -2.5f) ? "downstairs" : null));
+        string room = RoomName(p);
+        string originRoom = RoomName(origin);
+        if (dist < 3.5f && floor == null)
         {
-            return "right next to " + text;
+            return "right next to " + who;
         }
-        string text6;
+        string direction;
         // SignedAngle around up is positive when turning clockwise from above, so a positive angle
         // means right. Within 40° is ahead and beyond 140° is behind.
-        float num4 = Vector3.SignedAngle(Quaternion.Euler(0f, num, 0f) * Vector3.forward, vector2, Vector3.up);
-        if (Mathf.Abs(num4) < 40f)
+        float angle = Vector3.SignedAngle(Quaternion.Euler(0f, yaw, 0f) * Vector3.forward, offset, Vector3.up);
+        if (Mathf.Abs(angle) < 40f)
         {
-            text6 = "ahead of " + text;
+            direction = "ahead of " + who;
         }
-        else if (Mathf.Abs(num4) > 140f)
+        else if (Mathf.Abs(angle) > 140f)
         {
-            text6 = "behind " + text;
+            direction = "behind " + who;
         }
-        else if (!(num4 > 0f))
+        else if (!(angle > 0f))
         {
-            text6 = "to " + text2 + " left";
+            direction = "to " + whose + " left";
         }
         else
         {
-            text6 = "to " + text2 + " right";
+            direction = "to " + whose + " right";
         }
-        string text7 = ((num2 > 30f) ? ", way over there" : "");
-        if (text4 != null && text4 != text5)
+        string far = ((dist > 30f) ? ", way over there" : "");
+        if (room != null && room != originRoom)
         {
             // A different room takes precedence over direction. The truck never gets "way over
             // there".
-            return ((text3 != null) ? (text3 + " in ") : "in ") + text4 + ((text4 == "the truck") ? "" : text7);
+            return ((floor != null) ? (floor + " in ") : "in ") + room + ((room == "the truck") ? "" : far);
         }
-        if (text3 != null)
+        if (floor != null)
         {
-            return text3 + ", " + text6;
+            return floor + ", " + direction;
         }
         // Example: 35 m away at 90°, in the same room, gives "to my right, way over there".
-        return text6 + text7;
+        return direction + far;
     }
 }
