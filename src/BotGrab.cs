@@ -27,11 +27,11 @@ namespace RepoBots
         }
 
         // Take hold of the object at the given point through the given collider.
-        public static bool GrabAt(BotInfo info, PhysGrabObject obj, Vector3 point, PhysGrabObjectCollider best)
+        public static bool GrabAt(BotInfo info, PhysGrabObject obj, Vector3 point, PhysGrabObjectCollider collider)
         {
             PlayerAvatar a = info.Avatar;
             PhysGrabber g = a.physGrabber;
-            if (!g || !obj || !best || !obj.photonView || obj.photonView.ViewID == 0) return false;
+            if (!g || !obj || !collider || !obj.photonView || obj.photonView.ViewID == 0) return false;
             if (info.HeldView != 0) Release(info);
             Transform cam = a.localCamera.transform;
             // A sleeping object is briefly made indestructible and without break effects so being
@@ -45,7 +45,7 @@ namespace RepoBots
             info.Puller = point;
             // The puller starts at the grab point, so the hold begins where the grab does.
             g.physGrabPointPullerPosition = point;
-            obj.GrabLink(viewId, best.colliderID, point, relForward, relUp);
+            obj.GrabLink(viewId, collider.colliderID, point, relForward, relUp);
             // The grab start is reported to the master, which owns grab state; the beam is shown
             // on every client.
             obj.photonView.RPC("GrabStartedRPC", RpcTarget.MasterClient, viewId);
