@@ -62,8 +62,8 @@ namespace RepoBots
                 StatsManager.instance.SetPlayerHealth(a.steamID, ph.health, false);
                 // Put the old value back locally and send the lowered one to everyone, so UpdateHealthRPC
                 // sees the drop here as it does on every other client.
-                int before = ph.health; ph.health = old;
-                ph.photonView.RPC("UpdateHealthRPC", RpcTarget.All, before, ph.maxHealth, true, hurtByHeal);
+                int lowered = ph.health; ph.health = old;
+                ph.photonView.RPC("UpdateHealthRPC", RpcTarget.All, lowered, ph.maxHealth, true, hurtByHeal);
             }
         }
 
@@ -73,9 +73,9 @@ namespace RepoBots
             // Nothing is done at full health, when disabled, or for an amount of zero or less.
             if (amount <= 0 || ph.health == ph.maxHealth || a.isDisabled) return;
             // E.g. 90 of 100 healed by 25 is clamped to 100.
-            int heal = Mathf.Clamp(ph.health + amount, 0, ph.maxHealth);
-            StatsManager.instance.SetPlayerHealth(a.steamID, heal, false);
-            ph.photonView.RPC("UpdateHealthRPC", RpcTarget.All, heal, ph.maxHealth, effect, false);
+            int newHealth = Mathf.Clamp(ph.health + amount, 0, ph.maxHealth);
+            StatsManager.instance.SetPlayerHealth(a.steamID, newHealth, false);
+            ph.photonView.RPC("UpdateHealthRPC", RpcTarget.All, newHealth, ph.maxHealth, effect, false);
         }
     }
 
