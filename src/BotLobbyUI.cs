@@ -87,16 +87,16 @@ namespace RepoBots
             _label.color = AssetManager.instance != null ? AssetManager.instance.colorYellow : new Color(1f, 0.6f, 0f);
             _label.raycastTarget = false;                 // nothing to click here, so it shouldn't eat ours
 
-            RectTransform lrt = go.GetComponent<RectTransform>();
-            lrt.pivot = new Vector2(0f, 0.5f);
-            lrt.sizeDelta = new Vector2(700f, 40f);
-            lrt.localScale = Vector3.one;
+            RectTransform labelRect = go.GetComponent<RectTransform>();
+            labelRect.pivot = new Vector2(0f, 0.5f);
+            labelRect.sizeDelta = new Vector2(700f, 40f);
+            labelRect.localScale = Vector3.one;
 
             // Left edge of CUSTOMIZE's rect, in world space, above the new buttons.
             float leftEdge = -anchor.rect.width * anchor.pivot.x * anchor.lossyScale.x;
             // At 3.35 times the height, the label sits one more step above ADD, with its left edge
             // in line with CUSTOMIZE.
-            Add(lrt, new Vector3(leftEdge, h * 3.35f, 0f));
+            Add(labelRect, new Vector3(leftEdge, h * 3.35f, 0f));
             Refresh();
             LateUpdate();                                 // place them now rather than a frame late
         }
@@ -120,13 +120,13 @@ namespace RepoBots
         {
             // The template is deactivated while copying, so the copy's scripts don't run before
             // it has been changed below.
-            GameObject tgo = template.gameObject;
-            bool wasActive = tgo.activeSelf;
+            GameObject templateGo = template.gameObject;
+            bool wasActive = templateGo.activeSelf;
             // The template is returned to its earlier active state right after copying, and the
             // copy is switched on only once it has been reconfigured.
-            tgo.SetActive(false);
-            GameObject go = UnityEngine.Object.Instantiate(tgo, parent);
-            tgo.SetActive(wasActive);
+            templateGo.SetActive(false);
+            GameObject go = UnityEngine.Object.Instantiate(templateGo, parent);
+            templateGo.SetActive(wasActive);
             go.name = "RepoBots " + text;
 
             // Strip localization components from the copy, so the text set below stays.
