@@ -19,13 +19,13 @@ namespace RepoBots
         // Where each bot let a valuable go.
         static readonly Dictionary<PhysGrabObject, Letgo> LetGo = new();
         class Letgo { public string Bot = null!; public float At, Height; public string Why = null!; }
-        public static void Released(BotInfo bot, PhysGrabObject obj, string why)
+        public static void Released(BotInfo bot, PhysGrabObject item, string why)
         {
-            if (obj == null || obj.dead || bot == null) return;
+            if (item == null || item.dead || bot == null) return;
             // Drop height is measured only against the Default layer and capped at 5 m; 5 is also
             // logged when nothing is hit.
-            var ray = Physics.Raycast(obj.centerPoint, Vector3.down, out var down, 5, LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore);
-            LetGo[obj] = new() { Bot = bot.Name, At = Time.time, Height = ray ? down.distance : 5f, Why = why };
+            var hitFloor = Physics.Raycast(item.centerPoint, Vector3.down, out var floor, 5, LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore);
+            LetGo[item] = new() { Bot = bot.Name, At = Time.time, Height = hitFloor ? floor.distance : 5f, Why = why };
         }
         static string Blame(PhysGrabObject o, out bool held, out bool dropped)
         {
