@@ -67,14 +67,14 @@ internal class BotPersona
         for (int i = 0; i < 6; i++) v[i] = (UnityEngine.Random.value + UnityEngine.Random.value) * 0.5f;
 
         // Most traits are average. Two deliberate extremes so a lobby has characters.
-        int a = UnityEngine.Random.Range(0, 6);
-        // An offset of 1..5 modulo 6 never lands back on a, so two different traits always become
+        int firstExtreme = UnityEngine.Random.Range(0, 6);
+        // An offset of 1..5 modulo 6 never lands back on firstExtreme, so two different traits always become
         // extreme.
-        int bExtreme = (a + UnityEngine.Random.Range(1, 6)) % 6;
+        int secondExtreme = (firstExtreme + UnityEngine.Random.Range(1, 6)) % 6;
         // Extremes are taken from 0..0.18 or 0.82..1, both past the 0.3/0.7 thresholds that
         // Describe uses.
-        v[a] = UnityEngine.Random.value < 0.5f ? UnityEngine.Random.Range(0f, 0.18f) : UnityEngine.Random.Range(0.82f, 1f);
-        v[bExtreme] = UnityEngine.Random.value < 0.5f ? UnityEngine.Random.Range(0f, 0.18f) : UnityEngine.Random.Range(0.82f, 1f);
+        v[firstExtreme] = UnityEngine.Random.value < 0.5f ? UnityEngine.Random.Range(0f, 0.18f) : UnityEngine.Random.Range(0.82f, 1f);
+        v[secondExtreme] = UnityEngine.Random.value < 0.5f ? UnityEngine.Random.Range(0f, 0.18f) : UnityEngine.Random.Range(0.82f, 1f);
         p.Brave = v[0]; p.Greed = v[1]; p.Helpful = v[2];
         p.Chatty = v[3]; p.Social = v[4]; p.Careful = v[5];
         return p;
