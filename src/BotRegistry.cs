@@ -104,10 +104,10 @@ internal static class BotRegistry
             if (kv.Key == null) (dead ??= new List<PlayerAvatar>()).Add(kv.Key);
         if (dead == null) return;
         foreach (PlayerAvatar a in dead) Bots.Remove(a);
-        List<int> idx = new List<int>();
+        List<int> deadViews = new List<int>();
         // ByView is cleaned up by checking the avatar, because Bots keys alone do not give the
         // view ids.
-        foreach (var kv in ByView) if (kv.Value.Avatar == null) idx.Add(kv.Key);
-        foreach (int i in idx) ByView.Remove(i);
+        foreach (var kv in ByView) if (kv.Value.Avatar == null) deadViews.Add(kv.Key);
+        foreach (int viewId in deadViews) ByView.Remove(viewId);
     }
 }
