@@ -173,27 +173,27 @@ internal static class BotSlang
         if (R < st.Typos)
         {
             var ws = msg.Split(' ');
-            var ok = new List<int>();
+            var candidates = new List<int>();
             for (var i = 0; i < ws.Length; i++)
-                if (ws[i].Length >= 5 && Regex.IsMatch(ws[i], "^[a-z]+$")) ok.Add(i);
-            if (ok.Count > 0)
+                if (ws[i].Length >= 5 && Regex.IsMatch(ws[i], "^[a-z]+$")) candidates.Add(i);
+            if (candidates.Count > 0)
             {
-                var i = ok[Range(0, ok.Count)];
-                var o = ws[i];
+                var i = candidates[Range(0, candidates.Count)];
+                var word = ws[i];
                 // Candidate words have at least five letters, so k falls in 1 .. length-3 and k+1
                 // never reaches the last letter; the first and last letters never move. Example:
                 // "house" can swap o/u or u/s.
-                var k = Range(1, o.Length - 2);
-                var a = o.ToCharArray();
+                var k = Range(1, word.Length - 2);
+                var a = word.ToCharArray();
                 (a[k], a[k + 1]) = (a[k + 1], a[k]);
                 var broken = new string(a);
                 // Swapping two equal letters ("ll") changes nothing, so no typo and no correction
                 // is produced then.
-                if (broken != o)
+                if (broken != word)
                 {
                     ws[i] = broken;
                     msg = string.Join(" ", ws);
-                    if (R < 0.5f) fix = "*" + o;
+                    if (R < 0.5f) fix = "*" + word;
                 }
             }
         }
