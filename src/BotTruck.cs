@@ -56,11 +56,11 @@ internal static class BotTruck
         }
 
         // Only at the end of a level, never in the shop, is a bot sent to the screen.
-        var shop = BotBrain.TruckTime() && !SemiFunc.RunIsShop();
+        var levelEnd = BotBrain.TruckTime() && !SemiFunc.RunIsShop();
         // If the game never answers, try again rather than waiting out the level
         if (_sent && Time.time - _sentAt > 35f && TruckScreenText.instance.playerChatBoxState == TruckScreenText.PlayerChatBoxState.Idle)
             _sent = false;
-        if (!shop || _sent || TruckScreenText.instance.playerChatBoxState != TruckScreenText.PlayerChatBoxState.Idle ||
+        if (!levelEnd || _sent || TruckScreenText.instance.playerChatBoxState != TruckScreenText.PlayerChatBoxState.Idle ||
             !SemiFunc.PlayersAllInTruck())
         {
             // Any break in the conditions restarts the wait from zero.
@@ -117,7 +117,7 @@ internal static class BotTruck
             }
 
             // One number a second
-            var second = Mathf.Clamp((int)(10f - (kv.Value - 1f - Time.time)), 0, GraceSeconds);
+            var second = Mathf.Clamp((int)(GraceSeconds - (kv.Value - 1f - Time.time)), 0, GraceSeconds);
             Said.TryGetValue(p, out var last);
             // Said starts at 0, so each number is sent once and in rising order; a skipped frame
             // just jumps ahead rather than repeating.
