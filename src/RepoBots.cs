@@ -146,12 +146,12 @@ namespace RepoBots
                     if (hit == who || !BotRegistry.IsBot(hit)) continue;
                     view = hit.photonView.ViewID; label = hit.playerName + ": follow me"; return true;
                 }
-                PhysGrabObject held = c.GetComponentInParent<PhysGrabObject>();
-                if (held && held.photonView)
+                PhysGrabObject grabbable = c.GetComponentInParent<PhysGrabObject>();
+                if (grabbable && grabbable.photonView)
                 {
-                    view = held.photonView.ViewID;
-                    label = held.GetComponent<PhysGrabCart>() ? "take that cart"
-                          : held.GetComponent<PlayerDeathHead>() ? "bring that head back"
+                    view = grabbable.photonView.ViewID;
+                    label = grabbable.GetComponent<PhysGrabCart>() ? "take that cart"
+                          : grabbable.GetComponent<PlayerDeathHead>() ? "bring that head back"
                           : "grab that";
                     point = Hits[i].point;
                     return true;
