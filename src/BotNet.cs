@@ -28,7 +28,6 @@ internal class BotNet : MonoBehaviour
         BotRegistry.Prune();
         BotVoice.Prune();
 
-        bool active = true;
         foreach (BotInfo info in BotRegistry.Bots.Values)
         {
             // Views are claimed again here and in LateUpdate, because anything that resets
@@ -39,7 +38,7 @@ internal class BotNet : MonoBehaviour
             {
                 StandInForOwner(info.Avatar);
                 BotVoice.Ensure(info);
-                if (active) RegisterWithEnemies(info.Avatar);
+                RegisterWithEnemies(info.Avatar);
             }
             // Non-master clients drive the avatar from the last received state every frame, not
             // only when a packet arrives.
