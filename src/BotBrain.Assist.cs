@@ -108,9 +108,9 @@ namespace RepoBots
             if (lv < 3) return null;
 
             float r = Random.value;
-            if (dd == 0 && r < 0.4f) return Line("greetclean", null, null, null, null, null, null, Words(lv));
-            if (dd >= 3 && r < 0.5f)  return Line("greetdeaths", null, null, null, null, null, null, Words(dd));
-            return Line("greetsave", null, null, null, null, null, null, Words(lv));
+            if (dd == 0 && r < 0.4f) return Line("greetclean", num: Words(lv));
+            if (dd >= 3 && r < 0.5f)  return Line("greetdeaths", num: Words(dd));
+            return Line("greetsave", num: Words(lv));
         }
 
         /// <summary>
@@ -455,9 +455,9 @@ namespace RepoBots
                 Plugin.Log.LogInfo(_bot.Name + " is heading to the truck");
                 // The bot only speaks on a level; in the shop it goes quietly.
                 if (SemiFunc.RunIsLevel())
-                    Say(_slackerRun ? Line("slacker", null, null, null, null, null, null, null)
-                                    : Line("truck", null, null, null, null, null, null, null),
-                        _slackerRun ? 2 : 1, _slackerRun ? null : "truck", 120f, true);
+                    Say(_slackerRun ? Line("slacker")
+                                    : Line("truck"),
+                        _slackerRun ? 2 : 1, _slackerRun ? null : "truck", 120f);
                 DropJob();
                 _job = Job.Truck;
                 _jobStarted = Time.time;
@@ -566,7 +566,7 @@ namespace RepoBots
             _corners.Clear();
             ResetProgress();
             Plugin.Log.LogInfo(_bot.Name + " is helping carry " + o.name);
-            Say(Line("assist", null, null, null, null, null, null, null), 0, "assist:" + o.GetInstanceID(), 30f, true);
+            Say(Line("assist"), 0, "assist:" + o.GetInstanceID());
         }
 
         /// <summary>Get the nearest free bot to come and help with this.</summary>

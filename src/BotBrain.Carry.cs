@@ -106,7 +106,7 @@ namespace RepoBots
             _activator = this;
             _jobStarted = Time.time;
             Plugin.Log.LogInfo(_bot.Name + " is going to turn on an extraction point");
-            Say(Line("activate", null, null, null, null, null), Info, "activate", 60f, true);
+            Say(Line("activate"), Info, "activate", 60f);
             return true;
         }
 
@@ -180,7 +180,7 @@ namespace RepoBots
             // Losing track only happens when close: under 2 m and still unseen.
             if (!SeesPerson(_leader) && ahead < 2f && forced == null)
             {
-                Say(Line("lost", null, null, null, null, _leader.playerName, null, null), Chatter, "lost:" + _bot.Name, 90f, true);
+                Say(Line("lost", person: _leader.playerName), Chatter, "lost:" + _bot.Name, 90f);
                 Plugin.Log.LogInfo(_bot.Name + " lost track of " + _leader.playerName);
                 LostPerson(_leader);
                 _leader = null;
@@ -363,7 +363,7 @@ namespace RepoBots
                 {
                     Plugin.Log.LogInfo(_bot.Name + " put " + _reviveOf.playerName + "'s head in the cart");
                     BotSave.Add(_bot.SteamId, "rescues", 1);
-                    Say(Line("headincart", null, null, null, null, _reviveOf.playerName), Info, null, 30f, true);
+                    Say(Line("headincart", person: _reviveOf.playerName), Info);
                     ReleaseHeld(); DropJob(); return Vector3.zero;
                 }
             }
@@ -390,7 +390,7 @@ namespace RepoBots
                     if (arrived)
                     {
                         Plugin.Log.LogInfo(_bot.Name + " brought " + _reviveOf.playerName + "'s head to " + nearest.playerName);
-                        Say(Line("headhere", null, null, null, null, _reviveOf.playerName), Info, null, 30f, true);
+                        Say(Line("headhere", person: _reviveOf.playerName), Info);
                         ReleaseHeld(); Blacklist[target] = Time.time + 60f; DropJob(); return Vector3.zero;
                     }
                 }
@@ -426,7 +426,7 @@ namespace RepoBots
                     {
                         Plugin.Log.LogInfo(_bot.Name + " got " + _reviveOf.playerName + "'s head into the truck");
                         BotSave.Add(_bot.SteamId, "rescues", 1);
-                        Say(Line("headintruck", null, null, null, null, _reviveOf.playerName), Info, null, 30f, true);
+                        Say(Line("headintruck", person: _reviveOf.playerName), Info);
                         ReleaseHeld(); DropJob(); return Vector3.zero;
                     }
                 }
@@ -439,7 +439,7 @@ namespace RepoBots
                 if (arrived)
                 {
                     Plugin.Log.LogInfo(_bot.Name + " brought " + target.name + " to " + _bringTo.playerName);
-                    Say(Line("bringdone", null, null, null, null, null), Info, null, 30f, true);
+                    Say(Line("bringdone"), Info);
                     ReleaseHeld(); Blacklist[target] = Time.time + 30f; DropJob(); return Vector3.zero;
                 }
             }
@@ -468,7 +468,7 @@ namespace RepoBots
                     BotSave.Add(_bot.SteamId, "delivered", 1);
                     ValuableObject valuable = target.GetComponent<ValuableObject>();
                     if (valuable != null) BotSave.Add(_bot.SteamId, "money", Mathf.RoundToInt(valuable.dollarValueCurrent));
-                    Say(Line("delivered", null, null, ItemName(target), null, null), Chatter, "delivered", 20f, true);
+                    Say(Line("delivered", item: ItemName(target)), Chatter, "delivered", 20f);
                     // A blacklist of 9999 s keeps a delivered item out of the search for the rest
                     // of the level.
                     ReleaseHeld(); Blacklist[target] = Time.time + 9999f; DropJob(); return Vector3.zero;
@@ -495,7 +495,7 @@ namespace RepoBots
                     // asked to take a head somewhere and couldn't get it there. Say so rather
                     // than dropping it and going as if nothing happened
                     if (_job == Job.Revive && _reviveOf != null)
-                        Say(Line("headleft", null, RoomName(target.centerPoint) ?? "near the truck", null, null, _reviveOf.playerName), Info, null, 30f, true);
+                        Say(Line("headleft", where: RoomName(target.centerPoint) ?? "near the truck", person: _reviveOf.playerName), Info);
                     ReleaseHeld(); Blacklist[target] = Time.time + 20f; DropJob();
                 }
                 return Vector3.zero;

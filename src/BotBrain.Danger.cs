@@ -638,7 +638,7 @@ internal partial class BotBrain
             : _reviveEP != null ? "an extraction point"
             : "someone (no extraction point it can use)";
         Plugin.Log.LogInfo(_bot.Name + " is taking " + best.playerName + "'s head to " + destination);
-        Say(Line("revivestart", null, null, null, null, best.playerName, null, null), Info, "revive:" + best.playerName, 60f, true, null);
+        Say(Line("revivestart", person: best.playerName), Info, "revive:" + best.playerName, 60f);
         return true;
     }
 

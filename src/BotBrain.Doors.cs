@@ -705,12 +705,12 @@ namespace RepoBots
             HeardFrom(who);
             if (!CanSpare)
             {
-                Say(Line("healrefuse", null, null, null, null, who.playerName), 3, null, 30f);
+                Say(Line("healrefuse", person: who.playerName), 3);
                 return;
             }
             ClearOrder(false);
             StartHeal(who, true);
-            Say(Line("healyes", null, null, null, null, who.playerName), 3, null, 30f);
+            Say(Line("healyes", person: who.playerName), 3);
         }
 
         private bool TryStartHeal()
@@ -759,7 +759,7 @@ namespace RepoBots
             // The report is dropped so the same hit isn't acted on again.
             _knowHurt.Remove(best);
             StartHeal(best, false);
-            Say(Line("healoffer", null, null, null, null, best.playerName), 1, "heal:" + best.playerName, 30f);
+            Say(Line("healoffer", person: best.playerName), 1, "heal:" + best.playerName, 30f);
             return true;
         }
 

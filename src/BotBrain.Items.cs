@@ -326,9 +326,9 @@ namespace RepoBots
             // "upgrade") to tell a heal from an upgrade.
             string key = _useKey != null ? _useKey.ToLowerInvariant() : "";
             bool heal = (ia != null && IsHealthPack(ia)) || (ia == null && key.Contains("health") && !key.Contains("upgrade"));
-            Say(heal ? Line("usedheal", null, null, label, null, null, null, null)
-                     : Line("usedupgrade", null, null, label, null, null, null, null),
-                0, "used:" + _bot.Name, 8f, true, null);
+            Say(heal ? Line("usedheal", item: label)
+                     : Line("usedupgrade", item: label),
+                0, "used:" + _bot.Name, 8f);
             // A health upgrade raises max health; the extra 20 points of healing let current
             // health grow with it.
             if (!heal && (ia != null ? ia.GetComponent<ItemUpgradePlayerHealth>() != null : key.Contains("health")))

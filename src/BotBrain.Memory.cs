@@ -43,7 +43,7 @@ namespace RepoBots
                     // A spent budget, or having nothing more to spare, picks the "healdone" line;
                     // otherwise the heal ended for another reason and "healdonefull" is said.
                     // Nothing is said when no health moved.
-                    Say(Line(healed >= HealBudget || !CanSpare ? "healdone" : "healdonefull", null, null, null, null, _healing.playerName, Words(healed), null), 1, null, 30f, true, null);
+                    Say(Line(healed >= HealBudget || !CanSpare ? "healdone" : "healdonefull", person: _healing.playerName, hp: Words(healed)), 1);
                 }
             }
 
@@ -604,7 +604,7 @@ namespace RepoBots
             Plugin.Log.LogInfo(_bot.Name + " is checking the map (" + why + ")");
             if (after == null && UnityEngine.Random.value < 0.35f)
             {
-                Say(Line("mapcheck", null, null, null, null, null, null, null), 0, "mapcheck:" + _bot.Name, 60f, true, null);
+                Say(Line("mapcheck"), 0, "mapcheck:" + _bot.Name, 60f);
             }
             return true;
         }
@@ -1076,7 +1076,7 @@ namespace RepoBots
             // answers start with a plain okay.
             if (P.Helpful < 0.3f && UnityEngine.Random.value < 0.4f)
             {
-                return Line("ackgrumpy", null, null, null, null, null, null, null) + ", " + specific;
+                return Line("ackgrumpy") + ", " + specific;
             }
 
             if (UnityEngine.Random.value >= 0.6f)

@@ -44,7 +44,7 @@ namespace RepoBots
             Plugin.Log.LogInfo(_bot.Name + " is done with " + _order);
             _order = OrderKind.None; _orderBy = null;
             if (_job == Job.Order) _job = Job.Follow;
-            if (say) Say(Line("ackrelease"), 3, null, 30f, true, null);
+            if (say) Say(Line("ackrelease"), 3);
         }
 
         public void OrderFollow(PlayerAvatar by)
@@ -55,7 +55,7 @@ namespace RepoBots
             if (_order == OrderKind.Follow && _orderBy == by) { ClearOrder(true); return; }
             HeardFrom(by);
             StartOrder(OrderKind.Follow, by, by.transform.position, 600f);
-            Say(Ack(Line("ackfollow")), 3, null, 30f, true, null);
+            Say(Ack(Line("ackfollow")), 3);
         }
 
         public void OrderCome(PlayerAvatar by)
@@ -64,14 +64,14 @@ namespace RepoBots
             HeardFrom(by);
             StartOrder(OrderKind.Come, by, by.transform.position, 120f);
             bool far = Vector3.Distance(by.transform.position, _bot.Position) > PeopleSightRange;
-            Say(Ack(far ? Line("ackcomefar") : Line("ackcome")), 3, null, 30f, true, null);
+            Say(Ack(far ? Line("ackcomefar") : Line("ackcome")), 3);
         }
 
         public void OrderHold(PlayerAvatar by)
         {
             if (!Alive) return;
             StartOrder(OrderKind.Hold, by, _bot.Position, 150f);
-            Say(Ack(Line("ackhold")), 3, null, 30f, true, null);
+            Say(Ack(Line("ackhold")), 3);
         }
 
         public void OrderGoTo(PlayerAvatar by, Vector3 point)
@@ -79,16 +79,16 @@ namespace RepoBots
             if (!Alive) return;
             NavMeshHit hit;
             if (NavMesh.SamplePosition(point, out hit, 2.5f, -1)) point = hit.position;
-            else { Say(Line("cantreach"), 3, null, 30f, true, null); return; }
+            else { Say(Line("cantreach"), 3); return; }
             StartOrder(OrderKind.GoTo, by, point, 150f);
-            Say(Ack(Line("ackgo")), 3, null, 30f, true, null);
+            Say(Ack(Line("ackgo")), 3);
         }
 
         public void OrderTruck(PlayerAvatar by)
         {
             if (!Alive || TruckSafetySpawnPoint.instance == null) return;
             StartOrder(OrderKind.Truck, by, TruckSafetySpawnPoint.instance.transform.position, 300f);
-            Say(Ack(Pick(new[] { "Heading to the truck.", "Back to the truck.", "See you at the truck." })), 3, null, 30f, true, null);
+            Say(Ack(Pick(new[] { "Heading to the truck.", "Back to the truck.", "See you at the truck." })), 3);
         }
 
         // "Grab that": pick up what's in front of the player and bring it to them, or haul
@@ -130,7 +130,7 @@ namespace RepoBots
             _bringTo = target;
             string name = ItemName(o);
             Say(Ack(target != null ? Pick(new[] { "Bringing you the " + name + ".", "I'll get the " + name + " for you." })
-                                   : "Grabbing the " + name + "."), 3, null, 30f, true, null);
+                                   : "Grabbing the " + name + "."), 3);
         }
 
         // "Drive this cart."
@@ -155,7 +155,7 @@ namespace RepoBots
             {
                 _driver = this;
                 ForcePush(c, CartGoal.Extraction, ExtractionSpot(ep));
-                Say(Ack(Pick(new[] { "Taking the cart to extraction.", "Cart's going in." })), 3, null, 30f, true, null);
+                Say(Ack(Pick(new[] { "Taking the cart to extraction.", "Cart's going in." })), 3);
                 return;
             }
 
@@ -171,7 +171,7 @@ namespace RepoBots
                 _driver = this;
                 ForcePush(c, CartGoal.LootZone, dest);
                 _cartForPerson = true;
-                Say(Ack(Pick(new[] { "Bringing the cart over.", "Cart's coming to you." })), 3, null, 30f, true, null);
+                Say(Ack(Pick(new[] { "Bringing the cart over.", "Cart's coming to you." })), 3);
                 return;
             }
             _driver = this;
@@ -181,7 +181,7 @@ namespace RepoBots
             _cartDecideAt = 0f;
             Say(Ack(ep == null
                     ? Pick(new[] { "I'll take the cart. I'll fill it up.", "Cart's mine. I'll load it." })
-                    : Pick(new[] { "I'll drive the cart.", "I've got the cart." })), 3, null, 30f, true, null);
+                    : Pick(new[] { "I'll drive the cart.", "I've got the cart." })), 3);
         }
 
         private void ForcePush(PhysGrabCart cart, CartGoal goal, Vector3 dest)
@@ -204,14 +204,14 @@ namespace RepoBots
             // All extractions are done already: no need to carry the head in.
             if (RoundDirector.instance != null && RoundDirector.instance.allExtractionPointsCompleted && SemiFunc.RunIsLevel())
             {
-                Say(Pick(new[] { "no need, extractions are all done", "theyll be fine, were done here" }), 3, null, 30f, true, null);
+                Say(Pick(new[] { "no need, extractions are all done", "theyll be fine, were done here" }), 3);
                 return true;
             }
             PlayerDeathHead head = dead.playerDeathHead;
             // The head must be triggered and grabbable. Otherwise false lets the caller try
             // something else.
             if (!head.triggered || head.physGrabObject == null) return false;
-            if (_job == Job.Revive && _reviveOf == dead) { Say(Pick(new[] { "Already on it.", "Yeah, getting it.", "Working on it." }), 3, null, 30f, true, null); return true; }
+            if (_job == Job.Revive && _reviveOf == dead) { Say(Pick(new[] { "Already on it.", "Yeah, getting it.", "Working on it." }), 3); return true; }
             ClearOrder(false);
             BotBrain owner;
             if (Claims.TryGetValue(head.physGrabObject, out owner) && owner != this) owner.DropJob("OrderRevive");
@@ -220,7 +220,7 @@ namespace RepoBots
             StartCarry(Job.Revive, head.physGrabObject, null);
             _reviveOf = dead;
             _reviveEP = ReviveExtraction(head.physGrabObject.centerPoint);
-            Say(Ack(Pick(new[] { "Getting " + dead.playerName + "'s head.", "I'll bring " + dead.playerName + " back." })), 3, null, 30f, true, null);
+            Say(Ack(Pick(new[] { "Getting " + dead.playerName + "'s head.", "I'll bring " + dead.playerName + " back." })), 3);
             return true;
         }
 
@@ -232,18 +232,18 @@ namespace RepoBots
             // is active.
             if (!ep.StateIs(ExtractionPoint.State.Idle) || ep.isLocked)
             {
-                Say(Pick(new[] { "That one can't be turned on right now.", "Can't use that one." }), 3, null, 30f, true, null);
+                Say(Pick(new[] { "That one can't be turned on right now.", "Can't use that one." }), 3);
                 return;
             }
             if (RoundDirector.instance != null && RoundDirector.instance.extractionPointActive)
             {
-                Say(Pick(new[] { "There's already one going.", "Finish the other extraction first." }), 3, null, 30f, true, null);
+                Say(Pick(new[] { "There's already one going.", "Finish the other extraction first." }), 3);
                 return;
             }
             ClearOrder(false);
             DropJob("OrderActivate");
             _job = Job.Activate; _activateTarget = ep; _activator = this; _jobStarted = Time.time;
-            Say(Ack("Turning it on."), 3, null, 30f, true, null);
+            Say(Ack("Turning it on."), 3);
         }
 
         private bool RunOrder()
@@ -295,10 +295,10 @@ namespace RepoBots
                     // The "lost" line is said once, when losing sight starts. After
                     // 30 seconds the order is dropped, and until then the bot looks
                     // around.
-                    if (_orderLostSince < 0f) { _orderLostSince = Time.time; Say(Line("lost", person: _orderBy.playerName), 1, null, 30f, true, null); }
+                    if (_orderLostSince < 0f) { _orderLostSince = Time.time; Say(Line("lost", person: _orderBy.playerName), 1); }
                     else if (Time.time - _orderLostSince > 30f)
                     {
-                        Say(Pick(new[] { "lost you, going back to work", "cant find you, ill go loot", "where did you go, ok im going back to work" }), 1, null, 30f, true, null);
+                        Say(Pick(new[] { "lost you, going back to work", "cant find you, ill go loot", "where did you go, ok im going back to work" }), 1);
                         ClearOrder(false);
                     }
                     else LookAroundWhileWaiting(ref lookAt);
@@ -318,7 +318,7 @@ namespace RepoBots
                         // Arrival turns Come into Hold at the current spot, and the Hold lasts
                         // 60 seconds from now, not the usual Hold duration of 150.
                         _order = OrderKind.Hold; _orderPos = pos; _orderUntil = Time.time + 60f;
-                        Say(Line("arrived"), 3, null, 30f, true, null);
+                        Say(Line("arrived"), 3);
                         return Vector3.zero;
                     }
                     sprint = dist > 8f;
@@ -334,7 +334,7 @@ namespace RepoBots
                         if (!_orderArrived)
                         {
                             _orderArrived = true;
-                            if (_order == OrderKind.GoTo) Say(Line("arrived"), 1, null, 30f, true, null);
+                            if (_order == OrderKind.GoTo) Say(Line("arrived"), 1);
                         }
                         LookAroundWhileWaiting(ref lookAt);
                         return Vector3.zero;
@@ -392,7 +392,7 @@ namespace RepoBots
         public void Answer(BotChat.Ask ask, PlayerAvatar asker, string subject)
         {
             string reply = AnswerText(ask, asker, subject);
-            if (reply != null) Say(reply, 3, null, 30f, true, null);
+            if (reply != null) Say(reply, 3);
         }
 
         // Returns null when the bot would say nothing (chattiness gate).
@@ -527,7 +527,7 @@ namespace RepoBots
                     // Doesn't remember that room: check the map, or give a guess.
                     PlayerAvatar who = asker;
                     string what = subject;
-                    if (CheckMap("asked where the " + subject + " is", delegate { Say(Casual(WhereIs(what, who)), 3, null, 30f, true, null); }))
+                    if (CheckMap("asked where the " + subject + " is", delegate { Say(Casual(WhereIs(what, who)), 3); }))
                         return Line("mapcheck");
                     return "not sure, i think its " + Where(spot.Value, true, asker);
                 }

@@ -332,12 +332,12 @@ internal partial class BotBrain
         {
             if (UnityEngine.Random.value < 0.3f + 0.3f * other.P.Chatty)
             {
-                other.SayLater(UnityEngine.Random.Range(1.2f, 2.2f), other.Line("spotreact", null, null, null, null, Name, null, null), 1, canReply: false);
+                other.SayLater(UnityEngine.Random.Range(1.2f, 2.2f), other.Line("spotreact", person: Name), 1, canReply: false);
             }
         }
         else if (prio == 0 && UnityEngine.Random.value < 0.25f + 0.4f * other.P.Chatty)
         {
-            string reply = other.Line("botreply", null, null, null, null, Name, null, null);
+            string reply = other.Line("botreply", person: Name);
             if (reply != null && UnityEngine.Random.value < 0.3f)
             {
                 reply = reply + " " + Name;
@@ -379,7 +379,7 @@ internal partial class BotBrain
             BotChat.Ask.WhereAreYou => "askwhere", 
             _ => "askmoney"
         };
-        if (!Say(Line(ev, null, null, null, null, other.Name, null, null), 0, "ask", 25f, canReply: false))
+        if (!Say(Line(ev, person: other.Name), 0, "ask", 25f, canReply: false))
         {
             return false;
         }
@@ -390,7 +390,7 @@ internal partial class BotBrain
         {
             if (UnityEngine.Random.value < 0.55f)
             {
-                bot.SayLater(UnityEngine.Random.Range(1.5f, 2.5f), bot.Line("askthanks", null, null, null, null, other.Name, null, null), 3, canReply: false);
+                bot.SayLater(UnityEngine.Random.Range(1.5f, 2.5f), bot.Line("askthanks", person: other.Name), 3, canReply: false);
             }
         });
         return true;
@@ -429,7 +429,7 @@ internal partial class BotBrain
             if (!_deadLineSaid && time - _diedAt > 3f && avatar.playerDeathHead != null && avatar.playerDeathHead.physGrabObject != null)
             {
                 _deadLineSaid = true;
-                Say(Line("died", null, Where(avatar.playerDeathHead.physGrabObject.centerPoint, false)), 2);
+                Say(Line("died", where: Where(avatar.playerDeathHead.physGrabObject.centerPoint, false)), 2);
             }
             return;
         }
@@ -471,7 +471,7 @@ internal partial class BotBrain
         if (SemiFunc.RunIsLobby())
         {
             // The levels count is floored at 1, so the lobby line never says zero.
-            return Line("trucktalk", null, null, null, null, null, null, Words(Mathf.Max(1, Hist("levels"))));
+            return Line("trucktalk", num: Words(Mathf.Max(1, Hist("levels"))));
         }
         if (SemiFunc.RunIsShop())
         {
@@ -518,7 +518,7 @@ internal partial class BotBrain
         // destroyed.
         if ((object)_heldTalk != null && (_heldTalk == null || _heldTalk.dead) && held == null)
         {
-            Say(Line("itembroke", null, null, (_heldName != null) ? _heldName : "thing"), 1, "broke:" + _bot.Name, 8f);
+            Say(Line("itembroke", item: (_heldName != null) ? _heldName : "thing"), 1, "broke:" + _bot.Name, 8f);
             _heldTalk = null;
             return;
         }
@@ -533,7 +533,7 @@ internal partial class BotBrain
         // from the previous tick.
         if (held == _heldTalk && valuable.dollarValueCurrent < _heldValue - Mathf.Max(30f, _heldValue * 0.05f))
         {
-            Say(Line("itemdamaged", null, null, ItemName(held), Money(_heldValue - valuable.dollarValueCurrent)), 1, "broke:" + _bot.Name, 8f);
+            Say(Line("itemdamaged", item: ItemName(held), money: Money(_heldValue - valuable.dollarValueCurrent)), 1, "broke:" + _bot.Name, 8f);
         }
         _heldName = ItemName(held);
         _heldTalk = held;
@@ -585,15 +585,15 @@ internal partial class BotBrain
                     // distance.
                     if (isDisabled && Vector3.Distance(witness.Position, at) < 18f)
                     {
-                        witness.SayLater(UnityEngine.Random.Range(0.6f, 1.5f), witness.Line("persondiedwhere", null, witness.Where(at, false), null, null, playerName), 2);
+                        witness.SayLater(UnityEngine.Random.Range(0.6f, 1.5f), witness.Line("persondiedwhere", where: witness.Where(at, false), person: playerName), 2);
                     }
                     else if (isDisabled)
                     {
-                        witness.SayLater(UnityEngine.Random.Range(0.6f, 1.5f), witness.Line("persondied", null, null, null, null, playerName), 2);
+                        witness.SayLater(UnityEngine.Random.Range(0.6f, 1.5f), witness.Line("persondied", person: playerName), 2);
                     }
                     else
                     {
-                        witness.SayLater(UnityEngine.Random.Range(1f, 2f), witness.Line("personrevived", null, null, null, null, playerName), 1);
+                        witness.SayLater(UnityEngine.Random.Range(1f, 2f), witness.Line("personrevived", person: playerName), 1);
                     }
                 }
             }
@@ -606,7 +606,7 @@ internal partial class BotBrain
                 if (LastHp.TryGetValue(player, out var lastHp) && health <= lastHp - 10 && !IsHealingSomeone(player))
                 {
                     BotBrain witness = Witness(player, player.transform.position, 12f);
-                    witness?.Say(witness.Line("humanhurt", null, null, null, null, player.playerName), 0, "humanhurt:" + player.playerName, 30f);
+                    witness?.Say(witness.Line("humanhurt", person: player.playerName), 0, "humanhurt:" + player.playerName, 30f);
                     foreach (BotBrain brain in BotManager.Brains)
                     {
                         if (brain != null && brain.Alive && (brain.SeesPerson(player) || Vector3.Distance(brain.Position, player.transform.position) < 8f))
@@ -676,23 +676,23 @@ internal partial class BotBrain
             // Threats with the Freeze rule are called out only from more than 26 m away.
             if (dist > 26f)
             {
-                Say(Line("spothuntsman", null, where), 2, topic, 60f);
+                Say(Line("spothuntsman", where: where), 2, topic, 60f);
             }
             break;
         case ThreatRule.DontLook:
-            Say((t.Kind == "EnemyCeilingEye") ? Line("spotpeeper", null, where) : Line("spotdontlook", monster, where), 2, topic, 60f);
+            Say((t.Kind == "EnemyCeilingEye") ? Line("spotpeeper", where: where) : Line("spotdontlook", monster, where), 2, topic, 60f);
             break;
         case ThreatRule.Harmless:
             Say(Line("spotharmless", monster, where), 1, topic, 90f);
             break;
         case ThreatRule.Explosive:
-            Say(Line("spotbanger", null, where), 2, topic, 45f);
+            Say(Line("spotbanger", where: where), 2, topic, 45f);
             break;
         default:
         {
             // Aggressive or close threats are urgent.
             int prio = ((t.Aggressive || dist < 12f) ? 2 : 1);
-            Say((t.Kind == "EnemyRobe") ? Line("spotrobe", null, where) : Line("spot", monster, where), prio, topic, 45f);
+            Say((t.Kind == "EnemyRobe") ? Line("spotrobe", where: where) : Line("spot", monster, where), prio, topic, 45f);
             break;
         }
         }
@@ -718,7 +718,7 @@ internal partial class BotBrain
                 // check, across 8 m.
                 if (health < 35)
                 {
-                    Say(Line("hurtbad", null, null, null, null, null, Words(health)), 1, "hurt:" + _bot.Name, 25f);
+                    Say(Line("hurtbad", hp: Words(health)), 1, "hurt:" + _bot.Name, 25f);
                     TeamLearnsHurt(_bot.Avatar, _bot.Position, 25f);
                 }
                 if (health < 70)
@@ -785,14 +785,14 @@ internal partial class BotBrain
             float bragAt = Mathf.Lerp(4000f, 1200f, P.Greed);
             if (!(worth < bragAt))
             {
-                Say(Line("haulbrag", null, null, ItemName(o), Money(worth)), 1, "haul:" + o.GetInstanceID(), 999f);
+                Say(Line("haulbrag", item: ItemName(o), money: Money(worth)), 1, "haul:" + o.GetInstanceID(), 999f);
             }
         }
     }
 
     private void OnNeedHelp(PhysGrabObject o)
     {
-        Say(Line("needhelp", null, null, ItemName(o)), 2, "help:" + o.GetInstanceID(), 20f);
+        Say(Line("needhelp", item: ItemName(o)), 2, "help:" + o.GetInstanceID(), 20f);
         CallForHelp(o);
     }
 

@@ -300,7 +300,7 @@ internal partial class BotBrain
 
         // Delays of 0.05 seconds or less are said right away instead of being queued.
         if (delay <= 0.05f)
-            Say(text, Reply, null, 30f, true);
+            Say(text, Reply);
         else
             SayLater(delay, text, Reply, true);
     }
@@ -308,7 +308,7 @@ internal partial class BotBrain
     /// <summary>Say a short acknowledgement aloud as a reply.</summary>
     public void SayAck(string text)
     {
-        Say(text, Reply, null, 30f, true);
+        Say(text, Reply);
     }
 
     /// <summary>What this bot is able to say to the AI right now, and how to say it.</summary>
@@ -429,7 +429,7 @@ internal partial class BotBrain
 
         // The AI's line is spoken after the mute is cleared, so it is heard even when an order
         // ran.
-        Say(text, Reply, null, 30f, true);
+        Say(text, Reply);
     }
 
     // ---------------------------------------------------------------------------------- opening things
@@ -709,9 +709,9 @@ internal partial class BotBrain
 
         // Toilets always get a line; anything else only sometimes.
         if (pick.Kind == "toilet" || pick.Kind == "porta potty")
-            Say(Line("opentoilet", null, null, pick.Kind, null, null, null, null), Chatter, "opentoilet:" + this._bot.Name, 120f, true);
+            Say(Line("opentoilet", item: pick.Kind), Chatter, "opentoilet:" + this._bot.Name, 120f);
         else if (UnityEngine.Random.value < 0.3f)
-            Say(Line("openbox", null, null, pick.Kind, null, null, null, null), Chatter, "openbox:" + this._bot.Name, 40f, true);
+            Say(Line("openbox", item: pick.Kind), Chatter, "openbox:" + this._bot.Name, 40f);
         return true;
     }
 
@@ -805,8 +805,8 @@ internal partial class BotBrain
             }
             // That's all of them - say so.
             this._openSweep = 0;
-            Say(Line("opensweepdone", null, null, null, null, null, null, null),
-                Info, "opensweepdone:" + this._bot.Name, 20f, true);
+            Say(Line("opensweepdone"),
+                Info, "opensweepdone:" + this._bot.Name, 20f);
         }
     }
 
