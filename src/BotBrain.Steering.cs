@@ -312,7 +312,7 @@ internal partial class BotBrain
         // The puller stays within maxReach of the grab point so the pull force is bounded.
         _bot.Puller = grabPoint + Vector3.ClampMagnitude(moved - grabPoint, maxReach);
         // Give up only if stuck over three seconds on the current target item.
-        if (!(_itemBlocked > 3f) || !(_target == held))
+        if (!(_itemBlocked > 3f) || _target != held)
         {
             return;
         }
@@ -353,7 +353,7 @@ internal partial class BotBrain
         for (int i = 0; i < hits.Length; i++)
         {
             RaycastHit hit = hits[i];
-            if (!(hit.collider == null))
+            if (hit.collider != null)
             {
                 // Zero distance hits are already touching; they count only if moving pushes
                 // deeper, and the normal is replaced by the push-out direction.
@@ -367,7 +367,7 @@ internal partial class BotBrain
                     hit.normal = outward;
                 }
                 Transform hitTransform = hit.collider.transform;
-                if (!(hitTransform.root == ownRoot) && hit.collider.GetComponentInParent<PlayerAvatar>() == null && hit.collider.GetComponentInParent<PlayerTumble>() == null && (_cart == null || !hitTransform.IsChildOf(_cart.transform) || _carry != Carry.Deliver) && hit.distance < closest)
+                if (hitTransform.root != ownRoot && hit.collider.GetComponentInParent<PlayerAvatar>() == null && hit.collider.GetComponentInParent<PlayerTumble>() == null && (_cart == null || !hitTransform.IsChildOf(_cart.transform) || _carry != Carry.Deliver) && hit.distance < closest)
                 {
                     closest = hit.distance;
                     block = hit;

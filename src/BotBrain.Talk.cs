@@ -73,7 +73,7 @@ internal partial class BotBrain
         _anyTalkAt = time + typeTime + 0.8f + words * 0.3f;
         // Flee, ow, knocked and noise lines go stale within seconds, so they are never kept for
         // later.
-        bool canDefer = prio >= 1 && (topic == null || (!topic.StartsWith("flee:") && !topic.StartsWith("ow:") && !topic.StartsWith("knocked:") && !(topic == "noise")));
+        bool canDefer = prio >= 1 && (topic == null || (!topic.StartsWith("flee:") && !topic.StartsWith("ow:") && !topic.StartsWith("knocked:") && topic != "noise"));
         if (!avatar.isDisabled && TalkBlocked())
         {
             // There is only one deferred slot. A line of equal or higher priority replaces what is
@@ -598,7 +598,7 @@ internal partial class BotBrain
                 }
             }
             WasDead[player] = isDisabled;
-            if (!isDisabled && !BotRegistry.IsBot(player) && !(player.playerHealth == null))
+            if (!isDisabled && !BotRegistry.IsBot(player) && player.playerHealth != null)
             {
                 int health = player.playerHealth.health;
                 // Only human players are tracked. A drop of 10 or more since the last frame counts
@@ -643,7 +643,7 @@ internal partial class BotBrain
         float bestDist = range;
         foreach (BotBrain brain in BotManager.Brains)
         {
-            if (brain != null && brain.Alive && !(brain._bot.Avatar == p))
+            if (brain != null && brain.Alive && brain._bot.Avatar != p)
             {
                 float dist = Vector3.Distance(brain.Position, at);
                 if (brain.SeesPerson(p))
@@ -709,7 +709,7 @@ internal partial class BotBrain
     public void OnHurt(int damage)
     {
         PlayerAvatar avatar = _bot.Avatar;
-        if (!(avatar == null) && !(avatar.playerHealth == null) && !avatar.isDisabled)
+        if (avatar != null && avatar.playerHealth != null && !avatar.isDisabled)
         {
             int health = avatar.playerHealth.health;
             if (health > 0)
@@ -777,7 +777,7 @@ internal partial class BotBrain
     private void OnHaulStart(PhysGrabObject o)
     {
         ValuableObject valuable = ((o != null) ? o.GetComponent<ValuableObject>() : null);
-        if (!(valuable == null))
+        if (valuable != null)
         {
             float worth = valuable.dollarValueCurrent;
             // The brag threshold falls with greed: 4000 at Greed 0, 2600 at 0.5 and 1200 at 1. Its
