@@ -557,7 +557,7 @@ internal partial class BotBrain
         float max = joint.useLimits ? Mathf.Max(Mathf.Abs(lim.min), Mathf.Abs(lim.max)) : 180f;
 
         // A lid on a level hinge goes close to its stop; a side door only part of the way.
-        Vector3 anchor = HingeAnchor(b, out Vector3 axis);
+        HingeAnchor(b, out Vector3 axis);
         // An axis with a small vertical part lies flat, so this is a chest-style lid. The 0.5
         // cutoff matches the check in IsLid.
         bool horizontal = Mathf.Abs(axis.y) < 0.5f;
